@@ -1,0 +1,82 @@
+namespace CredsBroker.Client.Scan.Parsers;
+
+public static class IniParser
+{
+    public static async Task<IReadOnlyList<RawFinding>> ParseAsync(string filePath, CancellationToken ct = default)
+    {
+        var text = await File.ReadAllTextAsync(filePath, ct).ConfigureAwait(false);
+        return Parse(filePath, text);
+    }
+
+    public static IReadOnlyList<RawFinding> Parse(string filePath, string text)
+    {
+        var findings = new List<RawFinding>();
+        var lines = text.Split('\n');
+        string? currentSection = null;
+        for (var i = 0; i < lines.Length; i++)
+        {
+            var raw = lines[i];
+            if (raw.EndsWith("\r")) raw = raw[..^1];
+            var trimmed = raw.TrimStart();
+            if (trimmed.Length == 0) continue;
+            var first = trimmed[0];
+            // Both ';' and '#' mark whole-line comments.
+            if (first == ';' || first == '#') continue;
+
+            // rb > 1 rejects "[]", whose section name would be empty.
+            if (first == '[' && IndexOf(raw, ']') is var rb && rb > 1)
+            {
+                currentSection = raw[1..rb].Trim();
+                continue;
+            }
+            // "@[name]" headers also set the section; rb2 > 2 rejects "@[]".
+            if (first == '@' && raw.Length > 1 && raw[1] == '[')
+            {
+                var rb2 = IndexOf(raw, ']');
+                if (rb2 > 2)
+                {
+                    currentSection = raw[2..rb2].Trim();
+                    continue;
+                }
+            }
+
+            var eq = FindAssignment(raw);
+            if (eq < 0) continue;
+
+            var kp = raw[..eq].Trim();
+            var vp = raw[(eq + 1)..].Trim();
+            // Only one pair of matching outer quotes is removed.
+            if (vp.Length >= 2 && vp[0] == '"' && vp[^1] == '"') vp = vp[1..^1];
+            else if (vp.Length >= 2 && vp[0] == '\'' && vp[^1] == '\'') vp = vp[1..^1];
+
+            var key = currentSection is null ? kp : $"{currentSection}.{kp}";
+            // Every assignment is reported, including empty values, unlike the dotenv parser.
+            findings.Add(new RawFinding("ini", filePath, key, vp));
+
+            var uri = UriUserinfoParser.TryParse(vp);
+            if (uri is not null) findings.Add(new RawFinding("ini", filePath, key + ".password", uri.Password));
+        }
+        return findings;
+    }
+
+    private static int IndexOf(string s, char c)
+    {
+        var i = s.IndexOf(c);
+        return i;
+    }
+
+    /// <summary>
+    /// A quote before the first '=' makes the line count as having no assignment, so an '=' inside
+    /// a quoted key is not taken as one.
+    /// </summary>
+    private static int FindAssignment(string line)
+    {
+        var dq = line.IndexOf('"');
+        var sq = line.IndexOf('\'');
+        var eq = line.IndexOf('=');
+        if (eq < 0) return -1;
+        if (dq >= 0 && dq < eq) return -1;
+        if (sq >= 0 && sq < eq) return -1;
+        return eq;
+    }
+}

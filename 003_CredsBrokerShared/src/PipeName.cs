@@ -1,0 +1,19 @@
+using System.Runtime.Versioning;
+using System.Security.Principal;
+
+namespace CredsBroker.Shared;
+
+public static class PipeName
+{
+    /// <summary>
+    /// The SID makes the name distinct for each Windows account; a null User throws rather than
+    /// yielding a name that other accounts would share.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public static string ForCurrentUser()
+    {
+        var sid = WindowsIdentity.GetCurrent().User
+                  ?? throw new InvalidOperationException("WindowsIdentity.User was null; cannot derive pipe name.");
+        return $"creds-broker-{sid.Value}";
+    }
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CredsBroker.Shared;
+
+// Source-generated serializer context for the broker wire protocol.
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    WriteIndented = false)]
+[JsonSerializable(typeof(BrokerRequest))]
+[JsonSerializable(typeof(RequestSigningRequest))]
+[JsonSerializable(typeof(RequestSigningResult))]
+[JsonSerializable(typeof(SigningAuditReceipt))]
+[JsonSerializable(typeof(BrokerInputDelivery))]
+[JsonSerializable(typeof(BrokerInputValue))]
+[JsonSerializable(typeof(BrokerInputReceipt))]
+[JsonSerializable(typeof(BrokerResponse))]
+[JsonSerializable(typeof(AgentInfo))]
+[JsonSerializable(typeof(AgentInfo[]))]
+[JsonSerializable(typeof(StatusInfo))]
+[JsonSerializable(typeof(RuntimePrincipalInfo))]
+[JsonSerializable(typeof(SecretUpsertInfo))]
+[JsonSerializable(typeof(SecretFingerprintInfo))]
+[JsonSerializable(typeof(SecretSniffEntry))]
+[JsonSerializable(typeof(SecretSniffEntry[]))]
+[JsonSerializable(typeof(SecretSniffInfo))]
+[JsonSerializable(typeof(MetricsInfo))]
+[JsonSerializable(typeof(MetricsOpInfo))]
+[JsonSerializable(typeof(Dictionary<string, MetricsOpInfo>))]
+public partial class ProtocolJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,195 @@
+using System.Data;
+using System.Linq;
+using GalbeDor;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+
+namespace GalbeDor.Persistence;
+
+public sealed partial class IeltsService
+{
+  /// <summary>
+  /// Validates a content bundle and adds the members the store does not hold yet, in one
+  /// serializable transaction. Members that clash with stored content come back by key, and
+  /// then nothing is written. An invalid bundle leaves content untouched.
+  /// </summary>
+  public async Task<SeedUpgradeResult> SeedContentAsync(
+    ContentBundle seed,
+    CancellationToken ct = default)
+  {
+    string[] errors = ContentValidator.Validate(seed, false);
+    if (errors.Length != 0)
+    {
+      throw new InvalidDataException(string.Join('\n', errors));
+    }
+
+    // Serializable isolation keeps the read of stored keys and the inserts consistent against
+    // other writers until commit.
+    IDbContextTransaction transaction = await rg.Database.BeginTransactionAsync(
+      IsolationLevel.Serializable, ct);
+    await using (transaction)
+    {
+      IeltsContent[] existing = await rg.IeltsContent.AsNoTracking().ToArrayAsync(ct);
+      Dictionary<string, IeltsContent> before = existing.ToDictionary(r => r.Key);
+      IeltsContent[] rows = [.. ContentRows(seed)];
+      // A key is refused only when the store already holds it with a different value; an identical
+      // stored value counts as present, not as a clash.
+      string[] refused = [.. rows
+        .Where(r => before.TryGetValue(r.Key, out IeltsContent? old) && old.Value != r.Value)
+        .Select(r => r.Key)];
+      if (refused.Length != 0)
+      {
+        // Returning before commit disposes the transaction uncommitted, and no row has been added
+        // to the context yet.
+        return new SeedUpgradeResult(false, refused, 0);
+      }
+
+      foreach (IeltsContent row in rows)
+      {
+        if (!before.ContainsKey(row.Key))
+        {
+          rg.IeltsContent.Add(row);
+        }
+      }
+
+      await rg.SaveChangesAsync(ct);
+      await transaction.CommitAsync(ct);
+      // Example: 5 rows, 3 of them already stored unchanged, gives 2 added.
+      return new SeedUpgradeResult(true, [], rows.Count(r => !before.ContainsKey(r.Key)));
+    }
+  }
+
+  /// <summary>
+  /// Replays one recorded decision against its own pool: the same filters and the
+  /// profile's evidence. Nothing is written, so this is only the evaluation.
+  /// </summary>
+  public async Task<SelectionDetail?> SelectionDetailAsync(
+    Actor actor,
+    Guid profileId,
+    Guid taskId,
+    CancellationToken ct = default)
+  {
+    ProfileProjection? projection = await Read(actor, profileId, ct);
+    if (projection is null)
+    {
+      return null;
+    }
+
+    // The profile filter makes a task of another profile come back as null.
+    var row = await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profileId && t.Id == taskId)
+      .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson })
+      .SingleOrDefaultAsync(ct);
+    if (row is null)
+    {
+      return null;
+    }
+
+    Selection? selection = DecodeSelection(row.SelectionJson);
+    DecisionSummary summary = ReviewReportBuilder.Summarise(
+      new DecisionRow(row.Id.ToString(), row.OpenedAt, row.Mode, row.ItemId, selection, null));
+    // A missing selection (records from before decisions were written), or one with no
+    // review decision (a manual selection, whose pick predates these inputs).
+    if (selection?.Review is null)
+    {
+      return new(
+        summary,
+        selection,
+        new ReplayResult(false, row.ItemId, null, "This selection predates decision records, or was chosen manually; there is nothing to replay."));
+    }
+
+    SelectionFilters filters = selection.Review.Filters;
+    ContentBundle content = (await Content(ct, true))!;
+    // The pool is rebuilt from the content now in the store, using the recorded filters.
+    Question[] pool = FilterPractice(
+      content,
+      new(null, null, default, null, null, false, filters.Family, filters.Format, filters.Topic, filters.Difficulty));
+    if (filters.ObjectiveOnly)
+    {
+      // Only questions whose every part is marked against accepted answers.
+      pool = [.. pool.Where(q => q.Parts.All(p => p.GradingMode != "rubric" && p.Units.All(u => u.AcceptedAnswers.Length > 0)))];
+    }
+
+    return new(summary, selection, SelectionReplay.Replay(selection, pool, projection.Evidence));
+  }
+
+  /// <summary>
+  /// Reads the log page by page (newest first) until the filtered page is full, so a page
+  /// that straddles older events still comes back full; <c>before</c> — the last timestamp
+  /// of the previous page — resumes deeper, and an empty result means the log is spent.
+  /// </summary>
+  public async Task<SelectionLogPage?> SelectionLogAsync(
+    Actor actor,
+    Guid profileId,
+    int take,
+    DateTimeOffset? before,
+    CancellationToken ct = default)
+  {
+    if (!await CanSee(actor, profileId, ct))
+    {
+      return null;
+    }
+
+    var kept = new List<SelectionEntry>();
+    var cursor = before;
+    const int PageSize = 200;
+    int scanned = 0;
+    // One step past what is kept, so the page can say whether an older one stands.
+    while (kept.Count <= take)
+    {
+      IQueryable<IeltsTask> query = rg.IeltsTasks.AsNoTracking()
+        .Where(t => t.ProfileId == profileId);
+      if (cursor is not null)
+      {
+        query = query.Where(t => t.OpenedAt < cursor);
+      }
+
+      var rows = await query
+        .OrderByDescending(t => t.OpenedAt)
+        .Take(PageSize)
+        .Select(t => new
+        {
+          t.Id,
+          t.OpenedAt,
+          t.Mode,
+          t.ItemId,
+          t.SelectionJson,
+        })
+        .ToArrayAsync(ct);
+      // This counts every row read, including rows whose decision is filtered out.
+      scanned += rows.Length;
+      foreach (var row in rows)
+      {
+        Selection? selection = DecodeSelection(row.SelectionJson);
+        var decision = new DecisionRow(row.Id.ToString(), row.OpenedAt, row.Mode, row.ItemId, selection, null);
+        DecisionSummary summary = ReviewReportBuilder.Summarise(decision);
+        // Every decision except an Invalid one is kept, including EmptyPool.
+        if (summary.Kind is DecisionKind.EmptyPool or not DecisionKind.Invalid)
+        {
+          kept.Add(new SelectionEntry(
+            DecisionId(decision),
+            row.OpenedAt,
+            row.Mode,
+            row.ItemId,
+            summary.Kind,
+            summary.ReasonCode,
+            selection?.Review?.CandidateCount,
+            selection?.Review?.StepKind,
+            selection?.Fallback?.Rung,
+            selection?.Tutorial?.LessonId));
+        }
+      }
+
+      // A short page means no older rows remain, so another query would return nothing.
+      if (rows.Length < PageSize)
+      {
+        break;
+      }
+
+      // The next query resumes strictly before the oldest timestamp read so far.
+      cursor = rows[^1].OpenedAt;
+    }
+
+    // Example: take 20 with 21 kept returns 20 entries and reports that an older one stands.
+    return new(kept.Take(take).ToArray(), kept.Count > take, scanned);
+  }
+}
