@@ -1,5 +1,4 @@
 using CredsBroker.Shared;
-using CredsBroker.Shared.Ipc;
 
 namespace CredsBroker.Client;
 

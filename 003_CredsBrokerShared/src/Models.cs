@@ -48,31 +48,3 @@ public static class FingerprintVersions
     public const string LegacyAlgorithm = "sha256";
     public const string KeyedAlgorithm = "hmac-sha256";
 }
-
-[JsonSourceGenerationOptions(
-    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-    WriteIndented = false)]
-[JsonSerializable(typeof(BrokerRequest))]
-[JsonSerializable(typeof(RequestSigningRequest))]
-[JsonSerializable(typeof(RequestSigningResult))]
-[JsonSerializable(typeof(SigningAuditReceipt))]
-[JsonSerializable(typeof(BrokerInputDelivery))]
-[JsonSerializable(typeof(BrokerInputValue))]
-[JsonSerializable(typeof(BrokerInputReceipt))]
-[JsonSerializable(typeof(BrokerResponse))]
-[JsonSerializable(typeof(AgentInfo))]
-[JsonSerializable(typeof(AgentInfo[]))]
-[JsonSerializable(typeof(StatusInfo))]
-[JsonSerializable(typeof(RuntimePrincipalInfo))]
-[JsonSerializable(typeof(SecretUpsertInfo))]
-[JsonSerializable(typeof(SecretFingerprintInfo))]
-[JsonSerializable(typeof(SecretSniffEntry))]
-[JsonSerializable(typeof(SecretSniffEntry[]))]
-[JsonSerializable(typeof(SecretSniffInfo))]
-[JsonSerializable(typeof(MetricsInfo))]
-[JsonSerializable(typeof(MetricsOpInfo))]
-[JsonSerializable(typeof(Dictionary<string, MetricsOpInfo>))]
-public partial class ProtocolJsonContext : JsonSerializerContext
-{
-}

@@ -122,6 +122,5 @@ public static class RequestSigningCodec
     private static string Hex(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
 }
 
-public sealed record SigningAuditReceipt(string IntentEntrySha256, string IssueEntrySha256, bool PersistenceConfirmed);
 public sealed record RequestSigningResult(int SchemaVersion, string IssuanceId, string Status, string Code, string? VerifierProfile = null, string? KeyUsage = null, string? KeyRevision = null, string? GrantRevisionSha256 = null,
     string? BindingSha256 = null, long? TimestampUnixSeconds = null, DateTimeOffset? UseBeforeUtc = null, string? SignatureHex = null, SigningAuditReceipt? AuditReceipt = null);

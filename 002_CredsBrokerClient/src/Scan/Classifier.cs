@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using CredsBroker.Client;
-using CredsBroker.Shared.Manifest;
 
 namespace CredsBroker.Client.Scan;
 

@@ -178,14 +178,15 @@ public sealed class DiskScanner
             Path: raw.Path,
             KeyPath: raw.KeyPath,
             Canonical: canonical,
-            Redacted: redacted,
+            Shape: redacted,
             ShaPrefix: sha,
             Length: raw.Value.Length,
             VaultKind: vaultKind,
             VaultShaPrefix: vaultShaPrefix,
-            VaultLen: vaultLen,
-            PlaceholderOnDisk: placeholder,
-            SuggestedAction: action);
+            VaultLength: vaultLen,
+            IsPlaceholder: placeholder,
+            SuggestedAction: action,
+            ErrorReason: null);
     }
 
     /// <summary>
@@ -207,15 +208,15 @@ public sealed class DiskScanner
             Path: path,
             KeyPath: "",
             Canonical: null,
-            Redacted: "(error)",
+            Shape: "(error)",
             ShaPrefix: "",
             Length: 0,
             VaultKind: null,
             VaultShaPrefix: null,
-            VaultLen: null,
-            PlaceholderOnDisk: false,
+            VaultLength: null,
+            IsPlaceholder: false,
             SuggestedAction: "Parse error. Inspect the file manually.",
-            Error: reason);
+            ErrorReason: reason);
 
     private static Dictionary<string, int> BuildCounts(IReadOnlyList<ScanFinding> findings)
     {

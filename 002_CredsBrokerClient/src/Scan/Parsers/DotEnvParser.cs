@@ -50,7 +50,7 @@ public static partial class DotEnvParser
         var prefix = hashIdx < 0 ? rhs : rhs[..hashIdx];
 
         var uri = UriUserinfoParser.TryParse(prefix);
-        if (uri is not null) acc.Add(new RawFinding("dotenv", path, key + ".password", uri.Password));
+        if (uri is not null) acc.Add(new RawFinding(Source, path, key + ":password", uri.Password));
     }
 
     private static void AddToken(List<RawFinding> acc, string path, string key, string rhs, int lineNumber)
@@ -58,7 +58,7 @@ public static partial class DotEnvParser
         var unquoted = UnquoteMaybe(rhs);
         // A value that is empty after unquoting yields no finding.
         if (unquoted.Length == 0) return;
-        acc.Add(new RawFinding("dotenv", path, key, unquoted));
+        acc.Add(new RawFinding(Source, path, key, unquoted));
     }
 
     private static int FindCommentStart(string s)

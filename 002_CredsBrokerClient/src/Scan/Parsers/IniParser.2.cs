@@ -10,7 +10,7 @@ namespace CredsBroker.Client.Scan.Parsers;
 /// Parses INI-style config (<c>[section]</c> / <c>key=value</c>) and the .netrc format
 /// (<c>machine HOST</c> / <c>login NAME</c> / <c>password PASS</c> triples).
 /// </summary>
-public static class IniParser
+public static partial class IniParser
 {
     public const string Source = "ini";
 
@@ -28,64 +28,6 @@ public static class IniParser
         }
 
         return ParseSectionedIniAsync(filePath, ct);
-    }
-
-    private static async Task<IReadOnlyList<RawFinding>> ParseSectionedIniAsync(string filePath, CancellationToken ct)
-    {
-        var findings = new List<RawFinding>();
-        string[] lines;
-        try
-        {
-            lines = await File.ReadAllLinesAsync(filePath, ct).ConfigureAwait(false);
-        }
-        catch (System.Exception ex)
-        {
-            // A read failure becomes one finding with empty key and value and the error text, not
-            // an exception.
-            findings.Add(new RawFinding(Source, filePath, "", "", $"read error: {ex.Message}"));
-            return findings;
-        }
-
-        var section = "";
-        foreach (var raw in lines)
-        {
-            ct.ThrowIfCancellationRequested();
-            var line = raw.Trim();
-            // ';' and '#' start a comment only at the beginning of a line.
-            if (line.Length == 0 || line[0] == ';' || line[0] == '#')
-            {
-                continue;
-            }
-
-            // The section persists until the next header, e.g. "[db]" gives "db".
-            if (line.Length >= 2 && line[0] == '[' && line[^1] == ']')
-            {
-                section = line.Substring(1, line.Length - 2);
-                continue;
-            }
-
-            var eq = line.IndexOf('=');
-            // Skips lines with no '=' and lines starting with '=', which would have an empty key.
-            if (eq <= 0)
-            {
-                continue;
-            }
-
-            // Splits at the first '=', so "url=a=b" gives key "url" and value "a=b".
-            var k = line.Substring(0, eq).Trim();
-            var v = line.Substring(eq + 1).Trim();
-            // Only double quotes are stripped; single-quoted values keep their quotes.
-            if (v.Length >= 2 && v[0] == '"' && v[^1] == '"')
-            {
-                v = v.Substring(1, v.Length - 2);
-            }
-
-            // Keys before any header have no prefix; otherwise "section:key", e.g. "db:password".
-            var finding = string.IsNullOrEmpty(section) ? k : $"{section}:{k}";
-            findings.Add(new RawFinding(Source, filePath, finding, v, null));
-        }
-
-        return findings;
     }
 
     private static readonly char[] NetRcDelimiters = new[] { ' ', '\t', '\r', '\n' };

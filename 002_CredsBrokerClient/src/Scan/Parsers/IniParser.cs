@@ -1,8 +1,8 @@
 namespace CredsBroker.Client.Scan.Parsers;
 
-public static class IniParser
+public static partial class IniParser
 {
-    public static async Task<IReadOnlyList<RawFinding>> ParseAsync(string filePath, CancellationToken ct = default)
+    private static async Task<IReadOnlyList<RawFinding>> ParseSectionedIniAsync(string filePath, CancellationToken ct)
     {
         var text = await File.ReadAllTextAsync(filePath, ct).ConfigureAwait(false);
         return Parse(filePath, text);
@@ -49,12 +49,12 @@ public static class IniParser
             if (vp.Length >= 2 && vp[0] == '"' && vp[^1] == '"') vp = vp[1..^1];
             else if (vp.Length >= 2 && vp[0] == '\'' && vp[^1] == '\'') vp = vp[1..^1];
 
-            var key = currentSection is null ? kp : $"{currentSection}.{kp}";
+            var key = currentSection is null ? kp : $"{currentSection}:{kp}";
             // Every assignment is reported, including empty values, unlike the dotenv parser.
-            findings.Add(new RawFinding("ini", filePath, key, vp));
+            findings.Add(new RawFinding(Source, filePath, key, vp));
 
             var uri = UriUserinfoParser.TryParse(vp);
-            if (uri is not null) findings.Add(new RawFinding("ini", filePath, key + ".password", uri.Password));
+            if (uri is not null) findings.Add(new RawFinding(Source, filePath, key + ":password", uri.Password));
         }
         return findings;
     }

@@ -1,6 +1,6 @@
 namespace CredsBroker.Client.Scan.Parsers;
 
-public static class TomlParser
+public static partial class TomlParser
 {
     public static async Task<IReadOnlyList<RawFinding>> ParseAsync(string filePath, CancellationToken ct = default)
     {
@@ -51,16 +51,16 @@ public static class TomlParser
             var rhs = trimmed[(eq + 1)..].TrimStart();
 
             // Keys are prefixed with the current table: "[db]" followed by "pass = 'x'" gives
-            // "db.pass".
-            var keyPath = currentTable is null ? key : $"{currentTable}.{key}";
+            // "db:pass".
+            var keyPath = currentTable is null ? key : $"{currentTable}:{key}";
 
             var value = FirstLiteral(StripEndOfLineComment(rhs));
-            if (value is not null) findings.Add(new RawFinding("toml", filePath, keyPath, value));
+            if (value is not null) findings.Add(new RawFinding(Source, filePath, keyPath, value));
 
             // The userinfo check sees the raw right-hand side, with any trailing comment still
             // attached.
             var uri = UriUserinfoParser.TryParse(rhs);
-            if (uri is not null) findings.Add(new RawFinding("toml", filePath, keyPath + ".password", uri.Password));
+            if (uri is not null) findings.Add(new RawFinding(Source, filePath, keyPath + ":password", uri.Password));
         }
         return findings;
     }
