@@ -19,7 +19,7 @@ public static class ComfortSelector
     public static HashSet<string> LearntTargets(IEnumerable<Evidence> source)
     {
         Evidence[] eligible = AssessmentEngine.Eligible(source)
-            .Where(e => e.Independent && e.Mode is LearningMode.Answer or LearningMode.Free)
+            .Where(e => e.Independent && e.Mode is LearningMode.Daily or LearningMode.Focused)
             .ToArray();
         // Replayed from the filtered evidence only, so acknowledgement practice cannot raise a
         // stage. The lookup below uses the group key, so the schedule must be keyed the same way.

@@ -22,4 +22,4 @@ public static class ComfortStats {
     /// </summary>
     internal static double? Accuracy(IEnumerable<double> values) { var v = values.ToArray(); return v.Length == 0 ? null : Math.Round(v.Average() * 100d, 1); }
 }
-public record ContentWarning(string ItemId, string PartId, string Code, string Message) { public override string ToString() { return $"{ItemId}/{PartId}: {Message}"; }}
+public partial record ContentWarning(string ItemId, string PartId, string Code, string Message) { public override string ToString() { return $"{ItemId}/{PartId}: {Message}"; }}

@@ -4,11 +4,7 @@ using System.Text.RegularExpressions;
 namespace GalbeDor;
 
 /// <summary>One possible problem with a question, without hiding the question.</summary>
-public sealed record ContentWarning(
-    string Question,
-    string Part,
-    string Code,
-    string Message);
+public sealed partial record ContentWarning;
 
 /// <summary>Reading-safety checks that need no learner data: they read the bank
 /// alone and say what is weak, not that anything is wrong.</summary>
@@ -213,7 +209,7 @@ public static class ContentQuality
             // With no model summary, the list stays empty, which silences both the hint giveaway
             // check and the unmapped-option check.
             string[] acceptable = summary is null ? [] : [summary, .. answers];
-            foreach (HelpAsset h in part.Help.Where(h => h.Kind == HintKind.Clue && GivesAway(part, h.Text, acceptable)))
+            foreach (HelpAsset h in part.Help.Where(h => h.Kind == HelpKind.Hint && GivesAway(part, h.Text, acceptable)))
             {
                 yield return W(HintGivesAnswer, $"The hint {h.Id} states an accepted answer.");
             }

@@ -107,7 +107,7 @@ public static partial class ContentValidator
                     if (string.IsNullOrWhiteSpace(target.Id) || !records.TryGetValue(target.Id, out var declaration) ||
                         declaration.ScopeVersion != target.ScopeVersion || string.IsNullOrWhiteSpace(target.Observable))
                         errors.Add($"{q.Id}.{u.Id}: target {target.Id} missing, incompatible or unobservable.");
-                    else if (declaration.Kind is RecordKind.Reference or RecordKind.Catalogue or RecordKind.Topic or RecordKind.Lexeme)
+                    else if (declaration.Kind is RecordKind.Guide or RecordKind.Collection or RecordKind.Note)
                         errors.Add(q.Id + "." + u.Id + ": contextual guides and metadata cannot be scored targets.");
                     // This runs even for an unresolved target, so one bad target can produce both
                     // messages.
@@ -365,6 +365,72 @@ public static partial class ContentValidator
         // concatenates as empty text in the message.
         foreach (var item in source) if (string.IsNullOrWhiteSpace(key(item)) || !d.TryAdd(key(item), item)) errors.Add(path + ": empty or duplicated ID " + key(item) + ".");
         return d;
+    }
+
+    /// <summary>
+    /// A writing-task-1 visual in SourceData: a JSON object with a title and one of the visual kinds
+    /// the taxonomy classifies. Charts (line, bar, pie) give categories and named series with one
+    /// number per category; tables give columns and rows of that width; maps give labelled features;
+    /// processes give their stages; mixed visuals give two or more of the others as sources. A null
+    /// SourceData passes.
+    /// </summary>
+    static void ValidateVisual(Question q, List<string> errors)
+    {
+        if (q.SourceData is null) return;
+        try
+        {
+            using var document = JsonDocument.Parse(q.SourceData);
+            foreach (var problem in VisualProblems(document.RootElement, true))
+                errors.Add(q.Id + ".sourceData: " + problem);
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidDataException or InvalidOperationException)
+        {
+            errors.Add(q.Id + ".sourceData: a visual needs a title, a supported kind and the data that kind requires.");
+        }
+    }
+
+    static IEnumerable<string> VisualProblems(JsonElement visual, bool allowMixed)
+    {
+        if (visual.ValueKind != JsonValueKind.Object || !visual.TryGetProperty("title", out var title) || !IsString(title))
+            throw new InvalidDataException();
+        var kind = visual.TryGetProperty("kind", out var k) && k.ValueKind == JsonValueKind.String ? k.GetString() : null;
+        switch (kind)
+        {
+            case "line" or "bar" or "pie":
+                var categories = RequiredArray(visual, "categories");
+                var series = RequiredArray(visual, "series");
+                if (categories.Length == 0 || !categories.All(IsString) || series.Length == 0)
+                    yield return "a chart needs named categories and at least one series.";
+                foreach (var s in series)
+                    if (s.ValueKind != JsonValueKind.Object || !s.TryGetProperty("name", out var name) || !IsString(name) ||
+                        RequiredArray(s, "values") is var values && (values.Length != categories.Length || values.Any(v => v.ValueKind != JsonValueKind.Number)))
+                        yield return "each series needs a name and one number per category.";
+                break;
+            case "table":
+                var columns = RequiredArray(visual, "columns");
+                var rows = RequiredArray(visual, "rows");
+                if (columns.Length == 0 || !columns.All(IsString) || rows.Length == 0 ||
+                    rows.Any(r => r.ValueKind != JsonValueKind.Array || r.GetArrayLength() != columns.Length))
+                    yield return "a table needs named columns and rows of the same width.";
+                break;
+            case "map":
+                if (RequiredArray(visual, "features") is var features && (features.Length == 0 || !features.All(IsString)))
+                    yield return "a map needs labelled features.";
+                break;
+            case "process":
+                if (RequiredArray(visual, "stages") is var stages && (stages.Length < 2 || !stages.All(IsString)))
+                    yield return "a process needs at least two stages.";
+                break;
+            case "mixed" when allowMixed:
+                var sources = RequiredArray(visual, "sources");
+                if (sources.Length < 2) yield return "a mixed visual needs at least two sources.";
+                foreach (var source in sources)
+                    foreach (var problem in VisualProblems(source, false)) yield return problem;
+                break;
+            default:
+                yield return "unsupported visual kind " + kind + ".";
+                break;
+        }
     }
 
     /// <summary>

@@ -10,10 +10,3 @@ public record DecisionRow(string TaskId, DateTimeOffset OpenedAt, string Mode, s
 public record DecisionSummary(
     string TaskId, DateTimeOffset OpenedAt, string Mode, string ItemId, string Category, string TargetId,
     double Probability, double? JointProbability, string Reason, bool Replayable, bool Capped, bool Preempted);
-
-/// <summary>
-/// Record equality compares Counts and Shares by reference, not by their contents.
-/// </summary>
-public record RatioWindow(
-    string Label, int Picks, Dictionary<string, int> Counts, Dictionary<string, double> Shares,
-    double ReviewLikeShare, double ReviewDelta, double WeaknessDelta, double NewTransferDelta);

@@ -29,10 +29,10 @@ public static class EvidencePracticeSelector
         options ??= new SelectionOptions(null, null, "balanced");
         // Materialised once because the history is enumerated several times.
         var history = source as Evidence[] ?? source.ToArray();
-        // Only independent Check and Practice evidence feeds schedules and needs. The full history
+        // Only independent Daily and Focused evidence feeds schedules and needs. The full history
         // still feeds seen counts and wrong-answer waits.
         var evidence = AssessmentEngine.Eligible(history)
-            .Where(e => e.Independent && e.Mode is LearningMode.Check or LearningMode.Practice)
+            .Where(e => e.Independent && e.Mode is LearningMode.Daily or LearningMode.Focused)
             .ToArray();
         var practice = items.Where(q => q.Status == ReviewStatus.Published && q.Role == "practice").ToArray();
         var states = ReviewScheduler.Replay(evidence);

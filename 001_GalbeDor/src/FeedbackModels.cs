@@ -15,6 +15,12 @@ namespace GalbeDor
         string[] Task, ChecklistEntry[] Checklist, string AttemptId);
 
     /// <summary>
+    /// One checklist line of a pending part: the units it covers, the criteria they share, and
+    /// the learner's self-mark when every unit in it carries the same one.
+    /// </summary>
+    public record ChecklistEntry(string[] UnitIds, string[] Criteria, string? Mark);
+
+    /// <summary>
     /// The user's self-marks for the units of one attempt.
     /// </summary>
     public record SelfCheckRequest(

@@ -19,12 +19,12 @@ public sealed record GapConcept(
 
 public sealed record MistakeClue(string Title, string MistakeKind, string? Channel, string? ErrorDescription, DateTimeOffset? LastEncounter, int Encounters, string NextHelp);
 
-public sealed record LexicalExample(DateTimeOffset Date, string? Title, string EvidenceKind, string? PatternId, string? PromptSetId, string[]? PromptSetTitles, string? Channel, string? Format, int Achieved, int Possible, string? InterpretationChange);
+public sealed record LexicalEncounterExample(DateTimeOffset Date, string? Title, string EvidenceKind, string? PatternId, string? PromptSetId, string[]? PromptSetTitles, string? Channel, string? Format, int Achieved, int Possible, string? InterpretationChange);
 
 public sealed record ExampleBrowserProjection(
     string? TargetId, string? ItemId, string Mode,
     int ScopeVersion, string ScopeHash, int TotalEncounters,
-    DateTimeOffset? LastEncounter, LexicalExample[] Encounters,
+    DateTimeOffset? LastEncounter, LexicalEncounterExample[] Encounters,
     bool EncountersUnavailable, MistakeClue[] PersistentMistakes,
     bool MistakesUnavailable, string? Interpretation);
 
@@ -152,7 +152,7 @@ public static class LexicalProjectionValidator
         Ratio(p.Direct); Ratio(p.Contextual); Ratio(p.Combined);
         ValidateText(p.TargetId, nameof(LexicalDetail), "Target id"); ValidateText(p.Title, nameof(LexicalDetail), "Title"); ValidateText(p.Lemma, nameof(LexicalDetail), "Lemma"); ValidateText(p.Sense, nameof(LexicalDetail), "Sense"); ValidateText(p.Facet, nameof(LexicalDetail), "Facet");
         if (p.Direct != null && p.Contextual != null && Math.Abs(p.Combined!.Value - ((p.Direct.Value + (2 * p.Contextual.Value)) / 3)) > 0.0001) throw new LearningControlException(LearningControlStatus.InvalidScore, nameof(LexicalDetail), "Combined score must match weighted formula.");
-        foreach (var item in p.Examples) { ArgumentNullException.ThrowIfNull(item); Ratio(item.Achieved, item.Possible); ValidateChange(item.InterpretationChange); }
+        foreach (var item in p.Examples) ArgumentNullException.ThrowIfNull(item);
     }
 
     public static void ValidateCollocationMatrix(CollocationMatrixProjection p)

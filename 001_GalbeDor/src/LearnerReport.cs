@@ -192,8 +192,8 @@ public static class LearnerReport
         var groups = LearnerDiagnosis.Groups(profile, all, attempts, input.Assessments);
         var replayed = ReviewScheduler.Replay(all);
         var weaknessProfile = WeaknessProfile.Build(profile, replayed,
-            Title, asOf: asOf, examples: int.MaxValue, evidence: all,
-            attempts: attempts, records: input.Records, assessments: input.Assessments, diagnoses: groups);
+            Title, now: asOf, take: int.MaxValue, rawEvidence: all,
+            attempts: attempts, definitions: input.Records, assessments: input.Assessments, groups: groups);
         var coverage = CatalogueCoverage.Build(input.Items, input.AnswerKeyOnly);
         var strengths = StrengthProfile.Build(profile, groups,
             Title, asOf, take, coverage,

@@ -35,7 +35,7 @@ public static class LearningAnalytics
         var targets = selected.GroupBy(Stratum).Select(g => Target(g.ToArray(), Title(g.Key.Item1, g.Key.Item2))).ToList();
         // Placeholders are added only when no filter beyond target, scope, period and difficulty
         // is set, and only for targets with no selected rows.
-        if (filters.Family is null && filters.Format is null && filters.SessionId is null && filters.Independent is null && filters.Facet is null && filters.Channel is null && filters.Pool is null && filters.Mode is null) foreach (var d in definitions.Values.Where(d => d.Kind is RecordKind.Grammar or RecordKind.Mistake or RecordKind.Weakness or RecordKind.Skill)) { if (filters.Target is not null && filters.Target != d.Id) continue; if (filters.ScopeVersion is { } version2 && version2 != d.ScopeVersion) continue; if (!targets.Any(t => t.TargetId == d.Id && t.ScopeVersion == d.ScopeVersion)) targets.Add(new(d.Id, d.ScopeVersion, d.Title, "not-assessed", null, "", "", null, "", 0, 0, 0, null, null, null, 0, 0, [], [], null, [], "not-assessed", null, null)); }
+        if (filters.Family is null && filters.Format is null && filters.SessionId is null && filters.Independent is null && filters.Facet is null && filters.Channel is null && filters.Pool is null && filters.Mode is null) foreach (var d in definitions.Values.Where(d => d.Kind is RecordKind.Rule or RecordKind.Concept or RecordKind.Mistake or RecordKind.Technique)) { if (filters.Target is not null && filters.Target != d.Id) continue; if (filters.ScopeVersion is { } version2 && version2 != d.ScopeVersion) continue; if (!targets.Any(t => t.TargetId == d.Id && t.ScopeVersion == d.ScopeVersion)) targets.Add(new(d.Id, d.ScopeVersion, d.Title, "not-assessed", null, "", "", null, "", 0, 0, 0, null, null, null, 0, 0, [], [], null, [], "not-assessed", null, null)); }
         // Family/format rows can share one opportunity, so they do not sum to the target rows.
         var groupTargets = selected.GroupBy(o => (Stratum(o), o.Family, o.Format)).Select(g => Target(g.ToArray(), Title(g.Key.Item1.Item1, g.Key.Item1.Item2), g.Key.Item2, g.Key.Item3)).ToArray();
         var lexical = Lexical(selected, words, definitions, reviews, now, filters.Independent is not null || filters.Facet is not null || filters.Channel is not null || filters.Pool is not null);
@@ -169,9 +169,9 @@ public static class LearningAnalytics
     }).ToArray();
     private static (string, int, string, EvidenceChannel, string, string, bool, string) Stratum(AssessableOpportunity o) => (o.TargetId, o.ScopeVersion, o.Facet, o.Channel, o.Pool, o.Elicitation, o.Independent, ModeGroup(o.Mode));
     /// <summary>
-    /// Daily counts as practice. Every other mode stays its own group.
+    /// Daily and Focused count as practice. Every other mode stays its own group.
     /// </summary>
-    private static string ModeGroup(LearningMode mode) => mode is LearningMode.Practice or LearningMode.Daily ? "practice" : mode.ToString().ToLowerInvariant();
+    private static string ModeGroup(LearningMode mode) => mode is LearningMode.Focused or LearningMode.Daily ? "practice" : mode.ToString().ToLowerInvariant();
 
     /// <summary>
     /// Family is compared with its prefix stripped on both sides; format and facet filters are
@@ -235,9 +235,9 @@ public static class LearningAnalytics
             else foreach (var g in disagg)
                 {
                     // Direct and contextual pools are indexed separately. Supporting examples need
-                    // the spelling or pronunciation channel, quality of at least .8 and no
+                    // a productive (production or transfer) channel, quality of at least .8 and no
                     // mistake.
-                    var rows = ProjectGroups(g.ToArray()); var paired = rows.Where(o => o.Pool == "direct").Select(ToEvidence).ToArray(); var contexts = rows.Where(o => o.Pool == "contextual").Select(ToEvidence).ToArray(); var totals = Totals(g.ToArray()); var retention = rows.Where(o => o.Channel is EvidenceChannel.Spelling or EvidenceChannel.Pronunciation && (o.Quality ?? 0) >= .8 && o.Mistakes.Length == 0).ToArray();
+                    var rows = ProjectGroups(g.ToArray()); var paired = rows.Where(o => o.Pool == "direct").Select(ToEvidence).ToArray(); var contexts = rows.Where(o => o.Pool == "contextual").Select(ToEvidence).ToArray(); var totals = Totals(g.ToArray()); var retention = rows.Where(o => o.Channel is EvidenceChannel.Production or EvidenceChannel.Transfer && (o.Quality ?? 0) >= .8 && o.Mistakes.Length == 0).ToArray();
                     // The blend and broad flags apply only to independent practice groups; all
                     // other conditions get null or false.
                     list.Add(new(d.Id, d.ScopeVersion, d.Title, d.Lexical?.Lemma ?? d.Title, d.Lexical?.Sense ?? d.Summary, g.Key.Item1, g.Key.Item2, g.Key.Item3, g.Key.Item4, g.Key.Item5, e.Length, e.Length == 0 ? null : e.Max(e => e.At), retention.Length == 0 ? null : retention.Max(o => o.At), totals.Opportunities, totals.Errors, rows.Select(o => o.Context).Distinct().Count(), rows.Select(o => o.Family).Distinct().ToArray(), rows.Select(o => o.Format).Distinct().ToArray(), paired.Length, contexts.Length, Statistics.Index(paired, now), Statistics.Index(contexts, now), g.Key.Item4 && g.Key.Item5 == "practice" ? Statistics.LexicalBlend(paired, contexts, now) : null, g.Key.Item4 && g.Key.Item5 == "practice" && Statistics.Broad(paired), g.Key.Item4 && g.Key.Item5 == "practice" && Statistics.Broad(contexts), totals.RetentionOpportunities, totals.RetentionSuccesses, totals.TransferOpportunities, totals.TransferSuccesses, Recurring(rows), review?.Due, interpretation, retention.OrderByDescending(o => o.At).Take(3).Select(o => new LexicalExample(o.AttemptId, o.TaskId, o.SessionId, o.Context, o.Family, o.Format, o.At, string.Join(" | ", o.Parts.Select(p => p.Span)), o.Independent, o.Channel, o.Elicitation)).ToArray(), LexicalInterpretation, false));

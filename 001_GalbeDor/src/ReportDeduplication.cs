@@ -134,9 +134,9 @@ internal static class ReportDeduplication
         // groups. The remaining key fields must match between them.
         var groups = rows.GroupBy(o => (o.TargetId, o.ScopeVersion, o.Facet, o.Channel,
             o.Pool, o.Elicitation, o.Independent,
-            // Daily and interleaved exposures are grouped together.
+            // Daily and focused exposures are grouped together.
             // Other modes remain separate.
-            Mode: o.Mode is LearningMode.Daily or LearningMode.Interleave ? LearningMode.Daily : o.Mode)).ToArray();
+            Mode: o.Mode is LearningMode.Daily or LearningMode.Focused ? LearningMode.Daily : o.Mode)).ToArray();
         // The target id is omitted so that the rows of a prerequisite and of its rule can be
         // compared directly.
         string[] Signature(System.Collections.Generic.IEnumerable<AssessableOpportunity> group) =>

@@ -58,7 +58,7 @@ public static class ReportReadiness
             .ToArray();
         // Only skills with at least one reachable point are listed, so a skill the app cannot
         // measure never blocks a per-skill condition.
-        var skills = LearnerReport.Skills.Select(s => s.Skill)
+        var skills = LearnerReport.Skills.Select(s => s.Key)
             .Where(s => reachable.Any(k => LearnerReport.SkillOf(k.TargetId, kinds) == s)).ToArray();
         var ctx = new Context(input, kinds, reachable, skills,
             (id, scope) => latest.TryGetValue((id, scope), out var r) ? r.Title.TrimEnd('.', ' ') : id);

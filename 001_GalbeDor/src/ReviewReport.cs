@@ -20,7 +20,7 @@ public sealed record ReviewReport(
     int AdaptiveTasks,
     int ManualTasks,
     int ComfortTasks,
-    IReadOnlyList<ReviewFactor> FactorsInForce,
+    IReadOnlyList<PolicyFactor> FactorsInForce,
     IReadOnlyList<string> Notes);
 
 /// <summary>One practice ratio in one window. Values are counts and fractions, never made-up scores.</summary>
@@ -35,7 +35,7 @@ public sealed record RatioWindow(
     double TransferVsTarget);
 
 /// <summary>One check against a comfortable band.</summary>
-public sealed record FeelMetric(string Code, string Title, string Value, string Band, string Status, string Meaning)
+public sealed partial record FeelMetric
 {
     /// <summary>
     /// Metric sets "watch" whenever its check fails.
@@ -225,8 +225,8 @@ public static class ReviewReportBuilder
         var preempted = views.Count(r => r.Category?.OverduePreempted ?? false);
         var relabelled = views.Sum(r => r.Category?.RelabelledTargets.Length ?? 0);
         var adaptiveFiltered = views.Count(r => r.Filters.ObjectiveOnly);
-        var filtered = views.Count(r => r.Filters.FamilyCode is not null || r.Filters.Format is not null ||
-                                        r.Filters.Topic is not null || r.Filters.DifficultyBand is not null);
+        var filtered = views.Count(r => r.Filters.Family is not null || r.Filters.Format is not null ||
+                                        r.Filters.Topic is not null || r.Filters.Difficulty is not null);
         var stalePolicy = views.Count(r => r.PolicyHash != policy.Hash);
         // Exclusion counts come from the most recent recorded pick only, not a sum. They are 0
         // when there is none.

@@ -70,9 +70,9 @@ public static class SelectionReplay
         var replaySlot = review.LongQuestions ?? "balanced";
         // The comfort path is replayed from recent items only, without recent targets or a time.
         var replayed = recorded.Category == "comfort"
-            ? ComfortSelector.Select(items, evidenceAt, random, review.RecentItems, recentTargets: null, now: null, longestSkew: replaySlot)
+            ? ComfortSelector.Select(items, evidenceAt, random, review.RecentItems, context: null, at: null, longQuestions: replaySlot)
             : EvidencePracticeSelector.Select(items, evidenceAt, at, random, review.Focus, recentItems: review.RecentItems, recentTargets: review.RecentTargets,
-                recentCategories: review.RecentCategories, categoryFloor: null,
+                recentCategories: review.RecentCategories, context: null,
                 options: new SelectionOptions(review.CoolingItems, review.RecentPicks, replaySlot));
         // A null selector result gives a null replayed id rather than an exception.
         var same = replayed?.ItemId == recorded.ItemId;

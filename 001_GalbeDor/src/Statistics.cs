@@ -55,7 +55,7 @@ public static class Statistics
         && (f.Pool is null || e.Pool==f.Pool) && (f.ScopeVersion is null || e.ScopeVersion==f.ScopeVersion)).ToArray();
     public static ReportSnapshot Report(IEnumerable<Evidence> source,ReportFilter filter,DateTimeOffset now,int pending=0)
     {
-        var eligible=AssessmentEngine.Eligible(source.Where(e=>e.Mode is LearningMode.LearningCheck or LearningMode.DelayedCheck));
+        var eligible=AssessmentEngine.Eligible(source.Where(e=>e.Mode is LearningMode.Daily or LearningMode.Focused));
         var retentionQualified=new HashSet<string>(StringComparer.Ordinal);
         // Replay runs on all eligible learning results before filtering, so retention
         // qualification reflects the full schedule rather than the filtered slice.
@@ -110,8 +110,8 @@ public static class Statistics
     }
     static (Evidence[],Evidence[],string[]) Comparable(IEnumerable<Evidence> previous,IEnumerable<Evidence> current)
     {
-        var a=AssessmentEngine.Eligible(previous.Where(e=>e.Mode is LearningMode.LearningCheck or LearningMode.DelayedCheck));
-        var b=AssessmentEngine.Eligible(current.Where(e=>e.Mode is LearningMode.LearningCheck or LearningMode.DelayedCheck));
+        var a=AssessmentEngine.Eligible(previous.Where(e=>e.Mode is LearningMode.Daily or LearningMode.Focused));
+        var b=AssessmentEngine.Eligible(current.Where(e=>e.Mode is LearningMode.Daily or LearningMode.Focused));
         var common=a.Select(Stratum).Intersect(b.Select(Stratum)).Order(StringComparer.Ordinal).ToArray();
         var shared=common.ToHashSet(StringComparer.Ordinal);
         return (a.Where(e=>shared.Contains(Stratum(e))).ToArray(),b.Where(e=>shared.Contains(Stratum(e))).ToArray(),common);

@@ -67,12 +67,3 @@ public record Outcome<T>(T Value, string? Error = null, string? Code = null)
     /// </summary>
     public static Outcome<T> Fail(string error, string code = "invalid") => new(default!, error, code);
 }
-
-/// <summary>
-/// Serialize enums as their stable name (camelCase),
-/// while still accepting a bare integer.
-/// </summary>
-public sealed class IeltsEnumConverter<T> : JsonStringEnumConverter<T> where T : struct, Enum
-{
-    public IeltsEnumConverter() : base(JsonNamingPolicy.CamelCase, allowIntegerValues: true) { }
-}
