@@ -51,7 +51,7 @@ using(lease)
     // Unauthenticated requests get 401 text instead of a redirect.
     int fixedPort=int.TryParse(builder.Configuration["port"],out int p)&&p>=1024&&p<=65535?p:0;builder.WebHost.ConfigureKestrel(o=>o.Listen(System.Net.IPAddress.Loopback,fixedPort));builder.Services.AddDbContext<IeltsDbContext>(o=>o.UseSqlite(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=Path.Combine(dataRoot,"profiles.sqlite3"),DefaultTimeout=10}.ToString()));builder.Services.AddScoped<IIeltsDataContext>(s=>s.GetRequiredService<IeltsDbContext>()); builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataRoot,"keys"))).SetApplicationName("GalbeDor.Local."+storeIdentity); builder.Services.AddAuthentication("Cookies").AddCookie(o=>{o.Cookie.Name="GalbeDor.Local."+storeIdentity;o.Cookie.HttpOnly=true;o.Cookie.SameSite=SameSiteMode.Strict;o.ExpireTimeSpan=TimeSpan.FromHours(12);o.SlidingExpiration=true;o.Events.OnRedirectToLogin=c=>{c.Response.StatusCode=401;return c.Response.WriteAsync("Open GalbeDor.exe to start an authenticated local session.");};});builder.Services.AddAuthorization(); builder.Services.AddAntiforgery(o=>{o.HeaderName="X-CSRF-TOKEN";o.Cookie.Name="GalbeDor.Csrf."+storeIdentity;});builder.Services.AddIelts(); builder.Services.AddOptions<IeltsTutorialOptions>().Bind(builder.Configuration.GetSection("Ielts:Tutorials")); Creds.AppId="galbedor"; builder.Services.AddIeltsAi(builder.Configuration,async(reference,ct)=>await Creds.TryGetAsync(reference,1500,ct)??throw new InvalidDataException("The configured credential is unavailable from the broker."));
     var app = builder.Build();
-    using(var scope=app.Services.CreateScope()){ await scope.ServiceProvider.GetRequiredService<IeltsDbContext>().Database.MigrateAsync(); await scope.ServiceProvider.GetRequiredService<IeltsService>().Seed(SeedCatalogue.Load()); }
+    using(var scope=app.Services.CreateScope()){ await scope.ServiceProvider.GetRequiredService<IeltsDbContext>().Database.MigrateAsync(); await scope.ServiceProvider.GetRequiredService<IeltsService>().SeedContentAsync(SeedCatalogue.Load()); }
     app.Use(async(ctx,next)=>{ if(ctx.Connection.RemoteIpAddress is null || !System.Net.IPAddress.IsLoopback(ctx.Connection.RemoteIpAddress) || ctx.Request.Host.Host!="127.0.0.1"){ctx.Response.StatusCode=403;return;} ctx.Response.Headers["X-Content-Type-Options"]="nosniff";ctx.Response.Headers["Referrer-Policy"]="no-referrer";ctx.Response.Headers["Cache-Control"]="no-store";ctx.Response.Headers["Content-Security-Policy"]="default-src 'self'; script-src 'self'; style-src 'self'; img-src 'self' data:; frame-ancestors 'none'; object-src 'none'; base-uri 'self'"; await next(); }); app.UseStaticFiles(); app.UseAuthentication();app.UseAuthorization();
     var bootstrapTokens=new System.Collections.Concurrent.ConcurrentDictionary<string,DateTimeOffset>();
     string NewBootstrap()
@@ -87,8 +87,8 @@ internal static class LocalLaunchPipe
     private const string Protocol = "ielts.local-launch.v1";
     private static string Name(string storeIdentity)
     {
-        // The hashed Windows SID gives each user a separate pipe name.
-        string owner = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? throw new UnauthorizedAccessException("A Windows user identity is required.");
+        // The hashed Windows SID (elsewhere the user name) gives each user a separate pipe name.
+        string owner = !OperatingSystem.IsWindows() ? Environment.UserName : System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? throw new UnauthorizedAccessException("A Windows user identity is required.");
         var hashedOwner = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner)))[..12];
         return "GalbeDor."+hashedOwner+"."+storeIdentity;
     }

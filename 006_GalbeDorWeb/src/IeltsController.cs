@@ -785,14 +785,14 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
     [HttpGet("api/bootstrap")] public async Task<IActionResult> Bootstrap(CancellationToken ct) {
         var actor = await access.Current(ct);
         // Seeding runs on every bootstrap, and its result is reported to the client.
-        var seedUpgrade = await service.Seed(SeedCatalogue.Load(), ct);
+        var seedUpgrade = await service.SeedContentAsync(SeedCatalogue.Load(), ct);
         var content = await service.Content(ct, true);
         return Ok(new {
             seedUpgrade, profiles = await service.Profiles(actor, ct),
             content = CatalogueView(content),
             sounds = Sounds(content),
             shareAvailable = reviewers?.Available ?? false,
-            soundExamples = SoundNotation.Guide.Select(g => new { g.Notation, g.Name, g.Group, g.Example }),
+            soundExamples = SoundNotation.Guide.Select(g => new { g.Sound, g.Tr, g.Example, g.Note }),
             modelPresets = aiPolicy?.Models ?? IeltsAiModels.Presets,
             ai = new { available = assistant.Available, monthlyBudgetUsd = aiPolicy?.Budget.MonthlyBudgetUsd ?? 4m, sessionBudgetUsd = aiPolicy?.Budget.SessionBudgetUsd ?? 1m, contextWindow = aiPolicy?.ContextWindowTokens ?? 32768, officialPricingUrl = "https://developers.openai.com/api/docs/pricing" },
             capabilities = new CapabilityManifest(actor.Local, actor.CanCorrect, actor.CanAuthor, assistant.Available, ["open-task", "skip-task", "resume-task", "draft", "help", "submit", "close-task", "correct", "settings", "wallet", "checkpoint", "restore-plan", "note", "self-check", "import-content", "chat", "tutorial", "tutorials-reset"], ["direct", "one-prompt", "authoring-and-processor"], ["curriculum-batch", "configuration", "personal-correction", "profile-backup"], BoardAvailable()), service.Now
@@ -858,7 +858,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         // Consent is read before the command runs, so UpdateScoreBoard can tell whether this
         // settings change moved it.
         var consentBefore = request.Action == "settings" ? await Consent(actor, id, ct) : null;
-        var result = await service.Execute(actor, id, request, ct);
+        var result = await service.Apply(id, actor, request, ct);
         // A failed command maps "forbidden" to 403, "conflict" to 409 and anything else to 400.
         if (!result.Ok) return StatusCode(result.Code == "forbidden" ? 403 : result.Code == "conflict" ? 409 : 400, result);
         // Notes are refreshed only after commands that change assessments.

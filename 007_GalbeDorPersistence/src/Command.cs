@@ -19,7 +19,16 @@ public record CommandReceipt(
     long Revision,
     object? Data,
     string Message,
-    string? Undo = null);
+    string? Undo = null)
+{
+    /// <summary>
+    /// A receipt as a command handler writes it: the task it concerns, if any, its data and its
+    /// message. Apply fills in the operation identity and the new revision.
+    /// </summary>
+    public CommandReceipt(Guid? taskId, object? data, string message) : this("", 0, data, message) => TaskId = taskId;
+
+    public Guid? TaskId { get; init; }
+}
 
 /// <summary>
 /// Read model of a learner profile and its related records.

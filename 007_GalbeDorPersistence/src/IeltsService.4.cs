@@ -621,22 +621,6 @@ public sealed partial class IeltsService
         => TimeZoneInfo.ConvertTime(at, TimeZoneInfo.FindSystemTimeZoneById(timeZone))
             .ToString("yyyy-MM-dd");
 
-    private async Task<SelectionHistory> History(
-        Guid profileId, ProfileProjection state, ProfileSettings settings,
-        CancellationToken ct)
-    {
-        var tasks = await rg.IeltsTasks.AsNoTracking()
-            .Where(t => t.ProfileId == profileId && (
-                t.SessionId != "practice" || t.FormId != null))
-            .ToListAsync(ct);
-        return new(SelectionHistoryLedger.From(tasks, state, settings, Now,
-            selectionIsLearner: row => row.SessionId != "practice"
-                || row.FormId != null));
-    }
-
-    private sealed record SelectionHistory(
-        IReadOnlyList<SelectionHistoryLedger.Row> Rows);
-
     /// <summary>
     /// Changes are tracked only; the caller must save. Parked non-study tasks block coaching.
     /// </summary>

@@ -8,14 +8,13 @@ public sealed partial class IeltsService
     /// WalletAdjustment holds an absolute target balance from 0 to 20. WalletChange holds the
     /// signed difference that is recorded.
     /// </summary>
-    record WalletAdjustment(int Balance, string Reason);
     sealed record WalletChange(int Delta, string Reason);
 
     /// <summary>
     /// Dispatches by command action. Each branch either fails with a message and code, or records
     /// an event and returns a receipt. Some receipts carry a payload that reverses the change.
     /// </summary>
-    public async Task<Outcome<CommandReceipt>> Handle(LocalActor actor, IeltsProfile profile, ProjectionState state, IeltsCommand command, CancellationToken ct)
+    public async Task<Outcome<CommandReceipt>> Handle(Actor actor, IeltsProfile profile, ProfileProjection state, Command command, CancellationToken ct)
     {
         var content = await Content(ct, false);
         switch (command.Action)
@@ -48,7 +47,7 @@ public sealed partial class IeltsService
                     // A target, exam or checkpoint request ignores the learner's long-question
                     // setting and always samples "balanced".
                     var pickMode = request.TargetId != null || request.Mode is LearningMode.Exam or LearningMode.Checkpoint ? "balanced" : settings.LongQuestions;
-                    var history = await History(profile.Id, state, settings, ct);
+                    var history = await RecentSelection(profile.Id, state, settings, ct);
                     // Only the newest manual estimate counts, and only while no task has been
                     // opened after it. Once a task opens, a "focus-next" estimate no longer steers
                     // selection.
@@ -119,7 +118,7 @@ public sealed partial class IeltsService
             case "skip-task":
             case "resume-task":
             case "help":
-                return await (command.Action is "skip-task" ? SkipTask(profile, command, ct) : command.Action is "resume-task" ? ResumeTask(profile, command, ct) : DeliverHelp(profile, state, command, ct));
+                return await (command.Action is "skip-task" ? SkipTask(profile, command, ct) : command.Action is "resume-task" ? ResumeTask(profile, command, ct) : HelpPreAnswerAsync(profile, command, state, ct));
             case "study":
                 {
                     var id = Wire.DecodeImport<Guid>(command.Payload);
@@ -145,7 +144,7 @@ public sealed partial class IeltsService
                     return new(new CommandReceipt(null, null, $"Back to {ModeName(to)} practice. This task is scored again."));
                 }
             case "submit":
-                return await Submit(profile, state, command, ct);
+                return await SubmitAsync(profile, state, command, ct);
             case "close-task":
                 {
                     var id = Wire.DecodeImport<Guid>(command.Payload);

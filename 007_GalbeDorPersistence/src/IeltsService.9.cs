@@ -28,13 +28,13 @@ public sealed partial class IeltsService
         Outcome<CommandReceipt> outcome;
         // Failed commands return before commit, so disposing the transaction discards any partial
         // changes.
-        try { outcome = await Apply(actor, row, state, command, ct); }
+        try { outcome = await Handle(actor, row, state, command, ct); }
         catch (ArgumentException ex) { return Outcome<CommandReceipt>.Fail(ex.Message, "invalid"); }
         catch (JsonException) { return Outcome<CommandReceipt>.Fail("The request does not match its schema.", "invalid"); }
         catch (InvalidDataException) { return Outcome<CommandReceipt>.Fail("A supported non-null document is required.", "invalid"); }
         if (!outcome.Ok) return outcome;
         // For example, expected revision 7 yields a receipt carrying 8.
-        row.Revision++; var receipt = outcome.Value! with { Revision = row.Revision };
+        row.Revision++; var receipt = outcome.Value! with { OperationId = command.OperationId, Revision = row.Revision };
         // The operation record is saved together with the profile change, so both persist or
         // neither does.
         _store.IeltsOperations.Add(new()
@@ -47,7 +47,7 @@ public sealed partial class IeltsService
         return new(receipt);
     }
 
-    public async Task<SelectionHistory> RecentSelection(Guid profileId, ProfileProjection state, ProfileSettings settings, CancellationToken ct)
+    private async Task<SelectionHistory> RecentSelection(Guid profileId, ProfileProjection state, ProfileSettings settings, CancellationToken ct)
     {
         var tasks = await _store.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profileId).OrderByDescending(t => t.OpenedAt).Take(200)
             .Select(t => new { t.ItemId, t.Mode, t.OpenedAt }).ToArrayAsync(ct);

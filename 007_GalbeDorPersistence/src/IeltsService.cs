@@ -8,8 +8,13 @@ namespace GalbeDor.Persistence;
 public sealed partial class IeltsService
 {
     public const string ScoredEvent = "scored";
-    private IIeltsDataContext _ctx;
-    private TimeProvider _time;
+    // One context and one clock, set by the constructor; _ctx and _store name the same context.
+    private readonly IIeltsDataContext rg;
+    private readonly TimeProvider rh;
+    private IIeltsDataContext _ctx => rg;
+    private IIeltsDataContext _store => rg;
+    // The last projections read outside a transaction, keyed by profile id.
+    private static readonly ConcurrentDictionary<Guid, ProfileProjection> Projections = new();
     public const string SelfCheckEvent = "self-checked";
     public const string NotAnAnswerSource = "not-an-answer";
     private const int ReviewHistoryLimit = 1000;
