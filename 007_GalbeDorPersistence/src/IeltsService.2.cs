@@ -132,14 +132,11 @@ public sealed partial class IeltsService
     /// <summary>Profiles visible to the actor.</summary>
     public Task<IeltsProfile[]> Profiles(Actor actor, CancellationToken ct = default)
     {
-        // Matches the owner, or an operator with an open-ended grant on a profile that has a
-        // projection row. Archived profiles are excluded. The Id tie-break keeps the order stable.
+        // Matches the owner, or an actor holding a scope for the profile. The Id tie-break keeps
+        // the order stable.
+        var scopes = ProfileScopeIds(actor);
         return rg.IeltsProfiles
-            .Where(p => p.OwnerId == actor.Id || rg.ProfileProjections.Any(x => x.ProfileId == p.Id)).Where(p => p.ArchivedAt == null &&
-                        (p.OwnerId == actor.Id || rg.IeltsAccessGrants.Any(grant =>
-                            grant.ProfileId == p.Id &&
-                            grant.OperatorId == actor.Id &&
-                            grant.EndsAt == null)))
+            .Where(p => p.OwnerId == actor.Id || scopes.Contains(p.Id))
             .OrderBy(p => p.CreatedAt).ThenBy(p => p.Id).ToArrayAsync(ct);
     }
 
@@ -196,7 +193,7 @@ public sealed partial class IeltsService
     /// <summary>Lists a profile's tasks.</summary>
     public async Task<IeltsTask[]> Tasks(Actor actor, Guid profile, CancellationToken ct = default) =>
         await Authorized(actor, profile, ct)
-            ? await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile).OrderBy(t => t.CreatedAt).ThenBy(t => t.Id).ToArrayAsync(ct)
+            ? await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile).OrderBy(t => t.OpenedAt).ThenBy(t => t.Id).ToArrayAsync(ct)
             : Array.Empty<IeltsTask>();
 
     public async Task<IeltsTask> TaskById(
@@ -215,7 +212,7 @@ public sealed partial class IeltsService
         var forms = await rg.IeltsContent.AsNoTracking().Where(c => c.Kind == "form").ToArrayAsync(ct);
         try
         {
-            var source = new ContentBundle(
+            var source = new ContentBundle(1, "ielts-store", 1, BaseHashOf(records.Concat(items).Concat(forms)),
                 records.Select(x => Wire.Decode<CatalogueRecord>(x.Json)).ToArray(),
                 items.Select(x => Wire.Decode<Question>(x.Json)).ToArray(),
                 forms.Select(x => Wire.Decode<CheckpointForm>(x.Json)).ToArray());
@@ -306,14 +303,10 @@ public sealed partial class IeltsService
         Guid profileId,
         bool answerKeyOnly,
         CancellationToken ct) => await Read(actor, profileId, ct) is { } state
-        ? new LearnerReportInput(
-            state.Profile,
-            state.Events,
-            state.Attempts,
-            state.Evidence,
-            state.Buckets,
-            state.Contents,
-            GradeEligibleSubmissions(state, answerKeyOnly))
+        ? await Content(ct) is var content && Wire.Decode<ProfileSettings>(state.Profile.SettingsJson) is var settings
+            ? new LearnerReportInput(state.Evidence, state.Attempts, state.Assessments, content.Records, content.Items,
+                state.Events.Where(e => e.Kind == SelfCheckEvent).Select(e => Wire.Decode<SelfCheck>(e.Payload)).ToArray(), content.BaseHash, settings.TimeZone, answerKeyOnly, LongQuestions: settings.LongQuestions)
+            : null
         : null;
 
     void Award(IeltsProfile profile, ProfileProjection state, Attempt attempt, Assessment grade, Score score)
@@ -323,7 +316,7 @@ public sealed partial class IeltsService
         // Practice modes, timed-out attempts, unapproved questions, incomplete scores and any
         // dependent unit earn no milestone.
         if (attempt.Mode is LearningMode.Daily or LearningMode.Focused or LearningMode.Comfort or LearningMode.Study ||
-            attempt.TimedOut || attempt.Question.Status != ReviewStatus.Approved || !score.Complete || score.Units.Any(u => !u.Independent))
+            attempt.TimedOut || attempt.Question.Status != ReviewStatus.Published || !score.Complete || score.Units.Any(u => !u.Independent))
             return;
         var candidates = new List<(string Key, int Bonus)>();
         if (score.Quality is 5)

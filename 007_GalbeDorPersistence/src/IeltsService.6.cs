@@ -18,12 +18,11 @@ public sealed partial class IeltsService
             // assessment revision.
             var current=before.Assessments.SingleOrDefault(g=>g.AttemptId==attemptId);var attempt=before.Attempts.SingleOrDefault(a=>a.Id==attemptId);if(!Guid.TryParse(operationId,out _)||current is null||current.Revision!=assessmentRevision||attempt is null)return Outcome<CommandReceipt>.Fail("A newer revision exists; this late grade was not applied.","conflict");
             var invalid=ValidateAssessment(attempt,units);if(invalid is not null)return Outcome<CommandReceipt>.Fail(invalid,"invalid");
-            units=[.. units.Select(unit=>new UnitJudgment(unit.Type,unit.TaskNumber,unit.Score,unit.Factors,SuppliedHash(before.Assessments,attempt.Id,unit,actor),unit.Limitations,unit.UhnType,unit.UhnTaskNumber))];
             var assessment=new Assessment(attemptId,current.Revision+1,units,"MyLLMConnector:AI-rubric",Now,null,false,"ielts.practice.v1");AddEvent(profileId,"assessed",assessment);var profile=await rg.IeltsProfiles.SingleAsync(p=>p.Id==profileId,ct);
             // Reload so the revision increment starts from the stored value rather than a cached
             // tracked copy.
             if(rg is DbContext connected)await connected.Entry(profile).ReloadAsync(ct);
-            profile.Revision++;var siblings=before.Attempts.Where(a=>a.QuestionId==attempt.QuestionId&&a.Id!=attempt.Id).ToArray();
+            profile.Revision++;var siblings=before.Attempts.Where(a=>a.Question.Id==attempt.Question.Id&&a.Id!=attempt.Id).ToArray();
             // This attempt's old units are dropped and replaced by the new ones before scoring.
             var known=before.Assessments.Where(g=>g.AttemptId!=attemptId).SelectMany(g=>g.Units).Concat(units).ToArray();var score=AssessmentEngine.Score(attempt.Question,known,siblings.SelectMany(a=>a.Exposures).ToArray());
             Award(profile,before,attempt,assessment,score);var receipt=new CommandReceipt(operationId,profile.Revision,null,"Rubric assessment saved with AI provenance.",null);rg.IeltsOperations.Add(new IeltsOperation{Id=operationId,ProfileId=profileId,Hash=hash,ResultJson=Wire.Encode(receipt),At=Now});await rg.SaveChangesAsync(ct);await transaction.CommitAsync(ct);return new(receipt,null,null);

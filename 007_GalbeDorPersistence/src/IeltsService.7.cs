@@ -87,7 +87,7 @@ public sealed partial class IeltsService
                     var recentTask = await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile.Id).OrderByDescending(t => t.OpenedAt).FirstOrDefaultAsync(ct);
                     // An "estimate" event after the newest task opened breaks session continuity,
                     // even inside the 30-minute window.
-                    var staleRepetition = recentTask != null && state.Events.Any(e => e.Kind == "estimate" && e.RecordedAt > recentTask.OpenedAt);
+                    var staleRepetition = recentTask != null && state.Events.Any(e => e.Kind == "estimate" && e.At > recentTask.OpenedAt);
                     // An explicit session Id wins. Otherwise the newest task's session is reused
                     // only if it opened under 30 minutes ago in the same mode and no "estimate"
                     // event came after it. A task opened 25 minutes ago joins its session; one

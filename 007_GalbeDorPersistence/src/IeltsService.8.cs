@@ -5,7 +5,7 @@ namespace GalbeDor.Persistence;
 public sealed partial class IeltsService
 {
     public async Task<Outcome<CommandReceipt>> ConfirmedHintAsync(Actor actor, Guid profileId, Command command, CancellationToken ct) =>
-        await RecordAsync(actor, profileId, command, ct);
+        await Apply(profileId, actor, command, ct);
 
     public async Task<DecisionRow[]> DecisionsAsync(Guid profileId, CancellationToken ct)
     {
@@ -20,9 +20,7 @@ public sealed partial class IeltsService
         // The query takes the newest ReviewHistoryLimit tasks; reversing returns them oldest
         // first. Items missing from the bundle get a null topic.
         return tasks.AsEnumerable().Reverse().Select(t => new DecisionRow(
-                t.Id.ToString(), t.OpenedAt.ToString("u"),
-                Wire.ModeToken(t.Mode),
-                t.ItemId, "ielts", topics.GetValueOrDefault(t.ItemId), t.SelectionJson.Contains("\"warm\":false") ? "skeleton-miss" : null)).ToArray();
+                t.Id.ToString(), t.OpenedAt, t.Mode, t.ItemId, DecodeSelection(t.SelectionJson)!, topics.GetValueOrDefault(t.ItemId) ?? "")).ToArray();
     }
 
     public async Task<Outcome<CommandReceipt>> HelpPreAnswerAsync(IeltsProfile profile, Command command, ProfileProjection state, CancellationToken ct)
@@ -48,10 +46,10 @@ public sealed partial class IeltsService
         HelpDelivery[] delivered = state.Events.Where(e => e.Kind == "help").Select(e => Wire.Decode<HelpDelivery>(e.Payload)).ToArray();
         // Checked before the credit check, so reopening help already delivered for this task
         // succeeds even with an empty balance and writes no new event.
-        if (delivered.Any(d => d.TaskId == task.Id.ToString() && d.Exposure.Asset == asset.Id))
+        if (delivered.Any(d => d.TaskId == task.Id.ToString() && d.Exposure.AssetId == asset.Id))
             return new Outcome<CommandReceipt>(new CommandReceipt(command.OperationId, profile.Revision, asset, "Reopened previously delivered help; no extra charge."));
 
-        HashSet<string> submittedParts = state.Attempts.Where(a => a.TaskId == task.Id)
+        HashSet<string> submittedParts = state.Attempts.Where(a => a.TaskId == task.Id.ToString())
             .SelectMany(a => a.Answers).Select(a => a.PartId).ToHashSet();
         HashSet<string> frozenUnits = item.Parts.Where(p => submittedParts.Contains(p.Id)).SelectMany(p => p.Units).Select(u => u.Id).ToHashSet();
         // An exposed id counts when it names a submitted part or a unit inside one.

@@ -56,7 +56,7 @@ public sealed partial class IeltsService
         var recent = main.Select(t => t.ItemId).Distinct(StringComparer.Ordinal).Take(5).Reverse().ToArray();
         var window = tasks.Where(t => t.Mode == "comfort").Select(t => t.ItemId).Distinct(StringComparer.Ordinal).Take(8).ToArray();
         var today = LocalDay(Now, settings.TimeZone);
-        var completed = state.Evidence.Where(e => e.Mode != LearningMode.RapidCloze && !e.IsRepair && e.ItemId.Length > 0)
+        var completed = state.Evidence.Where(e => e.Mode != LearningMode.Comfort && !e.IsRepair && e.ItemId.Length > 0)
             .GroupBy(e => e.ItemId, StringComparer.Ordinal).Select(g =>
             {
                 // Only evidence from the item's latest task decides its outcome.
@@ -65,6 +65,6 @@ public sealed partial class IeltsService
             })
             .Where(x => x.LocalDay != today).Select(x => x.Key).Order(StringComparer.Ordinal).ToArray();
         var adaptive = await RecentAdaptivePicks(profileId, ct);
-        return new SelectionHistory(recent, window, completed, adaptive.Generated, adaptive.Rapid);
+        return new SelectionHistory(recent, window, completed, adaptive.Categories, adaptive.Targets);
     }
 }
