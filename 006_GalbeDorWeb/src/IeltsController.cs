@@ -57,12 +57,12 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             }
             cursor = value;
         }
-        var page = await service.SelectionLog(await access.Current(ct), id, take, cursor, ct);
+        var page = await service.GetSelectionLogAsync(await access.Current(ct), id, cursor, take, ct);
         return page is null ? NotFound() : Ok(page);
     }
     [HttpGet("api/profiles/{id:guid}/selection-review/{taskId:guid}")]
     public async Task<IActionResult> SelectionDetail(Guid id, Guid taskId, CancellationToken ct) {
-        var detail = await service.SelectionDetailFor(await access.Current(ct), id, taskId, ct);
+        var detail = await service.SelectionDetailAsync(await access.Current(ct), id, taskId, ct);
         return detail is null ? NotFound() : Ok(detail);
     }
     [HttpGet("api/profiles/{id:guid}/comfort")]
@@ -474,7 +474,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         // operation reaches AcceptGrade with the same id. The first 16 of SHA-256's 32 bytes fill
         // exactly one Guid. Another operation id gives a different grading id.
         var grading=new Guid(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(request.OperationId+":grade"))[..16]).ToString();
-        var result=await service.AcceptGrade(actor,id,grading,request.ExpectedRevision,assessment.Revision,attempt.Id,judged.Value,CancellationToken.None);
+        var result=await service.ApplyUnitAssessment(actor,grading,attempt.Id,id,request.ExpectedRevision,assessment.Revision,judged.Value,CancellationToken.None);
         await service.FinishAi(actor,id,request.OperationId,Wire.Encode(result),result.Ok?"completed":"failed",null,"general",CancellationToken.None,null,"coach");
         if(result.Ok) await service.RefreshLearningNotes(actor,id,CancellationToken.None);
         if(result.Ok) await UpdateScoreBoard(actor,id,null,CancellationToken.None);
@@ -610,7 +610,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
     [RequestSizeLimit(64_000_000)]
     public async Task<IActionResult> Restore([FromBody] RestoreRequest request, CancellationToken ct) {
         if (!Guid.TryParse(request.OperationId, out _)) return BadRequest(new { error = "A GUID operation identity is required." });
-        var result = await service.RestoreBackup(await access.Current(ct), request.Backup, request.Name, ct, request.OperationId);
+        var result = await service.RestoreAsync(request.Backup, request.Name, await access.Current(ct), request.OperationId, ct);
         return result.Ok ? Ok(result.Value) : BadRequest(result);
     }
     [HttpGet("api/content/export")]
@@ -625,7 +625,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
     [RequestSizeLimit(32_000_000)]
     public async Task<IActionResult> Preview([FromBody] JsonElement document, CancellationToken ct) {
         if (!(await access.Current(ct)).CanAuthor) return Forbid();
-        try { return Ok(await service.Preview(Wire.DecodeImport<ContentBundle>(document.GetRawText()), ct)); }
+        try { return Ok(await service.PreviewAsync(Wire.DecodeImport<ContentBundle>(document.GetRawText()), ct)); }
         catch (JsonException e) { return BadRequest(new { error = "Unsupported or invalid package field: " + e.Path }); }
     }
     [HttpGet("api/content/builtin")]

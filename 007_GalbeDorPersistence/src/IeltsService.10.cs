@@ -58,7 +58,7 @@ public sealed partial class IeltsService
                 if (o.Operation is "split" or "merge" && o.MigrationEffect == "preserve-scope")
                     contentErrors = [.. contentErrors, $"ledgerPatch.{r.Id}: split/merge cannot copy mastery to changed identities."];
             }
-        foreach (var q in bundle.Items.Where(q => q.Status == ReviewStatus.Approved))
+        foreach (var q in bundle.Items.Where(q => q.Status == ReviewStatus.Published))
             contentErrors = [.. contentErrors, .. ContentValidator.Validate(bundle with { Items = [q], Forms = [] }, true)];
         // The base hash only matters when something is created or upgraded. Identical or
         // stale-only bundles pass even against a newer catalogue.
@@ -103,7 +103,7 @@ public sealed partial class IeltsService
         foreach (var e in upstream.Where(e => e.Kind == "assessed")) { var g = Wire.Decode<Assessment>(e.Payload); if (!grades.TryGetValue(g.AttemptId, out var old) || old.Revision < g.Revision) { grades[g.AttemptId] = g; changed.Add(g.AttemptId); } }
         // Evidence is rebuilt only for reassessed attempts. An assessment without a known attempt
         // yields no evidence.
-        var evidence = (cached?.Evidence ?? []).Where(x => !changed.Contains(x.AttemptId)).Concat(changed.Where(attempts.ContainsKey).SelectMany(x => Evidence(attempts[x], grades[x]))).ToArray();
+        var evidence = (cached?.Evidence ?? []).Where(x => !changed.Contains(x.AttemptId)).Concat(changed.Where(attempts.ContainsKey).SelectMany(x => AssessmentEngine.Observe(attempts[x], grades[x]))).ToArray();
         // A fresh projection starts at 10 hints. For example, wallet deltas of -1 and -2 give 7.
         var balance = (cached?.HintBalance ?? 10) + upstream.Where(e => e.Kind == "wallet").Sum(e => Wire.Decode<WalletChange>(e.Payload).Delta);
         var milestones = (cached?.Milestones ?? []).Concat(upstream.Where(e => e.Kind == "milestone").Select(e => Wire.Decode<Milestone>(e.Payload).Id)).ToArray();

@@ -49,7 +49,7 @@ public sealed partial class IeltsService
             // keeps recurring.
             if (old?.Source == "user" || old?.Status == "dismissed")
                 continue;
-            var evidence = report.Evidence.Where(e => e.Mistake == v.Code && e.SkillScopeId == v.Target.TargetId && e.SkillScopeVersion == v.Target.ScopeVersion).ToArray();
+            var evidence = report.Evidence.Where(e => e.Mistakes.Contains(v.Code) && e.TargetId == v.Target.TargetId && e.ScopeVersion == v.Target.ScopeVersion).ToArray();
             var latest = evidence.Max(e => e.At);
             // Skip when the active note already covers the latest evidence and cites the same
             // evidence ids in any order, so unchanged notes get no new revision.
@@ -57,7 +57,7 @@ public sealed partial class IeltsService
                 old.EvidenceIds.Order(StringComparer.Ordinal).SequenceEqual(evidence.Select(e => e.Id).Order(StringComparer.Ordinal)))
                 continue;
             var title = content.Records.FirstOrDefault(r => r.Id == v.Code)?.Title ??
-                content.Records.FirstOrDefault(r => r.SourceId == v.Target.TargetId)?.Title ?? "this distinction";
+                content.Records.FirstOrDefault(r => r.Id == v.Target.TargetId)?.Title ?? "this distinction";
             AddEvent(id, "learning-note", new LearningNote(noteId, (old?.Revision ?? 0) + 1,
                 "Review " + title.Replace("Check: ", "", StringComparison.OrdinalIgnoreCase) + ". Compare the linked examples, then try a new independent variant after a delay.",
                 "confirmed-evidence", "active", old?.Pinned ?? false, v.Target.TargetId, v.Target.ScopeVersion,

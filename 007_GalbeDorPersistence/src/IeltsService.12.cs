@@ -51,7 +51,7 @@ public sealed partial class IeltsService
 				var targets = question.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets).ToArray();
 				// The item is validated alone against the backup's records, with its own record's
 				// linked targets replaced by the targets the item actually uses.
-				var related = backup.Content.Records.Select(r => r.Id == question.Id && r.Version == question.Version ? r with { LinkedTargets = targets } : r).ToArray();
+				var related = backup.Content.Records.Select(r => r.Id == question.Id && r.Version == question.Version ? r with { Related = [.. targets.Select(t => t.Id).Distinct()] } : r).ToArray();
 				if (question.Id != row.Id || question.Version != row.Version || ContentValidator.Validate(backup.Content with { Records = related, Items = [question], Forms = [] }, question.Status == ReviewStatus.Published).Length != 0) return Outcome<IeltsProfile>.Fail("A historic curriculum item failed validation.", "invalid");
 			}
 		}

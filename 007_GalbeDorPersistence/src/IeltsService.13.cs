@@ -35,7 +35,7 @@ public sealed partial class IeltsService
       // A key is refused only when the store already holds it with a different value; an identical
       // stored value counts as present, not as a clash.
       string[] refused = [.. rows
-        .Where(r => before.TryGetValue(r.Key, out IeltsContent? old) && old.Value != r.Value)
+        .Where(r => before.TryGetValue(r.Key, out IeltsContent? old) && old.Hash != r.Hash)
         .Select(r => r.Key)];
       if (refused.Length != 0)
       {
@@ -102,7 +102,7 @@ public sealed partial class IeltsService
     // The pool is rebuilt from the content now in the store, using the recorded filters.
     Question[] pool = FilterPractice(
       content,
-      new(null, null, default, null, null, false, filters.Family, filters.Format, filters.Topic, filters.Difficulty));
+      new(Family: filters.Family, Format: filters.Format, Topic: filters.Topic, Difficulty: filters.Difficulty));
     if (filters.ObjectiveOnly)
     {
       // Only questions whose every part is marked against accepted answers.
@@ -110,86 +110,5 @@ public sealed partial class IeltsService
     }
 
     return new(summary, selection, SelectionReplay.Replay(selection, pool, projection.Evidence));
-  }
-
-  /// <summary>
-  /// Reads the log page by page (newest first) until the filtered page is full, so a page
-  /// that straddles older events still comes back full; <c>before</c> — the last timestamp
-  /// of the previous page — resumes deeper, and an empty result means the log is spent.
-  /// </summary>
-  public async Task<SelectionLogPage?> SelectionLogAsync(
-    Actor actor,
-    Guid profileId,
-    int take,
-    DateTimeOffset? before,
-    CancellationToken ct = default)
-  {
-    if (!await CanSee(actor, profileId, ct))
-    {
-      return null;
-    }
-
-    var kept = new List<SelectionEntry>();
-    var cursor = before;
-    const int PageSize = 200;
-    int scanned = 0;
-    // One step past what is kept, so the page can say whether an older one stands.
-    while (kept.Count <= take)
-    {
-      IQueryable<IeltsTask> query = rg.IeltsTasks.AsNoTracking()
-        .Where(t => t.ProfileId == profileId);
-      if (cursor is not null)
-      {
-        query = query.Where(t => t.OpenedAt < cursor);
-      }
-
-      var rows = await query
-        .OrderByDescending(t => t.OpenedAt)
-        .Take(PageSize)
-        .Select(t => new
-        {
-          t.Id,
-          t.OpenedAt,
-          t.Mode,
-          t.ItemId,
-          t.SelectionJson,
-        })
-        .ToArrayAsync(ct);
-      // This counts every row read, including rows whose decision is filtered out.
-      scanned += rows.Length;
-      foreach (var row in rows)
-      {
-        Selection? selection = DecodeSelection(row.SelectionJson);
-        var decision = new DecisionRow(row.Id.ToString(), row.OpenedAt, row.Mode, row.ItemId, selection, null);
-        DecisionSummary summary = ReviewReportBuilder.Summarise(decision);
-        // Every decision except an Invalid one is kept, including EmptyPool.
-        if (summary.Kind is DecisionKind.EmptyPool or not DecisionKind.Invalid)
-        {
-          kept.Add(new SelectionEntry(
-            DecisionId(decision),
-            row.OpenedAt,
-            row.Mode,
-            row.ItemId,
-            summary.Kind,
-            summary.ReasonCode,
-            selection?.Review?.CandidateCount,
-            selection?.Review?.StepKind,
-            selection?.Fallback?.Rung,
-            selection?.Tutorial?.LessonId));
-        }
-      }
-
-      // A short page means no older rows remain, so another query would return nothing.
-      if (rows.Length < PageSize)
-      {
-        break;
-      }
-
-      // The next query resumes strictly before the oldest timestamp read so far.
-      cursor = rows[^1].OpenedAt;
-    }
-
-    // Example: take 20 with 21 kept returns 20 entries and reports that an older one stands.
-    return new(kept.Take(take).ToArray(), kept.Count > take, scanned);
   }
 }

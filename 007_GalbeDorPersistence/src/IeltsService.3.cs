@@ -105,10 +105,8 @@ public sealed partial class IeltsService
 
     public async Task<CatalogueRecord[]> TargetDefinitions(Question question, CancellationToken ct = default)
     {
-        // A record matches by target id, task target id, or a version equal to the definition id.
-        return (await Content(ct)).Records.Where(r => r.Id == question.TargetId
-            || question.TaskTargetId is { } task && r.Id == task
-            || question.TargetDefinitionId is { } definition && r.Version == definition).ToArray();
+        // A record matches when one of the question's targets names it.
+        return (await Content(ct)).Records.Where(r => question.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets).Any(t => t.Id == r.Id)).ToArray();
     }
 
     public async Task<StoredConversationSummary?> ConversationSummary(Actor actor, Guid id, string conversationId,
@@ -302,15 +300,9 @@ public sealed partial class IeltsService
 
     public async Task<IeltsTask[]> TasksForHistory(Actor actor, Guid id, string[] taskIds, CancellationToken ct = default)
     {
-        var catalogue = (await Content(ct)).Tasks;
-        if (catalogue.Length == taskIds.Length) return catalogue;
         if (taskIds.Length == 0 || !await Authorized(actor, id, ct)) return [];
-        // Only ids absent from the catalogue are resolved from profile state and history.
-        // DistinctBy keeps the catalogue copy first.
-        var missing = taskIds.Where(tid => catalogue.All(t => t.Id != tid)).ToArray();
-        if (missing.Length == 0) return [];
-        var state = await Read(actor, id, ct);
-        return catalogue.Concat(state.Tasks).Concat(state.History.SelectMany(i => i.Question.Tasks)).DistinctBy(t => t.Id)
-            .Where(t => missing.Contains(t.Id)).ToArray();
+        // The profile's own task rows for the given ids; an id that is not a Guid matches none.
+        var wanted = taskIds.Select(t => Guid.TryParse(t, out var g) ? g : Guid.Empty).ToArray();
+        return await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == id && wanted.Contains(t.Id)).ToArrayAsync(ct);
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class IeltsService
                 ? new(
                     Wire.Decode<AiWork>(
                         replay.ResultJson),
-                    Replay: "existing")
+                    Code: "existing")
                 : Outcome<AiWork>.Fail(
                     "Operation identity conflict.",
                     "conflict");
@@ -90,7 +90,7 @@ public sealed partial class IeltsService
                 "This request is already being prepared. Recover it using its operation identity.",
                 "conflict");
         }
-        return new(work, Replay: "started");
+        return new(work, Code: "started");
     }
 
     public async Task<AiWork> AiRequest(
@@ -167,7 +167,7 @@ public sealed partial class IeltsService
     public async Task RefreshLearningNotes(Actor actor, Guid id,
         CancellationToken ct = default)
     {
-        _ = rg;
+        await GenerateLearningNotes(id, actor, ct);
     }
 
     public async Task<bool> CoachingBlocked(Actor actor, Guid id,
@@ -348,9 +348,9 @@ public sealed partial class IeltsService
         // Only the actor's own profiles; a selected id the actor does not own matches nothing.
         var profiles = await rg.IeltsProfiles.AsNoTracking()
             .Where(p => p.OwnerId == actor.Id
-                && (selected is null || p.Id == selected.Value))
+                && (selected == null || p.Id == selected.Value))
             .ToArrayAsync(ct);
-        var hash = (await Content(ct, writable: false)).BaseHash;
+        var hash = (await Content(ct, learning: false)).BaseHash;
         foreach (var p in profiles) {
             AddEvent(p.Id, "author-preview",
                 new { hash, source = "author-export", at = Now });
@@ -413,99 +413,7 @@ public sealed partial class IeltsService
         Guid id,
         CancellationToken ct)
     {
-        // The lease call yields a task of the inner work's task, so both are awaited.
-        return await await rg.UseProfileLeaseAsync(
-            id,
-            ct,
-            async act => {
-                var cached = await rg.ReadProfileProjectionAsync(id, ct);
-                var profile 
-                    = cached?.Profile;
-                if (profile is null)
-                    profile = await rg
-                        .IeltsProfiles
-                        .AsNoTracking()
-                        .SingleOrDefaultAsync(p => p.Id == id, ct);
-                if (profile is null)
-                    return null;
-                if (!CanRead(actor, profile))
-                    return null;
-                var latest = await rg
-                    .IeltsEvents
-                    .AsNoTracking()
-                    .Where(e => e.ProfileId == id)
-                    .OrderByDescending(e => e.At)
-                    .ThenByDescending(e => e.Id)
-                    .FirstOrDefaultAsync(ct);
-                // Reuse the cached state only if the newest event matches exactly on both At and
-                // Id; any new event forces a rebuild.
-                if (cached is not null
-                    && cached.LatestEventAt
-                        == latest?.At
-                    && cached.LatestEventId
-                        == latest?.Id)
-                    return cached.State;
-                var events = rg
-                    .IeltsEvents
-                    .AsNoTracking()
-                    .Where(e => e.ProfileId == id);
-                // Only the 5,000 newest other events reach the projection; older ones are dropped.
-                var recent = await events
-                    .Where(e => e.Kind != IeltsEventKind.Submission
-                        && e.Kind != IeltsEventKind.AnswerDraft)
-                    .OrderByDescending(e => e.At)
-                    .ThenByDescending(e => e.Id)
-                    .Take(5_000)
-                    .ToListAsync(ct);
-                // Submissions and drafts are loaded in full, keyed by item id; ToDictionaryAsync
-                // throws if an item id appears twice.
-                var submissions = await events.Where(
-                    e => e.Kind == IeltsEventKind.Submission)
-                    .ToDictionaryAsync(e => e.ItemId!, e => e.Payload, ct);
-                var drafts = await events.Where(
-                    e => e.Kind == IeltsEventKind.AnswerDraft)
-                    .ToDictionaryAsync(e => e.ItemId!, e => e.Payload, ct);
-                // A submission replaces any draft for the same item, so the submitted answer wins.
-                foreach (var pair in submissions) drafts[pair.Key]=pair.Value;
-                // Reverse into oldest-first order before projecting.
-                recent.Reverse();
-                var all = recent.ToArray();
-                var state = IeltsProjection.From(
-                    profile,
-                    (content, _)=>content,
-                    all,
-                    _ => drafts,
-                    _ => [],
-                    InterpretationPolicy
-                        .CurrentProcessor.Version,
-                    ProjectionDetail.Learner);
-                await AfterProjectionAsync(id, state, ct);
-                // Write the cache only when the latest event is strictly newer by (At, then
-                // ordinal Id), so a slower concurrent rebuild never replaces a fresher entry; with
-                // no events at all, an existing entry is left alone.
-                if (cached is null
-                    || cached.LatestEventAt
-                        < latest?.At
-                    || (cached.LatestEventAt
-                        == latest?.At
-                        && string.CompareOrdinal(
-                            cached.LatestEventId,
-                            latest?.Id ?? "")
-                            < 0))
-                    await rg
-                        .UpsertProfileProjectionAsync(
-                            new(
-                                profile.Revision,
-                                SchemaEventOrdering
-                                    .Revision(
-                                        latest?.At,
-                                        latest?.Id),
-                                latest?.At,
-                                latest?.Id ?? "",
-                                state),
-                            ct);
-                return state;
-            });
+        return await ProjectionAsync(id, ct, actor);
     }
 
     public static void ClearProjectionCache()
@@ -525,7 +433,7 @@ public sealed partial class IeltsService
     {
         // Targets touched by the last two non-conversation attempts, in projection order.
         var recent = state.Attempts
-            .Where(a => a.Mode != LearningMode.Conversation)
+            .Where(a => a.Mode != LearningMode.Study)
             .TakeLast(2).Select(a => a.Id).ToHashSet();
         return state.Evidence.Where(e => recent.Contains(e.AttemptId))
             .Select(e => e.TargetId).Distinct().ToArray();
@@ -546,7 +454,7 @@ public sealed partial class IeltsService
         var rows = await rg.IeltsTasks.AsNoTracking()
             .Where(t => t.ProfileId == profileId)
             .ToArrayAsync(ct);
-        return SelectionDetail.DecisionRows(rows);
+        return [.. rows.Select(r => new DecisionRow(r.Id.ToString(), r.OpenedAt, r.Mode, r.ItemId, DecodeSelection(r.SelectionJson), null))];
     }
 
     /// <summary>Bounded, profile-scoped review ledger for review/readiness surface.</summary>
@@ -570,51 +478,6 @@ public sealed partial class IeltsService
             IeltsLearningPolicy.Describe(),
             estimateActive,
             selections.Count(r => r.Mode == "comfort"));
-    }
-
-    /// <summary>Paged view of persisted no-answer selection rows from browser.</summary>
-    public async Task<SelectionLogPage?> SelectionLog(
-        Actor actor,
-        Guid profileId,
-        int take,
-        DateTimeOffset? before,
-        CancellationToken ct = default)
-    {
-        if (!await Authorized(actor, profileId, ct)) return null;
-        // Clamp page size to 1..50: take 0 becomes 1, take 200 becomes 50.
-        int bounded = Math.Min(50, Math.Max(1, take));
-        // Keep this learner-selection rule in step with History, which applies the same predicate
-        // twice.
-        var query = rg.IeltsTasks.AsNoTracking()
-            .Where(t => t.ProfileId == profileId && (
-                t.SessionId != "practice"
-                || t.FormId != null));
-        if (before is not null)
-            query = query.Where(t => t.SelectedAt < before || t.SelectedAt == before && t.Id.CompareTo(Guid.Empty) < 0);
-        // Fetch one extra row to learn whether another page exists.
-        var rows = await query.OrderByDescending(t => t.SelectedAt).ThenByDescending(t => t.Id)
-            .Take(bounded + 1).ToArrayAsync(ct);
-        DecisionRow[] page = [.. rows.Take(bounded)
-            .Select(SelectionDetail.DecisionRow)];
-        // The cursor is the last row shown on this page.
-        var next = rows.Length > bounded
-            ? rows[bounded - 1] : null;
-        return new(page, next?.SelectedAt,
-            next?.Id);
-    }
-
-    public async Task<SelectionDetail?> SelectionDetailFor(
-        Actor actor,
-        Guid profileId,
-        Guid taskId,
-        CancellationToken ct = default)
-    {
-        if (!await Authorized(actor, profileId, ct)) return null;
-        var task = await rg.IeltsTasks.AsNoTracking()
-            .SingleOrDefaultAsync(t => t.ProfileId == profileId && t.Id == taskId, ct);
-        if (task is null) return null;
-        var contentBundle = await Content(ct);
-        return SelectionDetail.From(task, contentBundle);
     }
 
     private static string LocalDay(DateTimeOffset at, string timeZone)

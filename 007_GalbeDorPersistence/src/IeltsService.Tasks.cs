@@ -75,3 +75,31 @@ static class Release
         Items = source.Items.Where(q => q.Status == ReviewStatus.Published).ToArray(),
     };
 }
+
+public sealed partial class IeltsService
+{
+    /// <summary>The profile's weakness profile, or null when the actor cannot read the profile.</summary>
+    public async Task<WeaknessProfileSnapshot?> Weaknesses(Actor actor, Guid id, CancellationToken ct = default) =>
+        await Read(actor, id, ct) is { } state ? await WeaknessesFor(state, ct) : null;
+
+    /// <summary>The weakness profile of a projection read already: the report over its evidence and its review states.</summary>
+    public async Task<WeaknessProfileSnapshot> WeaknessesFor(ProfileProjection state, CancellationToken ct = default, int take = 8)
+    {
+        var content = await Content(ct);
+        var titles = content.Records.GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.MaxBy(r => r.Version)!.Title);
+        var pending = state.Assessments.Count(a => a.Units.Any(u => u.State == "pending"));
+        var report = Statistics.Report(state.Evidence, new ReportFilter(), Now, pending);
+        return WeaknessProfile.Build(report, state.Reviews, (id, _) => titles.GetValueOrDefault(id), Now, take,
+            state.Evidence, state.Attempts, content.Records, state.Assessments);
+    }
+
+    /// <summary>The top weaknesses of every profile the actor can see.</summary>
+    public async Task<LearnerWeaknessOverview[]> WeaknessOverview(Actor actor, CancellationToken ct = default)
+    {
+        var overview = new List<LearnerWeaknessOverview>();
+        foreach (var profile in await Profiles(actor, ct))
+            if (await Read(actor, profile.Id, ct) is { } state && await WeaknessesFor(state, ct, 3) is var weaknesses)
+                overview.Add(new(profile.Id, profile.Name, weaknesses.Summary, weaknesses.Weaknesses));
+        return [.. overview];
+    }
+}

@@ -25,19 +25,7 @@ public sealed partial class IeltsService
     {
         var p = await Read(actor, profileId, ct); if (p is null) return null;
         var library = await Content(ct);
-        var report = AnalyticsPipeline.Build(
-            p.Events, p.Profile.Settings.TimeZone, library,
-            p.Tasks, p.Attempts, p.Assessments, p.Forms, Now, filters ?? new(), TimeSpan.FromHours(24), 200000);
-        // The newest reconciliation is used. Without one, freshness reports the Unix epoch and
-        // "not-run".
-        var reconciliation = p.Reconciliations.OrderByDescending(r => r.At).FirstOrDefault();
-        var freshness = new AnalyticsFreshness(p.Profile.Revision, Now,
-            reconciliation?.At ?? new(1970, 1, 1, 0, 0, 0, TimeSpan.Zero), reconciliation?.State ?? "not-run",
-            report.DiagnosticDailyComparable, report.DiagnosticDailyComparable ? "eligible" : "insufficient-daily-comparability");
-        return new(report.Scope, library.Branch, library.Version, freshness,
-            CalibrationEvidence.Create(report.Diagnostics.Scores), report.Buckets, report.Inventory, report.HistoryCoverage,
-            report.TrainingCoverage, report.Trends, report.Diagnostics, report.Patterns, report.Forecast, report.ConfidenceSummary,
-            report.RecommendedActions, report.ConfidenceNotice);
+        return LearningAnalytics.Build(p.Attempts, p.Assessments, library.Records, Now, filters);
     }
     public async Task<Outcome<CommandReceipt>> SaveAssistantReply(Actor actor, Guid profileId, string operationId, long expectedRevision, Guid taskId, string question, string text, string source, CancellationToken ct = default)
     {
@@ -165,7 +153,7 @@ public sealed partial class IeltsService
         string value = Wire.Encode(ready!);
         if (row is null)
         {
-            row = new() { Id = key, ProfileId = null, Hash = "AI-BUDGET", ResultJson = value, At = Now };
+            row = new() { Id = key, ProfileId = Guid.Empty, Hash = "AI-BUDGET", ResultJson = value, At = Now };
             _ctx.IeltsOperations.Add(row);
         }
         else row.ResultJson = value;
@@ -237,36 +225,11 @@ public sealed partial class IeltsService
         var recent = decoded.Take(window).Reverse().ToArray();
         return (recent.Select(s => s.Category).ToArray(), recent.Select(s => s.TargetId).ToArray());
     }
-    public async Task<ImportPreview> Preview(ContentBundle bundle, CancellationToken ct = default)
-    {
-        var all = await Content(ct);
-        var now = await _ctx.IeltsContent.AsNoTracking().Select(r => r.Key).ToArrayAsync(ct);
-        string[] additions, updates, schedules;
-        try
-        {
-            (additions, updates) = DiffBundle(bundle, all, now);
-            ContentBundle merged = Merge(all, bundle);
-            schedules = [.. merged.Decks.Where(Lifecycle.TranslationRelevantDeck)
-                .Concat(merged.CustomDecks.Where(Lifecycle.TranslationRelevantDeck))
-                .SelectMany(deck =>
-                {
-                    var records = merged.Records.Where(r => r.Status == CatalogueStatus.Active
-                        && (deck.Matches(r) || Lifecycle.TranslationTargets(r)
-                            .Any(target => deck.Matches(merged.Records.Single(
-                                record => record.Id == target.RecordId)))))
-                        .ToArray();
-                    return SpacedRepetition.Preview(Now.ToString("O"), deck.Name, records);
-                })];
-        }
-        catch (Exception ex) when (ex is InvalidDataException or FormatException or KeyNotFoundException or OverflowException or ArgumentException or ArithmeticException)
-        { return new(bundle.Version, [], [], [], [], ["This file is incomplete, inconsistent, or unsafe. Nothing changed."]); }
-        return new(bundle.Version, additions, updates, schedules, [], []);
-    }
     private async Task<Outcome<CommandReceipt>> ImportContent(Actor actor, IeltsProfile p, Command c, CancellationToken ct)
     {
         if (!actor.CanAuthor) return Outcome<CommandReceipt>.Fail("Shared content changes require content-author rights.", "forbidden");
         var b = Wire.DecodeImport<ContentBundle>(c.Payload);
-        var preview = await Preview(b, ct);
+        var preview = await PreviewAsync(b, ct);
         if (!preview.CanApply) return Outcome<CommandReceipt>.Fail(string.Join('\n', preview.Conflicts.Concat(preview.Errors)), "invalid-content");
         await SaveCheckpoint(p, "Before content import", preview.CurrentHash, ct);
         var existing = (await _ctx.IeltsContent.AsNoTracking().Select(r => r.Key).ToArrayAsync(ct)).ToHashSet();

@@ -31,4 +31,4 @@ public enum HelpPurpose { Guide, Explanation }
 public record HelpDelivery(string TaskId, Exposure Exposure, string? PartId = null, HelpPurpose Purpose = HelpPurpose.Guide, string? AttemptId = null);
 
 /// <summary>A milestone reached by an attempt and the hint credits it granted.</summary>
-public record Milestone(string Key, int Granted, string AttemptId);
+public record Milestone(string Id, int Granted, string AttemptId);
