@@ -245,4 +245,33 @@ public sealed class ConnectedIeltsAssistant : IIeltsAssistant
             ? new(judgments.ToArray(), null, null)
             : Outcome<UnitJudgment[]>.Fail("Assessment remains pending; no unsupported result was applied.", "pending");
     }
+    /// <summary>
+    /// Drafts unpublished curriculum for an author: the provider gets the authoring request and
+    /// the catalogue (narrowed to the targeted item when one is named) and must answer with a
+    /// content bundle. Nothing is stored here; the draft goes to the import preview.
+    /// </summary>
+    public async Task<Outcome<object>> Draft(AuthoringRequest request, ContentBundle content, CancellationToken ct)
+    {
+        string instruction = IeltsRulebook.For("Helper") + " " + ItemStandard +
+            " Return ONLY a JSON curriculum bundle (schemaVersion, id, version, baseHash, records, items, forms) of draft material on the supplied baseHash.";
+        var targeted = content.Items.Where(q => q.Id == request.TargetId || q.Parts.Any(p => p.Units.Any(u => u.Targets.Any(t => t.Id == request.TargetId)))).ToArray();
+        CompatibleChatCompletion result;
+        try
+        {
+            result = await svc.CompleteAsync(conn, new CompatibleChatRequest(Model, [
+                new("system", instruction),
+                new("user", Wire.Encode(new { request, content = content with { Items = targeted.Length > 0 ? targeted : content.Items } })),
+            ]) { MaxOutputTokens = 8000, TimeoutSeconds = 90, MaxResponseBytes = 512_000 }, ct);
+        }
+        catch (Exception e)
+        {
+            (string reason, string sentence) = Classify(e, ct, 90);
+            logger?.LogWarning("IELTS authoring AI request did not complete: {Reason} ({ExceptionType})", reason, e.GetType().Name);
+            return Outcome<object>.Fail(sentence, reason);
+        }
+        if (!result.Completed || result.Refused) return Outcome<object>.Fail("The AI provider's draft was incomplete, so it was not saved.", "invalid-reply");
+        try { return new(Wire.DecodeImport<ContentBundle>(result.Text)); }
+        catch (Exception e) when (e is JsonException or InvalidDataException or NotSupportedException)
+        { return Outcome<object>.Fail("The AI provider's draft was not a content bundle, so it was not saved.", "invalid-reply"); }
+    }
 }

@@ -115,11 +115,11 @@ public static class IeltsContextBuilder
         if (topical.Count == 0) return [];
         var hits = new List<(CatalogueRecord Record, int Score)>();
         // DistinctBy keeps the first record for each id.
-        foreach (var record in records.Where(r => r.Kind is RecordKind.Principle or RecordKind.Technique or RecordKind.TaskType or RecordKind.GrammarTopic or RecordKind.QuestionFamily).DistinctBy(r => r.Id))
+        foreach (var record in records.Where(r => r.Kind is RecordKind.Concept or RecordKind.Technique or RecordKind.Guide or RecordKind.Rule).DistinctBy(r => r.Id))
         {
             var score = 0;
             // Exact id-leaf match (e.g. "deductive-reading" == "Deductive reading").
-            if (record.Kind != RecordKind.TaskType)
+            if (record.Kind != RecordKind.Guide)
             {
                 // The leaf is the id after its last dot, split on hyphens. Every leaf term must be
                 // present, scoring 10 each: "x.deductive-reading" gives 20.

@@ -568,7 +568,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
                     scorePercent = blueprintComplete ? 20 * tasks.Average(t => t.score.Quality) : null,
                     tasks, targetIds,
                     untestedTargetIds = content.Records
-                        .Where(r => r.Kind is RecordKind.Skill or RecordKind.Grammar or RecordKind.Vocabulary)
+                        .Where(r => r.Kind is RecordKind.Technique or RecordKind.Rule or RecordKind.Word)
                         .Select(r => r.Id).Except(targetIds).ToArray()
                 };
             }).ToArray();
@@ -851,7 +851,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             // An open-ended mixed selection is limited to objective items when AI grading cannot
             // run: no assistant, or cloud assistance off. A profile this viewer cannot read is
             // judged on assistant availability alone.
-            if (open.ItemId is null && open.TargetId is null && open.Mode == LearningMode.Mixed &&
+            if (open.ItemId is null && open.TargetId is null && open.Mode == LearningMode.Daily &&
                 (!assistant.Available || owned is not null && !Wire.Decode<ProfileSettings>(owned.Profile.SettingsJson).AllowCloudAssistance))
                 request = request with { Payload = Wire.Encode(open with { ObjectiveOnly = true }) };
         } catch (JsonException) { return BadRequest(new { error = "Invalid practice selection." }); }
