@@ -52,8 +52,8 @@ public sealed partial class IeltsService
         HashSet<string> submittedParts = state.Attempts.Where(a => a.TaskId == task.Id.ToString())
             .SelectMany(a => a.Answers).Select(a => a.PartId).ToHashSet();
         HashSet<string> frozenUnits = item.Parts.Where(p => submittedParts.Contains(p.Id)).SelectMany(p => p.Units).Select(u => u.Id).ToHashSet();
-        // An exposed id counts when it names a submitted part or a unit inside one.
-        string[] exposes = asset.Exposes.Where(id => frozenUnits.Contains(id) || submittedParts.Contains(id)).ToArray();
+        // An exposed id counts while its part, or the part holding that unit, is not yet submitted.
+        string[] exposes = asset.Exposes.Where(id => !frozenUnits.Contains(id) && !submittedParts.Contains(id)).ToArray();
         if (exposes.Length == 0)
             return new Outcome<CommandReceipt>(new CommandReceipt(command.OperationId, profile.Revision, asset, "Post-submission explanation is free."));
         // Free is nullable, so only an explicit true waives the charge; Study and Comfort modes
