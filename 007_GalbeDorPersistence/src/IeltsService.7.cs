@@ -186,7 +186,7 @@ public sealed partial class IeltsService
                     // example, correcting revision 3 gives 4, and undoing expects 4 and writes 5
                     // with the units of 3.
                     var inverse = Wire.Encode(new Correction(previous.AttemptId, current.Revision, previous.Units, "Undo: " + r.Reason, previous.Excluded));
-                    return new(new CommandReceipt(null, current, "Assessment corrected. Reports and schedules are recomputed from the accepted history."), inverse);
+                    return new(new CommandReceipt(null, current, "Assessment corrected. Reports and schedules are recomputed from the accepted history.") { Undo = inverse });
                 }
             case "settings":
                 {
@@ -208,7 +208,7 @@ public sealed partial class IeltsService
                     r = WithGoal(r); await SaveCheckpoint(profile, "Before settings change", content.BaseHash, ct);
                     var before = profile.SettingsJson; profile.SettingsJson = Wire.Encode(r);
                     AddEvent(profile.Id, "settings", r);
-                    return new(new CommandReceipt(profile.Id, r, "Preferences saved."), before);
+                    return new(new CommandReceipt(profile.Id, r, "Preferences saved.") { Undo = before });
                 }
             case "wallet":
                 {
@@ -219,7 +219,7 @@ public sealed partial class IeltsService
                     // balance of 7 and a request of 12, the delta is +5, and the undo payload sets
                     // the balance back to 7.
                     AddEvent(profile.Id, "wallet", new WalletChange(r.Balance - state.HintBalance, "Administrative adjustment: " + r.Reason));
-                    return new(new CommandReceipt(null, new { r.Balance }, "Administrative wallet adjustment recorded."), Wire.Encode<WalletAdjustment>(new(state.HintBalance, "Undo adjustment")));
+                    return new(new CommandReceipt(null, new { r.Balance }, "Administrative wallet adjustment recorded.") { Undo = Wire.Encode<WalletAdjustment>(new(state.HintBalance, "Undo adjustment")) });
                 }
             case "checkpoint":
                 {
@@ -262,7 +262,7 @@ public sealed partial class IeltsService
                     // Preserve later lifetime evidence. Only the Workspace branch returns to the plan.
                     profile.SettingsJson = Wire.Encode(snapshot.Settings with { Branch = snapshot.Id, PublicLeaderboard = Wire.Decode<ProfileSettings>(profile.SettingsJson).PublicLeaderboard });
                     AddEvent(profile.Id, "plan-restored", new { SnapshotId = snapshot.Id, CheckpointId = checkpoint.Id, Branch = true });
-                    return new(new CommandReceipt(null, snapshot, "Settings and saved workspace restored as a branch. Later-answered work can reopen only as study; lifetime evidence, exposure and hints remain intact."), Wire.Encode(checkpoint.Id));
+                    return new(new CommandReceipt(null, snapshot, "Settings and saved workspace restored as a branch. Later-answered work can reopen only as study; lifetime evidence, exposure and hints remain intact.") { Undo = Wire.Encode(checkpoint.Id) });
                 }
             case "self-check":
                 {
