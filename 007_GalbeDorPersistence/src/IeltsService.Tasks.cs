@@ -11,7 +11,7 @@ public sealed partial class IeltsService
     static string PolicyHash => IeltsLearningPolicy.Describe().Hash;
 
     static IeltsContent ContentRow(string id, int version, string kind, string json, string status) =>
-        new() { Key = $"{kind}:{id}@{version}", Id = id, Version = version, Kind = kind, Json = json, Hash = Wire.Hash(json), Status = status };
+        new() { Key = $"{id}@{version}", Id = id, Version = version, Kind = kind, Json = json, Hash = Wire.Hash(json), Status = status };
 
     // The stored catalogue's identity: every row's key and content hash, in key order.
     static string BaseHashOf(IEnumerable<IeltsContent> rows) => Wire.Hash(string.Join('\n', rows.OrderBy(r => r.Key, StringComparer.Ordinal).Select(r => r.Key + "=" + r.Hash)));

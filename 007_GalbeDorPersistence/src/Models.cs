@@ -13,7 +13,7 @@ public record LearningNote(
 /// EvidenceIds may be null here, though LearningNote requires an array.
 /// </summary>
 public record NoteRequest(
-    string OperationId, string Id, int ExpectedRevision, string Text, string Status = "active",
+    string OperationId, string? Id, int ExpectedRevision, string Text, string Status = "active",
     bool Pinned = false, string? TargetId = null, int ScopeVersion = 1,
     string[]? EvidenceIds = null);
 
