@@ -276,7 +276,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         // The hash is taken after the conversation is fixed and client Answers/Context are
         // cleared, so those never change an operation's identity. Any field added to the request
         // has to be added here as well, or a changed request would replay an old reply.
-        var hash = Wire.Hash(Wire.Encode(new { actor.Id, id, request.TaskId, request.Text, request.Purpose,
+        var hash = Wire.Hash(Wire.Encode(new { actor = actor.Id, id, request.TaskId, request.Text, request.Purpose,
             request.Filters, request.Language, conversation = request.ConversationId, request.Mode, version = "assistant-v2" }));
         var existing = await service.AiRequest(actor, id, request.OperationId, ct);
         // Same operation id: a different hash is a conflict, a matching one replays the saved
@@ -446,7 +446,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         // The hash binds actor, profile and attempt to the operation identity. Reusing an
         // operation id for another attempt gets 409, while a repeat of the same request replays
         // the stored outcome. The version tag keeps grade hashes apart from other kinds.
-        var hash = Wire.Hash(Wire.Encode(new { actor.Id, id, request.AttemptId, version = "grade-v2" }));
+        var hash = Wire.Hash(Wire.Encode(new { actor = actor.Id, id, request.AttemptId, version = "grade-v2" }));
         var existing = await service.AiRequest(actor, id, request.OperationId, ct);
         if (existing is not null) return existing.Hash != hash
             ? Conflict() : existing.ReplyJson is not null
@@ -655,7 +655,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         // Without an OperationId a fresh one is made, so such a request can never be replayed or
         // recovered.
         var op = request.OperationId ?? Guid.NewGuid().ToString();
-        var hash = Wire.Hash(Wire.Encode(new { actor.Id, id, request.Prompt, request.Route, request.TargetId, request.AuthoringNotes, version = "authoring-v2" }));
+        var hash = Wire.Hash(Wire.Encode(new { actor = actor.Id, id, request.Prompt, request.Route, request.TargetId, request.AuthoringNotes, version = "authoring-v2" }));
         var local = await service.BeginAi(actor, id, op, "authoring", hash, null, "general", ct);
         if (!local.Ok) return Conflict(local);
         // A stored reply is returned with 200 if it completed and with 400 otherwise.

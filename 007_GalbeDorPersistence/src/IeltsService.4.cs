@@ -93,7 +93,7 @@ public sealed partial class IeltsService
         return new(work, Code: "started");
     }
 
-    public async Task<AiWork> AiRequest(
+    public async Task<AiWork?> AiRequest(
         Actor actor, Guid id, string operationId,
         CancellationToken ct = default)
     {
@@ -124,10 +124,10 @@ public sealed partial class IeltsService
             // The rethrow keeps only the message; the original exception type is lost to callers.
             throw new InvalidOperationException(ex.Message);
         }
-        // SingleAsync throws if the operation is absent or belongs to another profile.
-        var row1 = await rg.IeltsOperations.SingleAsync(
+        // Null when the operation is absent or belongs to another profile.
+        var row1 = await rg.IeltsOperations.SingleOrDefaultAsync(
             o => o.Id == operationId && o.ProfileId == id, ct);
-        var work1 = Wire.Decode<AiWork>(row1.ResultJson);
+        var work1 = row1 is null ? null : Wire.Decode<AiWork>(row1.ResultJson);
         return work1;
     }
 

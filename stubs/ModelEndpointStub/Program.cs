@@ -109,8 +109,9 @@ static string Grade(JsonNode? input)
     return judgments.ToJsonString();
 }
 
-// A curriculum bundle with one draft item: a copy of the item the request targets (or the first
-// one it carries) under a new id derived from the prompt, titled after the prompt, unreviewed.
+// A curriculum bundle with the records it was sent and one draft item: a copy of the item the
+// request targets (or the first one it carries) under a new id derived from the prompt, titled
+// after the prompt, unreviewed.
 static string Draft(JsonNode? input, string user)
 {
     // The authoring request: an object with a prompt that is not a question part (parts have units).
@@ -135,7 +136,7 @@ static string Draft(JsonNode? input, string user)
     return new JsonObject
     {
         ["schemaVersion"] = (int?)bundle?["schemaVersion"] ?? 1, ["id"] = "draft-" + stamp, ["version"] = 1,
-        ["baseHash"] = (string?)bundle?["baseHash"] ?? "", ["records"] = new JsonArray(), ["items"] = items,
+        ["baseHash"] = (string?)bundle?["baseHash"] ?? "", ["records"] = bundle?["records"]?.DeepClone() ?? new JsonArray(), ["items"] = items,
         ["forms"] = new JsonArray(), ["type"] = "curriculum-batch", ["route"] = route,
     }.ToJsonString();
 }
