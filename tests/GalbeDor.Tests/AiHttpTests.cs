@@ -25,6 +25,9 @@ public sealed class AiStandIns : IDisposable
     static Process Model(string url, string key)
     {
         var process = HostProcess.Run(HostProcess.Program(Path.Combine("stubs", "ModelEndpointStub"), "ModelEndpointStub"), ["--urls", url, "--key", key, "--models", "gpt-6-luna"]);
+        // Its request log is drained so that a full pipe never stalls it.
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         using var probe = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
