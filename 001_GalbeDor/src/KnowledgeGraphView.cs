@@ -28,8 +28,6 @@ public static class KnowledgeGraphViewProjectionService
         Func<string, Func<GapConcept, KnowledgeGraphViewNode>> node, KnowledgeGraphViewFilter filter,
         int requestedCount, int? scopeVersion, string? sourceHash)
     {
-        ArgumentNullException.ThrowIfNull(items); ArgumentNullException.ThrowIfNull(node); ArgumentNullException.ThrowIfNull(filter);
-        if (requestedCount <= 0) throw new ArgumentOutOfRangeException(nameof(requestedCount));
         var kept = items.Where(x => scopeVersion is null || x.ScopeVersion == scopeVersion).Take(requestedCount).ToArray();
         return new(kept);
     }
