@@ -3,9 +3,19 @@ using System.Text.Json.Serialization;
 
 namespace CredsBroker.Shared;
 
+// -------------------------------------------------------------------
+// JSON source generation context.
+//
+// This is declared in the shared library so that every consumer of
+// the broker protocol serializes through the same generated metadata.
+// Using this context at every call site keeps the JSON layer
+// trim-safe and free of runtime reflection. Property names are
+// written in snake_case and null values are left out.
+// -------------------------------------------------------------------
 /// <summary>
 /// Source-generated JSON context for broker protocol types. Avoids reflection at runtime.
 /// Snake-case property naming matches the wire protocol.
+/// All JSON serialization MUST use this context — never JsonSerializer.Serialize without options.
 /// </summary>
 [JsonSourceGenerationOptions(
     PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
