@@ -25,14 +25,21 @@ public sealed class HostProcess : IDisposable
     public HostProcess(params string[] settings)
     {
         Process = Run(Program("005_part", "GalbeDor"), ["--data-dir", DataDir, "--no-browser", "true", .. settings]);
-        var ready = Path.Combine(DataDir, "ready.json");
-        for (var i = 0; i < 300 && !File.Exists(ready); i++)
+        Ready = ReadReady(Path.Combine(DataDir, "ready.json"));
+        Http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Address) };
+    }
+
+    /// <summary>Waits until the host has written the whole of ready.json.</summary>
+    JsonElement ReadReady(string ready)
+    {
+        for (var i = 0; i < 300; i++)
         {
             if (Process.HasExited) throw new InvalidOperationException("The host exited: " + Process.StandardError.ReadToEnd());
-            Thread.Sleep(100);
+            try { return JsonDocument.Parse(File.ReadAllText(ready)).RootElement.Clone(); }
+            catch (Exception e) when (e is IOException or JsonException) { Thread.Sleep(100); }
         }
-        Ready = JsonDocument.Parse(File.ReadAllText(ready)).RootElement.Clone();
-        Http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Address) };
+        Process.Kill(true);
+        throw new TimeoutException("The host wrote no ready.json.");
     }
 
     public string Address => Ready.GetProperty("address").GetString()!;
