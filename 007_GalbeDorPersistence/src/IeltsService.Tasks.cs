@@ -64,20 +64,7 @@ public sealed partial class IeltsService
         return new(current.SessionId, current.Mode, (int)active, goal, SessionClock.Laps(active, goal) + 1,
             laps.Count(l => LocalDay(l.At, settings.TimeZone) == today), laps.Length);
     }
-}
 
-/// <summary>What learners may practise: published records and items, and the forms.</summary>
-static class Release
-{
-    public static ContentBundle EligibleForLearning(ContentBundle source) => source with
-    {
-        Records = source.Records.Where(r => r.Status == ReviewStatus.Published).ToArray(),
-        Items = source.Items.Where(q => q.Status == ReviewStatus.Published).ToArray(),
-    };
-}
-
-public sealed partial class IeltsService
-{
     /// <summary>The profile's weakness profile, or null when the actor cannot read the profile.</summary>
     public async Task<WeaknessProfileSnapshot?> Weaknesses(Actor actor, Guid id, CancellationToken ct = default) =>
         await Read(actor, id, ct) is { } state ? await WeaknessesFor(state, ct) : null;
@@ -102,4 +89,14 @@ public sealed partial class IeltsService
                 overview.Add(new(profile.Id, profile.Name, weaknesses.Summary, weaknesses.Weaknesses));
         return [.. overview];
     }
+}
+
+/// <summary>What learners may practise: published records and items, and the forms.</summary>
+static class Release
+{
+    public static ContentBundle EligibleForLearning(ContentBundle source) => source with
+    {
+        Records = source.Records.Where(r => r.Status == ReviewStatus.Published).ToArray(),
+        Items = source.Items.Where(q => q.Status == ReviewStatus.Published).ToArray(),
+    };
 }

@@ -24,8 +24,8 @@ public record HelpRequest(Guid TaskId, string PartId, string AssetId);
 /// <summary>A question saved with a task.</summary>
 public record ChatRequest(Guid TaskId, string Text);
 
-/// <summary>Why help was shown: guidance while answering, or an explanation tied to an earlier attempt.</summary>
-public enum HelpPurpose { Guide, Explanation }
+/// <summary>Why help was shown: guidance while answering.</summary>
+public enum HelpPurpose { Guide }
 
 /// <summary>One delivered help asset, logged as a "help" event; it becomes an exposure of the task's next submission.</summary>
 public record HelpDelivery(string TaskId, Exposure Exposure, string? PartId = null, HelpPurpose Purpose = HelpPurpose.Guide, string? AttemptId = null);
