@@ -166,11 +166,11 @@ public static class IeltsAiRegistration
         Func<AiBudgetReservationInput, CancellationToken, Task<string>> reserve) =>
         async (input, ct) =>
         {
-            // Only InvalidDataException and the ledger's refusal become a budget refusal; other
-            // faults pass through unchanged.
+            // Only InvalidDataException becomes a budget refusal; other faults pass through
+            // unchanged.
             try { return await reserve(input, ct); }
             // Nothing has left the machine yet, so the hard budget remains protected.
-            catch (Exception cause) when (cause is InvalidDataException or LedgerConflictException) { throw new IeltsAiRefusedException("budget", "The AI spending limit stopped this request, so nothing was sent to the AI provider.", cause); }
+            catch (InvalidDataException cause) { throw new IeltsAiRefusedException("budget", "The AI spending limit stopped this request, so nothing was sent to the AI provider.", cause); }
         };
 
     /// <summary>

@@ -471,7 +471,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         var judged=await assistant.Grade(attempt,ct);
         if(!judged.Ok){ await service.FinishAi(actor,id,request.OperationId,Wire.Encode(judged),"failed",null,"general",CancellationToken.None,null,"coach"); return BadRequest(judged); }
         // The grading identity is derived from the operation identity, so a retry of the same
-        // operation reaches AcceptGrade with the same id. The first 16 of SHA-256's 32 bytes fill
+        // operation reaches ApplyUnitAssessment with the same id. The first 16 of SHA-256's 32 bytes fill
         // exactly one Guid. Another operation id gives a different grading id.
         var grading=new Guid(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(request.OperationId+":grade"))[..16]).ToString();
         var result=await service.ApplyUnitAssessment(actor,grading,attempt.Id,id,request.ExpectedRevision,assessment.Revision,judged.Value,CancellationToken.None);
@@ -848,7 +848,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         if (request.Action == "open-task") try {
             var open = Wire.DecodeImport<OpenTaskRequest>(request.Payload);
             var owned = await service.Read(actor, id, ct);
-            // An open-ended mixed selection is limited to objective items when AI grading cannot
+            // An open-ended daily selection is limited to objective items when AI grading cannot
             // run: no assistant, or cloud assistance off. A profile this viewer cannot read is
             // judged on assistant availability alone.
             if (open.ItemId is null && open.TargetId is null && open.Mode == LearningMode.Daily &&

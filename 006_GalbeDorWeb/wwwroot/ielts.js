@@ -97,8 +97,8 @@
         $('out').textContent = json(result);
         show(result.message);
         if (result.undo) {
-            // The receipt's undo is an undo-assessment payload: left ready to send.
-            $('action').value = 'undo-assessment';
+            // The receipt's undo is left ready to send: a correction's as undo-assessment, others under their own action.
+            $('action').value = action === 'correct' ? 'undo-assessment' : action;
             $('payload').value = result.undo;
         }
         await loadProfile();

@@ -61,8 +61,6 @@ public class IeltsOperation
     public Guid ProfileId { get; set; }
     public string Hash { get; set; } = "";
     public string ResultJson { get; set; } = "{}";
-    public string? SnapshotJson { get; set; }
-    public string? Status { get; set; }
     public DateTimeOffset At { get; set; }
 }
 
@@ -115,8 +113,6 @@ public static class IeltsModel
             e.Property(x => x.Hash).HasColumnName("Command").HasMaxLength(64).IsRequired();
             e.Property(x => x.ResultJson).HasColumnName("Payload").IsRequired();
             e.Property(x => x.At).HasColumnName("ReceiveSequence").HasConversion(UnixMs);
-            e.Ignore(x => x.SnapshotJson);
-            e.Ignore(x => x.Status);
             e.HasIndex(x => x.ProfileId).HasDatabaseName("IX_IeltsOperations_ProfileId");
         });
         b.Entity<IeltsTask>(e =>

@@ -24,7 +24,7 @@ var exposures=help.Select(e=>e.Exposure).ToArray();
 var mode=Enum.Parse<LearningMode>(task.Mode,true);
 var guides=state.Events.Where(e=>e.Kind=="guide-read").Select(e=>Wire.Decode<string>(e.Payload)).ToHashSet();
 var guided=question.Parts.SelectMany(p=>p.Units).Where(u=>u.Targets.Any(t=>guides.Contains(t.Id))).Select(u=>u.Id).ToArray();if(guided.Length!=0)exposures=[..exposures,new Exposure("guide-reading",HelpKind.Hint,guided,Now)];if(mode is LearningMode.Study)exposures=[..exposures,new Exposure("study-mode",HelpKind.Study,question.Parts.SelectMany(p=>p.Units).Select(u=>u.Id).ToArray(),task.OpenedAt)];var attempts=state.Attempts.Where(a=>a.SessionId==task.SessionId).ToArray();var recentlyTaught=attempts.SelectMany(a=>a.Question.Parts).SelectMany(p=>p.Units).SelectMany(u=>u.Targets).Select(t=>t.Id).ToHashSet();
-// Recent teaching counts only on the first attempt and never in SynthesisModel mode.
+// Recent teaching counts only on the first attempt and never in Study mode.
 var recovered=question.Parts.SelectMany(p=>p.Units).Where(u=>u.Targets.Any(t=>recentlyTaught.Contains(t.Id))).Select(u=>u.Id).ToArray();if(recovered.Length!=0&&previous.Length==0&&mode is not LearningMode.Study)exposures=[..exposures,new Exposure("recent-teaching",HelpKind.Hint,recovered,task.OpenedAt)];
 var targets=question.Parts.SelectMany(p=>p.Units).SelectMany(u=>u.Targets).ToArray();
 var speakingIds=targets.Where(t=>t.Id.StartsWith("speaking.",StringComparison.Ordinal)).Select(t=>t.Id).Distinct().ToArray();
@@ -35,7 +35,7 @@ var opened=task.OpenedAt;
 // whole session.
 if(mode is LearningMode.Checkpoint||task.FormId=="reading-benchmark-v1")
     opened=await rg.IeltsTasks.Where(t=>t.ProfileId==profile.Id&&t.SessionId==task.SessionId&&t.FormId==task.FormId).MinAsync(t=>t.OpenedAt,ct);
-// Only Assessment and TrialMock expire. An Assessment task with Minutes 0 and SessionMinutes 45,
+// Only Exam and Checkpoint expire. An Exam task with Minutes 0 and SessionMinutes 45,
 // opened at 10:00, expires after 10:45. Expired answers are still saved, with the flag set.
 var expired=mode is LearningMode.Exam or LearningMode.Checkpoint && Now>opened.AddMinutes(mode is LearningMode.Checkpoint?20:task.FormId=="reading-benchmark-v1"?60:question.Minutes>0?question.Minutes:settings.SessionMinutes);
 // Active time is clamped to 0..86400 seconds, and the day is taken in the learner's time zone.

@@ -313,7 +313,7 @@ public sealed partial class IeltsService
     {
         const int HintStock = 20;
         const double BandFiveQuality = 0.8;
-        // Practice modes, timed-out attempts, unapproved questions, incomplete scores and any
+        // Practice modes, timed-out attempts, unpublished questions, incomplete scores and any
         // dependent unit earn no milestone.
         if (attempt.Mode is LearningMode.Daily or LearningMode.Focused or LearningMode.Comfort or LearningMode.Study ||
             attempt.TimedOut || attempt.Question.Status != ReviewStatus.Published || !score.Complete || score.Units.Any(u => !u.Independent))

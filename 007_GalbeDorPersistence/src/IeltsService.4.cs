@@ -431,7 +431,7 @@ public sealed partial class IeltsService
 
     private static string[] RecentTargets(ProfileProjection state)
     {
-        // Targets touched by the last two non-conversation attempts, in projection order.
+        // Targets touched by the last two non-study attempts, in projection order.
         var recent = state.Attempts
             .Where(a => a.Mode != LearningMode.Study)
             .TakeLast(2).Select(a => a.Id).ToHashSet();

@@ -71,7 +71,7 @@ public sealed partial class IeltsService
                     // A directly chosen item records the requested target, or else its first
                     // target, with probability 1 and no sampling.
                     if (request.ItemId != null) selection = new Selection(q.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets).FirstOrDefault(t => t.Id == request.TargetId)?.Id ?? q.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets).First().Id, q.Id, q.Family, "manual", 0, 1, "You selected this item directly; no adaptive sampling probability was used.", 1, "ielts.selection.v3", null, null);
-                    // Draft or unreviewed items can be opened only in study mode.
+                    // Unpublished items can be opened only in study mode.
                     if (q.Status != ReviewStatus.Published && request.Mode != LearningMode.Study) return Outcome<CommandReceipt>.Fail("This item is draft or awaiting review. It is available only as unscored study.", "review-required");
                     // Checkpoint and benchmark items are kept out of adaptive modes entirely.
                     if (q.Role is "checkpoint" or "benchmark" && request.Mode is not (LearningMode.Exam or LearningMode.Study or LearningMode.Checkpoint)) return Outcome<CommandReceipt>.Fail("Reserved items cannot enter adaptive practice.", "invalid");

@@ -18,7 +18,7 @@ public sealed partial class IeltsService
             .OrderByDescending(t => t.OpenedAt).Take(ReviewHistoryLimit)
             .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson }).ToArrayAsync(ct);
         // The query takes the newest ReviewHistoryLimit tasks; reversing returns them oldest
-        // first. Items missing from the bundle get a null topic.
+        // first. Items missing from the bundle get an empty topic.
         return tasks.AsEnumerable().Reverse().Select(t => new DecisionRow(
                 t.Id.ToString(), t.OpenedAt, t.Mode, t.ItemId, DecodeSelection(t.SelectionJson)!, topics.GetValueOrDefault(t.ItemId) ?? "")).ToArray();
     }

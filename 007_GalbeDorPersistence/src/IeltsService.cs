@@ -4,6 +4,8 @@ using System.IO;
 using System.Text.Json;
 using GalbeDor;
 using Microsoft.EntityFrameworkCore;
+// A refused AI spending reservation (frozen ledger or a passed limit); InvalidDataException is sealed.
+using LedgerConflictException = System.IO.InvalidDataException;
 namespace GalbeDor.Persistence;
 public sealed partial class IeltsService
 {

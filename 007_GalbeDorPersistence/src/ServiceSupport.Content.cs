@@ -64,9 +64,6 @@ public sealed partial class IeltsService
     }
 }
 
-/// <summary>A refused AI spending reservation: the ledger is frozen or the call passes a limit.</summary>
-public sealed class LedgerConflictException(string message) : InvalidOperationException(message);
-
 /// <summary>Fixed bounds of the product's stored records.</summary>
 public static class IeltsProductBounds
 {

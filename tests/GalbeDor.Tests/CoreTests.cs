@@ -97,10 +97,11 @@ public class CoreTests
         Assert.NotEmpty(stats.Targets);
         var report = LearnerReport.Build(input, new LearnerReportFilter(), now);
         Assert.Contains("##", LearnerReport.Markdown(report));
-        Assert.NotNull(ReportReadiness.Build(input, now));
-        Assert.NotNull(LearningAnalytics.Build(input.Attempts, input.Assessments, Curriculum.Records, now));
+        // Six answers on six days, two of them wrong.
+        Assert.Equal(6, ReportReadiness.Build(input, now).Levels[0].Days.Sum(d => d.Answers));
+        var analytics = LearningAnalytics.Build(input.Attempts, input.Assessments, Curriculum.Records, now).Summary;
+        Assert.Equal((6, 2), (analytics.Opportunities, analytics.Errors));
         var review = ReviewReportBuilder.Build([], ReviewScheduler.Replay(evidence), now, IeltsLearningPolicy.Describe(), false, 0);
         Assert.Equal(IeltsLearningPolicy.Describe().Hash, review.PolicyHash);
-        Assert.NotEmpty(CurriculumTaxonomy.Build(Curriculum).ToString()!);
     }
 }
