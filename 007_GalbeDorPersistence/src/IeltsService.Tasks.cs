@@ -70,9 +70,11 @@ public sealed partial class IeltsService
         await Read(actor, id, ct) is { } state ? await WeaknessesFor(state, ct) : null;
 
     /// <summary>The weakness profile of a projection read already: the report over its evidence and its review states.</summary>
-    public async Task<WeaknessProfileSnapshot> WeaknessesFor(ProfileProjection state, CancellationToken ct = default, int take = 8)
+    public async Task<WeaknessProfileSnapshot> WeaknessesFor(ProfileProjection state, CancellationToken ct = default, int take = 8) =>
+        WeaknessesFor(state, await Content(ct), take);
+
+    WeaknessProfileSnapshot WeaknessesFor(ProfileProjection state, ContentBundle content, int take)
     {
-        var content = await Content(ct);
         var titles = content.Records.GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.MaxBy(r => r.Version)!.Title);
         var pending = state.Assessments.Count(a => a.Units.Any(u => u.State == "pending"));
         var report = Statistics.Report(state.Evidence, new ReportFilter(), Now, pending);
@@ -83,9 +85,11 @@ public sealed partial class IeltsService
     /// <summary>The top weaknesses of every profile the actor can see.</summary>
     public async Task<LearnerWeaknessOverview[]> WeaknessOverview(Actor actor, CancellationToken ct = default)
     {
+        // The catalogue is read once for every profile.
+        var content = await Content(ct);
         var overview = new List<LearnerWeaknessOverview>();
         foreach (var profile in await Profiles(actor, ct))
-            if (await Read(actor, profile.Id, ct) is { } state && await WeaknessesFor(state, ct, 3) is var weaknesses)
+            if (await Read(actor, profile.Id, ct) is { } state && WeaknessesFor(state, content, 3) is var weaknesses)
                 overview.Add(new(profile.Id, profile.Name, weaknesses.Summary, weaknesses.Weaknesses));
         return [.. overview];
     }
