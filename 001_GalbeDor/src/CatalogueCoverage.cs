@@ -27,10 +27,10 @@ public static class CatalogueCoverage
     ///   many of its parts share the key.
     /// </summary>
     public static IReadOnlyDictionary<Key, CoverageCell> Build(IEnumerable<Question> items, bool objectiveOnly) =>
-        items.Where(q => q.Status == ReviewStatus.Published && q.Role == "practice"
-            && (!objectiveOnly || Objective(q)))
+        items.Where(q => q.Status == ReviewStatus.Published && q.Role == "practice")
             // Newest version wins; one item counts once however many versions the catalogue holds.
             .GroupBy(q => q.Id, StringComparer.Ordinal).Select(g => g.MaxBy(q => q.Version)!)
+            .Where(q => !objectiveOnly || Objective(q))
             .SelectMany(q => q.Parts.SelectMany(p => p.Units)
                 .SelectMany(u => u.Targets)
                 .Select(t => new Key(t.Id, t.ScopeVersion, t.Facet, t.Channel, t.Pool, t.Elicitation))

@@ -154,7 +154,7 @@ public static partial class ContentValidator
                 // Every accepted key of a normalising unit must equal some option once both are normalised.
                 if (p.ResponseKind == "select" && p.Options is not null)
                     foreach (var u in p.Units.Where(u => u.Normalization is "trim" or "space" or "case-space"))
-                        if (u.AcceptedAnswers.Any(key => !p.Options.Any(option =>
+                        if (u.AcceptedAnswers.Where(key => key is not null).Any(key => !p.Options.Any(option =>
                                 AssessmentEngine.Normalize(option, u.Normalization) == AssessmentEngine.Normalize(key, u.Normalization))))
                             errors.Add(q.Id + "." + p.Id + ": each selection key must identify an available option.");
                 if (p.Help.Select(h => h.Id).Distinct().Count() != p.Help.Length) errors.Add(q.Id + "." + p.Id + ": duplicate help identity.");
@@ -350,9 +350,9 @@ public static partial class ContentValidator
         var flat = " " + string.Join(' ', words) + " ";
         // Keys are trimmed and lower-cased, and both sides are split on the same pattern and
         // joined by single spaces. Padding with spaces makes the match whole-word, so "cat" does
-        // not match "category", and "look up" matches "look,  up". Keys under three characters,
-        // such as "on", are ignored.
-        return units.SelectMany(u => u.AcceptedAnswers).Select(k => k.Trim().ToLowerInvariant())
+        // not match "category", and "look up" matches "look,  up". Null keys, reported as empty,
+        // and keys under three characters, such as "on", are ignored.
+        return units.SelectMany(u => u.AcceptedAnswers).Where(k => k is not null).Select(k => k.Trim().ToLowerInvariant())
             .Where(k => k.Length >= 3)
             .Any(k => flat.Contains(" " + string.Join(' ', System.Text.RegularExpressions.Regex.Split(k, @"[^\p{L}\p{N}'-]+")
                 .Where(w => w.Length > 0)) + " ", StringComparison.Ordinal));

@@ -15,7 +15,7 @@ public sealed class IeltsEnumConverter<TEnum> : JsonConverter<TEnum>
 
         var value = reader.GetString()!;
         // An exact, case-sensitive match comes first, so written values round-trip unchanged.
-        if (Enum.TryParse<TEnum>(value, ignoreCase: false, out var enumeration))
+        if (Enum.TryParse<TEnum>(value, ignoreCase: false, out var enumeration) && Enum.IsDefined(enumeration))
             return enumeration;
 
         // Only the first letter of each part is raised, so "cued_recall" becomes "CuedRecall" but
@@ -26,7 +26,7 @@ public sealed class IeltsEnumConverter<TEnum> : JsonConverter<TEnum>
             span[0] = char.ToUpperInvariant(source[0]);
             source.AsSpan(1).CopyTo(span[1..]);
         })));
-        if (Enum.TryParse(pascalValue, ignoreCase: false, out enumeration))
+        if (Enum.TryParse(pascalValue, ignoreCase: false, out enumeration) && Enum.IsDefined(enumeration))
             return enumeration;
 
         throw new JsonException($"'{value}' is not a valid {typeof(TEnum).Name}.");

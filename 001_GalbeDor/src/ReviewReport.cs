@@ -99,7 +99,7 @@ public static class ReviewReportBuilder
         var due = reviews.Values.Where(r => r.Due <= now).ToArray();
         var backlog = new ReviewBacklog(
             due.Length,
-            due.Count(r => now - r.Due > TimeSpan.FromDays(7)),
+            due.Count(r => now - r.Due > TimeSpan.FromDays(1)),
             due.Length == 0 ? 0 : Math.Round(due.Max(r => (now - r.Due).TotalDays), 1),
             reviews.Count);
         return new ReviewReport(

@@ -236,7 +236,8 @@ public static class WeaknessProfile
     {
         var g = c.Group;
         var row = g.Row;
-        var name = title(row.TargetId, row.ScopeVersion);
+        // A target without a catalogue title is named by its id.
+        var name = title(row.TargetId, row.ScopeVersion) ?? row.TargetId;
         // Newest first, so the examples are the two latest answers with a quoted span.
         var evidence = g.Evidence.OrderByDescending(e => e.At).ToArray();
 

@@ -30,6 +30,23 @@ public class CoreTests
     }
 
     [Fact]
+    public void BrokenContentIsReportedNotThrown()
+    {
+        var q = Item("grammar.agreement.1");
+        var part = q.Parts[0];
+        var unit = part.Units[0];
+        // A null key beside a free hint on the same unit.
+        var broken = q with { Parts = [part with { Units = [unit with { AcceptedAnswers = [.. unit.AcceptedAnswers, null!] }],
+            Help = [.. part.Help, new HelpAsset("h-free", HelpKind.Hint, "Look at the head of the subject.", [unit.Id], Reviewed: true, Free: true)] }] };
+        var errors = ContentValidator.Validate(Curriculum with { Items = [.. Curriculum.Items.Select(x => x.Id == q.Id ? broken : x)] });
+        Assert.Contains(q.Id + ".u1: empty accepted answers are not answer keys.", errors);
+
+        var taxonomy = CurriculumTaxonomy.Build(Curriculum);
+        var unlabelled = taxonomy with { Terms = [taxonomy.Terms[0] with { Label = null! }, .. taxonomy.Terms[1..]] };
+        Assert.Contains(taxonomy.Terms[0].Id + ": label, kind and description required.", CurriculumTaxonomy.Validate(unlabelled, Curriculum));
+    }
+
+    [Fact]
     public void ObjectiveAnswersAreMarkedAndExplained()
     {
         var q = Item("grammar.agreement.1");
@@ -103,5 +120,13 @@ public class CoreTests
         Assert.Equal((6, 2), (analytics.Opportunities, analytics.Errors));
         var review = ReviewReportBuilder.Build([], ReviewScheduler.Replay(evidence), now, IeltsLearningPolicy.Describe(), false, 0);
         Assert.Equal(IeltsLearningPolicy.Describe().Hash, review.PolicyHash);
+        // Two days after the last review fell due, every due review is overdue past a day.
+        var reviews = ReviewScheduler.Replay(evidence);
+        var late = ReviewReportBuilder.Build([], reviews, reviews.Values.Max(r => r.Due).AddDays(2), IeltsLearningPolicy.Describe(), false, 0).Backlog;
+        Assert.Equal((reviews.Count, reviews.Count), (late.DueNow, late.OverduePastDay));
+        // A target the catalogue has no title for is named by its id.
+        var untitled = WeaknessProfile.Build(stats, reviews, (_, _) => null, now).Weaknesses;
+        Assert.NotEmpty(untitled);
+        Assert.All(untitled, w => Assert.Equal(w.TargetId, w.Title));
     }
 }

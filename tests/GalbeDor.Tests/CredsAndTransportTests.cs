@@ -16,7 +16,7 @@ public class CredsAndTransportTests
     public async Task DiskScannerNamesKeysPlaceholdersAndUriPasswords()
     {
         var root = Directory.CreateTempSubdirectory("scan").FullName;
-        await File.WriteAllTextAsync(Path.Combine(root, ".env"), "API_KEY=sk-live-1234567890abcdef\nEMPTY_HINT=your_key_here\nDATABASE_URL=postgres://app:Sup3rSecretPw@db.local/app # db\n");
+        await File.WriteAllTextAsync(Path.Combine(root, ".env"), "API_KEY=sk-live-1234567890abcdef\nEMPTY_HINT=your_key_here\nDATABASE_URL=postgres://app:Sup3rSecretPw@db.local/app # db\nSPACED_TOKEN= \"tok-spaced-7788\" # rotated\n");
         await File.WriteAllTextAsync(Path.Combine(root, "app.config"), "[db]\nuser=admin\nurl=\"mysql://root:IniPassw0rd9@localhost/x\"\n");
         await File.WriteAllTextAsync(Path.Combine(root, "svc.toml"), "[server]\ntoken = \"tok-abcdef123456\" # c\n");
         var vault = new VaultSnapshot(new Dictionary<string, VaultSnapshotEntry> { ["api-key"] = new("api-key", Sha16("sk-live-1234567890abcdef"), 23, "secret"), ["server-token"] = new("server-token", Sha16("other-value-999"), 15, "secret") },
@@ -33,6 +33,8 @@ public class CredsAndTransportTests
         Assert.Equal(Sha16("Sup3rSecretPw"), byKey["DATABASE_URL:password"].ShaPrefix);
         Assert.Equal(ScanFindingStatus.DupUnderOtherName, byKey["db:url:password"].Status);
         Assert.Equal(ScanFindingStatus.Drift, byKey["server:token"].Status);
+        // The value after "= " loses its quotes and its trailing comment.
+        Assert.Equal(Sha16("tok-spaced-7788"), byKey["SPACED_TOKEN"].ShaPrefix);
         Assert.Equal(3, result.FilesParsed);
         Assert.DoesNotContain(result.Findings, f => f.Shape!.Contains("Sup3rSecretPw"));
     }

@@ -355,7 +355,7 @@ public sealed class DiskScanner
             return true;
         }
 
-        foreach (var seg in norm.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var seg in norm.Split('\\', StringSplitOptions.RemoveEmptyEntries))
         {
             foreach (var def in DefaultExcludeDirNames)
             {

@@ -55,7 +55,9 @@ public static partial class DotEnvParser
 
     private static void AddToken(List<RawFinding> acc, string path, string key, string rhs, int lineNumber)
     {
-        var unquoted = UnquoteMaybe(rhs);
+        // An inline comment is cut off and the spaces around the value dropped before unquoting.
+        var hashIdx = FindCommentStart(rhs);
+        var unquoted = UnquoteMaybe((hashIdx < 0 ? rhs : rhs[..hashIdx]).Trim());
         // A value that is empty after unquoting yields no finding.
         if (unquoted.Length == 0) return;
         acc.Add(new RawFinding(Source, path, key, unquoted));

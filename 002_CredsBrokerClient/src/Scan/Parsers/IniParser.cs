@@ -24,18 +24,18 @@ public static partial class IniParser
             if (first == ';' || first == '#') continue;
 
             // rb > 1 rejects "[]", whose section name would be empty.
-            if (first == '[' && IndexOf(raw, ']') is var rb && rb > 1)
+            if (first == '[' && IndexOf(trimmed, ']') is var rb && rb > 1)
             {
-                currentSection = raw[1..rb].Trim();
+                currentSection = trimmed[1..rb].Trim();
                 continue;
             }
             // "@[name]" headers also set the section; rb2 > 2 rejects "@[]".
-            if (first == '@' && raw.Length > 1 && raw[1] == '[')
+            if (first == '@' && trimmed.Length > 1 && trimmed[1] == '[')
             {
-                var rb2 = IndexOf(raw, ']');
+                var rb2 = IndexOf(trimmed, ']');
                 if (rb2 > 2)
                 {
-                    currentSection = raw[2..rb2].Trim();
+                    currentSection = trimmed[2..rb2].Trim();
                     continue;
                 }
             }
