@@ -230,10 +230,11 @@ public sealed class ConnectedIeltsAssistant : IIeltsAssistant
                     judgments.AddRange(parsed);
                 }
                 catch (Exception e) when (e is HttpRequestException or InvalidDataException or JsonException
-                                              or OperationCanceledException or IeltsAiRefusedException)
+                                              or OperationCanceledException or IeltsAiRefusedException
+                                              && (e is not OperationCanceledException || !ct.IsCancellationRequested))
                 {
                     // A failed, refused or timed-out group stays pending; the
-                    // judgments already assessed are kept.
+                    // judgments already assessed are kept. The caller's own cancellation ends the grading.
                     judgments.AddRange(group.Select(u => new UnitJudgment(u.Id, null, false, "",
                         Array.Empty<string>(), "Assessment unavailable or uncertain; saved for review.",
                         "pending", part.Id, null, null)));

@@ -48,6 +48,18 @@ public sealed partial class IeltsService
             .Take(take + 1)
             .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson })
             .ToArrayAsync(ct);
+        // The next page starts strictly before the cursor, so when the extra row shares the oldest
+        // returned time, every opening at that time comes on this page.
+        if (rows.Length > take && rows[take].OpenedAt == rows[take - 1].OpenedAt)
+        {
+            var boundary = rows[take].OpenedAt;
+            take = await unfiltered.CountAsync(t => t.OpenedAt >= boundary, ct);
+            rows = await unfiltered
+                .OrderByDescending(t => t.OpenedAt)
+                .Take(take + 1)
+                .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson })
+                .ToArrayAsync(ct);
+        }
 
         // The sweep overlay is passed as null.
         var page = rows.Take(take)

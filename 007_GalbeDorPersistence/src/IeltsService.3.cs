@@ -148,7 +148,7 @@ public sealed partial class IeltsService
     /// highest revision per id is kept, and on equal revisions the earlier sequence wins.
     /// </summary>
     private static LearningNote[] ProjectNotes(IEnumerable<IeltsEvent> rows) => rows.Select(e => e.Kind == "note"
-        ? new LearningNote(LegacyIdentity(e), 1, JsonDocument.Parse(e.Payload).RootElement.GetProperty("text").GetString() ?? "", "user", "active", false, null, 1, [], e.At, e.At, null, "ielts.note.v1")
+        ? new LearningNote(LegacyIdentity(e), 1, JsonElement.Parse(e.Payload).GetProperty("text").GetString() ?? "", "user", "active", false, null, 1, [], e.At, e.At, null, "ielts.note.v1")
         : Wire.Decode<LearningNote>(e.Payload)).GroupBy(n => n.Id).Select(g => g.MaxBy(n => n.Revision)!).ToArray();
 
     public async Task<bool> Authorized(Actor actor, Guid id, CancellationToken ct = default)
@@ -272,9 +272,10 @@ public sealed partial class IeltsService
         var messages = selected.Select(x => x.Message.Role == "assistant"
             && ((x.Message.RequestId is not null && failed.Contains(x.Message.RequestId))
             || IsLegacyNonAnswer(x.Message.Text)) ? x.Message with { Source = NotAnAnswerSource } : x.Message).ToArray();
-        // A cursor is returned only when more entries were read than asked for. The next page uses
+        // A cursor is returned only when more rows were read than asked for: the lowest returned
+        // sequence, or the lowest row read when no entry was left out. The next page uses
         // before=cursor and reads strictly lower sequences.
-        return new(messages, result.Count <= take ? null : selected.Min(x => x.Sequence));
+        return new(messages, rows.Length <= take ? null : result.Count <= take ? rows[^1].Sequence : selected.Min(x => x.Sequence));
     }
 
     public static bool IsLegacyNonAnswer(string text) => LegacyNonAnswers.Any(t => text.Contains(t, StringComparison.Ordinal));

@@ -138,6 +138,8 @@ public sealed partial class IeltsService
     {
         await using var tx = await rg.Database.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
+        if (!await Authorized(actor, id, ct)) throw new InvalidDataException(
+            "Profile access denied.");
         var row = await rg.IeltsOperations.SingleAsync(
             o => o.Id == operationId && o.ProfileId == id, ct);
         var work = Wire.Decode<AiWork>(row.ResultJson);
@@ -251,6 +253,7 @@ public sealed partial class IeltsService
         var state = await Read(actor, id, ct);
         if (state is null) return;
         var notes = await Notebook(actor, id, ct);
+        var added = new HashSet<string>(StringComparer.Ordinal);
         var changed = false;
         await using var noteTransaction = await rg.Database
             .BeginTransactionAsync(IsolationLevel.Serializable, ct);
@@ -271,9 +274,9 @@ public sealed partial class IeltsService
             // later "use linkers".
             var noteId = "ai:" + Wire.Hash(idea.Target + ":"
                 + idea.Text.Trim().ToLowerInvariant());
-            // Deduplication is against the notebook read before the loop; notes added in this
-            // batch are not seen by it.
-            if (notes.Any(n => n.Id == noteId)) continue;
+            // Deduplication is against the notebook read before the loop and the notes added in
+            // this batch.
+            if (notes.Any(n => n.Id == noteId) || !added.Add(noteId)) continue;
             AddEvent(id, "learning-note",
                 new LearningNote(
                     noteId,

@@ -15,8 +15,8 @@ public sealed partial class IeltsService
         // match. Any other reuse is a conflict.
         ProfileProjection? before=await Read(actor,profileId,ct);if(before is null)return Outcome<CommandReceipt>.Fail("Profile access denied.","forbidden");var existing=await rg.IeltsOperations.SingleOrDefaultAsync(o=>o.Id==operationId,ct);var hash=GradeHash(actor,profileId,attemptId,expectedRevision);if(existing is not null)return existing.ProfileId==profileId&&existing.Hash==hash?new(Wire.Decode<CommandReceipt>(existing.ResultJson),null,null):Outcome<CommandReceipt>.Fail("Operation identity conflict.","conflict");
             // A non-GUID operation id gets the same stale-revision conflict as a mismatched
-            // assessment revision.
-            var current=before.Assessments.SingleOrDefault(g=>g.AttemptId==attemptId);var attempt=before.Attempts.SingleOrDefault(a=>a.Id==attemptId);if(!Guid.TryParse(operationId,out _)||current is null||current.Revision!=assessmentRevision||attempt is null)return Outcome<CommandReceipt>.Fail("A newer revision exists; this late grade was not applied.","conflict");
+            // profile or assessment revision.
+            var current=before.Assessments.SingleOrDefault(g=>g.AttemptId==attemptId);var attempt=before.Attempts.SingleOrDefault(a=>a.Id==attemptId);if(!Guid.TryParse(operationId,out _)||before.Profile.Revision!=expectedRevision||current is null||current.Revision!=assessmentRevision||attempt is null)return Outcome<CommandReceipt>.Fail("A newer revision exists; this late grade was not applied.","conflict");
             var invalid=ValidateAssessment(attempt,units);if(invalid is not null)return Outcome<CommandReceipt>.Fail(invalid,"invalid");
             var assessment=new Assessment(attemptId,current.Revision+1,units,"MyLLMConnector:AI-rubric",Now,null,false,"ielts.practice.v1");AddEvent(profileId,"assessed",assessment);var profile=await rg.IeltsProfiles.SingleAsync(p=>p.Id==profileId,ct);
             // Reload so the revision increment starts from the stored value rather than a cached

@@ -272,8 +272,8 @@ public sealed partial class IeltsService
                     if (attempt == null || !Guid.TryParse(attempt.TaskId, out var taskId)) return Outcome<CommandReceipt>.Fail("Answer not found.", "invalid");
                     var task = await rg.IeltsTasks.AsNoTracking().SingleOrDefaultAsync(t => t.Id == taskId && t.ProfileId == profile.Id, ct);
                     if (task == null || task.State is not ("review" or "done" or "history")) return Outcome<CommandReceipt>.Fail("Submit every part before checking your answer.", "invalid");
-                    // For form tasks, any "session-ended" event on the profile meets this check.
-                    if (task.FormId != null && !state.Events.Any(e => e.Kind == "session-ended")) return Outcome<CommandReceipt>.Fail("End the assessment session before checking your answer.", "invalid");
+                    // For form tasks, the task's own session must have a "session-ended" event.
+                    if (task.FormId != null && !state.Events.Any(e => e.Kind == "session-ended" && Wire.DecodeImport<string>(e.Payload) == task.SessionId)) return Outcome<CommandReceipt>.Fail("End the assessment session before checking your answer.", "invalid");
                     // Unit Ids must be unique under ordinal comparison. An empty list is rejected.
                     if (request.Units is not { Length: > 0 } || request.Units.Any(u => u is null || u.Mark is not "met" and not "partly" and not "not-met") || request.Units.Select(u => u.UnitId).Distinct(StringComparer.Ordinal).Count() != request.Units.Length) return Outcome<CommandReceipt>.Fail("Mark each step once as met, partly or not met.", "invalid");
                     // Only units still "pending" in the attempt's assessment can be self-checked.

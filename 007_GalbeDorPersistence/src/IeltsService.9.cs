@@ -43,7 +43,7 @@ public sealed partial class IeltsService
             ResultJson = Wire.Encode(receipt), At = Now
         });
         try { await _store.SaveChangesAsync(ct); await tx.CommitAsync(ct); }
-        catch (DbUpdateConcurrencyException) { return Outcome<CommandReceipt>.Fail("A concurrent change won. Refresh and retry the same operation.", "conflict"); }
+        catch (DbUpdateException) { return Outcome<CommandReceipt>.Fail("A concurrent change won. Refresh and retry the same operation.", "conflict"); }
         return new(receipt);
     }
 

@@ -139,8 +139,8 @@ public sealed partial class IeltsService
         // Other spending gets one ledger per "yyyy-MM" month.
         var month = qualification ? "qualification-v011" : Now.ToString("yyyy-MM");
         // Retry policy: after a first save failure the change tracker is cleared and the ledger is
-        // reloaded; after a second failure it waits 25 ms and retries; a third failure matches
-        // neither catch filter and propagates.
+        // reloaded; after a second failure it is cleared again and retried after 25 ms; a third
+        // failure matches neither catch filter and propagates.
         for (var attempt = 0; ; attempt++)
         {
         await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
@@ -166,7 +166,7 @@ public sealed partial class IeltsService
             return key + ":" + id;
         }
         catch when (attempt == 0) { _ctx.ChangeTracker.Clear(); continue; }
-        catch when (attempt == 1) { await Task.Delay(25, ct); continue; }
+        catch when (attempt == 1) { _ctx.ChangeTracker.Clear(); await Task.Delay(25, ct); continue; }
         }
     }
     public async Task SettleAiSpend(string reservationId, decimal charge, string state, CancellationToken ct = default)
@@ -256,6 +256,9 @@ public sealed partial class IeltsService
             (t.State is "attempt" or "paused" || t.FormId is not null && !ended.Contains(t.SessionId))))
             throw new InvalidDataException("End the assessment session before exporting a backup containing its protected answer keys.");
         var content = await Content(ct);
+        // The newest version of each id is current; the older ones travel in the history below.
+        content = content with { Records = [.. content.Records.GroupBy(r => r.Id).Select(g => g.MaxBy(r => r.Version)!)],
+            Items = [.. content.Items.GroupBy(q => q.Id).Select(g => g.MaxBy(q => q.Version)!)], Forms = [.. content.Forms.GroupBy(f => f.Id).Select(g => g.MaxBy(f => f.Version)!)] };
         // Keep practice items plus any item a task used; forms survive only if all of their items
         // were kept.
         content = content with { Items = [.. content.Items.Where(q => q.Role == "practice" || tasks.Any(t => t.ItemId == q.Id))] };

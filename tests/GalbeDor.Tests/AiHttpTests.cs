@@ -106,6 +106,9 @@ public class AiHttpTests(AiStandIns ai) : IClassFixture<AiStandIns>
         var task = (await host.Command(id, "open-task", new { mode = "daily", itemId = "writing.task2.opinion.1" })).Body.GetProperty("taskId").GetString();
         await host.Command(id, "submit", new { taskId = task, answers = new { p1 = "In my opinion public transport should be free, because it cuts traffic. However, taxes would rise. Overall the benefits are greater." }, activeSeconds = 600 });
         var attempt = (await host.Get($"/ielts/api/profiles/{id}/tasks/{task}")).Body.GetProperty("attempts")[0].GetProperty("id").GetString();
+        // A grade asked for at an older profile revision is not applied.
+        var stale = await host.Post($"/ielts/api/profiles/{id}/grade", new { attemptId = attempt, operationId = Guid.NewGuid(), expectedRevision = await host.Revision(id) - 1 });
+        Assert.Equal(HttpStatusCode.Conflict, stale.Status);
         var graded = await host.Post($"/ielts/api/profiles/{id}/grade", new { attemptId = attempt, operationId = Guid.NewGuid(), expectedRevision = await host.Revision(id) });
         Assert.Equal(HttpStatusCode.OK, graded.Status);
         var units = (await host.Get($"/ielts/api/profiles/{id}/tasks/{task}")).Body.GetProperty("assessments").EnumerateArray().Last().GetProperty("units");
