@@ -22,9 +22,9 @@ public sealed partial class IeltsService
             // Reload so the revision increment starts from the stored value rather than a cached
             // tracked copy.
             if(rg is DbContext connected)await connected.Entry(profile).ReloadAsync(ct);
-            profile.Revision++;var siblings=before.Attempts.Where(a=>a.Question.Id==attempt.Question.Id&&a.Id!=attempt.Id).ToArray();
-            // This attempt's old units are dropped and replaced by the new ones before scoring.
-            var known=before.Assessments.Where(g=>g.AttemptId!=attemptId).SelectMany(g=>g.Units).Concat(units).ToArray();var score=AssessmentEngine.Score(attempt.Question,known,siblings.SelectMany(a=>a.Exposures).ToArray());
+            profile.Revision++;var siblings=before.Attempts.Where(a=>a.TaskId==attempt.TaskId&&a.Id!=attempt.Id).ToArray();
+            // The task's other attempts keep their units; this attempt's old units are replaced by the new ones before scoring.
+            var known=before.Assessments.Where(g=>siblings.Any(s=>s.Id==g.AttemptId)).SelectMany(g=>g.Units).Concat(units).ToArray();var score=AssessmentEngine.Score(attempt.Question,known,siblings.SelectMany(a=>a.Exposures).ToArray());
             Award(profile,before,attempt,assessment,score);var receipt=new CommandReceipt(operationId,profile.Revision,null,"Rubric assessment saved with AI provenance.",null);rg.IeltsOperations.Add(new IeltsOperation{Id=operationId,ProfileId=profileId,Hash=hash,ResultJson=Wire.Encode(receipt),At=Now});await rg.SaveChangesAsync(ct);await transaction.CommitAsync(ct);return new(receipt,null,null);
     }
     public async Task<AiWork?> LatestAiWorkAsync(Actor actor, string operationId, Guid id, CancellationToken ct)

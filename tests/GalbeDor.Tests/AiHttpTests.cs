@@ -103,6 +103,8 @@ public class AiHttpTests(AiStandIns ai) : IClassFixture<AiStandIns>
     {
         using var host = await ai.Host();
         var id = await CloudProfile(host);
+        // Another answered item, whose unit ids are the same as the written one's.
+        await host.Practise(id, "grammar.agreement.1", "is");
         var task = (await host.Command(id, "open-task", new { mode = "daily", itemId = "writing.task2.opinion.1" })).Body.GetProperty("taskId").GetString();
         await host.Command(id, "submit", new { taskId = task, answers = new { p1 = "In my opinion public transport should be free, because it cuts traffic. However, taxes would rise. Overall the benefits are greater." }, activeSeconds = 600 });
         var attempt = (await host.Get($"/ielts/api/profiles/{id}/tasks/{task}")).Body.GetProperty("attempts")[0].GetProperty("id").GetString();
