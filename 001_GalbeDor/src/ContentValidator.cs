@@ -350,8 +350,8 @@ public static partial class ContentValidator
         var flat = " " + string.Join(' ', words) + " ";
         // Keys are trimmed and lower-cased, and both sides are split on the same pattern and
         // joined by single spaces. Padding with spaces makes the match whole-word, so "cat" does
-        // not match "category", and "look up" matches "look,  up". Null keys, reported as empty,
-        // and keys under three characters, such as "on", are ignored.
+        // not match "category", and "look up" matches "look,  up". Keys under three characters,
+        // such as "on", are ignored.
         return units.SelectMany(u => u.AcceptedAnswers).Where(k => k is not null).Select(k => k.Trim().ToLowerInvariant())
             .Where(k => k.Length >= 3)
             .Any(k => flat.Contains(" " + string.Join(' ', System.Text.RegularExpressions.Regex.Split(k, @"[^\p{L}\p{N}'-]+")

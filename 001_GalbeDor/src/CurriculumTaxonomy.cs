@@ -395,7 +395,7 @@ public static class CurriculumTaxonomy
         foreach (var kind in taxonomy.Terms.GroupBy(t => t.Kind))
         {
             // Labels and aliases are compared within each term kind after Normalize, ignoring
-            // case. A term repeating its own label is not an error; a missing label is reported above.
+            // case. A term repeating its own label is not an error.
             Dictionary<string, string> labels = new(StringComparer.OrdinalIgnoreCase);
             foreach (var term in kind) foreach (string label in new[] { term.Label }.Concat(term.Aliases).Where(label => label is not null))
                 if (!labels.TryAdd(Normalize(label), term.Id) && labels[Normalize(label)] != term.Id) errors.Add(term.Id + ": ambiguous label or alias in " + term.Kind + ": " + label);

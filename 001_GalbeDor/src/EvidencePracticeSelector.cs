@@ -349,8 +349,7 @@ public static class EvidencePracticeSelector
                 Add("not-published", items.Count(q => q.Status != ReviewStatus.Published), "Draft or retired items are never offered.");
                 Add("held-out", items.Count(q => q.Role != "practice"), "Checkpoint and benchmark items are kept for assessments.");
                 Add("recent-item", items.Count(q => stillRecent.Contains(q.Id)), "The most recent items are not offered again.");
-                // Still-recent items, and waiting items under long-setting, are left out so that no
-                // item is counted under two codes.
+                // Still-recent items are left out so that no item is counted under two codes.
                 Add("wrong-answer-wait", coolingWasRelaxed ? 0 : practice.Count(q => cooling.Contains(q.Id) && !stillRecent.Contains(q.Id)),
                     "Items answered wrongly wait for the next day and for other items before they return.");
                 Add("long-setting", longWasRelaxed || longWeight > 0 ? 0 : practice.Count(q => QuestionLength.IsLong(q) && !stillRecent.Contains(q.Id)

@@ -234,7 +234,8 @@ public sealed class ConnectedIeltsAssistant : IIeltsAssistant
                                               && (e is not OperationCanceledException || !ct.IsCancellationRequested))
                 {
                     // A failed, refused or timed-out group stays pending; the
-                    // judgments already assessed are kept. The caller's own cancellation ends the grading.
+                    // judgments already assessed are kept. The caller's own cancellation
+                    // ends the grading instead.
                     judgments.AddRange(group.Select(u => new UnitJudgment(u.Id, null, false, "",
                         Array.Empty<string>(), "Assessment unavailable or uncertain; saved for review.",
                         "pending", part.Id, null, null)));

@@ -38,8 +38,8 @@ public sealed partial class IeltsService
 		foreach (var row in versions)
 		{
 			var current = historic.Where(r => r.Id == row.Id).MaxBy(r => r.Version);
-			// Each history row must match the current row with the same id and be no newer, carry
-			// the key "id@version" (id "reading-3", version 2 gives "reading-3@2"), hash to its own
+			// Each history row must match the current row of its id and be no newer than it, carry the
+			// key "id@version" (id "reading-3", version 2 gives "reading-3@2"), hash to its own
 			// JSON and keep the same kind.
 			if (current == null || row.Version > current.Version || row.Key != $"{row.Id}@{row.Version}" || row.Hash != Wire.Hash(row.Json) || row.Kind != current.Kind) return Outcome<IeltsProfile>.Fail("Backup curriculum history failed its integrity check.", "invalid");
 			using var document = JsonDocument.Parse(row.Json);

@@ -15,15 +15,17 @@ public sealed partial class IeltsService
         // match. Any other reuse is a conflict.
         ProfileProjection? before=await Read(actor,profileId,ct);if(before is null)return Outcome<CommandReceipt>.Fail("Profile access denied.","forbidden");var existing=await rg.IeltsOperations.SingleOrDefaultAsync(o=>o.Id==operationId,ct);var hash=GradeHash(actor,profileId,attemptId,expectedRevision);if(existing is not null)return existing.ProfileId==profileId&&existing.Hash==hash?new(Wire.Decode<CommandReceipt>(existing.ResultJson),null,null):Outcome<CommandReceipt>.Fail("Operation identity conflict.","conflict");
             // A non-GUID operation id gets the same stale-revision conflict as a mismatched
-            // profile or assessment revision.
-            var current=before.Assessments.SingleOrDefault(g=>g.AttemptId==attemptId);var attempt=before.Attempts.SingleOrDefault(a=>a.Id==attemptId);if(!Guid.TryParse(operationId,out _)||before.Profile.Revision!=expectedRevision||current is null||current.Revision!=assessmentRevision||attempt is null)return Outcome<CommandReceipt>.Fail("A newer revision exists; this late grade was not applied.","conflict");
+            // assessment revision.
+            var current=before.Assessments.SingleOrDefault(g=>g.AttemptId==attemptId);var attempt=before.Attempts.SingleOrDefault(a=>a.Id==attemptId);if(!Guid.TryParse(operationId,out _)||current is null||current.Revision!=assessmentRevision||attempt is null)return Outcome<CommandReceipt>.Fail("A newer revision exists; this late grade was not applied.","conflict");
+            // A grade asked for at an older profile revision is stale too.
+            if(before.Profile.Revision!=expectedRevision)return Outcome<CommandReceipt>.Fail("A newer revision exists; this late grade was not applied.","conflict");
             var invalid=ValidateAssessment(attempt,units);if(invalid is not null)return Outcome<CommandReceipt>.Fail(invalid,"invalid");
             var assessment=new Assessment(attemptId,current.Revision+1,units,"MyLLMConnector:AI-rubric",Now,null,false,"ielts.practice.v1");AddEvent(profileId,"assessed",assessment);var profile=await rg.IeltsProfiles.SingleAsync(p=>p.Id==profileId,ct);
             // Reload so the revision increment starts from the stored value rather than a cached
             // tracked copy.
             if(rg is DbContext connected)await connected.Entry(profile).ReloadAsync(ct);
             profile.Revision++;var siblings=before.Attempts.Where(a=>a.TaskId==attempt.TaskId&&a.Id!=attempt.Id).ToArray();
-            // The task's other attempts keep their units; this attempt's old units are replaced by the new ones before scoring.
+            // This attempt's old units are dropped and replaced by the new ones before scoring.
             var known=before.Assessments.Where(g=>siblings.Any(s=>s.Id==g.AttemptId)).SelectMany(g=>g.Units).Concat(units).ToArray();var score=AssessmentEngine.Score(attempt.Question,known,siblings.SelectMany(a=>a.Exposures).ToArray());
             Award(profile,before,attempt,assessment,score);var receipt=new CommandReceipt(operationId,profile.Revision,null,"Rubric assessment saved with AI provenance.",null);rg.IeltsOperations.Add(new IeltsOperation{Id=operationId,ProfileId=profileId,Hash=hash,ResultJson=Wire.Encode(receipt),At=Now});await rg.SaveChangesAsync(ct);await transaction.CommitAsync(ct);return new(receipt,null,null);
     }

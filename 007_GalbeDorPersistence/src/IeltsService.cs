@@ -139,8 +139,8 @@ public sealed partial class IeltsService
         // Other spending gets one ledger per "yyyy-MM" month.
         var month = qualification ? "qualification-v011" : Now.ToString("yyyy-MM");
         // Retry policy: after a first save failure the change tracker is cleared and the ledger is
-        // reloaded; after a second failure it is cleared again and retried after 25 ms; a third
-        // failure matches neither catch filter and propagates.
+        // reloaded; after a second failure it waits 25 ms and retries; a third failure matches
+        // neither catch filter and propagates.
         for (var attempt = 0; ; attempt++)
         {
         await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
