@@ -28,7 +28,7 @@ public sealed record BrokerResponse(
     [property: JsonPropertyName("request_id")] string? RequestId = null,
     [property: JsonPropertyName("sniff")] SecretSniffInfo? Sniff = null,
     [property: JsonPropertyName("principal")] RuntimePrincipalInfo? Principal = null,
-    [property: JsonPropertyName("protocol_version")] int ProtocolVersion = 2,
+    [property: JsonPropertyName("protocol_version")] int ProtocolVersion = ProtocolVersions.Current,
     // Capability advertisement. Optional.
     [property: JsonPropertyName("capabilities")] string[]? Capabilities = null,
     [property: JsonPropertyName("input_outcome")] string? InputOutcome = null,

@@ -33,7 +33,7 @@ public sealed record SecretFingerprintInfo(
     [property: JsonPropertyName("last4")] string? Last4,
     [property: JsonPropertyName("length")] int Length,
     [property: JsonPropertyName("existed_at")] string ExistedAt,
-    [property: JsonPropertyName("fingerprint_version")] int FingerprintVersion = 1,
+    [property: JsonPropertyName("fingerprint_version")] int FingerprintVersion = FingerprintVersions.LegacySha256,
     [property: JsonPropertyName("algorithm")] string? Algorithm = null);
 
 /// <summary>

@@ -10,4 +10,4 @@ public sealed record SecretSniffInfo(
     [property: JsonPropertyName("empty")] int Empty,
     [property: JsonPropertyName("entries")] SecretSniffEntry[] Entries,
     [property: JsonPropertyName("sniffed_at")] string SniffedAt,
-    [property: JsonPropertyName("fingerprint_version")] int FingerprintVersion = 1);
+    [property: JsonPropertyName("fingerprint_version")] int FingerprintVersion = FingerprintVersions.LegacySha256);

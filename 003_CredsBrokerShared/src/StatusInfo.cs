@@ -16,5 +16,5 @@ public sealed record StatusInfo(
     [property: JsonPropertyName("yubikey_gated_tiers")] int YubiKeyGatedTiers = 0,
     [property: JsonPropertyName("expired_tiers")] string[]? ExpiredTiers = null,
     [property: JsonPropertyName("metrics")] MetricsInfo? Metrics = null,
-    [property: JsonPropertyName("protocol_version")] int ProtocolVersion = 2,
+    [property: JsonPropertyName("protocol_version")] int ProtocolVersion = ProtocolVersions.Current,
     [property: JsonPropertyName("config_schema_version")] int ConfigSchemaVersion = 2);

@@ -64,8 +64,8 @@ public static class RequestSigningCodec
             }
         // Since the path holds no '%', decoding here mainly exposes escaped control characters,
         // backslashes or dot segments in the query.
-        var decodedPath = Uri.UnescapeDataString(pathAndQuery);
-        if (decodedPath.Any(char.IsControl) || decodedPath.Contains('\\') || decodedPath.Contains("/../", StringComparison.Ordinal) || decodedPath.Contains("/./", StringComparison.Ordinal))
+        var decodedPathAndQuery = Uri.UnescapeDataString(pathAndQuery);
+        if (decodedPathAndQuery.Any(char.IsControl) || decodedPathAndQuery.Contains('\\') || decodedPathAndQuery.Contains("/../", StringComparison.Ordinal) || decodedPathAndQuery.Contains("/./", StringComparison.Ordinal))
             return "signing-path-invalid";
         var editorPull = pathAndQuery.StartsWith("/api/lufulus-editor/", StringComparison.Ordinal); var runtimeAdmin = pathAndQuery.StartsWith("/admin/content/", StringComparison.Ordinal);
         if (!editorPull && !runtimeAdmin) return "signing-route-invalid";
