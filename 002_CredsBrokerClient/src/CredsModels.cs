@@ -3,7 +3,7 @@ using CredsBroker.Shared;
 namespace CredsBroker.Client;
 
 /// <summary>The response envelope for a single credential probe. Mirrors the
-/// broker's <see cref="CredsResponse"/> minus the wire metadata.</summary>
+/// broker's <see cref="BrokerResponse"/> minus the wire metadata.</summary>
 public sealed record CredsResult(
     CredsStatus Status,
     string? Value = null,

@@ -17,7 +17,7 @@ public static class Classifier
     ///   from the canonical name to the on-disk alias (case-sensitive)
     /// - <paramref name="mode"/> — see <see cref="MatchMode"/>
     /// - <paramref name="isPlaceholder"/> — heuristic verdict from
-    ///   <see cref="PlaceholderHeuristic.Looks"/>
+    ///   <see cref="PlaceholderDetector.IsPlaceholder"/>
     /// </summary>
     public static ScanFindingStatus Classify(
         RawFinding finding,

@@ -135,13 +135,13 @@ public sealed class DiskScanner
                 }
                 // An id is used even when ShouldEmit drops the finding, so emitted ids can have
                 // gaps.
-                var f = Finalize(raw, nextId());
+                var f = ToFinding(raw, nextId());
                 if (ShouldEmit(f)) findings.Add(f);
             }
         }
     }
 
-    private ScanFinding Finalize(RawFinding raw, int id)
+    private ScanFinding ToFinding(RawFinding raw, int id)
     {
         var sha = Hashing.Sha256Prefix16(raw.Value);
         var redacted = Hashing.Redact(raw.Value);
@@ -384,7 +384,7 @@ public sealed class DiskScanner
         {
             try
             {
-                if (Directory.Exists(Path.Combine(cur, ".git")) || FindGlob(cur, "*.sln"))
+                if (Directory.Exists(Path.Combine(cur, ".git")) || HasMatchingFile(cur, "*.sln"))
                 {
                     if (seen.Add(cur)) roots.Add(cur);
                     // Only the nearest match is added; the upward search stops there.
@@ -413,7 +413,7 @@ public sealed class DiskScanner
         return roots;
     }
 
-    private static bool FindGlob(string dir, string pattern)
+    private static bool HasMatchingFile(string dir, string pattern)
     {
         // Stops at the first match instead of listing the whole directory.
         foreach (var f in Directory.EnumerateFiles(dir, pattern))

@@ -35,8 +35,8 @@ public static partial class DotEnvParser
             var rhs = trimmed[(eq + 1)..];
 
             // Line numbers are 1-based.
-            var when = i + 1;
-            AddIfHit(findings, filePath, key, rhs, when);
+            var lineNumber = i + 1;
+            AddIfHit(findings, filePath, key, rhs, lineNumber);
         }
         return findings;
     }

@@ -43,17 +43,17 @@ public static partial class IniParser
             var eq = FindAssignment(raw);
             if (eq < 0) continue;
 
-            var kp = raw[..eq].Trim();
-            var vp = raw[(eq + 1)..].Trim();
+            var keyName = raw[..eq].Trim();
+            var value = raw[(eq + 1)..].Trim();
             // Only one pair of matching outer quotes is removed.
-            if (vp.Length >= 2 && vp[0] == '"' && vp[^1] == '"') vp = vp[1..^1];
-            else if (vp.Length >= 2 && vp[0] == '\'' && vp[^1] == '\'') vp = vp[1..^1];
+            if (value.Length >= 2 && value[0] == '"' && value[^1] == '"') value = value[1..^1];
+            else if (value.Length >= 2 && value[0] == '\'' && value[^1] == '\'') value = value[1..^1];
 
-            var key = currentSection is null ? kp : $"{currentSection}:{kp}";
+            var key = currentSection is null ? keyName : $"{currentSection}:{keyName}";
             // Every assignment is reported, including empty values, unlike the dotenv parser.
-            findings.Add(new RawFinding(Source, filePath, key, vp));
+            findings.Add(new RawFinding(Source, filePath, key, value));
 
-            var uri = UriUserinfoParser.TryParse(vp);
+            var uri = UriUserinfoParser.TryParse(value);
             if (uri is not null) findings.Add(new RawFinding(Source, filePath, key + ":password", uri.Password));
         }
         return findings;
@@ -61,8 +61,7 @@ public static partial class IniParser
 
     private static int IndexOf(string s, char c)
     {
-        var i = s.IndexOf(c);
-        return i;
+        return s.IndexOf(c);
     }
 
     /// <summary>

@@ -89,16 +89,16 @@ public static partial class TomlParser
     private static string StripEndOfLineComment(string s)
     {
         // ' ' marks "not inside a quote".
-        var inQ = ' ';
+        var openQuote = ' ';
         for (var i = 0; i < s.Length; i++)
         {
             var c = s[i];
-            if (inQ != ' ')
+            if (openQuote != ' ')
             {
-                if (c == inQ) inQ = ' ';
+                if (c == openQuote) openQuote = ' ';
                 continue;
             }
-            if (c == '"' || c == '\'') { inQ = c; continue; }
+            if (c == '"' || c == '\'') { openQuote = c; continue; }
             // Unlike the dotenv parser, any unquoted '#' starts a comment, even with no whitespace
             // before it.
             if (c == '#') return s[..i].TrimEnd();
