@@ -202,10 +202,10 @@ public static class NearModelPrivacy
         // the same document.
         using var nested = JsonDocument.Parse(
             payload.ValueKind == JsonValueKind.String ? payload.GetString()! : payload.GetRawText(), default(JsonDocumentOptions));
-        var reports = nested.RootElement;
-        if (!Hex(reports.GetProperty("nonce").GetString()).AsSpan().SequenceEqual(nonce))
+        var gpuPayload = nested.RootElement;
+        if (!Hex(gpuPayload.GetProperty("nonce").GetString()).AsSpan().SequenceEqual(nonce))
             return "gpu_nonce_mismatch";
-        var devices = reports.GetProperty("evidence_list");
+        var devices = gpuPayload.GetProperty("evidence_list");
         // This requires 1 to 64 devices, each with non-blank evidence and certificate. Anywhere in
         // this method, missing properties or malformed hex throw instead of returning a reason.
         return devices.ValueKind == JsonValueKind.Array
