@@ -49,7 +49,7 @@ using(lease)
     builder.Logging.ClearProviders();
     // Ports outside 1024–65535, or unparsable ones, fall back to 0 (any free port).
     // Unauthenticated requests get 401 text instead of a redirect.
-    int fixedPort=int.TryParse(builder.Configuration["port"],out int p)&&p>=1024&&p<=65535?p:0;builder.WebHost.ConfigureKestrel(o=>o.Listen(System.Net.IPAddress.Loopback,fixedPort));builder.Services.AddDbContext<IeltsDbContext>(o=>o.UseSqlite(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=Path.Combine(dataRoot,"profiles.sqlite3"),DefaultTimeout=10}.ToString()));builder.Services.AddScoped<IIeltsDataContext>(s=>s.GetRequiredService<IeltsDbContext>()); builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataRoot,"keys"))).SetApplicationName("GalbeDor.Local."+storeIdentity); builder.Services.AddAuthentication("Cookies").AddCookie(o=>{o.Cookie.Name="GalbeDor.Local."+storeIdentity;o.Cookie.HttpOnly=true;o.Cookie.SameSite=SameSiteMode.Strict;o.ExpireTimeSpan=TimeSpan.FromHours(12);o.SlidingExpiration=true;o.Events.OnRedirectToLogin=c=>{c.Response.StatusCode=401;return c.Response.WriteAsync("Open GalbeDor.exe to start an authenticated local session.");};});builder.Services.AddAuthorization(); builder.Services.AddAntiforgery(o=>{o.HeaderName="X-CSRF-TOKEN";o.Cookie.Name="GalbeDor.Csrf."+storeIdentity;});builder.Services.AddIelts(); builder.Services.AddOptions<IeltsTutorialOptions>().Bind(builder.Configuration.GetSection("Ielts:Tutorials")); Creds.AppId="galbedor"; builder.Services.AddIeltsAi(builder.Configuration,async(reference,ct)=>await Creds.TryGetAsync(reference,1500,ct)??throw new InvalidDataException("The configured credential is unavailable from the broker."));
+    int fixedPort=int.TryParse(builder.Configuration["port"],out int port)&&port>=1024&&port<=65535?port:0;builder.WebHost.ConfigureKestrel(o=>o.Listen(System.Net.IPAddress.Loopback,fixedPort));builder.Services.AddDbContext<IeltsDbContext>(o=>o.UseSqlite(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=Path.Combine(dataRoot,"profiles.sqlite3"),DefaultTimeout=10}.ToString()));builder.Services.AddScoped<IIeltsDataContext>(s=>s.GetRequiredService<IeltsDbContext>()); builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataRoot,"keys"))).SetApplicationName("GalbeDor.Local."+storeIdentity); builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o=>{o.Cookie.Name="GalbeDor.Local."+storeIdentity;o.Cookie.HttpOnly=true;o.Cookie.SameSite=SameSiteMode.Strict;o.ExpireTimeSpan=TimeSpan.FromHours(12);o.SlidingExpiration=true;o.Events.OnRedirectToLogin=c=>{c.Response.StatusCode=401;return c.Response.WriteAsync("Open GalbeDor.exe to start an authenticated local session.");};});builder.Services.AddAuthorization(); builder.Services.AddAntiforgery(o=>{o.HeaderName="X-CSRF-TOKEN";o.Cookie.Name="GalbeDor.Csrf."+storeIdentity;});builder.Services.AddIelts(); builder.Services.AddOptions<IeltsTutorialOptions>().Bind(builder.Configuration.GetSection("Ielts:Tutorials")); Creds.AppId="galbedor"; builder.Services.AddIeltsAi(builder.Configuration,async(reference,ct)=>await Creds.TryGetAsync(reference,1500,ct)??throw new InvalidDataException("The configured credential is unavailable from the broker."));
     var app = builder.Build();
     using(var scope=app.Services.CreateScope()){ await scope.ServiceProvider.GetRequiredService<IeltsDbContext>().Database.MigrateAsync(); await scope.ServiceProvider.GetRequiredService<IeltsService>().SeedContentAsync(SeedCatalogue.Load()); }
     app.Use(async(ctx,next)=>{ if(ctx.Connection.RemoteIpAddress is null || !System.Net.IPAddress.IsLoopback(ctx.Connection.RemoteIpAddress) || ctx.Request.Host.Host!="127.0.0.1"){ctx.Response.StatusCode=403;return;} ctx.Response.Headers["X-Content-Type-Options"]="nosniff";ctx.Response.Headers["Referrer-Policy"]="no-referrer";ctx.Response.Headers["Cache-Control"]="no-store";ctx.Response.Headers["Content-Security-Policy"]="default-src 'self'; script-src 'self'; style-src 'self'; img-src 'self' data:; frame-ancestors 'none'; object-src 'none'; base-uri 'self'"; await next(); }); app.UseStaticFiles(); app.UseAuthentication();app.UseAuthorization();
@@ -64,18 +64,18 @@ using(lease)
     string token=NewBootstrap();
     // FixedTimeEquals returns false for unequal lengths, so length is checked first. TryRemove
     // makes each link single-use even when two requests race.
-    app.MapGet("/local/connect",async ctx=>{var supplied=ctx.Request.Query["k"].ToString();var match=bootstrapTokens.FirstOrDefault(p=>supplied.Length==p.Key.Length && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(supplied),Encoding.ASCII.GetBytes(p.Key)));if(match.Key is null || match.Value<DateTimeOffset.UtcNow || !bootstrapTokens.TryRemove(match.Key,out _)){ctx.Response.StatusCode=403;return;}await ctx.SignInAsync("Cookies",new ClaimsPrincipal(new ClaimsIdentity(new[]{new Claim(ClaimTypes.NameIdentifier,"local-owner"),new Claim("ielts:local-owner","true")},"Cookies")));ctx.Response.Redirect("/ielts");});
+    app.MapGet("/local/connect",async ctx=>{var supplied=ctx.Request.Query["k"].ToString();var match=bootstrapTokens.FirstOrDefault(p=>supplied.Length==p.Key.Length && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(supplied),Encoding.ASCII.GetBytes(p.Key)));if(match.Key is null || match.Value<DateTimeOffset.UtcNow || !bootstrapTokens.TryRemove(match.Key,out _)){ctx.Response.StatusCode=403;return;}await ctx.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme,new ClaimsPrincipal(new ClaimsIdentity(new[]{new Claim(ClaimTypes.NameIdentifier,"local-owner"),new Claim("ielts:local-owner","true")},CookieAuthenticationDefaults.AuthenticationScheme)));ctx.Response.Redirect("/ielts");});
     // Stopping in OnCompleted lets the confirmation reach the browser before shutdown.
     // ValidateRequestAsync throws on a missing or bad CSRF token.
     app.MapPost("/local/shutdown",async(HttpContext ctx,IAntiforgery csrf)=>{await csrf.ValidateRequestAsync(ctx);ctx.Response.OnCompleted(()=>{app.Lifetime.StopApplication();return Task.CompletedTask;});return Results.Ok(new{message="Your work is saved. You can close this tab."});}).RequireAuthorization(); app.MapGet("/", () => Results.Redirect("/ielts")); app.MapControllers();
     // With port 0 the system picks the port, so the real address is known only after StartAsync.
     // Single holds because exactly one endpoint is configured.
     await app.StartAsync(); string address=app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>().Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.Single(); string url=address+"/local/connect?k="+token;
-    string ready=Path.Combine(dataRoot,"ready.json");await File.WriteAllTextAsync(ready,GalbeDor.Wire.Encode(new{address,url,pid=Environment.ProcessId}));
+    await File.WriteAllTextAsync(readyPath,GalbeDor.Wire.Encode(new{address,url,pid=Environment.ProcessId}));
     var launcherLoop=LocalLaunchPipe.Serve(storeIdentity,()=>address+"/local/connect?k="+NewBootstrap(),app.Lifetime.ApplicationStopping);
     if(!string.Equals(builder.Configuration["no-browser"],"true",StringComparison.OrdinalIgnoreCase)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url){UseShellExecute=true});Console.WriteLine("IELTS is running on loopback. Close it with Shut down in the app, or Ctrl+C.");
     try{await app.WaitForShutdownAsync();}
-    finally{try{await launcherLoop;}catch(OperationCanceledException){} File.Delete(ready);}
+    finally{try{await launcherLoop;}catch(OperationCanceledException){} File.Delete(readyPath);}
 }
 
 public partial class Program
@@ -106,11 +106,11 @@ internal static class LocalLaunchPipe
 
         var line=await reader.ReadLineAsync(timeout.Token);
         if(line is null || line.Length>4096) throw new InvalidDataException("Invalid local launcher reply.");
-        using var document=System.Text.Json.JsonDocument.Parse(line);var r=document.RootElement;var expected=new Uri(address);
-        string bootstrap=r.GetProperty("bootstrap").GetString()!;
+        using var document=System.Text.Json.JsonDocument.Parse(line);var reply=document.RootElement;var expected=new Uri(address);
+        string bootstrap=reply.GetProperty("bootstrap").GetString()!;
         // The reply must echo this nonce and pid, be unexpired, and name /local/connect on
         // loopback at the port from ready.json.
-        if(r.GetProperty("protocol").GetString()!=Protocol || r.GetProperty("requestId").GetString()!=nonce || r.GetProperty("pid").GetInt32()!=serverPid || r.GetProperty("expires").GetDateTimeOffset()<DateTimeOffset.UtcNow || !Uri.TryCreate(bootstrap,UriKind.Absolute,out var actual) || actual.Scheme!="http" || actual.Host!="127.0.0.1" || actual.Port!=expected.Port || actual.AbsolutePath!="/local/connect") throw new InvalidDataException("Local launcher protocol or process mismatch.");
+        if(reply.GetProperty("protocol").GetString()!=Protocol || reply.GetProperty("requestId").GetString()!=nonce || reply.GetProperty("pid").GetInt32()!=serverPid || reply.GetProperty("expires").GetDateTimeOffset()<DateTimeOffset.UtcNow || !Uri.TryCreate(bootstrap,UriKind.Absolute,out var actual) || actual.Scheme!="http" || actual.Host!="127.0.0.1" || actual.Port!=expected.Port || actual.AbsolutePath!="/local/connect") throw new InvalidDataException("Local launcher protocol or process mismatch.");
         return bootstrap;
     }
     public static async Task Serve(string storeIdentity,Func<string> bootstrap,CancellationToken stopping)
@@ -130,8 +130,8 @@ internal static class LocalLaunchPipe
                 // Continuing disposes the pipe, so the client reads null and fails.
                 if(line is null || line.Length>4096) continue;
                 {
-                    using var document=System.Text.Json.JsonDocument.Parse(line);var r=document.RootElement;string? nonce=r.GetProperty("requestId").GetString();
-                    if(r.GetProperty("protocol").GetString()!=Protocol || r.GetProperty("pid").GetInt32()!=Environment.ProcessId || !Guid.TryParseExact(nonce,"N",out _)) continue;
+                    using var document=System.Text.Json.JsonDocument.Parse(line);var request=document.RootElement;string? nonce=request.GetProperty("requestId").GetString();
+                    if(request.GetProperty("protocol").GetString()!=Protocol || request.GetProperty("pid").GetInt32()!=Environment.ProcessId || !Guid.TryParseExact(nonce,"N",out _)) continue;
                     await writer.WriteLineAsync(GalbeDor.Wire.Encode(new{protocol=Protocol,requestId=nonce!,pid=Environment.ProcessId,bootstrap=bootstrap(),expires=DateTimeOffset.UtcNow.AddMinutes(2)}).AsMemory(),timeout.Token);
                 }
             }
