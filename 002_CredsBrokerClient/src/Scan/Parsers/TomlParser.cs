@@ -89,16 +89,16 @@ public static partial class TomlParser
     private static string StripEndOfLineComment(string s)
     {
         // ' ' marks "not inside a quote".
-        var openQuote = ' ';
+        var inQuote = ' ';
         for (var i = 0; i < s.Length; i++)
         {
             var c = s[i];
-            if (openQuote != ' ')
+            if (inQuote != ' ')
             {
-                if (c == openQuote) openQuote = ' ';
+                if (c == inQuote) inQuote = ' ';
                 continue;
             }
-            if (c == '"' || c == '\'') { openQuote = c; continue; }
+            if (c == '"' || c == '\'') { inQuote = c; continue; }
             // Unlike the dotenv parser, any unquoted '#' starts a comment, even with no whitespace
             // before it.
             if (c == '#') return s[..i].TrimEnd();
