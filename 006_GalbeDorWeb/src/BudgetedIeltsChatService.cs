@@ -114,11 +114,11 @@ public sealed class BudgetedIeltsChatService(
         // Observed usage can reveal that the estimate understated serialization or tokenization.
         // Charge at least the reservation and require remediation instead of expanding the
         // admitted request after it has returned.
-        var crossedLargeTier = response.InputTokens > reservation.InputUpperBound || response.OutputTokens > reservation.MaxOutputTokens;
+        var exceededTokenBounds = response.InputTokens > reservation.InputUpperBound || response.OutputTokens > reservation.MaxOutputTokens;
         // This is exceeded when either token count passes its reserved bound or the priced cost
         // passes the estimate; the charge is then never below the estimate. Otherwise the charge
         // is the observed cost, which is at most the estimate.
-        var exceeded = crossedLargeTier || actual > reservation.EstimatedUsd;
+        var exceeded = exceededTokenBounds || actual > reservation.EstimatedUsd;
         return new AiBudgetSettlement(id, reservation.Model, reservation.Tier, reservation.EstimatedUsd, exceeded ? Math.Max(actual, reservation.EstimatedUsd) : actual, response.InputTokens, response.OutputTokens, true, exceeded ? "usage-exceeded-reservation" : "settled-upper-bound");
     }
 }

@@ -41,10 +41,9 @@ public sealed class IeltsAiBudgetOptions
     public int SessionMaxCalls { get; set; } = 100;
     public bool IsValid()
     {
-        var monthly = MonthlyBudgetUsd;
         // Monthly budget must be above zero and at most 4 USD. Session limits are not checked
         // against the monthly ones.
-        return monthly > 0 && monthly <= 4m && MaxCalls > 0 && SessionBudgetUsd > 0 && SessionMaxCalls > 0;
+        return MonthlyBudgetUsd > 0 && MonthlyBudgetUsd <= 4m && MaxCalls > 0 && SessionBudgetUsd > 0 && SessionMaxCalls > 0;
     }
 }
 public sealed record AiBudgetReservationInput(string Model, string Tier, decimal EstimatedUsd,

@@ -196,7 +196,7 @@ public static class IeltsContextBuilder
             report.At,
             contentId = content.Id,
             contentHash = content.BaseHash,
-            rulebook = "ielts.rules.v3",
+            rulebook = IeltsRulebook.Version,
             scope = content.Records
                 .Where(r => targets.Length == 0 || targets.Contains(r.Id))
                 .Select(r => new { r.Id, r.Version, r.ScopeVersion, r.Kind, r.Title })

@@ -114,8 +114,8 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             period = ledger.Period,
             estimateUsd = ledger.Reservations.Sum(static r => r.Amount),
             calls = ledger.Reservations.Length,
-            monthlyBudgetUsd = qualification == 1 ? 4m : aiPolicy?.Budget.MonthlyBudgetUsd ?? 4m,
-            maximumCalls = qualification == 1 ? 20 : aiPolicy?.Budget.MaxCalls ?? 1000,
+            monthlyBudgetUsd = qualification == 1 ? BudgetedIeltsChatService.QualificationHardCapUsd : aiPolicy?.Budget.MonthlyBudgetUsd ?? 4m,
+            maximumCalls = qualification == 1 ? BudgetedIeltsChatService.QualificationHardMaxCalls : aiPolicy?.Budget.MaxCalls ?? 1000,
             frozen = ledger.Frozen,
             conservative = true,
             note = "Conservative per-store usage estimate; not a provider invoice. Unknown usage retains its reservation."
@@ -322,12 +322,12 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             actor, id, conversation, null, 100, ct);
         // Leaves out messages from this very operation and anything marked "not-an-answer".
         var recentMessages = conversationState.Items.Where(m =>
-            m.RequestId != request.OperationId && m.Source != "not-an-answer").ToArray();
+            m.RequestId != request.OperationId && m.Source != IeltsService.NotAnAnswerSource).ToArray();
         var notes = await service.Notebook(actor, id, ct);
         var content = await service.Content(ct, true);
-        var sessionLabel = request.Purpose == "progress" ? "Analyst"
+        var role = request.Purpose == "progress" ? "Analyst"
             : request.TaskId == Guid.Empty ? "General" : "Tutor";
-        var context = IeltsContextBuilder.Build(sessionLabel, request, settings,
+        var context = IeltsContextBuilder.Build(role, request, settings,
             report, content, recentMessages, notes, state.Profile.Revision,
             aiPolicy?.ContextWindowTokens ?? 32768,
             await service.ConversationSummary(actor, id, conversation, ct), task is null ? await service.WeaknessesFor(state, ct, 6) : null);
@@ -442,7 +442,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
     [HttpPost("api/profiles/{id:guid}/grade")]
     public async Task<IActionResult> Grade(Guid id, [FromBody] GradeRequest request, CancellationToken ct) {
         var actor = await access.Current(ct); var state = await service.Read(actor, id, ct); if (state is null) return NotFound();
-        if (!Guid.TryParse(request.OperationId, out var operation)) return BadRequest(new { error = "A GUID operation identity is required." });
+        if (!Guid.TryParse(request.OperationId, out _)) return BadRequest(new { error = "A GUID operation identity is required." });
         // The hash binds actor, profile and attempt to the operation identity. Reusing an
         // operation id for another attempt gets 409, while a repeat of the same request replays
         // the stored outcome. The version tag keeps grade hashes apart from other kinds.
@@ -461,10 +461,10 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         var assessment = state.Assessments.Single(a => a.AttemptId == attempt.Id);
         // Once every unit is accepted, AI grading is refused, and changes go through correction.
         if (assessment.Units.All(u => u.State == "accepted")) return BadRequest(new { error = "Use the correction workflow for an already accepted assessment." });
-        var called = await service.BeginAi(actor,id,request.OperationId,"grade",hash,null,"general",ct);
-        if (!called.Ok) return Conflict(called);
+        var begun = await service.BeginAi(actor,id,request.OperationId,"grade",hash,null,"general",ct);
+        if (!begun.Ok) return Conflict(begun);
         // Already begun under this operation: report the saved state rather than grade twice.
-        if (called.Code != "started") return Ok(new { called.Value.State, called.Value.Id });
+        if (begun.Code != "started") return Ok(new { begun.Value.State, begun.Value.Id });
         // The model needs the target definitions. Older attempts without them saved get them
         // filled in before grading.
         if (attempt.Question.TargetDefinitions is null) attempt=attempt with {Question = attempt.Question with {TargetDefinitions = await service.TargetDefinitions(attempt.Question, ct)}};
@@ -507,12 +507,12 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             // that triggered it.
             var totals = await service.ScoreTotals(actor, id, !assistant.Available, ct);
             if (totals is null) return;
-            var (profile, learner, currentStreak) = totals.Value;
+            var (profile, learner, fullSessions) = totals.Value;
             var owner = new IeltsScoreOwner(profile.Id, profile.OwnerId, profile.Name);
             // False can only reach this point from a settings change that withdrew consent.
             if (consent == false) await scoreBoard.Withdraw(owner, ct);
             else await scoreBoard.Publish(owner, new IeltsScoreSnapshot(learner.PracticeDays, learner.CorrectAnswers,
-                learner.BestDayStreak, currentStreak, learner.PointsKnown), ct);
+                learner.BestDayStreak, fullSessions, learner.PointsKnown), ct);
         } catch (Exception e) { logger?.LogWarning(e, "The IELTS score board could not be updated for profile {ProfileId}; the learner's save is unaffected.", id); }
     }
 
@@ -556,14 +556,14 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
                 // Expected item count: the form's size, else 3 for a benchmark session, else
                 // however many tasks were answered. In the last case, delivered and answered count
                 // as equal.
-                var fullForm = form?.ItemIds.Length ?? (benchmark ? 3 : tasks.Length);
+                var expectedItems = form?.ItemIds.Length ?? (benchmark ? 3 : tasks.Length);
                 // Complete only when every expected item was answered, scored complete and not
                 // timed out. A score is reported only then.
-                var blueprintComplete = tasks.Length == fullForm && tasks.All(t => t.score.Complete && !t.late);
+                var blueprintComplete = tasks.Length == expectedItems && tasks.All(t => t.score.Complete && !t.late);
                 return new { sessionId = g.Key.SessionId, mode = g.Key.Mode,
                     formVersion = form?.Id ?? (benchmark ? "reading-benchmark-v1" : null),
                     startedAt = g.Min(a => a.SubmittedAt), completedAt = g.Max(a => a.SubmittedAt),
-                    activeSeconds = g.Sum(a => a.ActiveSeconds), itemsDelivered = fullForm,
+                    activeSeconds = g.Sum(a => a.ActiveSeconds), itemsDelivered = expectedItems,
                     itemsCompleted = tasks.Count(t => t.score.Complete), complete = blueprintComplete,
                     scorePercent = blueprintComplete ? 20 * tasks.Average(t => t.score.Quality) : null,
                     tasks, targetIds,
@@ -574,11 +574,11 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             }).ToArray();
         // A trend needs two complete checkpoints. The two most recently started are compared,
         // older first.
-        var comparativeComplete = comparable.Where(static s => s.complete && s.mode == LearningMode.Checkpoint)
+        var completeCheckpoints = comparable.Where(static s => s.complete && s.mode == LearningMode.Checkpoint)
             .OrderBy(static s => s.startedAt).TakeLast(2).ToArray();
-        var trend = comparativeComplete.Length == 2 ? Statistics.CompareCheckpoints(
-            state.Evidence.Where(e => e.SessionId == comparativeComplete[0].sessionId),
-            state.Evidence.Where(e => e.SessionId == comparativeComplete[1].sessionId)) : null;
+        var trend = completeCheckpoints.Length == 2 ? Statistics.CompareCheckpoints(
+            state.Evidence.Where(e => e.SessionId == completeCheckpoints[0].sessionId),
+            state.Evidence.Where(e => e.SessionId == completeCheckpoints[1].sessionId)) : null;
         return Ok(new { schema = "ielts.checkpoint.v1", exportedAt = service.Now, sessions = comparable, trend,
             notes = new[] { "Editorially matched forms are not psychometrically equivalent.", "Compare identical blueprint, target versions, assistance and timing conditions.", "These checks measure sampled performance; they neither imply an IELTS band nor reset review dates." } });
     }
@@ -590,10 +590,10 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
     [HttpGet("api/profiles/{id:guid}/comparison")]
     public async Task<IActionResult> Comparison(Guid id, [FromQuery] ReportFilter filters, CancellationToken ct) {
         var state = await service.Read(await access.Current(ct), id, ct); if (state is null) return NotFound();
-        var evidence = Statistics.Filter(state.Evidence, filters); var cutoff = service.Now.AddDays(-14);
+        var evidence = Statistics.Filter(state.Evidence, filters); var cutoff = service.Now.AddDays(-IeltsLearningPolicy.TrendWindowDays);
         // Two adjacent 14-day windows: the earlier one is [now-28d, now-14d), the current one
         // [now-14d, now].
-        return Ok(Statistics.Compare(evidence.Where(e => e.At >= cutoff.AddDays(-14) && e.At < cutoff), evidence.Where(e => e.At >= cutoff && e.At <= service.Now), 1729, Wire.Decode<ProfileSettings>(state.Profile.SettingsJson).TrendMinimumChange));
+        return Ok(Statistics.Compare(evidence.Where(e => e.At >= cutoff.AddDays(-IeltsLearningPolicy.TrendWindowDays) && e.At < cutoff), evidence.Where(e => e.At >= cutoff && e.At <= service.Now), IeltsLearningPolicy.BootstrapSeed, Wire.Decode<ProfileSettings>(state.Profile.SettingsJson).TrendMinimumChange));
     }
     [HttpGet("api/profiles/{id:guid}/backup")]
     public async Task<IActionResult> Backup(Guid id, CancellationToken ct) {
@@ -656,11 +656,11 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         // recovered.
         var op = request.OperationId ?? Guid.NewGuid().ToString();
         var hash = Wire.Hash(Wire.Encode(new { actor = actor.Id, id, request.Prompt, request.Route, request.TargetId, request.AuthoringNotes, version = "authoring-v2" }));
-        var local = await service.BeginAi(actor, id, op, "authoring", hash, null, "general", ct);
-        if (!local.Ok) return Conflict(local);
+        var begun = await service.BeginAi(actor, id, op, "authoring", hash, null, "general", ct);
+        if (!begun.Ok) return Conflict(begun);
         // A stored reply is returned with 200 if it completed and with 400 otherwise.
-        if (local.Code != "started") return local.Value.ReplyJson is null
-            ? Ok(new { operationId = op, state = local.Value.State }) : StatusCode(local.Value.State == "completed" ? 200 : 400, JsonDocument.Parse(local.Value.ReplyJson).RootElement.Clone());
+        if (begun.Code != "started") return begun.Value.ReplyJson is null
+            ? Ok(new { operationId = op, state = begun.Value.State }) : StatusCode(begun.Value.State == "completed" ? 200 : 400, JsonDocument.Parse(begun.Value.ReplyJson).RootElement.Clone());
         var result = await assistant.Draft(request, await service.Content(ct, false), ct);
         // Author exposure is recorded only for a draft that succeeded.
         if (result.Ok) await service.RecordAuthorExposure(actor, id, CancellationToken.None);
@@ -794,7 +794,7 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
             shareAvailable = reviewers?.Available ?? false,
             soundExamples = SoundNotation.Guide.Select(g => new { g.Sound, g.Tr, g.Example, g.Note }),
             modelPresets = aiPolicy?.Models ?? IeltsAiModels.Presets,
-            ai = new { available = assistant.Available, monthlyBudgetUsd = aiPolicy?.Budget.MonthlyBudgetUsd ?? 4m, sessionBudgetUsd = aiPolicy?.Budget.SessionBudgetUsd ?? 1m, contextWindow = aiPolicy?.ContextWindowTokens ?? 32768, officialPricingUrl = "https://developers.openai.com/api/docs/pricing" },
+            ai = new { available = assistant.Available, monthlyBudgetUsd = aiPolicy?.Budget.MonthlyBudgetUsd ?? 4m, sessionBudgetUsd = aiPolicy?.Budget.SessionBudgetUsd ?? 1m, contextWindow = aiPolicy?.ContextWindowTokens ?? 32768, officialPricingUrl = IeltsAiModels.PriceSource },
             capabilities = new CapabilityManifest(actor.Local, actor.CanCorrect, actor.CanAuthor, assistant.Available, ["open-task", "skip-task", "resume-task", "draft", "help", "submit", "close-task", "correct", "settings", "wallet", "checkpoint", "restore-plan", "note", "self-check", "import-content", "chat", "tutorial", "tutorials-reset"], ["direct", "one-prompt", "authoring-and-processor"], ["curriculum-batch", "configuration", "personal-correction", "profile-backup"], BoardAvailable()), service.Now
         }); }
     [HttpPost("api/profiles")] public async Task<IActionResult> CreateProfile([FromBody] NameRequest request, CancellationToken ct) {

@@ -35,7 +35,7 @@ public static class IeltsRulebook
         {Version}; role={role}. English-first intermediate adult IELTS Academic practice; 20 or 10 minute sessions.
         Teach natural meaning and valid alternatives with simple explanations. Use supplied original passages only for reading answers.
         Application code owns permissions, scoring, wallets, publication and corrections. Never claim to apply an action from text.
-        Rubric weights are fixed; choices impose an affected-unit ceiling of {0.8.ToString(CultureInfo.InvariantCulture)}, not a multiplication. A perfect 60/40 task with choices on its second part earns 4.6/5.
+        Rubric weights are fixed; choices impose an affected-unit ceiling of {IeltsLearningPolicy.ChoiceCeiling.ToString(CultureInfo.InvariantCulture)}, not a multiplication. A perfect 60/40 task with choices on its second part earns 4.6/5.
         Hints mark affected evidence assisted without another numerical penalty. Initial credits=10; cap=20; duplicate-safe spending/rewards; no automatic refill.
         Observe only supported criterion units. Context tags and exposure receive no mastery credit. Unobservable capability and pending work are not failed knowledge.
         Recognition, cued recall, prompted production, spontaneous use, transfer, assisted and independent evidence stay separate.
