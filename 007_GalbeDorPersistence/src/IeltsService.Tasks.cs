@@ -20,7 +20,7 @@ public sealed partial class IeltsService
     async Task<Outcome<CommandReceipt>> SkipTask(IeltsProfile profile, Command command, CancellationToken ct)
     {
         var r = Wire.DecodeImport<SkipRequest>(command.Payload);
-        var task = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
+        var task = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
         if (task == null || task.State != "attempt" || task.Revision != r.Revision) return Outcome<CommandReceipt>.Fail("Task changed or is closed.", "conflict");
         task.State = "skipped"; task.Revision++;
         AddEvent(profile.Id, TaskSkippedEvent, new { Task = task.Id, Item = task.ItemId, task.Mode, ActiveSeconds = Math.Clamp(r.ActiveSeconds, 0, 86400), At = Now });
@@ -31,9 +31,9 @@ public sealed partial class IeltsService
     async Task<Outcome<CommandReceipt>> ResumeTask(IeltsProfile profile, Command command, CancellationToken ct)
     {
         var r = Wire.DecodeImport<ResumeRequest>(command.Payload);
-        var task = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
+        var task = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
         if (task == null || task.State is not ("skipped" or "parked" or "paused")) return Outcome<CommandReceipt>.Fail("Only a skipped or set-aside task can be resumed.", "invalid");
-        foreach (var open in await rg.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.State == "attempt").ToArrayAsync(ct)) Park(open);
+        foreach (var open in await _ctx.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.State == "attempt").ToArrayAsync(ct)) Park(open);
         task.State = "attempt"; task.Revision++;
         AddEvent(profile.Id, TaskResumedEvent, new { Task = task.Id, Item = task.ItemId, task.Mode, At = Now });
         return new(new CommandReceipt(task.Id, task, "Task resumed."));
@@ -70,7 +70,7 @@ public sealed partial class IeltsService
         await Read(actor, id, ct) is { } state ? await WeaknessesFor(state, ct) : null;
 
     /// <summary>The weakness profile of a projection read already: the report over its evidence and its review states.</summary>
-    public async Task<WeaknessProfileSnapshot> WeaknessesFor(ProfileProjection state, CancellationToken ct = default, int take = 8) =>
+    public async Task<WeaknessProfileSnapshot> WeaknessesFor(ProfileProjection state, CancellationToken ct = default, int take = IeltsLearningPolicy.WeaknessListSize) =>
         WeaknessesFor(state, await Content(ct), take);
 
     WeaknessProfileSnapshot WeaknessesFor(ProfileProjection state, ContentBundle content, int take)

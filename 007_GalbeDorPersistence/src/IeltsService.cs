@@ -4,17 +4,13 @@ using System.IO;
 using System.Text.Json;
 using GalbeDor;
 using Microsoft.EntityFrameworkCore;
-// A refused AI spending reservation (frozen ledger or a passed limit); InvalidDataException is sealed.
-using LedgerConflictException = System.IO.InvalidDataException;
 namespace GalbeDor.Persistence;
 public sealed partial class IeltsService
 {
     public const string ScoredEvent = "scored";
-    // One context and one clock, set by the constructor; _ctx and _store name the same context.
-    private readonly IIeltsDataContext rg;
-    private readonly TimeProvider rh;
-    private IIeltsDataContext _ctx => rg;
-    private IIeltsDataContext _store => rg;
+    // One context and one clock, set by the constructor.
+    private readonly IIeltsDataContext _ctx;
+    private readonly TimeProvider _clock;
     // The last projections read outside a transaction, keyed by profile id.
     private static readonly ConcurrentDictionary<Guid, ProfileProjection> Projections = new();
     public const string SelfCheckEvent = "self-checked";
@@ -151,7 +147,7 @@ public sealed partial class IeltsService
         ledger = ledger.Settle(Now);
         if (!ledger.Add(amount, model, Now, monthlyLimit, maxCalls, IeltsProductBounds.AiPendingLease,
                 sessionLimit, sessionCalls, owner, out var ready, out var id))
-            throw new LedgerConflictException("The AI budget is frozen or exhausted.");
+            throw new InvalidDataException("The AI budget is frozen or exhausted.");
         string value = Wire.Encode(ready!);
         if (row is null)
         {

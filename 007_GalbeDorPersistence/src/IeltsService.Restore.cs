@@ -23,21 +23,21 @@ public sealed partial class IeltsService
 		var operationHash = Wire.Hash(Wire.Encode(new { actor.Id, name, backup, kind = "restore-backup" }));
 		// The operation lookup and every write share this serializable transaction, so concurrent
 		// requests with the same operation identity are serialized against each other.
-		await using var transaction = await rg.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+		await using var transaction = await _ctx.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
 		if (operationId != null)
 		{
 			if (!Guid.TryParse(operationId, out _)) return Outcome<IeltsProfile>.Fail("A GUID operation identity is required.", "invalid");
-			if (await rg.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == operationId, ct) is { } previous) return previous.Hash == operationHash ? new(Wire.Decode<IeltsProfile>(previous.ResultJson)) : Outcome<IeltsProfile>.Fail("Operation identity conflict.", "conflict");
+			if (await _ctx.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == operationId, ct) is { } previous) return previous.Hash == operationHash ? new(Wire.Decode<IeltsProfile>(previous.ResultJson)) : Outcome<IeltsProfile>.Fail("Operation identity conflict.", "conflict");
 		}
-		var historic = ContentRows(backup.Content).ToArray();
+		var currentRows = ContentRows(backup.Content).ToArray();
 		// Without an explicit history, the backup's current content rows serve as their own
 		// history and pass through the same checks.
-		var versions = backup.ContentVersions ?? historic;
-		if (versions.Select(r => r.Key).Distinct().Count() != versions.Length || historic.Any(r => !versions.Any(v => v.Key == r.Key))) return Outcome<IeltsProfile>.Fail("Backup curriculum history is incomplete or duplicated.", "invalid");
+		var versions = backup.ContentVersions ?? currentRows;
+		if (versions.Select(r => r.Key).Distinct().Count() != versions.Length || currentRows.Any(r => !versions.Any(v => v.Key == r.Key))) return Outcome<IeltsProfile>.Fail("Backup curriculum history is incomplete or duplicated.", "invalid");
 		var historicalRecords = versions.Where(v => v.Kind == "record").Select(v => Wire.Decode<CatalogueRecord>(v.Json)).GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.ToArray());
 		foreach (var row in versions)
 		{
-			var current = historic.Where(r => r.Id == row.Id).MaxBy(r => r.Version);
+			var current = currentRows.Where(r => r.Id == row.Id).MaxBy(r => r.Version);
 			// Each history row must match the current row of its id and be no newer than it, carry the
 			// key "id@version" (id "reading-3", version 2 gives "reading-3@2"), hash to its own
 			// JSON and keep the same kind.
@@ -55,7 +55,7 @@ public sealed partial class IeltsService
 				if (question.Id != row.Id || question.Version != row.Version || ContentValidator.Validate(backup.Content with { Records = related, Items = [question], Forms = [] }, question.Status == ReviewStatus.Published).Length != 0) return Outcome<IeltsProfile>.Fail("A historic curriculum item failed validation.", "invalid");
 			}
 		}
-		var installed = (await rg.IeltsContent.AsNoTracking().ToArrayAsync(ct)).ToDictionary(r => r.Key);
+		var installed = (await _ctx.IeltsContent.AsNoTracking().ToArrayAsync(ct)).ToDictionary(r => r.Key);
 		// Same key with any differing field is rejected before anything is added, so a conflict
 		// leaves the store untouched.
 		if (versions.Any(r => installed.TryGetValue(r.Key, out var h) && (h.Id != r.Id || h.Version != r.Version || h.Json != r.Json || h.Hash != r.Hash || h.Status != r.Status))) return Outcome<IeltsProfile>.Fail("A curriculum version conflicts with this host. Resolve the content conflict before restoring; nothing was changed.", "conflict");
@@ -64,9 +64,9 @@ public sealed partial class IeltsService
 		// any actor may restore.
 		if (missing.Length != 0 && !actor.CanAuthor) return Outcome<IeltsProfile>.Fail("A content author must import the missing curriculum versions before this profile can be restored.", "forbidden");
 		foreach (var row in missing)
-			rg.IeltsContent.Add(new IeltsContent { Key = row.Key, Id = row.Id, Version = row.Version, Kind = row.Kind, Json = row.Json, Hash = row.Hash, Status = row.Status });
+			_ctx.IeltsContent.Add(new IeltsContent { Key = row.Key, Id = row.Id, Version = row.Version, Kind = row.Kind, Json = row.Json, Hash = row.Hash, Status = row.Status });
 		var p = new IeltsProfile { Id = Guid.NewGuid(), OwnerId = actor.Id, Name = name, SettingsJson = backup.Profile.SettingsJson, CreatedAt = Now };
-		rg.IeltsProfiles.Add(p);
+		_ctx.IeltsProfiles.Add(p);
 		// Maps are keyed by the old id's string form with case-insensitive matching, so references
 		// stored in payload JSON match regardless of letter case.
 		var taskMap = backup.Tasks.ToDictionary(t => t.Id.ToString(), _ => Guid.NewGuid(), StringComparer.OrdinalIgnoreCase);
@@ -92,11 +92,11 @@ public sealed partial class IeltsService
 			if (e.Kind == "settings" && payload is JsonObject branchObject && branchObject["branch"] is JsonValue branchValue && branchValue.TryGetValue<string>(out var branchId) && checkpointMap.TryGetValue(branchId, out var localBranchId)) branchObject["branch"] = localBranchId.ToString();
 			if (e.Kind == "task-closed" && payload is JsonObject closedObject && closedObject["id"] is JsonValue closedValue && closedValue.TryGetValue<string>(out var closedId) && taskMap.TryGetValue(closedId, out var localClosedId)) closedObject["id"] = localClosedId.ToString();
 			// Any event kind with a known taskId is remapped, not only task events.
-			if (payload is JsonObject pragogyObject && pragogyObject["taskId"] is JsonValue pragogyValue && pragogyValue.TryGetValue<string>(out var pragogyId) && taskMap.TryGetValue(pragogyId, out var localPragogyId)) pragogyObject["taskId"] = localPragogyId.ToString();
-			rg.IeltsEvents.Add(new IeltsEvent { Id = Guid.NewGuid().ToString("N"), ProfileId = p.Id, Kind = e.Kind, Payload = payload!.ToJsonString(Wire.Json), At = e.At });
+			if (payload is JsonObject taskIdObject && taskIdObject["taskId"] is JsonValue taskIdValue && taskIdValue.TryGetValue<string>(out var oldTaskId) && taskMap.TryGetValue(oldTaskId, out var localTaskId)) taskIdObject["taskId"] = localTaskId.ToString();
+			_ctx.IeltsEvents.Add(new IeltsEvent { Id = Guid.NewGuid().ToString("N"), ProfileId = p.Id, Kind = e.Kind, Payload = payload!.ToJsonString(Wire.Json), At = e.At });
 		}
 		foreach (var t in backup.Tasks)
-			rg.IeltsTasks.Add(new IeltsTask { Id = taskMap[t.Id.ToString()], ProfileId = p.Id, SessionId = t.SessionId, ItemId = t.ItemId, ItemJson = t.ItemJson, DraftJson = t.DraftJson, SelectionJson = t.SelectionJson, State = t.State, Mode = t.Mode, FormId = t.FormId, OpenedAt = t.OpenedAt, Revision = t.Revision });
+			_ctx.IeltsTasks.Add(new IeltsTask { Id = taskMap[t.Id.ToString()], ProfileId = p.Id, SessionId = t.SessionId, ItemId = t.ItemId, ItemJson = t.ItemJson, DraftJson = t.DraftJson, SelectionJson = t.SelectionJson, State = t.State, Mode = t.Mode, FormId = t.FormId, OpenedAt = t.OpenedAt, Revision = t.Revision });
 		foreach (var c in backup.Checkpoints)
 		{
 			var snapshot = Wire.Decode<CheckpointSnapshot>(c.Json);
@@ -104,12 +104,12 @@ public sealed partial class IeltsService
 			// Task ids, plan tasks, parents and branches that point outside the backup are dropped
 			// or nulled; plan tasks with a null task id are dropped too.
 			var remapped = snapshot with { Id = remappedId.ToString(), TaskIds = snapshot.TaskIds.Where(taskMap.ContainsKey).Select(id => taskMap[id].ToString()).ToArray(), ParentId = snapshot.ParentId != null && checkpointMap.TryGetValue(snapshot.ParentId, out var parent) ? parent.ToString() : null, Settings = WithGoal(snapshot.Settings) with { Branch = snapshot.Settings.Branch != null && checkpointMap.TryGetValue(snapshot.Settings.Branch, out var settingsParent) ? settingsParent.ToString() : null, PublicLeaderboard = false }, PlanTasks = snapshot.PlanTasks?.Where(t => taskMap.ContainsKey(t.TaskId ?? "")).Select(t => t with { TaskId = t.TaskId == null ? null : taskMap[t.TaskId].ToString() }).ToArray() };
-			rg.IeltsCheckpoints.Add(new IeltsCheckpoint { Id = remappedId, ProfileId = p.Id, Name = c.Name, Json = Wire.Encode(remapped), At = c.At });
+			_ctx.IeltsCheckpoints.Add(new IeltsCheckpoint { Id = remappedId, ProfileId = p.Id, Name = c.Name, Json = Wire.Encode(remapped), At = c.At });
 		}
 		// With no events the recorded maximum sequence is 0.
 		AddEvent(p.Id, "backup-restored", new { oldProfileId = backup.Profile.Id, backup.ExportedAt, maxEventSequence = backup.Events.Select(e => e.Sequence).DefaultIfEmpty().Max() });
-		if (operationId != null) rg.IeltsOperations.Add(new IeltsOperation { Id = operationId, ProfileId = p.Id, Hash = operationHash, ResultJson = Wire.Encode(p), At = Now });
-		await rg.SaveChangesAsync(ct);
+		if (operationId != null) _ctx.IeltsOperations.Add(new IeltsOperation { Id = operationId, ProfileId = p.Id, Hash = operationHash, ResultJson = Wire.Encode(p), At = Now });
+		await _ctx.SaveChangesAsync(ct);
 		await transaction.CommitAsync(ct);
 		return new(p);
 	}

@@ -13,7 +13,7 @@ public sealed partial class IeltsService
         // Items may share an Id; grouping keeps the first topic instead of letting ToDictionary
         // throw on a duplicate key.
         Dictionary<string, string> topics = bundle.Items.GroupBy(q => q.Id).ToDictionary(g => g.Key, g => g.First().Topic);
-        var tasks = await rg.IeltsTasks.AsNoTracking()
+        var tasks = await _ctx.IeltsTasks.AsNoTracking()
             .Where(t => t.ProfileId == profileId)
             .OrderByDescending(t => t.OpenedAt).Take(ReviewHistoryLimit)
             .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson }).ToArrayAsync(ct);
@@ -27,7 +27,7 @@ public sealed partial class IeltsService
     {
         var r = Wire.Decode<HelpRequest>(command.Payload);
         // Matching on the profile too makes another profile's task read as not found.
-        IeltsTask? task = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
+        IeltsTask? task = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
         if (task is null || task.State != "attempt")
             return Outcome<CommandReceipt>.Fail("Pre-answer help is only for an unfinished task.", "invalid");
         if (task.Mode is "exam" or "checkpoint")

@@ -19,10 +19,10 @@ public sealed partial class IeltsService
             .Take(guideReadLimit)
             .ToArray();
         if (read.Length == 0) return;
-        await using var tx = await rg.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         foreach (var target in read)
             AddEvent(id, "guide-read", target);
-        await BumpRevision(id, ct); await rg.SaveChangesAsync(ct); await tx.CommitAsync(ct);
+        await BumpRevision(id, ct); await _ctx.SaveChangesAsync(ct); await tx.CommitAsync(ct);
     }
 
     async Task GenerateLearningNotes(Guid id, Actor actor, CancellationToken ct)
@@ -37,7 +37,7 @@ public sealed partial class IeltsService
             .GroupBy(x => new { variant = x.Target.TargetId, version = x.Target.ScopeVersion, mistake = x.Code })
             .Select(g => g.First())
             .ToArray();
-        await using var tx = await rg.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var changed = false;
         foreach (var v in desired)
         {
@@ -75,7 +75,7 @@ public sealed partial class IeltsService
         // Revision and save happen only if some event was added.
         if (changed)
         {
-            await BumpRevision(id, ct); await rg.SaveChangesAsync(ct);
+            await BumpRevision(id, ct); await _ctx.SaveChangesAsync(ct);
         }
         await tx.CommitAsync(ct);
     }

@@ -116,7 +116,7 @@ public sealed partial class IeltsService
         var summaryMatch = "\"conversationId\":\"" + conversationId + "\"";
         // The substring filter only narrows rows in the database. The decoded conversation id is
         // compared exactly below.
-        var e = (await rg.IeltsEvents.AsNoTracking()
+        var e = (await _ctx.IeltsEvents.AsNoTracking()
             .Where(e => e.ProfileId == id && e.Kind == "conversation-summary" && e.Payload.Contains(summaryMatch))
             .OrderByDescending(e => e.Sequence).Take(1).ToArrayAsync(ct)).FirstOrDefault();
         var payload = e is null ? null : Wire.Decode<StoredConversationSummary>(e.Payload);
@@ -125,14 +125,14 @@ public sealed partial class IeltsService
         // returned.
         if (e!.Id != SummaryId(id, payload.SourceIds)) return null;
         // Any assessment recorded after the summary makes it stale.
-        if (await rg.IeltsEvents.AnyAsync(e => e.ProfileId == id && e.Kind == "assessed" && e.At > payload.At, ct)) return null;
+        if (await _ctx.IeltsEvents.AnyAsync(e => e.ProfileId == id && e.Kind == "assessed" && e.At > payload.At, ct)) return null;
         return payload;
     }
 
     public async Task<LearningNote[]> Notebook(Actor actor, Guid id, CancellationToken ct = default)
     {
         if (!await Authorized(actor, id, ct)) return [];
-        var rows = await rg.IeltsEvents.AsNoTracking()
+        var rows = await _ctx.IeltsEvents.AsNoTracking()
             .Where(e => e.ProfileId == id && (e.Kind == "learning-note" || e.Kind == "note"))
             .OrderBy(e => e.Sequence).ToArrayAsync(ct);
         // Pinned notes first, then the most recently seen.
@@ -157,7 +157,7 @@ public sealed partial class IeltsService
         // Authorization needs only the durable owner/guardian identity. Routine
         // practice, assessment, chat and history reads must not materialize or
         // rewrite the retained aggregate.
-        return await rg.IeltsProfiles.AsNoTracking()
+        return await _ctx.IeltsProfiles.AsNoTracking()
             .AnyAsync(p => p.Id == id && (p.OwnerId == actor.Id || scoped), ct);
     }
 
@@ -172,13 +172,13 @@ public sealed partial class IeltsService
         }
         // Serializable isolation keeps the replay lookup, revision check and insert from
         // interleaving with a concurrent save.
-        await using var tx = await rg.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        var profile = await rg.IeltsProfiles.SingleOrDefaultAsync(p => p.Id == profileId, ct);
+        await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var profile = await _ctx.IeltsProfiles.SingleOrDefaultAsync(p => p.Id == profileId, ct);
         if (profile is null || !CanRead(actor, profile)) return Outcome<LearningNote>.Fail("Profile access denied.", "forbidden");
         // The hash covers actor, profile and the whole request. Reusing an operation id with
         // different input is a conflict, not a replay.
         var hash = Wire.Hash(Wire.Encode(new { actor = actor.Id, profileId, request, schema = "notebook" }));
-        var operation = await rg.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == request.OperationId, ct);
+        var operation = await _ctx.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == request.OperationId, ct);
         // A matching replay returns the stored result before the revision check, so a retry
         // succeeds even though its own save moved the revision.
         if (operation is not null) return operation.ProfileId == profileId && operation.Hash == hash
@@ -202,12 +202,12 @@ public sealed partial class IeltsService
 
         AddEvent(profileId, "learning-note", note);
         profile.Revision++;
-        rg.IeltsOperations.Add(new()
+        _ctx.IeltsOperations.Add(new()
         {
             Id = request.OperationId, ProfileId = profileId, Hash = hash,
             ResultJson = Wire.Encode(note), At = Now
         });
-        await rg.SaveChangesAsync(ct);
+        await _ctx.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return new(note);
     }
@@ -224,7 +224,7 @@ public sealed partial class IeltsService
         // prefix.
         var taskId = conversationId.StartsWith("task:", StringComparison.Ordinal) ? conversationId[5..] : "not-a-task";
         var taskMatch = "\"taskId\":\"" + taskId + "\"";
-        var query = rg.IeltsEvents.AsNoTracking().Where(e => e.ProfileId == id
+        var query = _ctx.IeltsEvents.AsNoTracking().Where(e => e.ProfileId == id
             && ((e.Kind == "conversation" && e.Payload.Contains(match))
             || ((e.Kind == "assistant" || e.Kind == "chat") && e.Payload.Contains(taskMatch))));
         if (before is not null) query = query.Where(e => e.Sequence < before.Value);
@@ -285,7 +285,7 @@ public sealed partial class IeltsService
         // Null request ids are dropped. With none left, nothing is queried.
         var ids = requestIds.Where(i => i is not null).Distinct().ToArray();
         if (ids.Length == 0) return [];
-        var rows = await rg.IeltsEvents.AsNoTracking().Where(e => e.ProfileId == id && e.Kind == "continelle.completed")
+        var rows = await _ctx.IeltsEvents.AsNoTracking().Where(e => e.ProfileId == id && e.Kind == "continelle.completed")
             .Select(e => e.Payload).ToArrayAsync(ct);
         var failed = new HashSet<string>();
         foreach (var payload in rows)
@@ -304,6 +304,6 @@ public sealed partial class IeltsService
         if (taskIds.Length == 0 || !await Authorized(actor, id, ct)) return [];
         // The profile's own task rows for the given ids; an id that is not a Guid matches none.
         var wanted = taskIds.Select(t => Guid.TryParse(t, out var g) ? g : Guid.Empty).ToArray();
-        return await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == id && wanted.Contains(t.Id)).ToArrayAsync(ct);
+        return await _ctx.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == id && wanted.Contains(t.Id)).ToArrayAsync(ct);
     }
 }

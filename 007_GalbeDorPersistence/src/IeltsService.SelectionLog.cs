@@ -10,16 +10,15 @@ public sealed partial class IeltsService
 {
     /// <summary>
     /// "What have I decided, and where did it lead?": the profile's decision log, newest first, one page
-    /// at a time (§15.3). Decisions are the events a profile carries that produced a Selection - practice
-    /// openings, full openings, and mock openings - in the order §15.3 lists their summaries. The summary
+    /// at a time. Decisions are the events a profile carries that produced a Selection - practice
+    /// openings, full openings, and mock openings. The summary
     /// is the shared <see cref="ReviewReportBuilder.Summarise"/>, so the log and the in-session review
     /// report the same answer for the same opening and cannot drift apart; the parameters are what was
     /// asked for and were never stored, so they are not part of a logged decision.
     ///
     /// A page is the most recent <paramref name="take"/> decisions strictly before <paramref name="before"/>
     /// (every opening when that is null), together with the count of every decision the profile holds. The
-    /// incomplete sweep overlay is not tracked in persistence, so it is null here and the caller asks
-    /// CoverageSweep for the maintained answer - the same split the single-opening path already makes.
+    /// incomplete sweep overlay is not tracked in persistence, so it is null here.
     /// </summary>
     public async Task<SelectionLogPage?> GetSelectionLogAsync(
         Actor actor, Guid profileId, DateTimeOffset? before, int take, CancellationToken ct)
@@ -31,13 +30,13 @@ public sealed partial class IeltsService
         // exists whenever an extra row came back.
         take = Math.Clamp(take, 1, 100);
 
-        var unfiltered = rg.IeltsTasks
+        var unfiltered = _ctx.IeltsTasks
             .AsNoTracking()
             .Where(t => t.ProfileId == profileId
                 && (before == null || t.OpenedAt < before));
         // This counts every decision the profile holds, ignoring before, so the total is the same
         // on every page.
-        var total = await rg.IeltsTasks
+        var total = await _ctx.IeltsTasks
             .AsNoTracking()
             .CountAsync(t => t.ProfileId == profileId, ct);
 

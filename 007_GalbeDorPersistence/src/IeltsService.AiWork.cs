@@ -22,9 +22,9 @@ public sealed partial class IeltsService
         // journal write; in-memory locks are invisible in offline/multi-process runs.
         if (!Guid.TryParse(operationId, out _))
             return Outcome<AiWork>.Fail("A GUID operation identity is required.", "invalid");
-        await using var tx = await rg.Database.BeginTransactionAsync(
+        await using var tx = await _ctx.Database.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
-        var profile = await rg
+        var profile = await _ctx
             .IeltsProfiles
             .AsNoTracking()
             .SingleOrDefaultAsync(p => p.Id == id, ct);
@@ -32,7 +32,7 @@ public sealed partial class IeltsService
             return Outcome<AiWork>.Fail(
                 "Profile access denied.",
                 "forbidden");
-        var replay = await rg
+        var replay = await _ctx
             .IeltsOperations
             .AsNoTracking()
             .SingleOrDefaultAsync(
@@ -57,7 +57,7 @@ public sealed partial class IeltsService
             hash,
             Now,
             Now);
-        rg.IeltsOperations.Add(new IeltsOperation {
+        _ctx.IeltsOperations.Add(new IeltsOperation {
             Id = operationId,
             ProfileId = id,
             Hash = hash,
@@ -77,7 +77,7 @@ public sealed partial class IeltsService
                     operationId));
         try
         {
-            await rg.SaveChangesAsync(ct);
+            await _ctx.SaveChangesAsync(ct);
             // The revision is bumped only when a learner message was added, inside the same
             // transaction as the journal row.
             if (userText is not null)
@@ -103,9 +103,9 @@ public sealed partial class IeltsService
                 ?? throw new FileNotFoundException(
                     "Profile not found: " + id);
         } catch(Exception ex) {
-            await using var tx0 = await rg.Database.BeginTransactionAsync(
+            await using var tx0 = await _ctx.Database.BeginTransactionAsync(
                 IsolationLevel.Serializable, ct);
-            var row = await rg.IeltsOperations.SingleOrDefaultAsync(
+            var row = await _ctx.IeltsOperations.SingleOrDefaultAsync(
                 o => o.Id == operationId && o.ProfileId == id, ct);
             if (row is not null) {
                 var work = Wire.Decode<AiWork>(row.ResultJson);
@@ -117,7 +117,7 @@ public sealed partial class IeltsService
                             ReplyJson = Wire.Encode(new {
                                 code = "ai-response-invalid",
                                 message = ex.Message }) });
-                    await rg.SaveChangesAsync(ct);
+                    await _ctx.SaveChangesAsync(ct);
                     await tx0.CommitAsync(ct);
                 }
             }
@@ -125,10 +125,9 @@ public sealed partial class IeltsService
             throw new InvalidOperationException(ex.Message);
         }
         // Null when the operation is absent or belongs to another profile.
-        var row1 = await rg.IeltsOperations.SingleOrDefaultAsync(
+        var operation = await _ctx.IeltsOperations.SingleOrDefaultAsync(
             o => o.Id == operationId && o.ProfileId == id, ct);
-        var work1 = row1 is null ? null : Wire.Decode<AiWork>(row1.ResultJson);
-        return work1;
+        return operation is null ? null : Wire.Decode<AiWork>(operation.ResultJson);
     }
 
     public async Task FinishAi(Actor actor, Guid id, string operationId,
@@ -136,11 +135,11 @@ public sealed partial class IeltsService
         string conversationId = "general", CancellationToken ct = default,
         string? userText = null, string source = "coach")
     {
-        await using var tx = await rg.Database.BeginTransactionAsync(
+        await using var tx = await _ctx.Database.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
         if (!await Authorized(actor, id, ct)) throw new InvalidDataException(
             "Profile access denied.");
-        var row = await rg.IeltsOperations.SingleAsync(
+        var row = await _ctx.IeltsOperations.SingleAsync(
             o => o.Id == operationId && o.ProfileId == id, ct);
         var work = Wire.Decode<AiWork>(row.ResultJson);
         // Only "completed" is final here; "failed" or "running" work is overwritten with the
@@ -161,7 +160,7 @@ public sealed partial class IeltsService
                 await BumpRevision(id, ct);
             }
             // Already-completed work saves nothing, and the transaction is disposed uncommitted.
-            await rg.SaveChangesAsync(ct);
+            await _ctx.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
         }
     }
@@ -178,12 +177,12 @@ public sealed partial class IeltsService
         // Unauthorized actors are treated as blocked rather than refused.
         if (!await Authorized(actor, id, ct)) return true;
         // Blocked while any non-study task is in progress, paused or parked.
-        if (await rg.IeltsTasks.AnyAsync(t => t.ProfileId == id
+        if (await _ctx.IeltsTasks.AnyAsync(t => t.ProfileId == id
             && (t.State == "attempt" || t.State == "paused" || t.State == "parked")
             && t.Mode != "study", ct)) return true;
-        var sessions = await rg.IeltsTasks.Where(t => t.ProfileId == id
+        var sessions = await _ctx.IeltsTasks.Where(t => t.ProfileId == id
             && t.FormId != null).Select(t => t.SessionId).Distinct().ToArrayAsync(ct);
-        var ended = await rg.IeltsEvents.Where(e => e.ProfileId == id
+        var ended = await _ctx.IeltsEvents.Where(e => e.ProfileId == id
             && e.Kind == "session-ended").Select(e => e.Payload).ToArrayAsync(ct);
         // Ended-session payloads are JSON-encoded session ids. Sessions {A, B} with only A ended
         // still block coaching.
@@ -220,14 +219,14 @@ public sealed partial class IeltsService
         // The same source window always yields the same id, so repeated calls after the check are
         // no-ops.
         var summaryId = SummaryId(id, summary.sourceIds);
-        if (await rg.IeltsEvents.AnyAsync(
+        if (await _ctx.IeltsEvents.AnyAsync(
             e => e.ProfileId == id
             && e.Kind == "conversation-summary"
             && e.Id == summaryId,
             ct)) return;
-        await using var summaryTransaction = await rg.Database
+        await using var summaryTransaction = await _ctx.Database
             .BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        rg.IeltsEvents.Add(new IeltsEvent {
+        _ctx.IeltsEvents.Add(new IeltsEvent {
             Id = summaryId,
             ProfileId = id,
             Kind = "conversation-summary",
@@ -235,7 +234,7 @@ public sealed partial class IeltsService
             At = Now
         });
         await BumpRevision(id, ct);
-        await rg.SaveChangesAsync(ct);
+        await _ctx.SaveChangesAsync(ct);
         await summaryTransaction.CommitAsync(ct);
     }
 
@@ -255,7 +254,7 @@ public sealed partial class IeltsService
         var notes = await Notebook(actor, id, ct);
         var added = new HashSet<string>(StringComparer.Ordinal);
         var changed = false;
-        await using var noteTransaction = await rg.Database
+        await using var noteTransaction = await _ctx.Database
             .BeginTransactionAsync(IsolationLevel.Serializable, ct);
         foreach (var idea in suggestions.Take(3))
         {
@@ -295,25 +294,25 @@ public sealed partial class IeltsService
         // Revision bump and save happen only when a note was added; otherwise an empty transaction
         // commits.
         if (changed) await BumpRevision(id, ct);
-        if (changed) await rg.SaveChangesAsync(ct);
+        if (changed) await _ctx.SaveChangesAsync(ct);
         await noteTransaction.CommitAsync(ct);
     }
 
     public async Task<string?> BindProposalRevision(Actor actor, Guid id,
         string operationId, CancellationToken ct = default)
     {
-        await using var tx = await rg.Database.BeginTransactionAsync(
+        await using var tx = await _ctx.Database.BeginTransactionAsync(
             IsolationLevel.Serializable, ct);
         if (!await Authorized(actor, id, ct)) throw new InvalidDataException(
             "Profile access denied.");
-        var row = await rg.IeltsOperations.SingleAsync(
+        var row = await _ctx.IeltsOperations.SingleAsync(
             o => o.Id == operationId && o.ProfileId == id, ct);
         var work = Wire.Decode<AiWork>(row.ResultJson);
         // ReplyJson must be a JSON object, otherwise parsing or AsObject throws.
         var node = JsonNode.Parse(work.ReplyJson)!.AsObject();
         // The revision is read inside the serializable transaction, so proposals bind to a value
         // no concurrent writer has moved.
-        var revision = await rg.IeltsProfiles.Where(p => p.Id == id)
+        var revision = await _ctx.IeltsProfiles.Where(p => p.Id == id)
             .Select(p => p.Revision).SingleAsync(ct);
         // Without a proposals array the reply is stored and returned re-serialized but otherwise
         // unchanged.
@@ -326,7 +325,7 @@ public sealed partial class IeltsService
             }
         var json = node.ToJsonString(Wire.Json);
         row.ResultJson = Wire.Encode(work with { ReplyJson = json });
-        await rg.SaveChangesAsync(ct);
+        await _ctx.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return json;
     }
@@ -346,10 +345,10 @@ public sealed partial class IeltsService
         CancellationToken ct = default)
     {
         if (!actor.CanAuthor) return;
-        await using var exposureTransaction = await rg.Database
+        await using var exposureTransaction = await _ctx.Database
             .BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // Only the actor's own profiles; a selected id the actor does not own matches nothing.
-        var profiles = await rg.IeltsProfiles.AsNoTracking()
+        var profiles = await _ctx.IeltsProfiles.AsNoTracking()
             .Where(p => p.OwnerId == actor.Id
                 && (selected == null || p.Id == selected.Value))
             .ToArrayAsync(ct);
@@ -359,7 +358,7 @@ public sealed partial class IeltsService
                 new { hash, source = "author-export", at = Now });
             await BumpRevision(p.Id, ct);
         }
-        await rg.SaveChangesAsync(ct);
+        await _ctx.SaveChangesAsync(ct);
         await exposureTransaction.CommitAsync(ct);
     }
 
@@ -368,13 +367,13 @@ public sealed partial class IeltsService
         // ExecuteUpdateAsync runs immediately rather than at SaveChanges, so it joins the
         // transaction already open on the connection; an unknown id updates zero rows without
         // error.
-        await rg.IeltsProfiles.Where(p => p.Id == id)
+        await _ctx.IeltsProfiles.Where(p => p.Id == id)
             .ExecuteUpdateAsync(update => update.SetProperty(
                 p => p.Revision,
                 p => p.Revision + 1), ct);
         // The bulk command bypasses the change tracker.
         // Detach the tracked profile copy to prevent read-modify-write loss.
-        if (rg is DbContext db)
+        if (_ctx is DbContext db)
             foreach (var entry in db.ChangeTracker.Entries<IeltsProfile>()
                 .Where(e => e.Entity.Id == id).ToArray())
                 entry.State = EntityState.Detached;
@@ -437,7 +436,7 @@ public sealed partial class IeltsService
         // Targets touched by the last two non-study attempts, in projection order.
         var recent = state.Attempts
             .Where(a => a.Mode != LearningMode.Study)
-            .TakeLast(2).Select(a => a.Id).ToHashSet();
+            .TakeLast(IeltsLearningPolicy.RecentTargetsWindow).Select(a => a.Id).ToHashSet();
         return state.Evidence.Where(e => recent.Contains(e.AttemptId))
             .Select(e => e.TargetId).Distinct().ToArray();
     }
@@ -454,7 +453,7 @@ public sealed partial class IeltsService
         Guid profileId,
         CancellationToken ct)
     {
-        var rows = await rg.IeltsTasks.AsNoTracking()
+        var rows = await _ctx.IeltsTasks.AsNoTracking()
             .Where(t => t.ProfileId == profileId)
             .ToArrayAsync(ct);
         return [.. rows.Select(r => new DecisionRow(r.Id.ToString(), r.OpenedAt, r.Mode, r.ItemId, DecodeSelection(r.SelectionJson), null))];

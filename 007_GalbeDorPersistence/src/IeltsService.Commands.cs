@@ -28,14 +28,14 @@ public sealed partial class IeltsService
                     if (request.Difficulty is < 1 or > 5 || new[] { request.Family, request.Format, request.Topic }.Any(value => value?.Length > 120)) return Outcome<CommandReceipt>.Fail("Use a supported practice filter and difficulty 1 to 5.", "invalid");
                     // Counts are kept for the selection record. With 200 items and 150 left by the
                     // filters, filteredOut is 50.
-                    var source = content.Items.Length; var admitted = FilterPractice(content, request); content = content with { Items = admitted }; var filteredOut = source - admitted.Length;
+                    var itemsBeforeFilters = content.Items.Length; var admitted = FilterPractice(content, request); content = content with { Items = admitted }; var filteredOut = itemsBeforeFilters - admitted.Length;
                     // Objective-only keeps an item only if no part is rubric-graded and every unit
                     // has at least one accepted answer.
                     if (request.ObjectiveOnly) content = content with { Items = content.Items.Where(q => q.Parts.All(p => p.GradingMode != "rubric" && p.Units.All(u => u.AcceptedAnswers.Length > 0))).ToArray() };
                     // This measures against the filtered set. If 150 were admitted and 120 remain
                     // after the objective-only cut, 30 were omitted.
                     var objectiveOmitted = admitted.Length - content.Items.Length;
-                    var existing = await rg.IeltsTasks.FirstOrDefaultAsync(t => t.ProfileId == profile.Id && t.State == "attempt", ct);
+                    var existing = await _ctx.IeltsTasks.FirstOrDefaultAsync(t => t.ProfileId == profile.Id && t.State == "attempt", ct);
                     // An unfinished exam or checkpoint attempt is always resumed, whatever was
                     // asked. Any other open attempt is resumed only for the same item. With no
                     // item given, it is resumed for the same mode when the stored item also covers
@@ -54,8 +54,8 @@ public sealed partial class IeltsService
                     var latestManual = state.Events.LastOrDefault(e => e.Kind is "manual-estimate" or "task-opened");
                     var latest = latestManual?.Kind == "manual-estimate" ? Wire.DecodeImport<ManualEstimate>(latestManual.Payload) : null;
                     var focus = request.TargetId ?? (latest?.Effect == "focus-next" ? latest.TargetId : null);
-                    var selectionSeed = Guid.NewGuid(); var seed = DecisionSeed(profile.Id, selectionSeed, profile.Revision);
-                    var selectionRequest = new SelectionRequestContext(request.Mode.ToString().ToLowerInvariant(), new SelectionFilters(request.Family, request.Format, request.Topic, request.Difficulty, request.ObjectiveOnly), request.TargetId != null ? "request" : focus != null ? "manual-estimate" : null, seed, PolicyHash, source, filteredOut, objectiveOmitted);
+                    var newTaskId = Guid.NewGuid(); var seed = DecisionSeed(profile.Id, newTaskId, profile.Revision);
+                    var selectionRequest = new SelectionRequestContext(request.Mode.ToString().ToLowerInvariant(), new SelectionFilters(request.Family, request.Format, request.Topic, request.Difficulty, request.ObjectiveOnly), request.TargetId != null ? "request" : focus != null ? "manual-estimate" : null, seed, PolicyHash, itemsBeforeFilters, filteredOut, objectiveOmitted);
                     var selection = request.ItemId != null ? null : request.Mode == LearningMode.Comfort
                     ? ComfortSelector.Select(content.Items, state.Evidence, new Random(seed), history.ComfortRecent, selectionRequest, Now, pickMode)
                     : ReviewScheduler.Select(content.Items, state.Evidence, Now, new Random(seed), focus, history.Recent, RecentTargets(state), history.Categories, selectionRequest, new SelectionOptions(history.Cooling, history.Picks, pickMode)
@@ -77,14 +77,14 @@ public sealed partial class IeltsService
                     if (q.Role is "checkpoint" or "benchmark" && request.Mode is not (LearningMode.Exam or LearningMode.Study or LearningMode.Checkpoint)) return Outcome<CommandReceipt>.Fail("Reserved items cannot enter adaptive practice.", "invalid");
                     // Any earlier task for the same reserved item, in any state, counts as
                     // exposure. Study mode alone is exempt.
-                    if (q.Role is "checkpoint" or "benchmark" && request.Mode != LearningMode.Study && await rg.IeltsTasks.AnyAsync(t => t.ProfileId == profile.Id && t.ItemId == q.Id, ct)) return Outcome<CommandReceipt>.Fail("This assessment item has already been exposed; choose an unseen form.", "exposed");
+                    if (q.Role is "checkpoint" or "benchmark" && request.Mode != LearningMode.Study && await _ctx.IeltsTasks.AnyAsync(t => t.ProfileId == profile.Id && t.ItemId == q.Id, ct)) return Outcome<CommandReceipt>.Fail("This assessment item has already been exposed; choose an unseen form.", "exposed");
                     // One author preview marks every reserved item as exposed for this profile,
                     // permanently.
                     if (q.Role is "checkpoint" or "benchmark" && request.Mode != LearningMode.Study && state.Events.Any(e => e.Kind == "author-preview")) return Outcome<CommandReceipt>.Fail("This profile previewed reserved content as an author. Use a separate learner profile for an unseen assessment.", "exposed");
                     // The reading benchmark may be opened in exam mode without being listed in a
                     // form. Every other form Id must list the item.
                     if (request.FormId != null && !(request.FormId == "reading-benchmark-v1" && q.Role == "benchmark" && request.Mode == LearningMode.Exam) && !content.Forms.Any(f => f.Id == request.FormId && f.ItemIds.Contains(q.Id))) return Outcome<CommandReceipt>.Fail("Item does not belong to this checkpoint form.", "invalid");
-                    var recentTask = await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile.Id).OrderByDescending(t => t.OpenedAt).FirstOrDefaultAsync(ct);
+                    var recentTask = await _ctx.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile.Id).OrderByDescending(t => t.OpenedAt).FirstOrDefaultAsync(ct);
                     // An "estimate" event after the newest task opened breaks session continuity,
                     // even inside the 30-minute window.
                     var staleRepetition = recentTask != null && state.Events.Any(e => e.Kind == "estimate" && e.At > recentTask.OpenedAt);
@@ -92,22 +92,22 @@ public sealed partial class IeltsService
                     // only if it opened under 30 minutes ago in the same mode and no "estimate"
                     // event came after it. A task opened 25 minutes ago joins its session; one
                     // opened 31 minutes ago starts a new one.
-                    var session = request.SessionId ?? (recentTask != null && !staleRepetition && Now - recentTask.OpenedAt < TimeSpan.FromMinutes(30) && recentTask.Mode == request.Mode.ToString().ToLowerInvariant() ? recentTask.SessionId : Guid.NewGuid().ToString("N"));
+                    var session = request.SessionId ?? (recentTask != null && !staleRepetition && Now - recentTask.OpenedAt < TimeSpan.FromMinutes(IeltsLearningPolicy.SessionIdleMinutes) && recentTask.Mode == request.Mode.ToString().ToLowerInvariant() ? recentTask.SessionId : Guid.NewGuid().ToString("N"));
                     if (!Guid.TryParse(session, out _)) return Outcome<CommandReceipt>.Fail("Session identity must be a GUID.", "invalid");
                     // The stored item carries the target records current at opening, so the task
                     // keeps them as they were then.
                     q = q with { TargetDefinitions = content.Records.Where(r => q.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets).Any(t => t.Id == r.Id)).ToArray() };
-                    var row = new IeltsTask { Id = selectionSeed, ProfileId = profile.Id, SessionId = session, ItemId = q.Id, ItemJson = Wire.Encode(q), Mode = request.Mode.ToString().ToLowerInvariant(), FormId = request.FormId, OpenedAt = Now, SelectionJson = Wire.Encode(selection) };
+                    var row = new IeltsTask { Id = newTaskId, ProfileId = profile.Id, SessionId = session, ItemId = q.Id, ItemJson = Wire.Encode(q), Mode = request.Mode.ToString().ToLowerInvariant(), FormId = request.FormId, OpenedAt = Now, SelectionJson = Wire.Encode(selection) };
                     // The earlier open attempt is parked, not discarded, before the new row is
                     // added.
-                    if (existing != null) Park(existing); rg.IeltsTasks.Add(row);
+                    if (existing != null) Park(existing); _ctx.IeltsTasks.Add(row);
                     AddEvent(profile.Id, "task-opened", new { TaskId = row.Id, ItemId = q.Id, q.Version, request.Mode, row.SessionId, row.FormId, Selection = selection });
                     return new(new CommandReceipt(row.Id, row, existing == null ? "Started a new task." : "Started a new task. Your earlier task is saved under Today."));
                 }
             case "draft":
                 {
                     var r = Wire.DecodeImport<DraftRequest>(command.Payload);
-                    var row = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
+                    var row = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == r.TaskId && t.ProfileId == profile.Id, ct);
                     // The revision check rejects a stale client. Each saved draft bumps the
                     // revision, so two writers cannot both save from the same revision.
                     if (row == null || row.State != "attempt" || row.Revision != r.Revision) return Outcome<CommandReceipt>.Fail("Draft changed or task is closed.", "conflict");
@@ -122,7 +122,7 @@ public sealed partial class IeltsService
             case "study":
                 {
                     var id = Wire.DecodeImport<Guid>(command.Payload);
-                    var row = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == id && t.ProfileId == profile.Id, ct);
+                    var row = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == id && t.ProfileId == profile.Id, ct);
                     if (row == null || row.State != "attempt") return Outcome<CommandReceipt>.Fail("Select an unfinished task.", "invalid");
                     if (row.Mode == "study") return Outcome<CommandReceipt>.Fail("This task is already in study.", "invalid");
                     // The former mode is recorded, so a later switch back can restore it.
@@ -133,7 +133,7 @@ public sealed partial class IeltsService
             case ScoredEvent:
                 {
                     var id = Wire.DecodeImport<Guid>(command.Payload);
-                    var row = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == id && t.ProfileId == profile.Id, ct);
+                    var row = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == id && t.ProfileId == profile.Id, ct);
                     if (row == null || row.State != "attempt" || row.Mode != "study") return Outcome<CommandReceipt>.Fail("Select an unfinished task in study.", "invalid");
                     // StudySwitchBack decides whether this task may be scored again. A null mode
                     // keeps it in study, with the reason returned.
@@ -148,7 +148,7 @@ public sealed partial class IeltsService
             case "close-task":
                 {
                     var id = Wire.DecodeImport<Guid>(command.Payload);
-                    var row = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.Id == id && t.ProfileId == profile.Id, ct);
+                    var row = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.Id == id && t.ProfileId == profile.Id, ct);
                     if (row == null) return Outcome<CommandReceipt>.Fail("Task not found.", "invalid");
                     // This sets done from any state and bumps the revision.
                     row.State = "done"; row.Revision++;
@@ -158,7 +158,7 @@ public sealed partial class IeltsService
             case "end-session":
                 {
                     var session = Wire.DecodeImport<string>(command.Payload);
-                    var rows = await rg.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.SessionId == session).ToArrayAsync(ct);
+                    var rows = await _ctx.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.SessionId == session).ToArrayAsync(ct);
                     // An unknown or empty session Id matches no rows and fails.
                     if (rows.Length == 0) return Outcome<CommandReceipt>.Fail("Session not found.", "invalid");
                     // Parked and skipped tasks keep their state, so they can still be resumed or
@@ -231,7 +231,7 @@ public sealed partial class IeltsService
             case "restore-plan":
                 {
                     var id = Wire.DecodeImport<Guid>(command.Payload);
-                    var old = await rg.IeltsCheckpoints.SingleOrDefaultAsync(x => x.Id == id && x.ProfileId == profile.Id, ct);
+                    var old = await _ctx.IeltsCheckpoints.SingleOrDefaultAsync(x => x.Id == id && x.ProfileId == profile.Id, ct);
                     if (old == null) return Outcome<CommandReceipt>.Fail("Checkpoint not found.", "invalid");
                     var snapshot = Wire.DecodeImport<CheckpointSnapshot>(old.Json);
                     // This checkpoint is taken before anything changes. Its Id is the undo
@@ -239,13 +239,13 @@ public sealed partial class IeltsService
                     var checkpoint = await SaveCheckpoint(profile, "Before plan restore", content.BaseHash, ct);
                     // Every open attempt is paused before the restore, so at most the restored
                     // task is left in "attempt".
-                    foreach (var active in await rg.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.State == "attempt").ToArrayAsync(ct))
+                    foreach (var active in await _ctx.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.State == "attempt").ToArrayAsync(ct))
                     { active.State = "paused"; active.Revision++; }
                     // Only the first saved plan task is restored.
                     var savedTask = snapshot.PlanTasks?.FirstOrDefault();
                     if (savedTask != null)
                     {
-                        var currentTask = await rg.IeltsTasks.SingleOrDefaultAsync(t => t.ProfileId == profile.Id && t.Id == Guid.Parse(savedTask.TaskId), ct);
+                        var currentTask = await _ctx.IeltsTasks.SingleOrDefaultAsync(t => t.ProfileId == profile.Id && t.Id == Guid.Parse(savedTask.TaskId), ct);
                         // The saved task reopens in place only if it still exists, is not done or
                         // skipped, and has no recorded attempt. Otherwise a copy opens as unscored
                         // study with a new task and session Id.
@@ -256,7 +256,7 @@ public sealed partial class IeltsService
                         else
                         {
                             var item = Wire.DecodeImport<Question>(savedTask.ItemJson);
-                            rg.IeltsTasks.Add(new() { Id = Guid.NewGuid(), ProfileId = profile.Id, ItemId = item.Id, ItemJson = savedTask.ItemJson, DraftJson = savedTask.DraftJson, SessionId = Guid.NewGuid().ToString("N"), State = "attempt", Mode = "study", OpenedAt = Now });
+                            _ctx.IeltsTasks.Add(new() { Id = Guid.NewGuid(), ProfileId = profile.Id, ItemId = item.Id, ItemJson = savedTask.ItemJson, DraftJson = savedTask.DraftJson, SessionId = Guid.NewGuid().ToString("N"), State = "attempt", Mode = "study", OpenedAt = Now });
                         }
                     }
                     // Preserve later lifetime evidence. Only the Workspace branch returns to the plan.
@@ -270,7 +270,7 @@ public sealed partial class IeltsService
                     if (profile.OwnerId != actor.Id) return Outcome<CommandReceipt>.Fail("Only the learner can check their own answer.", "forbidden");
                     var attempt = state.Attempts.FirstOrDefault(a => a.Id == request.AttemptId);
                     if (attempt == null || !Guid.TryParse(attempt.TaskId, out var taskId)) return Outcome<CommandReceipt>.Fail("Answer not found.", "invalid");
-                    var task = await rg.IeltsTasks.AsNoTracking().SingleOrDefaultAsync(t => t.Id == taskId && t.ProfileId == profile.Id, ct);
+                    var task = await _ctx.IeltsTasks.AsNoTracking().SingleOrDefaultAsync(t => t.Id == taskId && t.ProfileId == profile.Id, ct);
                     if (task == null || task.State is not ("review" or "done" or "history")) return Outcome<CommandReceipt>.Fail("Submit every part before checking your answer.", "invalid");
                     // For form tasks, the task's own session must have a "session-ended" event.
                     if (task.FormId != null && !state.Events.Any(e => e.Kind == "session-ended" && Wire.DecodeImport<string>(e.Payload) == task.SessionId)) return Outcome<CommandReceipt>.Fail("End the assessment session before checking your answer.", "invalid");
@@ -293,12 +293,12 @@ public sealed partial class IeltsService
                     var id = Wire.DecodeImport<string>(command.Payload);
                     if (!content.Records.Any(c => c.Id == id)) return Outcome<CommandReceipt>.Fail("Guide not found.", "invalid");
                     var ended = state.Events.Where(e => e.Kind == "session-ended").Select(e => Wire.DecodeImport<string>(e.Payload)).ToHashSet();
-                    var activeForms = await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile.Id && t.FormId != null).Select(t => t.SessionId).Distinct().ToArrayAsync(ct);
+                    var activeForms = await _ctx.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile.Id && t.FormId != null).Select(t => t.SessionId).Distinct().ToArrayAsync(ct);
                     // Every session that held a form task must have an ended event before coaching
                     // opens.
                     if (activeForms.Any(s => !ended.Contains(s))) return Outcome<CommandReceipt>.Fail("End the assessment session before opening coaching.", "invalid");
                     // An unfinished exam or checkpoint attempt blocks guides even outside a form.
-                    var assessing = await rg.IeltsTasks.AnyAsync(t => t.ProfileId == profile.Id && t.State == "attempt" && (t.Mode == "exam" || t.Mode == "checkpoint"), ct);
+                    var assessing = await _ctx.IeltsTasks.AnyAsync(t => t.ProfileId == profile.Id && t.State == "attempt" && (t.Mode == "exam" || t.Mode == "checkpoint"), ct);
                     if (assessing) return Outcome<CommandReceipt>.Fail("Finish the timed assessment before opening coaching.", "invalid");
                     AddEvent(profile.Id, "guide-read", id);
                     return new(new CommandReceipt(null, null, "Guide opened. Related practice within 24 hours will be labelled assisted, without a score penalty."));
@@ -338,7 +338,7 @@ public sealed partial class IeltsService
                 {
                     var chat = Wire.DecodeImport<ChatRequest>(command.Payload);
                     // A chat may attach to the profile's task in any state.
-                    if (chat.Text.Length > 8000 || !await rg.IeltsTasks.AnyAsync(t => t.Id == chat.TaskId && t.ProfileId == profile.Id, ct)) return Outcome<CommandReceipt>.Fail("Invalid task or message.", "invalid");
+                    if (chat.Text.Length > 8000 || !await _ctx.IeltsTasks.AnyAsync(t => t.Id == chat.TaskId && t.ProfileId == profile.Id, ct)) return Outcome<CommandReceipt>.Fail("Invalid task or message.", "invalid");
                     AddEvent(profile.Id, "chat", chat);
                     return new(new CommandReceipt(null, new { chat.TaskId, Role = "saved", Text = "Your question is saved with this task. Use the reviewed explanation or a configured AI connection for a personalized response." }, "Task question saved."));
                 }

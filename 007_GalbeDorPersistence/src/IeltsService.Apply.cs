@@ -13,15 +13,14 @@ public sealed partial class IeltsService
         // before any database work.
         if (!Guid.TryParse(command.OperationId, out _) || command.Payload.Length > 32_000_000) return Outcome<CommandReceipt>.Fail("Invalid operation identity or oversized request.", "invalid");
         var hash = Wire.Hash(Wire.Encode(new { profileId, actor.Id, command.Action, command.Payload }));
-        var prior = await _store.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == command.OperationId, ct);
+        var prior = await _ctx.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == command.OperationId, ct);
         // A retry with the same id and the same request gets back the stored receipt without
         // applying the command again. The same id with another profile or hash is a conflict.
         if (prior != null) return prior.ProfileId == profileId && prior.Hash == hash ? new(Wire.Decode<CommandReceipt>(prior.ResultJson)) : Outcome<CommandReceipt>.Fail("Operation identity was used for a different request.", "conflict");
         // Serializable isolation keeps the revision check and the increment from interleaving with
         // another writer.
-        await using var tx = await _store.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
-        var locked = _store.IeltsProfiles;
-        var row = await locked.SingleOrDefaultAsync(p => p.Id == profileId, ct);
+        await using var tx = await _ctx.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        var row = await _ctx.IeltsProfiles.SingleOrDefaultAsync(p => p.Id == profileId, ct);
         if (row == null || !CanRead(actor, row)) return Outcome<CommandReceipt>.Fail("Profile access denied.", "forbidden");
         if (row.Revision != command.ExpectedRevision) return Outcome<CommandReceipt>.Fail("The profile changed. Refresh before applying this operation.", "conflict");
         var state = await Read(actor, profileId, ct);
@@ -37,24 +36,24 @@ public sealed partial class IeltsService
         row.Revision++; var receipt = outcome.Value! with { OperationId = command.OperationId, Revision = row.Revision };
         // The operation record is saved together with the profile change, so both persist or
         // neither does.
-        _store.IeltsOperations.Add(new()
+        _ctx.IeltsOperations.Add(new()
         {
             Id = command.OperationId, ProfileId = profileId, Hash = hash,
             ResultJson = Wire.Encode(receipt), At = Now
         });
-        try { await _store.SaveChangesAsync(ct); await tx.CommitAsync(ct); }
+        try { await _ctx.SaveChangesAsync(ct); await tx.CommitAsync(ct); }
         catch (DbUpdateException) { return Outcome<CommandReceipt>.Fail("A concurrent change won. Refresh and retry the same operation.", "conflict"); }
         return new(receipt);
     }
 
     private async Task<SelectionHistory> RecentSelection(Guid profileId, ProfileProjection state, ProfileSettings settings, CancellationToken ct)
     {
-        var tasks = await _store.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profileId).OrderByDescending(t => t.OpenedAt).Take(200)
+        var tasks = await _ctx.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profileId).OrderByDescending(t => t.OpenedAt).Take(200)
             .Select(t => new { t.ItemId, t.Mode, t.OpenedAt }).ToArrayAsync(ct);
         var main = tasks.Where(t => t.Mode != "comfort").ToArray();
         // Takes up to 5 distinct items, newest first, then reverses them to oldest first.
-        var recent = main.Select(t => t.ItemId).Distinct(StringComparer.Ordinal).Take(5).Reverse().ToArray();
-        var window = tasks.Where(t => t.Mode == "comfort").Select(t => t.ItemId).Distinct(StringComparer.Ordinal).Take(8).ToArray();
+        var recent = main.Select(t => t.ItemId).Distinct(StringComparer.Ordinal).Take(IeltsLearningPolicy.RecentItemsWindow).Reverse().ToArray();
+        var comfortRecent = tasks.Where(t => t.Mode == "comfort").Select(t => t.ItemId).Distinct(StringComparer.Ordinal).Take(IeltsLearningPolicy.ComfortRecentItems).ToArray();
         var today = LocalDay(Now, settings.TimeZone);
         var completed = state.Evidence.Where(e => e.Mode != LearningMode.Comfort && !e.IsRepair && e.ItemId.Length > 0)
             .GroupBy(e => e.ItemId, StringComparer.Ordinal).Select(g =>
@@ -65,6 +64,6 @@ public sealed partial class IeltsService
             })
             .Where(x => x.LocalDay != today).Select(x => x.Key).Order(StringComparer.Ordinal).ToArray();
         var adaptive = await RecentAdaptivePicks(profileId, ct);
-        return new SelectionHistory(recent, window, completed, adaptive.Categories, adaptive.Targets);
+        return new SelectionHistory(recent, comfortRecent, completed, adaptive.Categories, adaptive.Targets);
     }
 }

@@ -25,11 +25,11 @@ public sealed partial class IeltsService
 
     // Serializable isolation keeps the read of stored keys and the inserts consistent against
     // other writers until commit.
-    IDbContextTransaction transaction = await rg.Database.BeginTransactionAsync(
+    IDbContextTransaction transaction = await _ctx.Database.BeginTransactionAsync(
       IsolationLevel.Serializable, ct);
     await using (transaction)
     {
-      IeltsContent[] existing = await rg.IeltsContent.AsNoTracking().ToArrayAsync(ct);
+      IeltsContent[] existing = await _ctx.IeltsContent.AsNoTracking().ToArrayAsync(ct);
       Dictionary<string, IeltsContent> before = existing.ToDictionary(r => r.Key);
       IeltsContent[] rows = [.. ContentRows(seed)];
       // A key is refused only when the store already holds it with a different value; an identical
@@ -48,11 +48,11 @@ public sealed partial class IeltsService
       {
         if (!before.ContainsKey(row.Key))
         {
-          rg.IeltsContent.Add(row);
+          _ctx.IeltsContent.Add(row);
         }
       }
 
-      await rg.SaveChangesAsync(ct);
+      await _ctx.SaveChangesAsync(ct);
       await transaction.CommitAsync(ct);
       // Example: 5 rows, 3 of them already stored unchanged, gives 2 added.
       return new SeedUpgradeResult(true, [], rows.Count(r => !before.ContainsKey(r.Key)));
@@ -76,7 +76,7 @@ public sealed partial class IeltsService
     }
 
     // The profile filter makes a task of another profile come back as null.
-    var row = await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profileId && t.Id == taskId)
+    var row = await _ctx.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profileId && t.Id == taskId)
       .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson })
       .SingleOrDefaultAsync(ct);
     if (row is null)

@@ -21,13 +21,13 @@ public sealed partial class IeltsService
         CancellationToken ct)
     {
         // The nullable cast makes a profile with no events give 0 instead of throwing.
-        var watermark = await rg.IeltsEvents.Where(e => e.ProfileId == profile.Id).MaxAsync(e => (long?)e.Sequence, ct) ?? 0;
-        var tasks = await rg.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.State != "done").Select(t => t.Id).ToArrayAsync(ct);
+        var watermark = await _ctx.IeltsEvents.Where(e => e.ProfileId == profile.Id).MaxAsync(e => (long?)e.Sequence, ct) ?? 0;
+        var tasks = await _ctx.IeltsTasks.Where(t => t.ProfileId == profile.Id && t.State != "done").Select(t => t.Id).ToArrayAsync(ct);
         var taskIds = tasks.Select(t => t.ToString()).ToArray();
         var id = Guid.NewGuid();
         var settings = Wire.Decode<ProfileSettings>(profile.SettingsJson);
         // Only tasks in attempt carry their drafts. Other unfinished tasks are kept as ids.
-        var working = await rg.IeltsTasks.AsNoTracking().Where(t =>
+        var working = await _ctx.IeltsTasks.AsNoTracking().Where(t =>
             t.ProfileId == profile.Id && t.State == "attempt").ToArrayAsync(ct);
         var snapshot = new CheckpointSnapshot(
             id.ToString(),
@@ -55,7 +55,7 @@ public sealed partial class IeltsService
             At = Now,
         };
         // Added to the context only; nothing is saved until the caller calls SaveChanges.
-        rg.IeltsCheckpoints.Add(row);
+        _ctx.IeltsCheckpoints.Add(row);
         return row;
     }
 
@@ -118,12 +118,12 @@ public sealed partial class IeltsService
 
     public IeltsService(IIeltsDataContext db, TimeProvider clock)
     {
-        rg = db;
-        rh = clock;
+        _ctx = db;
+        _clock = clock;
     }
 
     /// <summary>Authoritative timestamp.</summary>
-    public DateTimeOffset Now => rh.GetUtcNow();
+    public DateTimeOffset Now => _clock.GetUtcNow();
 
     /// <summary>Deterministic seed.</summary>
     public static int DecisionSeed(Guid profileId, Guid taskId, long revision) =>
@@ -135,7 +135,7 @@ public sealed partial class IeltsService
         // Matches the owner, or an actor holding a scope for the profile. The Id tie-break keeps
         // the order stable.
         var scopes = ProfileScopeIds(actor);
-        return rg.IeltsProfiles
+        return _ctx.IeltsProfiles
             .Where(p => p.OwnerId == actor.Id || scopes.Contains(p.Id))
             .OrderBy(p => p.CreatedAt).ThenBy(p => p.Id).ToArrayAsync(ct);
     }
@@ -157,13 +157,13 @@ public sealed partial class IeltsService
         var hash = Wire.Hash(soundKey is null
             ? Wire.Encode(new { actor = actor.Id, name, kind = "create-profile" })
             : Wire.Encode(new { actor = actor.Id, name, kind = "create-profile", soundKey }));
-        await using var tx = await rg.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         if (operationId != null)
         {
              // The id format is checked only when an operation id is given. Without one, every
              // call creates a new profile.
              if (!Guid.TryParse(operationId, out _)) throw new ArgumentException("A GUID operation identity is required.");
-            var replay = await rg.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == operationId, ct);
+            var replay = await _ctx.IeltsOperations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == operationId, ct);
             if (replay != null)
             {
                 if (replay.Hash != hash) throw new ArgumentException("Operation identity conflict.");
@@ -175,13 +175,13 @@ public sealed partial class IeltsService
         // default SettingsJson.
         if (soundKey != null)
             profile.SettingsJson = Wire.Encode(new ProfileSettings("America/Vancouver", 20, "en", null, "Precise, flexible Academic English", false, true, "light", null, false, 5d, "standard", false, "efficient", soundKey, null, "balanced", false));
-        rg.IeltsProfiles.Add(profile);
+        _ctx.IeltsProfiles.Add(profile);
         AddEvent(profile.Id, "profile-created", new { profile.Name, Wallet = 10 });
         // The operation row is saved in the same transaction as the profile, so a replay always
         // finds the profile it returned.
         if (operationId != null)
-            rg.IeltsOperations.Add(new IeltsOperation { Id = operationId, ProfileId = profile.Id, Hash = hash, ResultJson = Wire.Encode(profile), At = Now });
-        await rg.SaveChangesAsync(ct);
+            _ctx.IeltsOperations.Add(new IeltsOperation { Id = operationId, ProfileId = profile.Id, Hash = hash, ResultJson = Wire.Encode(profile), At = Now });
+        await _ctx.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return profile;
     }
@@ -193,7 +193,7 @@ public sealed partial class IeltsService
     /// <summary>Lists a profile's tasks.</summary>
     public async Task<IeltsTask[]> Tasks(Actor actor, Guid profile, CancellationToken ct = default) =>
         await Authorized(actor, profile, ct)
-            ? await rg.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile).OrderBy(t => t.OpenedAt).ThenBy(t => t.Id).ToArrayAsync(ct)
+            ? await _ctx.IeltsTasks.AsNoTracking().Where(t => t.ProfileId == profile).OrderBy(t => t.OpenedAt).ThenBy(t => t.Id).ToArrayAsync(ct)
             : Array.Empty<IeltsTask>();
 
     public async Task<IeltsTask> TaskById(
@@ -201,15 +201,15 @@ public sealed partial class IeltsService
         Guid profile,
         Guid task,
         CancellationToken ct = default)
-        => !await Authorized(actor, profile, ct) ? null : await rg.IeltsTasks.AsNoTracking()
+        => !await Authorized(actor, profile, ct) ? null : await _ctx.IeltsTasks.AsNoTracking()
                .SingleOrDefaultAsync(t => t.Id == task && t.ProfileId == profile, ct);
 
     /// <summary>Loads the stored catalogue.</summary>
     public async Task<ContentBundle> Content(CancellationToken ct = default, bool learning = false)
     {
-        var records = await rg.IeltsContent.AsNoTracking().Where(c => c.Kind == "record").ToArrayAsync(ct);
-        var items = await rg.IeltsContent.AsNoTracking().Where(c => c.Kind == "item").ToArrayAsync(ct);
-        var forms = await rg.IeltsContent.AsNoTracking().Where(c => c.Kind == "form").ToArrayAsync(ct);
+        var records = await _ctx.IeltsContent.AsNoTracking().Where(c => c.Kind == "record").ToArrayAsync(ct);
+        var items = await _ctx.IeltsContent.AsNoTracking().Where(c => c.Kind == "item").ToArrayAsync(ct);
+        var forms = await _ctx.IeltsContent.AsNoTracking().Where(c => c.Kind == "form").ToArrayAsync(ct);
         try
         {
             var source = new ContentBundle(1, "ielts-store", 1, BaseHashOf(records.Concat(items).Concat(forms)),
@@ -233,7 +233,7 @@ public sealed partial class IeltsService
         Actor actor,
         string id,
         CancellationToken ct = default)
-        => !actor.CanAuthor ? [] : await rg.IeltsContent.AsNoTracking()
+        => !actor.CanAuthor ? [] : await _ctx.IeltsContent.AsNoTracking()
             .Where(c => c.Id == id).OrderByDescending(c => c.Version)
             .ToArrayAsync(ct);
 
@@ -266,7 +266,7 @@ public sealed partial class IeltsService
     /// Each event gets a new 32-character id and the service clock time.
     /// </summary>
     void AddEvent<T>(Guid profile, string kind, T value) =>
-        rg.IeltsEvents.Add(new IeltsEvent
+        _ctx.IeltsEvents.Add(new IeltsEvent
         {
             Id = Guid.NewGuid().ToString("N"), ProfileId = profile, Kind = kind,
             Payload = Wire.Encode(value), At = Now
@@ -295,7 +295,7 @@ public sealed partial class IeltsService
         return state is null || report is null ? null : (
             state.Profile,
             GalbeDor.LearnerReport.Totals(report, Now),
-            state.Events.LongCount(e => e.Kind == "session-lap"));
+            state.Events.LongCount(e => e.Kind == SessionClock.LapEvent));
     }
 
     async Task<LearnerReportInput> ReportInput(
@@ -311,8 +311,6 @@ public sealed partial class IeltsService
 
     void Award(IeltsProfile profile, ProfileProjection state, Attempt attempt, Assessment grade, Score score)
     {
-        const int HintStock = 20;
-        const double BandFiveQuality = 0.8;
         // Practice modes, timed-out attempts, unpublished questions, incomplete scores and any
         // dependent unit earn no milestone.
         if (attempt.Mode is LearningMode.Daily or LearningMode.Focused or LearningMode.Comfort or LearningMode.Study ||
@@ -320,22 +318,22 @@ public sealed partial class IeltsService
             return;
         var candidates = new List<(string Key, int Bonus)>();
         if (score.Quality is 5)
-            candidates.Add(("family:" + attempt.Question.Family, 1));
-        foreach (var e in AssessmentEngine.Observe(attempt, grade).Where(e => e.Quality >= BandFiveQuality && e.Independent))
+            candidates.Add(("family:" + attempt.Question.Family, IeltsLearningPolicy.RewardFamilyHints));
+        foreach (var e in AssessmentEngine.Observe(attempt, grade).Where(e => e.Quality >= IeltsLearningPolicy.QualifyingQuality && e.Independent))
         {
-            if (e.Unfamiliar) candidates.Add(($"transfer:{e.TargetId}@{e.ScopeVersion}", 1));
+            if (e.Unfamiliar) candidates.Add(($"transfer:{e.TargetId}@{e.ScopeVersion}", IeltsLearningPolicy.RewardTransferHints));
             var prior = AssessmentEngine.Eligible(state.Evidence.Where(x =>
                 x.Mode != LearningMode.Study && x.TargetId == e.TargetId && x.ScopeVersion == e.ScopeVersion && x.Independent));
             var failures = prior.Where(x => x.Mistakes.Length > 0).ToArray();
             // Recovery needs at least three earlier independent failures, spread over at least two
             // items and two sessions.
-            if (failures.Length < 3 || failures.Select(x => x.ItemId).Distinct().Count() < 2 || failures.Select(x => x.SessionId).Distinct().Count() < 2) continue;
+            if (failures.Length < IeltsLearningPolicy.RecurrenceMinimumInstances || failures.Select(x => x.ItemId).Distinct().Count() < 2 || failures.Select(x => x.SessionId).Distinct().Count() < 2) continue;
             var lastFailure = failures.Max(x => x.At);
             // The current evidence counts toward recovery. Successes must come after the last
             // failure, be due, and reach quality 0.8, on at least two local days and two items.
-            var success = prior.Concat([e]).Where(x => x.At > lastFailure && x.WasDue && x.Quality >= BandFiveQuality).ToArray();
-            if (success.Select(x => x.LocalDay).Distinct().Count() >= 2 && success.Select(x => x.ItemId).Distinct().Count() >= 2)
-                candidates.Add(($"recovery:{e.TargetId}@{e.ScopeVersion}", 2));
+            var success = prior.Concat([e]).Where(x => x.At > lastFailure && x.WasDue && x.Quality >= IeltsLearningPolicy.QualifyingQuality).ToArray();
+            if (success.Select(x => x.LocalDay).Distinct().Count() >= IeltsLearningPolicy.RewardRecoveryDays && success.Select(x => x.ItemId).Distinct().Count() >= IeltsLearningPolicy.RewardRecoveryItems)
+                candidates.Add(($"recovery:{e.TargetId}@{e.ScopeVersion}", IeltsLearningPolicy.RewardRecoveryHints));
         }
         // At most one milestone per attempt. Keys already held are skipped, the highest bonus
         // wins, and ties go to the ordinal-first key.
@@ -344,7 +342,7 @@ public sealed partial class IeltsService
         // The grant never raises the hint balance above 20. For example, a balance of 19 and a
         // bonus of 2 give 1, and a balance of 20 gives 0. The milestone is still recorded, which
         // uses up its key.
-        var granted = Math.Min(HintStock - state.HintBalance, next.Bonus);
+        var granted = Math.Min(IeltsLearningPolicy.HintCreditCap - state.HintBalance, next.Bonus);
         AddEvent(profile.Id, "milestone", new Milestone(next.Key, granted, attempt.Id));
         if (granted > 0) AddEvent(profile.Id, "wallet", new WalletChange(granted, next.Key));
     }

@@ -12,7 +12,7 @@ public sealed partial class IeltsService
     public async Task<ImportPreview> PreviewAsync(ContentBundle bundle, CancellationToken ct)
     {
         var current = await Content(ct);
-        var existing = await rg.IeltsContent.AsNoTracking().ToArrayAsync(ct);
+        var existing = await _ctx.IeltsContent.AsNoTracking().ToArrayAsync(ct);
         var incoming = ContentRows(bundle).ToArray();
         var create = new List<string>(); var upgrade = new List<string>(); var same = new List<string>(); var stale = new List<string>();
         foreach (var row in incoming)
@@ -79,17 +79,17 @@ public sealed partial class IeltsService
 
     public async Task<ProfileProjection?> ProjectionAsync(Guid id, CancellationToken ct, Actor? actor = null)
     {
-        var profile = await rg.IeltsProfiles.AsNoTracking().SingleOrDefaultAsync(p => p.Id == id, ct);
+        var profile = await _ctx.IeltsProfiles.AsNoTracking().SingleOrDefaultAsync(p => p.Id == id, ct);
         if (profile is null || !CanRead(actor, profile)) return null;
         Projections.TryGetValue(id, out var cached);
         if (cached?.Profile.Revision == profile.Revision) return cached with { Profile = profile };
         // Query only the sequence suffix since the cached projection.
         var watermark = cached?.Events.LastOrDefault()?.Sequence ?? 0;
-        var upstream = await rg.IeltsEvents.AsNoTracking().Where(e => e.ProfileId == id && e.Sequence > watermark).OrderBy(e => e.Sequence).ToArrayAsync(ct);
+        var upstream = await _ctx.IeltsEvents.AsNoTracking().Where(e => e.ProfileId == id && e.Sequence > watermark).OrderBy(e => e.Sequence).ToArrayAsync(ct);
         if (cached is not null && upstream.Length == 0)
         {
             // Projections read inside a transaction never update the shared cache.
-            if (rg.Database.CurrentTransaction is null) Projections[id] = cached with { Profile = profile };
+            if (_ctx.Database.CurrentTransaction is null) Projections[id] = cached with { Profile = profile };
             return cached with { Profile = profile };
         }
         IeltsEvent[] delta = cached is null ? upstream : [.. cached.Events, .. upstream];
@@ -105,13 +105,13 @@ public sealed partial class IeltsService
         // yields no evidence.
         var evidence = (cached?.Evidence ?? []).Where(x => !changed.Contains(x.AttemptId)).Concat(changed.Where(attempts.ContainsKey).SelectMany(x => AssessmentEngine.Observe(attempts[x], grades[x]))).ToArray();
         // A fresh projection starts at 10 hints. For example, wallet deltas of -1 and -2 give 7.
-        var balance = (cached?.HintBalance ?? 10) + upstream.Where(e => e.Kind == "wallet").Sum(e => Wire.Decode<WalletChange>(e.Payload).Delta);
+        var balance = (cached?.HintBalance ?? IeltsLearningPolicy.InitialHintCredits) + upstream.Where(e => e.Kind == "wallet").Sum(e => Wire.Decode<WalletChange>(e.Payload).Delta);
         var milestones = (cached?.Milestones ?? []).Concat(upstream.Where(e => e.Kind == "milestone").Select(e => Wire.Decode<Milestone>(e.Payload).Id)).ToArray();
         var projection = new ProfileProjection(profile, balance, [.. attempts.Values], [.. grades.Values], evidence, ReviewScheduler.Replay(evidence), milestones, delta);
-        if (rg.Database.CurrentTransaction is null)
+        if (_ctx.Database.CurrentTransaction is null)
         {
             // Re-read the revision so a projection built from an older profile is not cached.
-            var current = await rg.IeltsProfiles.AsNoTracking().Where(p => p.Id == id).Select(p => p.Revision).SingleAsync(ct);
+            var current = await _ctx.IeltsProfiles.AsNoTracking().Where(p => p.Id == id).Select(p => p.Revision).SingleAsync(ct);
             // The cache holds up to 8 profiles. ConcurrentDictionary key order is unspecified, so
             // the evicted entry is arbitrary.
             if (current == profile.Revision) { if (Projections.Count >= 8 && !Projections.ContainsKey(id)) Projections.TryRemove(Projections.Keys.First(), out _); Projections[id] = projection; }
