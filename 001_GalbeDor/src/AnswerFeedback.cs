@@ -152,7 +152,7 @@ public static class AnswerFeedback
             ? curated : record == null ? "" : Sentence(record.Summary);
 
         var missed = Array.Empty<FeedbackMistake>();
-        string? back = null;
+        string? chosenRationale = null;
         if ((state == Wrong || state == Partly) && answer is { } given)
         {
             missed = scored.Where(j => j.Quality < 1.0 && j.Observable).SelectMany(j =>
@@ -170,7 +170,7 @@ public static class AnswerFeedback
                 .OrderBy(m => m.Specific ? 0 : 1).ToArray();
             // A rationale is reused only from a wrong choice whose text loosely equals the given
             // answer.
-            back = part.Help.SelectMany(h => h.Choices ?? []).FirstOrDefault(c => !c.Correct
+            chosenRationale = part.Help.SelectMany(h => h.Choices ?? []).FirstOrDefault(c => !c.Correct
                 && Loose(c.Text) == Loose(answer) && !string.IsNullOrWhiteSpace(c.Rationale))?.Rationale;
         }
 
@@ -181,12 +181,12 @@ public static class AnswerFeedback
             .Select(u => (u, Criteria: Criteria(q, part, u, model != null && u.AcceptedAnswers.Length > 0)))
             .GroupBy(x => string.Join('\n', x.Criteria), StringComparer.Ordinal).Select(g =>
             {
-                string[] leaves = g.Select(x => marks.GetValueOrDefault(x.u.Id)).Distinct().ToArray();
+                string[] distinctMarks = g.Select(x => marks.GetValueOrDefault(x.u.Id)).Distinct().ToArray();
                 // A mark is shown for a shared entry only when every unit in it has the same mark.
                 // A missing mark counts as the default, so a mix of marked and unmarked units
                 // gives null.
                 return new ChecklistEntry(g.Select(x => x.u.Id).ToArray(), g.First().Criteria,
-                    leaves.Length == 1 ? leaves[0] : null);
+                    distinctMarks.Length == 1 ? distinctMarks[0] : null);
             }).ToArray();
         // The task's own constraints are listed whenever a criterion goes beyond matching the model answer.
         List<string> constraints = [];
@@ -197,7 +197,7 @@ public static class AnswerFeedback
             if (part.Constraints?.MinWords is { } lo) constraints.Add($"Has at least {lo} words.");
             if (part.Constraints?.MaxWords is { } hi) constraints.Add($"Stays within {hi} words.");
         }
-        return new(state, overall, model, alternatives, back, missed, record?.Id,
+        return new(state, overall, model, alternatives, chosenRationale, missed, record?.Id,
             model == null && state != Correct ? ExampleOf(q, part) : null, constraints.ToArray(), criteria, attemptId);
     }
 

@@ -17,11 +17,11 @@ public static class AssessmentEngine
         {
             // Throws when a unit has more than one judgment.
             var judgment = judgments.SingleOrDefault(g => g.UnitId == unit.Id);
-            var units = exposures.Where(e => e.Units.Contains(unit.Id)).ToArray();
-            var study = units.Any(e => e.Kind == HelpKind.Study);
+            var unitExposures = exposures.Where(e => e.Units.Contains(unit.Id)).ToArray();
+            var study = unitExposures.Any(e => e.Kind == HelpKind.Study);
             // Study help caps the unit at 0, shown choices at 0.8; weight 2 with quality 1 after
             // choices contributes 1.6.
-            var ceiling = study ? 0.0 : units.Any(e => e.Kind == HelpKind.Choices) ? 0.8 : 1;
+            var ceiling = study ? IeltsLearningPolicy.StudyCeiling : unitExposures.Any(e => e.Kind == HelpKind.Choices) ? IeltsLearningPolicy.ChoiceCeiling : 1;
             // Only accepted judgments count, and an unobserved one only when its quality is 0.
             var quality = judgment?.State == "accepted" && (judgment.Observable || judgment.Quality is 0)
                 ? judgment.Quality
@@ -31,7 +31,7 @@ public static class AssessmentEngine
             // A unit is independent only when no help touched it, and study help overrides any
             // judgment state.
             return new UnitScore(unit.Id, unit.Weight, quality, ceiling,
-                quality is null ? null : unit.Weight * Math.Min(quality.Value, ceiling), units.Length == 0,
+                quality is null ? null : unit.Weight * Math.Min(quality.Value, ceiling), unitExposures.Length == 0,
                 judgment?.Observable ?? false, study ? "study" : judgment?.State ?? "pending");
         }).ToArray();
         // A unit marked study is never accepted here, so any study help leaves the score

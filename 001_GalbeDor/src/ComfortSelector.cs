@@ -9,7 +9,7 @@ public sealed record ComfortTarget(string TargetId, int Answers, double? Accurac
 public static class ComfortSelector
 {
     public const string Policy = "ielts.comfort-selection.v1";
-    public const int LearntStage = 2;
+    public const int LearntStage = IeltsLearningPolicy.ComfortLearntStage;
 
     /// <summary>
     /// Keys are "id@scopeVersion". A target is learnt by a mature schedule or by strong work on two
@@ -28,14 +28,14 @@ public static class ComfortSelector
         foreach (var group in eligible.GroupBy(e => $"{e.TargetId}@{e.ScopeVersion}")) {
             Evidence[] observations = group.OrderBy(e => e.At).ToArray();
             Evidence[] strong = observations
-                .Where(e => e.Quality >= 0.8 && e.Mistakes.Length == 0)
+                .Where(e => e.Quality >= IeltsLearningPolicy.QualifyingQuality && e.Mistakes.Length == 0)
                 .ToArray();
             bool mature = schedule.TryGetValue(group.Key, out ReviewState? state) &&
                 state.Stage >= LearntStage && !state.RepairDue;
-            bool multiDayStrong = strong.Length >= 4 && strong.Select(e => e.LocalDay).Distinct().Count() >= 2
-                && observations.TakeLast(3).All(e => e.Quality >= 0.8
+            bool multiDayStrong = strong.Length >= IeltsLearningPolicy.ComfortSteadySuccesses && strong.Select(e => e.LocalDay).Distinct().Count() >= IeltsLearningPolicy.ComfortSteadyDays
+                && observations.TakeLast(IeltsLearningPolicy.ComfortCleanRun).All(e => e.Quality >= IeltsLearningPolicy.QualifyingQuality
                     && e.Mistakes.Length == 0);
-            bool recentTrouble = observations.TakeLast(3).Any(e => e.Mistakes.Length != 0);
+            bool recentTrouble = observations.TakeLast(IeltsLearningPolicy.ComfortCleanRun).Any(e => e.Mistakes.Length != 0);
             // Repeated here because the multi-day path never checks RepairDue.
             if ((mature || multiDayStrong) && !recentTrouble &&
                 !(schedule.TryGetValue(group.Key, out state) && state.RepairDue))
@@ -63,7 +63,7 @@ public static class ComfortSelector
         // Every target must be learnt. Items with no targets are dropped rather than passing All
         // vacuously.
         var candidates = items.Where(q => q.Status == ReviewStatus.Published && q.Role == "practice"
-                && Objective(q) && q.Difficulty <= 3
+                && Objective(q) && q.Difficulty <= IeltsLearningPolicy.ComfortMaxDifficulty
                 && !recent.Contains(q.Id)
                 && (longWeight > 0 || !QuestionLength.IsLong(q)))
             .Select(q => (q, targets: q.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets)
@@ -75,7 +75,7 @@ public static class ComfortSelector
         // Lowest difficulty holding at least three items, else the lowest present. Counts {1: 2,
         // 2: 5} pick level 2.
         var level = candidates.GroupBy(x => x.q.Difficulty)
-            .OrderBy(g => g.Key).FirstOrDefault(g => g.Count() >= 3) ?? candidates.GroupBy(x => x.q.Difficulty)
+            .OrderBy(g => g.Key).FirstOrDefault(g => g.Count() >= IeltsLearningPolicy.ComfortTierMinimum) ?? candidates.GroupBy(x => x.q.Difficulty)
                 .OrderBy(g => g.Key).First();
         // Ordinal order makes a given seed pick the same item whatever order the items arrive in.
         var chosen = level.OrderBy(x => x.q.Id, StringComparer.Ordinal).ToArray();
@@ -87,7 +87,7 @@ public static class ComfortSelector
         TargetRef target = chosenCandidate.q.Parts.SelectMany(p => p.Units).SelectMany(u => u.Targets).First();
         SelectionReview? review = null;
         if (context is not null) {
-            review = new SelectionReview("ielts.selection-review.v1", context.PolicyHash,
+            review = new SelectionReview(EvidencePracticeSelector.ReviewVersion, context.PolicyHash,
                 at ?? DateTimeOffset.UtcNow, context.Seed, context.Mode, context.Filters,
                 null, null, recentItems ?? [], [], [], 0, null, learnt.Count,
                 [

@@ -38,7 +38,7 @@ public static class EvidencePracticeSelector
         var states = ReviewScheduler.Replay(evidence);
         var recentSet = recentItems ?? [];
         var cooling = options.CoolingItems ?? [];
-        var picks = (options.RecentPicks ?? []).TakeLast(10).ToArray();
+        var picks = (options.RecentPicks ?? []).TakeLast(IeltsLearningPolicy.TargetShareWindow).ToArray();
         var longWeight = QuestionLength.LongWeight(options.LongQuestions);
         // Counts distinct tasks per item, not answers, so repeated answers within one task count
         // once.
@@ -119,7 +119,7 @@ public static class EvidencePracticeSelector
                     var target = facet.First().T;
                     var prior = evidence.Where(e => Matches(e, target)).ToArray();
                     var index = Statistics.Index(prior, now);
-                    bool underMiscued = false;
+                    bool misusedInContext = false;
                     var misses = prior.Count(e => e.Mistakes.Length > 0);
                     string reason = prior.Length > 0
                         ? misses > 0
@@ -135,14 +135,14 @@ public static class EvidencePracticeSelector
                         if (contextLatest is not null && contextLatest.Mistakes.Length > 0
                             && (directLatest is null || contextLatest.At > directLatest.At))
                         {
-                            underMiscued = true;
+                            misusedInContext = true;
                             reason = "You recently misused this word in a sentence, so this checks the word on its own.";
                         }
                     }
                     // An index of 70 gives a debt of .3; no index gives 0.
                     double debt = index is null ? 0 : 1 - index.Value / 100;
                     // Stored as the need's Gap: 1 until the prior evidence is broad.
-                    int diagnostic = Statistics.Broad(prior) ? 0 : 1;
+                    int gap = Statistics.Broad(prior) ? 0 : 1;
                     if (target.Id.StartsWith("lex.", StringComparison.Ordinal) && target.Pool == "contextual")
                     {
                         var direct = evidence.Where(e => MatchesExceptPool(e, target) && e.Pool == "direct").ToArray();
@@ -151,39 +151,39 @@ public static class EvidencePracticeSelector
                             var directIndex = Statistics.Index(direct, now);
                             // A null index compares false here. Gap is already 1 whenever prior is
                             // not broad, so this branch only changes the reason.
-                            if (directIndex >= 80 && !Statistics.Broad(prior))
+                            if (directIndex >= IeltsLearningPolicy.LexicalDirectBroadIndex && !Statistics.Broad(prior))
                             {
-                                diagnostic = 1;
+                                gap = 1;
                                 reason = "You know this word on its own; this checks it inside a sentence.";
                             }
                         }
                     }
-                    return new Need(target, facet.DistinctBy(x => x.Q.Id).Select(x => x.Q).OrderBy(q => q.Id, StringComparer.Ordinal).ToArray(), prior, debt, diagnostic, reason, underMiscued);
+                    return new Need(target, facet.DistinctBy(x => x.Q.Id).Select(x => x.Q).OrderBy(q => q.Id, StringComparer.Ordinal).ToArray(), prior, debt, gap, reason, misusedInContext);
                 }).ToArray();
             var itemIds = needs.SelectMany(n => n.Items).DistinctBy(q => q.Id).ToArray();
             // Halves only when every item of the target has been seen before.
-            double familyFactor = itemIds.All(q => seen.ContainsKey(q.Id)) ? .5 : 1;
+            double familyFactor = itemIds.All(q => seen.ContainsKey(q.Id)) ? IeltsLearningPolicy.ExhaustedTargetDamping : 1;
             // Due pressure is days since the anchor divided by the stage interval, clamped to
             // 0..1: 2 days into a 4-day interval gives .5. Without a review state it is 0.
             var components = new SelectionComponents(
                 review is null ? 0 : Math.Clamp((now - review.Anchor).TotalDays / IeltsLearningPolicy.ReviewIntervalsDays[review.Stage], 0, 1),
                 needs.Max(n => n.NeedValue),
-                focus is null ? .5 : 1,
+                focus is null ? IeltsLearningPolicy.GoalRelevanceDefault : IeltsLearningPolicy.GoalRelevanceFocused,
                 needs.Max(n => n.Gap),
                 familyFactor);
             // With factor 1, due .5, need .3, goal .5 and gap 1 give .2 + .09 + .1 + .1 = .49. A
             // fully seen target halves the first two terms, giving .345.
-            double u = .4 * familyFactor * components.DuePressure + .3 * familyFactor * components.RelevantNeed + .2 * components.GoalRelevance + .1 * components.EvidenceGap;
+            double u = IeltsLearningPolicy.UtilityDueWeight * familyFactor * components.DuePressure + IeltsLearningPolicy.UtilityNeedWeight * familyFactor * components.RelevantNeed + IeltsLearningPolicy.UtilityGoalWeight * components.GoalRelevance + IeltsLearningPolicy.UtilityGapWeight * components.EvidenceGap;
             // Due reviews come first; otherwise a need above .2 marks weakness.
             string category = review is not null && review.Due <= now
                 ? "review"
-                : components.RelevantNeed > .2 ? "weakness" : "new-transfer";
+                : components.RelevantNeed > IeltsLearningPolicy.WeaknessNeedThreshold ? "weakness" : "new-transfer";
             return new Candidate(group.Key.Id, group.Key.ScopeVersion, review, needs, u, category, components, QuestionLength.GroupWeight(itemIds, lengthSetting));
         }).ToArray();
 
         var capped = picks
             .GroupBy(id => id, StringComparer.Ordinal)
-            .Where(g => g.Count() >= 3)
+            .Where(g => g.Count() >= IeltsLearningPolicy.TargetShareCap)
             .Select(g => g.Key)
             .ToHashSet(StringComparer.Ordinal);
         // Cap exhaustion is a per-pick soft constraint: with few distinct
@@ -195,12 +195,12 @@ public static class EvidencePracticeSelector
         // Empty when every candidate was capped, since then all stay selectable.
         var shareCapped = candidates.Except(selectable).Select(c => c.Id).Distinct(StringComparer.Ordinal).ToArray();
 
-        var window = (recentCategories ?? []).Where(c => AdaptiveCategories.Contains(c)).TakeLast(10).ToArray();
+        var window = (recentCategories ?? []).Where(c => AdaptiveCategories.Contains(c)).TakeLast(IeltsLearningPolicy.OverdueWindow).ToArray();
         // Ten entries give a budget of 5; four give 2.
-        int reviewBudget = (int)Math.Floor((window.Length + 1) * .5);
+        int reviewBudget = (int)Math.Floor((window.Length + 1) * IeltsLearningPolicy.ReviewSelectionShare);
         // The +1 counts this pick, and the cap needs at least 4 adaptive picks in the window. With
         // 6 entries (budget 3) and 3 reviews, 4 > 3 caps reviews.
-        bool reviewCapped = window.Length >= 4 && window.Count(c => c is "oldest-overdue" or "review") + 1 > reviewBudget;
+        bool reviewCapped = window.Length >= IeltsLearningPolicy.OverdueMinimumHistory && window.Count(c => c is "oldest-overdue" or "review") + 1 > reviewBudget;
         // A review overdue by at least one full interval of its stage preempts the category draw.
         // The earliest due wins, with ties broken by id and then scope.
         var oldest = reviewCapped ? null : selectable
@@ -211,7 +211,7 @@ public static class EvidencePracticeSelector
 
         // Empty awarded mass is reallocated proportionally; an applied cap is
         // never reversed.
-        var weights = new Dictionary<string, double> { ["review"] = .5, ["weakness"] = .3, ["new-transfer"] = .2 };
+        var weights = new Dictionary<string, double> { ["review"] = IeltsLearningPolicy.ReviewSelectionShare, ["weakness"] = IeltsLearningPolicy.WeaknessSelectionShare, ["new-transfer"] = IeltsLearningPolicy.NewTransferSelectionShare };
         var relabelled = new List<string>();
         // Only reviews that also show weakness move to weakness. The rest stay review and are
         // removed below when another category exists.
@@ -219,7 +219,7 @@ public static class EvidencePracticeSelector
         {
             selectable = selectable.Select(c =>
             {
-                if (c.Category != "review" || c.Components.RelevantNeed <= .2) return c;
+                if (c.Category != "review" || c.Components.RelevantNeed <= IeltsLearningPolicy.WeaknessNeedThreshold) return c;
                 relabelled.Add(c.Id);
                 return c with { Category = "weakness" };
             }).ToArray();
@@ -236,15 +236,15 @@ public static class EvidencePracticeSelector
         var pool = selectable.Where(c => c.Category == category).ToArray();
 
         // Targets among the last two recentTargets are avoided unless that would empty the pool.
-        var avoided = pool.Where(c => !(recentTargets ?? []).TakeLast(2).Contains(c.Id)).ToArray();
+        var avoided = pool.Where(c => !(recentTargets ?? []).TakeLast(IeltsLearningPolicy.RecentTargetsWindow).Contains(c.Id)).ToArray();
         bool avoidApplied = avoided.Length > 0 && avoided.Length != pool.Length;
         if (avoided.Length > 0) pool = avoided;
         // Softmax at temperature .2: a utility lead of .2 multiplies the weight by e, about 2.7.
-        var rawWeights = pool.Select(c => Math.Exp(c.Utility / .2)).ToArray();
+        var rawWeights = pool.Select(c => Math.Exp(c.Utility / IeltsLearningPolicy.SoftmaxTemperature)).ToArray();
         double total = rawWeights.Sum();
         // Blends 90% softmax with a 10% uniform share, so each of 4 candidates keeps at least
         // .025.
-        var probabilities = rawWeights.Select(x => .9d * x / total + .1d / pool.Length).ToArray();
+        var probabilities = rawWeights.Select(x => IeltsLearningPolicy.SoftmaxShare * x / total + IeltsLearningPolicy.SoftmaxUniformShare / pool.Length).ToArray();
         // Length weights rescale the probabilities. If their product sums to zero or is not
         // finite, the unscaled probabilities are kept.
         if (pool.Any(c => c.LengthWeight != 1)) probabilities = Normalise([.. probabilities.Select((p, i) => p * pool[i].LengthWeight)], probabilities);
@@ -266,7 +266,7 @@ public static class EvidencePracticeSelector
         {
             // Diagnostic needs sort first, so the facet step below only has to inspect the first
             // entry.
-            var needs = candidate.Needs.OrderByDescending(n => n.Diagnostic).ThenByDescending(n => .3 * n.NeedValue + .1 * n.Gap)
+            var needs = candidate.Needs.OrderByDescending(n => n.Diagnostic).ThenByDescending(n => IeltsLearningPolicy.FacetNeedWeight * n.NeedValue + IeltsLearningPolicy.FacetGapWeight * n.Gap)
                 .ThenBy(n => n.Prior.Length).ThenBy(n => n.Target.Facet, StringComparer.Ordinal).ThenBy(n => n.Target.Channel)
                 .ThenBy(n => n.Target.Pool, StringComparer.Ordinal).ToArray();
             // A diagnostic top need takes the whole mass. Otherwise the weight is .2 + .3 need +
@@ -274,7 +274,7 @@ public static class EvidencePracticeSelector
             // .2.
             double[] facetProbabilities = needs[0].Diagnostic
                 ? needs.Select((_, i) => i == 0 ? 1d : 0).ToArray()
-                : Normalise([.. needs.Select(n => (.2 + .3 * n.NeedValue + .1 * n.Gap) * QuestionLength.GroupWeight(n.Items, lengthSetting))]);
+                : Normalise([.. needs.Select(n => (IeltsLearningPolicy.FacetBaseWeight + IeltsLearningPolicy.FacetNeedWeight * n.NeedValue + IeltsLearningPolicy.FacetGapWeight * n.Gap) * QuestionLength.GroupWeight(n.Items, lengthSetting))]);
             // No draw is made for a single or diagnostic need, so the random stream is consumed
             // only when there is a real choice.
             int facetIndex = needs.Length == 1 || needs[0].Diagnostic ? 0 : Pick([.. Enumerable.Range(0, needs.Length)], facetProbabilities, random);
@@ -291,9 +291,9 @@ public static class EvidencePracticeSelector
             var groups = least.GroupBy(q => q.Family).OrderBy(g => g.Key, StringComparer.Ordinal).ToArray();
             // Prefers families with an item whose topic has not yet appeared as a context in prior
             // evidence.
-            var fresh2 = groups.Where(g => g.Any(q => !need.Prior.Any(e => e.Context == q.Topic))).ToArray();
-            bool freshApplied = fresh2.Length > 0;
-            if (fresh2.Length > 0) groups = fresh2;
+            var unfamiliarFamilies = groups.Where(g => g.Any(q => !need.Prior.Any(e => e.Context == q.Topic))).ToArray();
+            bool freshApplied = unfamiliarFamilies.Length > 0;
+            if (unfamiliarFamilies.Length > 0) groups = unfamiliarFamilies;
             var familyWeights = groups.Select(g => QuestionLength.GroupWeight(g, lengthSetting)).ToArray();
             // Equal weights still consume one draw through random.Next. The reported probability
             // is uniform either way.
@@ -378,7 +378,7 @@ public static class EvidencePracticeSelector
     }
 
     /// <summary>
-    /// The int computed as diagnostic is stored as Gap, and the misused-in-context flag is stored
+    /// The int computed as gap is stored as Gap, and the misused-in-context flag is stored
     /// as Diagnostic.
     /// </summary>
     private sealed record Need(TargetRef Target, Question[] Items, Evidence[] Prior, double NeedValue, double Gap, string Reason, bool Diagnostic);

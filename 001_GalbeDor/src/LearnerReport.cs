@@ -157,7 +157,7 @@ public static class LearnerReport
         var take = filter.Take <= 0 ? 10 : Math.Min(filter.Take, 50);
         // The stamp records the filter as applied: the clamped end, the checked skill and take,
         // and a single mode name, or "practice" when both modes are in use.
-        var filter2 = new LearnerReportFilter(filter.From, filter.To is null ? null : asOf, skill,
+        var appliedFilter = new LearnerReportFilter(filter.From, filter.To is null ? null : asOf, skill,
             modes.Length == 2 ? "practice" : modes[0].ToString().ToLowerInvariant(), target, take);
         // The latest title comes from the highest version within each scope version. The kind
         // comes from the highest version of the id across all scopes.
@@ -243,7 +243,7 @@ public static class LearnerReport
         var counted = profile.Evidence.Where(e => e.Independent)
             .SelectMany(e => e.ComponentIds ?? new[] { e.Id }).ToHashSet(StringComparer.Ordinal);
         // Coverage counts only in-scope rows that are independent answers, or components of one.
-        var rows2 = rows.Where(e => counted.Contains(e.Id)).ToArray();
+        var countedRows = rows.Where(e => counted.Contains(e.Id)).ToArray();
         var measured = groups.Select(g => (g.Row.TargetId, g.Row.ScopeVersion)).ToHashSet();
         var cataloguePoints = input.LongQuestions == "off"
             ? CatalogueCoverage.Build(input.Items.Where(q => !QuestionLength.IsLong(q)), input.AnswerKeyOnly)
@@ -285,11 +285,11 @@ public static class LearnerReport
         }
         notes.Add("Listening and speaking are not covered.");
 
-        var coverage2 = new ReportCoverage(measurable.Count, measured.Count, unmeasured, Distinct(rows2),
-            rows2.Select(e => e.LocalDay).Distinct().Count(), rows2.Length == 0 ? null : rows2.Min(e => e.At),
-            rows2.Length == 0 ? null : rows2.Max(e => e.At), pendingOpen.Length, selfChecked.Length,
-            notes.ToArray(), rows2.Length == 0 ? null : rows2.Select(e => e.LocalDay).Min(StringComparer.Ordinal),
-            rows2.Length == 0 ? null : rows2.Select(e => e.LocalDay).Max(StringComparer.Ordinal), longOnly);
+        var reportCoverage = new ReportCoverage(measurable.Count, measured.Count, unmeasured, Distinct(countedRows),
+            countedRows.Select(e => e.LocalDay).Distinct().Count(), countedRows.Length == 0 ? null : countedRows.Min(e => e.At),
+            countedRows.Length == 0 ? null : countedRows.Max(e => e.At), pendingOpen.Length, selfChecked.Length,
+            notes.ToArray(), countedRows.Length == 0 ? null : countedRows.Select(e => e.LocalDay).Min(StringComparer.Ordinal),
+            countedRows.Length == 0 ? null : countedRows.Select(e => e.LocalDay).Max(StringComparer.Ordinal), longOnly);
 
         ReportProgress Comparison()
         {
@@ -297,13 +297,13 @@ public static class LearnerReport
             {
                 // Without a start there is no earlier side, so the period figures are the overall
                 // coverage figures.
-                return new ReportProgress(null, asOf, coverage2.Answers, coverage2.Days, 0, null, null, null, null,
+                return new ReportProgress(null, asOf, reportCoverage.Answers, reportCoverage.Days, 0, null, null, null, null,
                     true, "No start date was chosen, so this report covers all practice up to its end and " +
                         "makes no before-and-after comparison.");
             }
             var earlier = rows.Where(e => e.At < from).ToArray();
             var since = rows.Where(e => e.At >= from).ToArray();
-            var trend = Statistics.Compare(earlier, since, 1729, input.MinimumChange);
+            var trend = Statistics.Compare(earlier, since, IeltsLearningPolicy.BootstrapSeed, input.MinimumChange);
             var sinceCounted = since.Where(e => counted.Contains(e.Id)).ToArray();
             // With no interval, the index values are withheld as nulls and the finding is
             // replaced, so a thin comparison never shows numbers.
@@ -333,7 +333,7 @@ public static class LearnerReport
         // whatever its date.
         var reviews = replayed
             .Where(r => InScope(r.Value.TargetId) && (r.Value.Due <= asOf || r.Value.RepairDue))
-            .Select(r => (Review: r.Value, Level: int.TryParse(
+            .Select(r => (Review: r.Value, ScopeVersion: int.TryParse(
                 r.Key[(r.Key.LastIndexOf('@') + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 1))
             .OrderBy(r => r.Review.Due).ThenBy(r => r.Review.TargetId, StringComparer.Ordinal).ToArray();
 
@@ -343,7 +343,7 @@ public static class LearnerReport
             .Select(a => (Attempt: a, Check: checks[a.Id]))
             .Where(x => filter.From is null || x.Check.At >= filter.From.Value)
             .OrderByDescending(x => x.Check.At).ThenBy(x => x.Attempt.Id, StringComparer.Ordinal).ToArray();
-        var selfChecked2 = selfRows.Take(take)
+        var shownSelfChecks = selfRows.Take(take)
             .Select(x => new ReportSelfCheck(x.Attempt.Id, x.Check.At, x.Attempt.LocalDay,
                 x.Attempt.Question.Title, x.Check.Units.Count(u => u.Mark == Met),
                 x.Check.Units.Count(u => u.Mark == Partly), x.Check.Units.Count(u => u.Mark == NotMet)))
@@ -381,29 +381,29 @@ public static class LearnerReport
         };
         method.AddRange(weaknessProfile.Notes.Skip(1));
         method.AddRange(strengths.Notes);
-        var context = IeltsLearningPolicy.Describe();
-        var cue = new ReportStamp(LearnerReport.Protocol, context.Version, context.Hash,
-            input.ContentVersion, filter2, asOf, input.TimeZone,
+        var policy = IeltsLearningPolicy.Describe();
+        var draftStamp = new ReportStamp(LearnerReport.Protocol, policy.Version, policy.Hash,
+            input.ContentVersion, appliedFilter, asOf, input.TimeZone,
             input.AnswerKeyOnly ? "answer-key" : "answer-key+assistant", default, "");
-        var day = new LearnerReportSnapshot(cue, coverage2, Comparison(), skills, weaknessProfile.Summary,
+        var snapshot = new LearnerReportSnapshot(draftStamp, reportCoverage, Comparison(), skills, weaknessProfile.Summary,
             strengths.Summary, misunderstood, earlySignals,
             (weaknessProfile.Slips ?? Array.Empty<Weakness>()).Take(take).Select(Weakness).ToArray(),
             recovering.Take(take).Select(Weakness).ToArray(),
             (weaknessProfile.Fixed ?? Array.Empty<Weakness>()).Take(take).Select(Weakness).ToArray(),
             strengths.Strengths.Select(s => new ReportStrength(s, LearnerReport.SkillOf(s.TargetId, kinds))).ToArray(),
             strengths.Mixed.Select(s => new ReportStrength(s, LearnerReport.SkillOf(s.TargetId, kinds))).ToArray(),
-            reviews.Length, reviews.Take(take).Select(r => new ReportReview(r.Review.TargetId, r.Level,
-                Title(r.Review.TargetId, r.Level), r.Review.Due, r.Review.RepairDue)).ToArray(),
-            selfChecked2, nextActions.Take(3).ToArray(), method.ToArray());
+            reviews.Length, reviews.Take(take).Select(r => new ReportReview(r.Review.TargetId, r.ScopeVersion,
+                Title(r.Review.TargetId, r.ScopeVersion), r.Review.Due, r.Review.RepairDue)).ToArray(),
+            shownSelfChecks, nextActions.Take(3).ToArray(), method.ToArray());
         // Days compare as exact yyyy-MM-dd strings. Sessions count the groups of counted rows per
         // attempt that ReviewScheduler.Succeeded accepts.
-        totals = (rows2.Select(e => e.LocalDay).Distinct(StringComparer.Ordinal).ToArray(),
-            rows2.GroupBy(e => e.AttemptId, StringComparer.Ordinal)
+        totals = (countedRows.Select(e => e.LocalDay).Distinct(StringComparer.Ordinal).ToArray(),
+            countedRows.GroupBy(e => e.AttemptId, StringComparer.Ordinal)
                 .LongCount(ReviewScheduler.Succeeded));
         // The hash is taken over the snapshot while its stamp still has a default GeneratedAt and
         // an empty Hash, and only then are both filled in. Two builds of the same input and report
         // end therefore hash the same whatever time they ran, and the hash never covers itself.
-        var stamp = day with { Stamp = cue with { GeneratedAt = now, Hash = Wire.Hash(Wire.Encode(day)) } };
+        var stamp = snapshot with { Stamp = draftStamp with { GeneratedAt = now, Hash = Wire.Hash(Wire.Encode(snapshot)) } };
         return stamp;
     }
 
@@ -481,10 +481,10 @@ public static class LearnerReport
         if (r.Progress.From is { } start)
         {
             Line(Invariant($"- Since {Day(start)}: {Plural(r.Progress.Answers, "counted submission", "counted submissions")} on {Plural(r.Progress.Days, "day", "days")}; {r.Progress.EarlierAnswers} before it."));
-            if (!r.Progress.Withheld && r.Progress.Previous is { } from2 && r.Progress.Current is { } now && r.Progress.Change is { } change
+            if (!r.Progress.Withheld && r.Progress.Previous is { } previous && r.Progress.Current is { } now && r.Progress.Change is { } change
                     && r.Progress.Interval is { } band)
             {
-                Line(Invariant($"- Practice index {Number(from2)} before, {Number(now)} since (change {(change >= 0 ? "+" : "")}{Number(change)}; 95% interval {Number(band.Low)} to {Number(band.High)})."));
+                Line(Invariant($"- Practice index {Number(previous)} before, {Number(now)} since (change {(change >= 0 ? "+" : "")}{Number(change)}; 95% interval {Number(band.Low)} to {Number(band.High)})."));
             }
         }
         Line($"- {r.Progress.Finding}");

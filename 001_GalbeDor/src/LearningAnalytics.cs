@@ -19,23 +19,23 @@ public static class LearningAnalytics
         var definitions = records.Concat(canonical.SelectMany(a => a.Question.TargetDefinitions ?? [])).GroupBy(r => (r.Id, r.ScopeVersion)).ToDictionary(g => g.Key, g => g.MaxBy(r => r.Version)!);
         // Correlation runs on every canonical observation before any filter, so filtering can
         // never promote a later task into a fresh opportunity.
-        var base0 = Correlate(canonical.SelectMany(a => Observe(a, latest.GetValueOrDefault(a.Id))).ToArray());
+        var observations = Correlate(canonical.SelectMany(a => Observe(a, latest.GetValueOrDefault(a.Id))).ToArray());
         // Replay fills retentionQualified from the full, unfiltered group history, so view filters
         // cannot change which groups count as delayed retention.
-        var retentionQualified = new HashSet<string>(StringComparer.Ordinal); var reviews = ReviewScheduler.Replay(ProjectGroups(base0).Select(ToEvidence).ToArray(), retentionQualified);
+        var retentionQualified = new HashSet<string>(StringComparer.Ordinal); var reviews = ReviewScheduler.Replay(ProjectGroups(observations).Select(ToEvidence).ToArray(), retentionQualified);
         // Only group-eligible rows take the retention flag. Projected groups read it from their
         // first component.
-        base0 = base0.Select(o => o with { RetentionQualified = o.GroupEligible && retentionQualified.Contains(o.Id) }).ToArray();
-        var selected = MarkFirst(base0.Where(o => Match(o, filters)).ToArray());
+        observations = observations.Select(o => o with { RetentionQualified = o.GroupEligible && retentionQualified.Contains(o.Id) }).ToArray();
+        var selected = MarkFirst(observations.Where(o => Match(o, filters)).ToArray());
         var attemptMap = canonical.ToDictionary(a => a.Id, StringComparer.Ordinal);
-        var actual = Dedup(selected); var rowsAll = Dedup(base0);
+        var actual = Dedup(selected); var rowsAll = Dedup(observations);
         encounters ??= canonical.SelectMany(a => Encounter(a, definitions.Values));
         // Repeated encounters of a target on the same task and source count once.
         var words = encounters.DistinctBy(e => (e.TargetId, e.ScopeVersion, e.TaskId, e.Source)).ToArray().Where(e => Match(e, filters)).ToArray();
         var targets = selected.GroupBy(Stratum).Select(g => Target(g.ToArray(), Title(g.Key.Item1, g.Key.Item2))).ToList();
         // Placeholders are added only when no filter beyond target, scope, period and difficulty
         // is set, and only for targets with no selected rows.
-        if (filters.Family is null && filters.Format is null && filters.SessionId is null && filters.Independent is null && filters.Facet is null && filters.Channel is null && filters.Pool is null && filters.Mode is null) foreach (var d in definitions.Values.Where(d => d.Kind is RecordKind.Rule or RecordKind.Concept or RecordKind.Mistake or RecordKind.Technique)) { if (filters.Target is not null && filters.Target != d.Id) continue; if (filters.ScopeVersion is { } version2 && version2 != d.ScopeVersion) continue; if (!targets.Any(t => t.TargetId == d.Id && t.ScopeVersion == d.ScopeVersion)) targets.Add(new(d.Id, d.ScopeVersion, d.Title, "not-assessed", null, "", "", null, "", 0, 0, 0, null, null, null, 0, 0, [], [], null, [], "not-assessed", null, null)); }
+        if (filters.Family is null && filters.Format is null && filters.SessionId is null && filters.Independent is null && filters.Facet is null && filters.Channel is null && filters.Pool is null && filters.Mode is null) foreach (var d in definitions.Values.Where(d => d.Kind is RecordKind.Rule or RecordKind.Concept or RecordKind.Mistake or RecordKind.Technique)) { if (filters.Target is not null && filters.Target != d.Id) continue; if (filters.ScopeVersion is { } scopeVersion && scopeVersion != d.ScopeVersion) continue; if (!targets.Any(t => t.TargetId == d.Id && t.ScopeVersion == d.ScopeVersion)) targets.Add(new(d.Id, d.ScopeVersion, d.Title, "not-assessed", null, "", "", null, "", 0, 0, 0, null, null, null, 0, 0, [], [], null, [], "not-assessed", null, null)); }
         // Family/format rows can share one opportunity, so they do not sum to the target rows.
         var groupTargets = selected.GroupBy(o => (Stratum(o), o.Family, o.Format)).Select(g => Target(g.ToArray(), Title(g.Key.Item1.Item1, g.Key.Item1.Item2), g.Key.Item2, g.Key.Item3)).ToArray();
         var lexical = Lexical(selected, words, definitions, reviews, now, filters.Independent is not null || filters.Facet is not null || filters.Channel is not null || filters.Pool is not null);
@@ -50,7 +50,7 @@ public static class LearningAnalytics
             // Recurring needs independent practice, at least three matching groups, two distinct
             // items and two distinct sessions. Every row in g shares one stratum, so reading it
             // from the first row is enough.
-            var recurring = first.Independent && ModeGroup(first.Mode) == "practice" && matching.Length >= 3 && matching.Select(o => o.ItemId).Distinct(StringComparer.Ordinal).Count() >= 2 && matching.Select(o => o.SessionId).Distinct(StringComparer.Ordinal).Count() >= 2;
+            var recurring = first.Independent && ModeGroup(first.Mode) == "practice" && matching.Length >= IeltsLearningPolicy.RecurrenceMinimumInstances && matching.Select(o => o.ItemId).Distinct(StringComparer.Ordinal).Count() >= IeltsLearningPolicy.RecurrenceMinimumItems && matching.Select(o => o.SessionId).Distinct(StringComparer.Ordinal).Count() >= IeltsLearningPolicy.RecurrenceMinimumSessions;
             // Raw errors count distinct (attempt, part, unit) among confirmed rows with this code,
             // so one unit reporting the code twice counts once.
             var raw = opportunities.Where(o => o.State == "confirmed" && o.Mistakes.Contains(g.Key.Code)).SelectMany(o => o.Parts.Select(p => (o.AttemptId, p.PartId, p.UnitId))).Distinct().Count();
@@ -62,7 +62,7 @@ public static class LearningAnalytics
         var days = actual.GroupBy(o => o.LocalDay).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => { var totals = Totals(g.ToArray()); return new AnalyticsDay(g.Key, totals.Opportunities, totals.Errors, totals.Pending, totals.Independent, totals.Assisted, totals.Quality, totals.ErrorRate); }).ToArray();
         // Details keep the newest 500 rows, and the truncated count is never negative. Totals use
         // all selected rows, and the second totals ignore filters.
-        return new(Version, now, filters, Totals(actual), Totals(rowsAll), targets.OrderBy(t => t.Title, StringComparer.Ordinal).ThenBy(t => t.ScopeVersion).ToArray(), groupTargets, lexical, sessions, days, selected.OrderByDescending(o => o.At).ThenBy(o => o.Id, StringComparer.Ordinal).Take(500).ToArray(),
+        return new(Version, now, filters, Totals(actual), Totals(rowsAll), targets.OrderBy(t => t.Title, StringComparer.Ordinal).ThenBy(t => t.ScopeVersion).ToArray(), groupTargets, lexical, sessions, days, selected.OrderByDescending(o => o.At).ThenBy(o => o.Id, StringComparer.Ordinal).Take(IeltsLearningPolicy.OpportunityDetailLimit).ToArray(),
             [
                 "Aggregate summaries collapse a parent and child only when pinned definitions and all matching unit observations establish identical evidence; target details retain both.",
                 "Rates count explicit observed target opportunities, not all concepts in a response or words in a passage.",
@@ -75,7 +75,7 @@ public static class LearningAnalytics
                 "Raw opportunity details return the newest 500 rows; all selected history contributes to totals, breakdowns and charts. Use session/date/target filters to inspect older details.",
                 "Each category rate counts only observed admitted components whose pinned target explicitly declares that mistake category assessable; an unrelated assessed facet adds no category denominator.",
                 "Delayed retention is qualified against the prior due date in the full latest-corrected schedule replay, before view filters. Initial observations and next-day repair obligations are excluded. WasDue separately preserves whether the task was recorded due at submission."
-            ], selected.Length, Math.Max(0, selected.Length - 500), 0, 0, mistakeRates);
+            ], selected.Length, Math.Max(0, selected.Length - IeltsLearningPolicy.OpportunityDetailLimit), 0, 0, mistakeRates);
 
         AssessableOpportunity[] Dedup(AssessableOpportunity[] rows) => ReportDeduplication.Analytics(rows, definitions, attemptMap);
         // An unknown definition shows its id as the title.
@@ -106,11 +106,11 @@ public static class LearningAnalytics
             foreach (var unit in part.Units)
             {
                 var judgment = assessment?.Units.FirstOrDefault(g => g.UnitId == unit.Id);
-                var allLocalEvidence = a.Exposures.Where(e => e.Units.Contains(unit.Id)).Select(e => e.Kind.ToString().ToLowerInvariant()).Distinct().Order(StringComparer.Ordinal).ToArray();
-                bool localStudy = allLocalEvidence.Length == 0 && a.Mode != LearningMode.Study;
+                var assistance = a.Exposures.Where(e => e.Units.Contains(unit.Id)).Select(e => e.Kind.ToString().ToLowerInvariant()).Distinct().Order(StringComparer.Ordinal).ToArray();
+                bool independent = assistance.Length == 0 && a.Mode != LearningMode.Study;
                 // Timed-out, repair and study attempts, an excluded assessment, or a study
                 // exposure on this unit all remove the row from denominators.
-                bool excluded = assessment?.Excluded == true || a.TimedOut || a.RepairOf is not null || a.Mode == LearningMode.Study || allLocalEvidence.Contains("study");
+                bool excluded = assessment?.Excluded == true || a.TimedOut || a.RepairOf is not null || a.Mode == LearningMode.Study || assistance.Contains("study");
                 // Evidence counts only when observable, non-blank and found in this part's first
                 // answer text. Offsets must be both absent or both present, and then they must
                 // match that exact slice. Writing the bound as at <= span.Length - length keeps at
@@ -131,7 +131,7 @@ public static class LearningAnalytics
                     // Quality is set only for confirmed rows, and evidence spans stay empty unless
                     // found. Unfamiliarity falls back to the attempt-level flag when no per-target
                     // list exists.
-                    result.Add(new($"{a.Id}:{part.Id}:{unit.Id}:{target.Id}:{target.ScopeVersion}:{target.Facet}:{target.Channel}:{target.Pool}:{target.Elicitation}", a.Id, a.TaskId, a.Question.Id, a.SessionId, target.Id, target.ScopeVersion, target.Facet, target.Channel, target.Pool, target.Elicitation, "family." + CurriculumTaxonomy.Family(a.Question, part), a.Question.Format, a.Question.Topic, a.Question.Difficulty, a.LocalDay, a.SubmittedAt, localStudy, a.Mode == LearningMode.Study && !allLocalEvidence.Contains("study") ? [.. allLocalEvidence, "study"] : allLocalEvidence, a.Mode, assessment?.Revision, assessment?.Source, state, assessment?.Source == "authorized-correction", false, a.RepairOf is not null, false, state == "confirmed" ? judgment.Quality : null, judgedMistakes, [new(part.Id, unit.Id, evidenceFound ? judgment.Evidence! : "", evidenceFound ? judgment.EvidenceStart : null, evidenceFound ? judgment.EvidenceLength : null)], a.DueTargets.Contains(target.Id), a.UnfamiliarTargets?.Contains(target.Id) ?? a.UnfamiliarContext, unit.Weight, null, a.Question.Family, null, false, assessment?.Revision > 1, (target.Mistakes ?? []).Distinct(StringComparer.Ordinal).ToArray(), false));
+                    result.Add(new($"{a.Id}:{part.Id}:{unit.Id}:{target.Id}:{target.ScopeVersion}:{target.Facet}:{target.Channel}:{target.Pool}:{target.Elicitation}", a.Id, a.TaskId, a.Question.Id, a.SessionId, target.Id, target.ScopeVersion, target.Facet, target.Channel, target.Pool, target.Elicitation, "family." + CurriculumTaxonomy.Family(a.Question, part), a.Question.Format, a.Question.Topic, a.Question.Difficulty, a.LocalDay, a.SubmittedAt, independent, a.Mode == LearningMode.Study && !assistance.Contains("study") ? [.. assistance, "study"] : assistance, a.Mode, assessment?.Revision, assessment?.Source, state, assessment?.Source == "authorized-correction", false, a.RepairOf is not null, false, state == "confirmed" ? judgment.Quality : null, judgedMistakes, [new(part.Id, unit.Id, evidenceFound ? judgment.Evidence! : "", evidenceFound ? judgment.EvidenceStart : null, evidenceFound ? judgment.EvidenceLength : null)], a.DueTargets.Contains(target.Id), a.UnfamiliarTargets?.Contains(target.Id) ?? a.UnfamiliarContext, unit.Weight, null, a.Question.Family, null, false, assessment?.Revision > 1, (target.Mistakes ?? []).Distinct(StringComparer.Ordinal).ToArray(), false));
                 }
             }
         }
@@ -189,7 +189,7 @@ public static class LearningAnalytics
     /// The default channel needs a perfect quality of 1. Every other channel succeeds at .8 or
     /// above.
     /// </summary>
-    private static bool Qualifies(AssessableOpportunity o) => o.Channel == default ? o.Quality == 1 : o.Quality >= .8;
+    private static bool Qualifies(AssessableOpportunity o) => o.Channel == default ? o.Quality == 1 : o.Quality >= IeltsLearningPolicy.QualifyingQuality;
     private static AnalyticsTotals Totals(AssessableOpportunity[] rows)
     {
         // Opportunities are projected groups, and errors are groups with at least one mistake. Raw
@@ -206,10 +206,10 @@ public static class LearningAnalytics
         var group = rows.Where(o => o.GroupEligible).ToArray(); int contexts = paired.Select(o => o.Context).Distinct().Count(), days = paired.Select(o => o.LocalDay).Distinct().Count();
         // Covered needs five groups, three contexts and three local days. Fewer stays sparse, and
         // zero groups is not-assessed.
-        bool broadPractice = paired.Length >= 5 && contexts >= 3 && days >= 3;
+        bool broadPractice = paired.Length >= IeltsLearningPolicy.CoverageMinimumGroups && contexts >= IeltsLearningPolicy.CoverageMinimumContexts && days >= IeltsLearningPolicy.CoverageMinimumDays;
         return new(first.TargetId, first.ScopeVersion, title, first.Facet, first.Channel, first.Pool, first.Elicitation, first.Independent, ModeGroup(first.Mode), Totals(rows).Opportunities, Totals(rows).Errors, Totals(rows).RawErrors, Totals(rows).Quality, Totals(rows).ErrorRate, Totals(rows).ErrorInterval, contexts, days, group.Select(o => o.Family).Distinct(StringComparer.Ordinal).OrderBy(v => v, StringComparer.Ordinal).ToArray(), group.Select(o => o.Format).Distinct(StringComparer.Ordinal).OrderBy(v => v, StringComparer.Ordinal).ToArray(), totals.Latest, Recurring(paired), paired.Length == 0 ? "not-assessed" : broadPractice ? "covered" : "sparse", family, format);
     }
-    private static string[] Recurring(AssessableOpportunity[] source) => source.Where(o => o.Independent && ModeGroup(o.Mode) == "practice").SelectMany(o => o.Mistakes).Distinct(StringComparer.Ordinal).Where(code => { var matching = ProjectGroups(source).Where(o => o.Independent && ModeGroup(o.Mode) == "practice" && o.Mistakes.Contains(code)).ToArray(); return matching.Length >= 3 && matching.Select(o => o.ItemId).Distinct().Count() >= 2 && matching.Select(o => o.SessionId).Distinct().Count() >= 2; }).Order(StringComparer.Ordinal).ToArray();
+    private static string[] Recurring(AssessableOpportunity[] source) => source.Where(o => o.Independent && ModeGroup(o.Mode) == "practice").SelectMany(o => o.Mistakes).Distinct(StringComparer.Ordinal).Where(code => { var matching = ProjectGroups(source).Where(o => o.Independent && ModeGroup(o.Mode) == "practice" && o.Mistakes.Contains(code)).ToArray(); return matching.Length >= IeltsLearningPolicy.RecurrenceMinimumInstances && matching.Select(o => o.ItemId).Distinct().Count() >= IeltsLearningPolicy.RecurrenceMinimumItems && matching.Select(o => o.SessionId).Distinct().Count() >= IeltsLearningPolicy.RecurrenceMinimumSessions; }).Order(StringComparer.Ordinal).ToArray();
     /// <summary>
     /// This needs a quality, so it is only applied to confirmed group rows. Spans are joined with "
     /// | ".
@@ -237,7 +237,7 @@ public static class LearningAnalytics
                     // Direct and contextual pools are indexed separately. Supporting examples need
                     // a productive (production or transfer) channel, quality of at least .8 and no
                     // mistake.
-                    var rows = ProjectGroups(g.ToArray()); var paired = rows.Where(o => o.Pool == "direct").Select(ToEvidence).ToArray(); var contexts = rows.Where(o => o.Pool == "contextual").Select(ToEvidence).ToArray(); var totals = Totals(g.ToArray()); var retention = rows.Where(o => o.Channel is EvidenceChannel.Production or EvidenceChannel.Transfer && (o.Quality ?? 0) >= .8 && o.Mistakes.Length == 0).ToArray();
+                    var rows = ProjectGroups(g.ToArray()); var paired = rows.Where(o => o.Pool == "direct").Select(ToEvidence).ToArray(); var contexts = rows.Where(o => o.Pool == "contextual").Select(ToEvidence).ToArray(); var totals = Totals(g.ToArray()); var retention = rows.Where(o => o.Channel is EvidenceChannel.Production or EvidenceChannel.Transfer && (o.Quality ?? 0) >= IeltsLearningPolicy.QualifyingQuality && o.Mistakes.Length == 0).ToArray();
                     // The blend and broad flags apply only to independent practice groups; all
                     // other conditions get null or false.
                     list.Add(new(d.Id, d.ScopeVersion, d.Title, d.Lexical?.Lemma ?? d.Title, d.Lexical?.Sense ?? d.Summary, g.Key.Item1, g.Key.Item2, g.Key.Item3, g.Key.Item4, g.Key.Item5, e.Length, e.Length == 0 ? null : e.Max(e => e.At), retention.Length == 0 ? null : retention.Max(o => o.At), totals.Opportunities, totals.Errors, rows.Select(o => o.Context).Distinct().Count(), rows.Select(o => o.Family).Distinct().ToArray(), rows.Select(o => o.Format).Distinct().ToArray(), paired.Length, contexts.Length, Statistics.Index(paired, now), Statistics.Index(contexts, now), g.Key.Item4 && g.Key.Item5 == "practice" ? Statistics.LexicalBlend(paired, contexts, now) : null, g.Key.Item4 && g.Key.Item5 == "practice" && Statistics.Broad(paired), g.Key.Item4 && g.Key.Item5 == "practice" && Statistics.Broad(contexts), totals.RetentionOpportunities, totals.RetentionSuccesses, totals.TransferOpportunities, totals.TransferSuccesses, Recurring(rows), review?.Due, interpretation, retention.OrderByDescending(o => o.At).Take(3).Select(o => new LexicalExample(o.AttemptId, o.TaskId, o.SessionId, o.Context, o.Family, o.Format, o.At, string.Join(" | ", o.Parts.Select(p => p.Span)), o.Independent, o.Channel, o.Elicitation)).ToArray(), LexicalInterpretation, false));

@@ -28,11 +28,11 @@ public static class QuestionLength
         // Any structural marker makes a question long without counting words. A null Constraints
         // does not count as a minimum, since a null MinWords compared with 0 is false.
         if (string.IsNullOrWhiteSpace(q.Passage)
-            && q.Parts.Length < 3
-            && q.Minutes < 8
+            && q.Parts.Length < IeltsLearningPolicy.LongItemParts
+            && q.Minutes < IeltsLearningPolicy.LongItemMinutes
             && !q.Parts.Any(p => p.Constraints?.MinWords > 0))
             return AssessmentEngine.CountWords(q.Passage ?? "")
-                + q.Parts.Sum(p => AssessmentEngine.CountWords(p.Prompt)) > 150;
+                + q.Parts.Sum(p => AssessmentEngine.CountWords(p.Prompt)) > IeltsLearningPolicy.LongItemWords;
         return true;
     }
 
@@ -42,7 +42,7 @@ public static class QuestionLength
     /// </summary>
     public static double LongWeight(string setting) => setting switch
     {
-        Off => 0.0, Few => 0.3, Many => 6.0, _ => 1.0
+        Off => 0.0, Few => IeltsLearningPolicy.LongWeightFew, Many => IeltsLearningPolicy.LongWeightMany, _ => 1.0
     };
 
     /// <summary>Short questions keep weight 1.0; long ones scale by setting.</summary>

@@ -52,7 +52,7 @@ internal static class ReportDeduplication
         // Signature return null, so that pair is skipped rather than guessed.
         var raw = rawEvidence.GroupBy(e => e.Id).Where(g => g.Count() == 1)
             .ToDictionary(g => g.Key, g => g.Single(), System.StringComparer.Ordinal);
-        var tasks = attempts.GroupBy(a => a.Id).Where(g => g.Count() == 1)
+        var attemptsById = attempts.GroupBy(a => a.Id).Where(g => g.Count() == 1)
             .ToDictionary(g => g.Key, g => g.Single(), System.StringComparer.Ordinal);
         var records = definitions.ToArray();
         var result = new System.Collections.Generic.Dictionary<(string,int),(string,int)>();
@@ -66,18 +66,18 @@ internal static class ReportDeduplication
         string[]? Signature(string id, int scope)
         {
             var values = new System.Collections.Generic.List<string>();
-            foreach (var event_ in report.Evidence.Where(e =>
+            foreach (var entry in report.Evidence.Where(e =>
                 e.TargetId == id && e.ScopeVersion == scope && e.Independent))
-            foreach (var component in event_.ComponentIds ?? [event_.Id])
+            foreach (var component in entry.ComponentIds ?? [entry.Id])
             {
                 if (!raw.TryGetValue(component, out var realised)
-                    || !tasks.TryGetValue(realised.AttemptId, out var attempt)) return null;
+                    || !attemptsById.TryGetValue(realised.AttemptId, out var attempt)) return null;
                 // Units already covered by an exposure are excluded. Ordinal sorting keeps the
                 // encoding stable whatever the order of parts and units in the question.
                 var units = attempt.Question.Parts.SelectMany(p => p.Units.Select(u => (p.Id, u)))
                     .Where(x => x.u.Targets.Any(t => t.Id == id && t.ScopeVersion == scope
-                        && t.Facet == event_.Facet && t.Channel == event_.Channel
-                        && t.Pool == event_.Pool && t.Elicitation == event_.Elicitation)
+                        && t.Facet == entry.Facet && t.Channel == entry.Channel
+                        && t.Pool == entry.Pool && t.Elicitation == entry.Elicitation)
                         && !attempt.Exposures.Any(h => h.Units.Contains(x.u.Id)))
                     .OrderBy(x => x.Item1, System.StringComparer.Ordinal)
                     .ThenBy(x => x.u.Id, System.StringComparer.Ordinal)
@@ -86,7 +86,7 @@ internal static class ReportDeduplication
                 // The target id is deliberately not encoded. This lets a prerequisite and a rule
                 // match when they come from the same attempts, units and outcomes.
                 values.Add(Wire.Encode(new { task = realised.AttemptId, units,
-                    event_.Facet, event_.Channel, event_.Pool, event_.Elicitation,
+                    entry.Facet, entry.Channel, entry.Pool, entry.Elicitation,
                     quality = realised.Quality,
                     mistakes = realised.Mistakes.OrderBy(m => m, System.StringComparer.Ordinal).ToArray(),
                     used = realised.WasDue, dynamic = realised.Unfamiliar }));
@@ -115,7 +115,7 @@ internal static class ReportDeduplication
                     .SelectMany(e => e.ComponentIds ?? [e.Id])
                     .Select(id => raw.TryGetValue(id, out var evidence) ? evidence?.AttemptId : null)
                     .Distinct().ToArray()
-                    .All(id => id != null && tasks.TryGetValue(id, out var attempt)
+                    .All(id => id != null && attemptsById.TryGetValue(id, out var attempt)
                     && PinnedRelationship(attempt,
                         parent.TargetId, parent.ScopeVersion, child.TargetId, child.ScopeVersion)))
                 { result[parent] = child; break; }

@@ -65,7 +65,7 @@ public static class ReportReadiness
 
         var zone = Zone(input.TimeZone);
         var today = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(now, zone).DateTime);
-        const int strip = 14;
+        const int strip = IeltsLearningPolicy.ReadinessStripDays;
         // Fifteen instants: the end of each of the last fourteen local days plus now. The end of
         // an earlier day is the next local midnight, capped at now, and today ends at now. The
         // first instant serves only as the baseline for the first day's change.
@@ -206,7 +206,7 @@ public static class ReportReadiness
             case Detailed:
             {
                 // A quarter of the points the app can measure, rounded up.
-                var broadNeed = Math.Max(1, (int)Math.Ceiling(0.25 * ctx.Reachable.Length));
+                var broadNeed = Math.Max(1, (int)Math.Ceiling(BroadShare * ctx.Reachable.Length));
                 // Only reachable points count. A missing point reads as the default Point, which
                 // is not broad.
                 var broad = ctx.Reachable.Count(k => c.Points.GetValueOrDefault(k).Broad);
@@ -247,14 +247,14 @@ public static class ReportReadiness
         string? gap = null;
         if (have < RangeNeed)
         {
-            var short_ = new List<string>();
-            if (referenceSessions < minimumSessions) { short_.Add(Plural(minimumSessions - referenceSessions, "more session", "more sessions")); }
-            if (referenceAnswers < minimumAnswers) { short_.Add(Plural(minimumAnswers - referenceAnswers, "more comparable answer", "more comparable answers")); }
+            var shortfalls = new List<string>();
+            if (referenceSessions < minimumSessions) { shortfalls.Add(Plural(minimumSessions - referenceSessions, "more session", "more sessions")); }
+            if (referenceAnswers < minimumAnswers) { shortfalls.Add(Plural(minimumAnswers - referenceAnswers, "more comparable answer", "more comparable answers")); }
             // When the latest window is short, it has to refill first. Otherwise the latest window
-            // is full and have is below 50, so the reference window must be short and short_ is
+            // is full and have is below 50, so the reference window must be short and shortfalls is
             // never empty.
             gap = thisAnswers < minimumAnswers || thisSessions < minimumSessions
-                ? "two more weeks of steady practice" : Join(short_) + " in the latest two weeks";
+                ? "two more weeks of steady practice" : Join(shortfalls) + " in the latest two weeks";
         }
         return new ReadinessCondition("range", "Like-for-like range", have, RangeNeed, have >= RangeNeed, gap, []);
     }
@@ -285,8 +285,8 @@ public static class ReportReadiness
     /// Only points already started are listed: most answers first, then most days, then id, up to
     /// five titles.
     /// </summary>
-    private static string[] Closest(Context ctx, Counts c, Func<(string, int), bool> short_)
-        => ctx.Reachable.Where(k => c.Points.TryGetValue(k, out var p) && short_(k))
+    private static string[] Closest(Context ctx, Counts c, Func<(string, int), bool> isShort)
+        => ctx.Reachable.Where(k => c.Points.TryGetValue(k, out var p) && isShort(k))
             .OrderByDescending(k => c.Points[k].Opportunities).ThenByDescending(k => c.Points[k].Days)
             .ThenBy(k => k.Item1, StringComparer.Ordinal)
             .Take(ShortItems).Select(k => ctx.Title(k.Item1, k.Item2)).ToArray();

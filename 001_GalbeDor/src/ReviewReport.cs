@@ -134,9 +134,9 @@ public static class ReviewReportBuilder
         return new RatioWindow(
             label, picks.Length, counts, shares,
             protection,
-            Math.Round(protection - 0.50, 3),
-            Math.Round(shares["weakness"] - 0.30, 3),
-            Math.Round(shares["new-transfer"] - 0.20, 3));
+            Math.Round(protection - IeltsLearningPolicy.ReviewSelectionShare, 3),
+            Math.Round(shares["weakness"] - IeltsLearningPolicy.WeaknessSelectionShare, 3),
+            Math.Round(shares["new-transfer"] - IeltsLearningPolicy.NewTransferSelectionShare, 3));
     }
 
     private static FeelMetric[] Feel(DecisionRow[] adaptive)
@@ -157,13 +157,13 @@ public static class ReviewReportBuilder
             if (run > best) { best = run; bestCat = c; }
         }
         var last20 = adaptive.TakeLast(20).ToArray();
-        var variety = new HashSet<string>(StringComparer.Ordinal);
-        var repeats = 0;
+        var seenTargets = new HashSet<string>(StringComparer.Ordinal);
+        var firstTimeTargets = 0;
         foreach (var r in adaptive)
         {
             // Counts targets whose first pick across all adaptive history falls inside the last
             // 50, which feeds the "new" metric.
-            if (variety.Add(r.Selection!.TargetId) && recent.Contains(r)) repeats++;
+            if (seenTargets.Add(r.Selection!.TargetId) && recent.Contains(r)) firstTimeTargets++;
         }
         // Counts per target over all adaptive history, sorted ascending as Gini requires.
         var counts = adaptive.GroupBy(p => p.Selection!.TargetId).Select(g => (double)g.Count()).OrderBy(x => x).ToArray();
@@ -173,25 +173,25 @@ public static class ReviewReportBuilder
         return new[]
         {
             Metric("streak", "Longest same-category run", $"{best} ({bestCat})", "at most 5",
-                best <= 5, "A long run of the same kind of task can feel repetitive."),
+                best <= IeltsLearningPolicy.FeelMaxCategoryStreak, "A long run of the same kind of task can feel repetitive."),
             Metric("repeat-5", "Picks repeating a target from the previous 5 (of last 50)",
-                Repeats(recent, 5).ToString(), "at most 12", Repeats(recent, 5) <= 12,
+                Repeats(recent, 5).ToString(), "at most 12", Repeats(recent, 5) <= IeltsLearningPolicy.FeelMaxRepeatsIn5,
                 "How often the same target comes straight back."),
             Metric("repeat-10", "Picks repeating a target from the previous 10 (of last 50)",
-                Repeats(recent, 10).ToString(), "at most 28", Repeats(recent, 10) <= 28,
+                Repeats(recent, 10).ToString(), "at most 28", Repeats(recent, 10) <= IeltsLearningPolicy.FeelMaxRepeatsIn10,
                 "Spacing over a short session."),
             Metric("variety", "Different targets in the last 20 picks", last20.Select(p => p.Selection!.TargetId).Distinct().Count().ToString(),
                 "at least 10",
-                last20.Select(p => p.Selection!.TargetId).Distinct().Count() >= Math.Min(10, last20.Length),
+                last20.Select(p => p.Selection!.TargetId).Distinct().Count() >= Math.Min(IeltsLearningPolicy.FeelMinDistinctIn20, last20.Length),
                 "Breadth of what was practised."),
             Metric("contexts", "Different contexts in the last 20 picks", contexts.ToString(),
-                "at least 5", contexts >= Math.Min(5, last20.Length),
+                "at least 5", contexts >= Math.Min(IeltsLearningPolicy.FeelMinContextsIn20, last20.Length),
                 "Topic variety of the passages and prompts."),
             Metric("new", "First-time targets in the last 50 picks",
-                $"{repeats} of {recent.Length}", "informational",
+                $"{firstTimeTargets} of {recent.Length}", "informational",
                 true, "How much new ground is being introduced."),
             Metric("concentration", "Exposure concentration (Gini)", gini.ToString("0.00", CultureInfo.InvariantCulture), "at most " + 0.70.ToString("0.00", CultureInfo.InvariantCulture),
-                gini <= 0.70, "0 means every target is practised equally; near 1 means a few targets dominate."),
+                gini <= IeltsLearningPolicy.FeelMaxGini, "0 means every target is practised equally; near 1 means a few targets dominate."),
         };
     }
 

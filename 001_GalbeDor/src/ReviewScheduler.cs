@@ -106,7 +106,7 @@ public static partial class ReviewScheduler
     /// response at a quality of at least 0.8.
     /// </summary>
     public static bool Succeeded(IEnumerable<Evidence> attempt) =>
-        attempt.All(x => x.Channel == EvidenceChannel.Recognition ? x.Quality == 1 : x.Quality >= 0.8);
+        attempt.All(x => x.Channel == EvidenceChannel.Recognition ? x.Quality == 1 : x.Quality >= IeltsLearningPolicy.QualifyingQuality);
 
     /// <summary>
     /// Picks the next practice selection from the items and the evidence so far.

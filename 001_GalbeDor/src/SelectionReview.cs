@@ -55,8 +55,8 @@ public static class SelectionReplay
             return new ReplayResult(false, recorded.ItemId, null, "This selection predates decision records, or was chosen manually; there is nothing to replay.");
         // Comfort picks skip the protocol check; every other category must carry the current
         // protocol to be replayed.
-        if (recorded.Category != "comfort" && recorded.Protocol != "ielts.selection.v3")
-            return new ReplayResult(false, recorded.ItemId, null, $"This decision was made by an earlier selection version ({recorded.Protocol}); the current rules ({"ielts.selection.v3"}) cannot replay it.");
+        if (recorded.Category != "comfort" && recorded.Protocol != EvidencePracticeSelector.Policy)
+            return new ReplayResult(false, recorded.ItemId, null, $"This decision was made by an earlier selection version ({recorded.Protocol}); the current rules ({EvidencePracticeSelector.Policy}) cannot replay it.");
 
         var at = review.At;
         // Only evidence visible at the recorded time is used, since later assessments or
@@ -67,13 +67,13 @@ public static class SelectionReplay
         var random = new Random(review.Seed);
         // Records without LongQuestions fall back to "balanced"; the field is left out of the JSON
         // when null.
-        var replaySlot = review.LongQuestions ?? "balanced";
+        var longQuestions = review.LongQuestions ?? "balanced";
         // The comfort path is replayed from recent items only, without recent targets or a time.
         var replayed = recorded.Category == "comfort"
-            ? ComfortSelector.Select(items, evidenceAt, random, review.RecentItems, context: null, at: null, longQuestions: replaySlot)
+            ? ComfortSelector.Select(items, evidenceAt, random, review.RecentItems, context: null, at: null, longQuestions: longQuestions)
             : EvidencePracticeSelector.Select(items, evidenceAt, at, random, review.Focus, recentItems: review.RecentItems, recentTargets: review.RecentTargets,
                 recentCategories: review.RecentCategories, context: null,
-                options: new SelectionOptions(review.CoolingItems, review.RecentPicks, replaySlot));
+                options: new SelectionOptions(review.CoolingItems, review.RecentPicks, longQuestions));
         // A null selector result gives a null replayed id rather than an exception.
         var same = replayed?.ItemId == recorded.ItemId;
         return new ReplayResult(same, recorded.ItemId, replayed?.ItemId,

@@ -20,7 +20,7 @@ public static class SessionClock
     public static bool Applies(string? mode) => mode is "daily" or "focused" or "comfort";
 
     /// <summary>One task's active ceiling in seconds: twice its prescribed Minutes, floored at ten minutes.</summary>
-    public static double TaskCapSeconds(Question q) => 60.0 * Math.Max(10, 2 * q.Minutes);
+    public static double TaskCapSeconds(Question q) => 60.0 * Math.Max(IeltsLearningPolicy.SessionTaskCapMinutes, IeltsLearningPolicy.SessionTaskCapFactor * q.Minutes);
 
     /// <summary>The clock's active seconds from a slice of the attempt log: attempts in modes the clock applies to, grouped by task, each task's summed active seconds held under its ceiling.</summary>
     public static double ActiveSeconds(IEnumerable<Attempt> attempts)

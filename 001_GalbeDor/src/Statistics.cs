@@ -11,7 +11,7 @@ public static class Statistics
         // about 0.057 to 0.510.
         var n=1+3.8414588206941254/opportunities;
         var centre=(p+3.8414588206941254/(2*opportunities))/n;
-        var margin=1.959963984540054*Math.Sqrt(p*(1-p)/opportunities+3.8414588206941254/(4*opportunities*opportunities))/n;
+        var margin=IeltsLearningPolicy.WilsonZ*Math.Sqrt(p*(1-p)/opportunities+3.8414588206941254/(4*opportunities*opportunities))/n;
         return new Interval(Math.Max(0,centre-margin),Math.Min(1,centre+margin),"95% Wilson; approximate independent-opportunity interval");
     }
     public static double? Index(IEnumerable<Evidence>evidence,DateTimeOffset now)
@@ -22,7 +22,7 @@ public static class Statistics
             var ageDays=Math.Max(0,(now-e.At).TotalDays);
             // Weight halves every 30 days: quality 1 today and 0 at 30 days give 100 × 1 / 1.5 ≈
             // 66.7. Future timestamps are clamped to age 0.
-            var weight=Math.Pow(2,-ageDays/30);
+            var weight=Math.Pow(2,-ageDays/IeltsLearningPolicy.IndexHalfLifeDays);
             numerator+=weight*e.Quality;denominator+=weight;
         }
         return denominator==0?null:100*numerator/denominator;
@@ -31,9 +31,9 @@ public static class Statistics
     {
         var data=evidence.ToArray();
         // Broad means at least 5 results, 3 distinct contexts and 3 distinct local days.
-        return data.Length>=5
-            && data.Select(e=>e.Context).Distinct().Count()>=3
-            && data.Select(e=>e.LocalDay).Distinct().Count()>=3;
+        return data.Length>=IeltsLearningPolicy.CoverageMinimumGroups
+            && data.Select(e=>e.Context).Distinct().Count()>=IeltsLearningPolicy.CoverageMinimumContexts
+            && data.Select(e=>e.LocalDay).Distinct().Count()>=IeltsLearningPolicy.CoverageMinimumDays;
     }
     public static double? LexicalBlend(IEnumerable<Evidence> direct,IEnumerable<Evidence> contextual,DateTimeOffset now)
     {
@@ -44,8 +44,8 @@ public static class Statistics
         if(d.Concat(x).Select(e=>(e.TargetId,e.ScopeVersion,e.Facet,e.Channel,e.Elicitation)).Distinct().Count()!=1
             || !Broad(d) || !Broad(x))return null;
         // Weights direct 70% and contextual 30%: direct 80 and contextual 60 give 56 + 18 = 74.
-        var directScore=Index(d,now);var direct70=directScore is null?null:.7*directScore;
-        var contextScore=Index(x,now);var context30=contextScore is null?null:.3*contextScore;
+        var directScore=Index(d,now);var direct70=directScore is null?null:IeltsLearningPolicy.LexicalDirectWeight*directScore;
+        var contextScore=Index(x,now);var context30=contextScore is null?null:IeltsLearningPolicy.LexicalContextualWeight*contextScore;
         return direct70+context30;
     }
     public static Evidence[] Filter(IEnumerable<Evidence> source,ReportFilter f)=>source.Where(e=>(f.Target is null || e.TargetId==f.Target)
@@ -67,15 +67,15 @@ public static class Statistics
                 var bearers=g.Where(e=>e.Mistakes.Contains(code)).ToArray();
                 // A code counts as recurring only with at least 3 bearing results, spanning at
                 // least 2 items and 2 sessions.
-                return bearers.Length>=3 && bearers.Select(e=>e.ItemId).Distinct().Count()>=2 && bearers.Select(e=>e.SessionId).Distinct().Count()>=2;
+                return bearers.Length>=IeltsLearningPolicy.RecurrenceMinimumInstances && bearers.Select(e=>e.ItemId).Distinct().Count()>=IeltsLearningPolicy.RecurrenceMinimumItems && bearers.Select(e=>e.SessionId).Distinct().Count()>=IeltsLearningPolicy.RecurrenceMinimumSessions;
             }).ToArray();
             var broad=Broad(g);
             var score=Index(g,now);
             // Needs broad independent evidence scoring at least 80, and high-quality results both
             // on a retention-qualified item and on an unfamiliar one.
-            bool familyGap=broad && g.Key.Independent && score>=80 && g.Any(e=>retentionQualified.Contains(e.Id) && e.Quality>=.8) && g.Any(e=>e.Unfamiliar && e.Quality>=.8);
+            bool reliableUse=broad && g.Key.Independent && score>=IeltsLearningPolicy.ReliableUseIndex && g.Any(e=>retentionQualified.Contains(e.Id) && e.Quality>=IeltsLearningPolicy.QualifyingQuality) && g.Any(e=>e.Unfamiliar && e.Quality>=IeltsLearningPolicy.QualifyingQuality);
             return new TargetReport(g.Key.TargetId,g.Key.Facet,g.Key.Channel,g.Key.Pool,g.Key.Independent,score,g.Count(),mistakes,Wilson(mistakes,g.Count()),
-                g.Select(e=>e.Context).Distinct().Count(),g.Select(e=>e.LocalDay).Distinct().Count(),broad,familyGap,
+                g.Select(e=>e.Context).Distinct().Count(),g.Select(e=>e.LocalDay).Distinct().Count(),broad,reliableUse,
                 g.Max(e=>e.At),g.Select(e=>e.Id).ToArray(),codes,g.Key.ScopeVersion,g.Key.Elicitation);
         }).ToArray();
         var lexical=scoped.Where(e=>e.TargetId.StartsWith("lex.",StringComparison.Ordinal) && e.Independent)
@@ -106,7 +106,7 @@ public static class Statistics
         double? Mean(Evidence[]data)=>data.Length==0?null:100*data.GroupBy(Stratum).Average(g=>g.Average(e=>e.Quality));
         var p=Mean(a);var c=Mean(b);
         return new Trend(p,c,c-p,null,"Descriptive change on shared sampled targets only. Two editorially matched forms do not support a statistical improvement claim; they are not psychometrically equivalent.",
-            a.Length,b.Length,a.Select(e=>e.SessionId).Distinct().Count(),b.Select(e=>e.SessionId).Distinct().Count(),common,"ielts.checkpoint-comparison.v1",1729,0,5);
+            a.Length,b.Length,a.Select(e=>e.SessionId).Distinct().Count(),b.Select(e=>e.SessionId).Distinct().Count(),common,"ielts.checkpoint-comparison.v1",IeltsLearningPolicy.BootstrapSeed,0,IeltsLearningPolicy.DefaultMinimumChange);
     }
     static (Evidence[],Evidence[],string[]) Comparable(IEnumerable<Evidence> previous,IEnumerable<Evidence> current)
     {
@@ -121,18 +121,18 @@ public static class Statistics
         var (a,b,_)=Comparable(previous,current);
         return (a.Length,b.Length,a.Select(e=>e.SessionId).Distinct().Count(),b.Select(e=>e.SessionId).Distinct().Count());
     }
-    public static Trend Compare(IEnumerable<Evidence> previous,IEnumerable<Evidence> current,int seed=1729,double minimumChange=5)
+    public static Trend Compare(IEnumerable<Evidence> previous,IEnumerable<Evidence> current,int seed=IeltsLearningPolicy.BootstrapSeed,double minimumChange=IeltsLearningPolicy.DefaultMinimumChange)
     {
         // The threshold is in index points and must be finite and between 0 and 50.
         if(!double.IsFinite(minimumChange) || minimumChange<0 || minimumChange>50)throw new ArgumentOutOfRangeException(nameof(minimumChange));
         var (a,b,common)=Comparable(previous,current);
-        var catalogueSessions=a.Select(e=>e.SessionId).Distinct().Count();var followupSessions=b.Select(e=>e.SessionId).Distinct().Count();
+        var previousSessions=a.Select(e=>e.SessionId).Distinct().Count();var currentSessions=b.Select(e=>e.SessionId).Distinct().Count();
         double? Mean(Evidence[]pool)=>pool.Length==0?null:100*pool.GroupBy(Stratum).Average(g=>g.Average(e=>e.Quality));
         var pointA=Mean(a);var pointB=Mean(b);var point=pointB-pointA;
         // Below 20 results or 5 sessions on either side, only the descriptive difference is
         // returned, with no interval.
-        if(a.Length<20 || b.Length<20 || catalogueSessions<5 || followupSessions<5)return new Trend(pointA,pointB,point,null,"Insufficient comparable evidence for an interval; change is descriptive.",
-            a.Length,b.Length,catalogueSessions,followupSessions,common,"ielts.cluster-bootstrap.v1",seed,2000,minimumChange);
+        if(a.Length<IeltsLearningPolicy.BootstrapMinimumGroups || b.Length<IeltsLearningPolicy.BootstrapMinimumGroups || previousSessions<IeltsLearningPolicy.BootstrapMinimumSessions || currentSessions<IeltsLearningPolicy.BootstrapMinimumSessions)return new Trend(pointA,pointB,point,null,"Insufficient comparable evidence for an interval; change is descriptive.",
+            a.Length,b.Length,previousSessions,currentSessions,common,"ielts.cluster-bootstrap.v1",seed,IeltsLearningPolicy.BootstrapResamples,minimumChange);
         // A fixed seed makes the draws repeatable for the same inputs.
         var rng=new Random(seed);
         var clustersA=a.GroupBy(e=>e.SessionId).Select(g=>g.ToArray()).ToArray();
@@ -141,7 +141,7 @@ public static class Statistics
         // each stratum and the per-stratum Average in Resample never runs on an empty set.
         bool MissingStratum(Evidence[]cluster)=>common.Any(s=>!cluster.Any(e=>Stratum(e)==s));
         if(clustersA.Any(MissingStratum) || clustersB.Any(MissingStratum))return new Trend(pointA,pointB,point,null,"Insufficient comparable coverage within sessions. Select one target, channel, assistance condition and difficulty for a supported interval.",
-            a.Length,b.Length,catalogueSessions,followupSessions,common,"ielts.cluster-bootstrap.v1",seed,2000,minimumChange);
+            a.Length,b.Length,previousSessions,currentSessions,common,"ielts.cluster-bootstrap.v1",seed,IeltsLearningPolicy.BootstrapResamples,minimumChange);
         double Draw(int _)
         {
             double Resample(Evidence[][] clusters)
@@ -153,17 +153,17 @@ public static class Statistics
             }
             return Resample(clustersB)-Resample(clustersA);
         }
-        var draws=Enumerable.Range(0,2000).Select(Draw).Order().ToArray();
+        var draws=Enumerable.Range(0,IeltsLearningPolicy.BootstrapResamples).Select(Draw).Order().ToArray();
         // With 2000 sorted draws these pick indices 49 and 1949, the 2.5th and 97.5th percentiles
         // of the simulated change.
         var interval=new Interval(draws[(int)Math.Ceiling(.025*draws.Length)-1],draws[(int)Math.Ceiling(.975*draws.Length)-1],
-            $"95% session-cluster percentile bootstrap; {2000:N0} draws; equal common-stratum weights");
+            $"95% session-cluster percentile bootstrap; {IeltsLearningPolicy.BootstrapResamples:N0} draws; equal common-stratum weights");
         // A direction is reported only when the point change passes the threshold and the interval
         // excludes zero; otherwise no clear change is stated.
         var synthesis=point>minimumChange && interval.Low>0?"Evidence suggests improvement under comparable conditions.":
             point<-minimumChange && interval.High<0?"Evidence suggests a decline under comparable conditions.":
             $"No clear change beyond the configured {minimumChange:g}-point threshold.";
         return new Trend(pointA,pointB,point,interval,synthesis,a.Length,b.Length,
-            catalogueSessions,followupSessions,common,"ielts.cluster-bootstrap.v1",seed,2000,minimumChange);
+            previousSessions,currentSessions,common,"ielts.cluster-bootstrap.v1",seed,IeltsLearningPolicy.BootstrapResamples,minimumChange);
     }
 }

@@ -18,6 +18,6 @@ public record Trend(
     int CurrentSessions,
     string[] Strata,
     string CalculationVersion = "ielts.cluster-bootstrap.v1",
-    int Seed = 1729,
-    int Resamples = 2000,
-    double MinimumChange = 5d);
+    int Seed = IeltsLearningPolicy.BootstrapSeed,
+    int Resamples = IeltsLearningPolicy.BootstrapResamples,
+    double MinimumChange = IeltsLearningPolicy.DefaultMinimumChange);

@@ -22,7 +22,7 @@ public static class WeaknessProfile
     // less, a sparse one least. Listed below a confirmed problem with any score; within a confidence by severity.
     private static readonly Dictionary<string, double> ConfidenceDamping = new()
     {
-        ["confirmed"] = 1.0, ["building"] = 0.8, ["sparse"] = 0.5
+        ["confirmed"] = IeltsLearningPolicy.WeaknessDampingConfirmed, ["building"] = IeltsLearningPolicy.WeaknessDampingBuilding, ["sparse"] = IeltsLearningPolicy.WeaknessDampingSparse
     };
 
     /// <summary>
@@ -37,7 +37,7 @@ public static class WeaknessProfile
     /// <remarks>Must be called with the full learner ledger: target problems are rebuilt from the evidence.</remarks>
     public static WeaknessProfileSnapshot Build(ReportSnapshot report,
         IReadOnlyDictionary<string, ReviewState> reviews, Func<string, int, string?> title, DateTimeOffset now,
-        int take = 8, IEnumerable<Evidence>? rawEvidence = null, IEnumerable<Attempt>? attempts = null,
+        int take = IeltsLearningPolicy.WeaknessListSize, IEnumerable<Evidence>? rawEvidence = null, IEnumerable<Attempt>? attempts = null,
         IEnumerable<CatalogueRecord>? definitions = null, IEnumerable<Assessment>? assessments = null,
         GroupDiagnosis[]? groups = null)
     {
@@ -66,8 +66,8 @@ public static class WeaknessProfile
         var covered = candidates.ToDictionary(Key, _ => new List<(string, int)>());
         // Each dropped duplicate (the map's key) is listed under its parent (the map's value), but
         // only when that parent is a candidate.
-        foreach (var (parent, version) in duplicateParents)
-            if (covered.TryGetValue(version, out var list)) list.Add(parent);
+        foreach (var (duplicate, keeper) in duplicateParents)
+            if (covered.TryGetValue(keeper, out var list)) list.Add(duplicate);
 
         var distinct = new List<Scored>();
         foreach (var c in confirmed)
@@ -134,18 +134,18 @@ public static class WeaknessProfile
         var p = a.ProblemUnits.Intersect(b.ProblemUnits, StringComparer.Ordinal).Count();
         // The two cards count as the same problem when they share at least 80% of the smaller
         // problem set, for example 4 of 5 units.
-        if (p >= 0.8 * Math.Min(a.ProblemUnits.Length, b.ProblemUnits.Length))
+        if (p >= IeltsLearningPolicy.WeaknessSharedAnswerShare * Math.Min(a.ProblemUnits.Length, b.ProblemUnits.Length))
             return true;
 
         // Two parents fed by the same dropped answers: the same recall gap, named per parent.
         var (smaller, larger) = (a.UnexplainedAnswers?.Length ?? 0) <= (b.UnexplainedAnswers?.Length ?? 0) ? (a, b) : (b, a);
-        var undated = smaller.UnexplainedAnswers;
-        if (!(undated?.Length > 0) || larger.UnexplainedAnswers is not { Length: > 0 } dated)
+        var smallerAnswers = smaller.UnexplainedAnswers;
+        if (!(smallerAnswers?.Length > 0) || larger.UnexplainedAnswers is not { Length: > 0 } largerAnswers)
             return false;
-        var dropped = undated.Intersect(dated, StringComparer.Ordinal).Count();
+        var dropped = smallerAnswers.Intersect(largerAnswers, StringComparer.Ordinal).Count();
         // ProblemUnits is known to be non-empty here because of the first check. Dropped answers
         // must make up at least 80% of the smaller card's problems and be at least 80% shared.
-        return undated.Length >= 0.8 * smaller.ProblemUnits!.Length && dropped >= 0.8 * undated.Length;
+        return smallerAnswers.Length >= IeltsLearningPolicy.WeaknessSharedAnswerShare * smaller.ProblemUnits!.Length && dropped >= IeltsLearningPolicy.WeaknessSharedAnswerShare * smallerAnswers.Length;
     }
 
     private sealed record Scored(GroupDiagnosis Group, string Confidence, double Severity, bool Due,
@@ -277,13 +277,13 @@ public static class WeaknessProfile
     public static string Trend(IEnumerable<Evidence> evidence, DateTimeOffset now)
     {
         var dated = AssessmentEngine.Eligible(evidence).ToArray();
-        var window = TimeSpan.FromDays(14);
+        var window = TimeSpan.FromDays(IeltsLearningPolicy.WeaknessTrendWindowDays);
         var recent = dated.Where(e => now - e.At <= window).ToArray();
         // Recent covers up to 14 days inclusive. Older covers more than 14 and up to 28 days.
         // Anything older is ignored.
         var older = dated.Where(e => now - e.At > window && now - e.At <= window * 2).ToArray();
-        if (recent.Length < 3 || older.Length < 3 || recent.Select(e => e.SessionId).Distinct().Count() < 2
-            || older.Select(e => e.SessionId).Distinct().Count() < 2)
+        if (recent.Length < IeltsLearningPolicy.WeaknessTrendMinimumEvidence || older.Length < IeltsLearningPolicy.WeaknessTrendMinimumEvidence || recent.Select(e => e.SessionId).Distinct().Count() < IeltsLearningPolicy.WeaknessTrendMinimumSessions
+            || older.Select(e => e.SessionId).Distinct().Count() < IeltsLearningPolicy.WeaknessTrendMinimumSessions)
             return "not-enough-data";
         // An answer counts as wrong when it has any mistake at all.
         double Rate(Evidence[] r) => (double)r.Count(e => e.Mistakes.Length > 0) / r.Length;
@@ -291,6 +291,6 @@ public static class WeaknessProfile
         // A change smaller than 0.15 either way reads as flat. For example, 3 of 10 answers wrong
         // recently against 1 of 10 before is +0.20, so "worse". The upper threshold reads
         // DueWeight, so changing that weight also moves it.
-        return delta <= -0.15 ? "improving" : delta >= DueWeight ? "worse" : "flat";
+        return delta <= -IeltsLearningPolicy.WeaknessTrendChange ? "improving" : delta >= DueWeight ? "worse" : "flat";
     }
 }

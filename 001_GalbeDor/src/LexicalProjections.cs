@@ -84,7 +84,7 @@ public sealed record LexicalMasteryProjection(
 /// ReturnedCount is checked against the evidence actually assembled: the targets plus the counted
 /// collocation rows.
 /// </summary>
-public sealed record LexicalAvailability(int RequestedLimit, int returnedCount, bool Partial, string Reason)
+public sealed record LexicalAvailability(int RequestedLimit, int ReturnedCount, bool Partial, string Reason)
 {
     /// <summary>
     /// With nothing held back, the requested and returned counts are the same number.
@@ -200,7 +200,7 @@ public static class LexicalProjectionValidator
         // with a limit of 4 expects 7.
         int expected = p.CollocationPartial == true ? p.Collocation!.Rows.Where(r => r.GroupCount > 0).Take(p.RequestedLimit).Count() : p.Collocation?.Rows.Length ?? 0;
         int count = p.Targets.Length + expected;
-        if (count != p.Availability.returnedCount) throw new LearningControlException(LearningControlStatus.InvalidScope, nameof(LexicalMatrixProjection), "Availability count must match returned evidence.");
+        if (count != p.Availability.ReturnedCount) throw new LearningControlException(LearningControlStatus.InvalidScope, nameof(LexicalMatrixProjection), "Availability count must match returned evidence.");
     }
 
     private static void ValidateText(string? value, string owner, string field)

@@ -26,11 +26,11 @@ public static class StrengthProfile
         // An empty topic list passes the all-met check, leaving the other thresholds to decide.
         if (coverage is not null
             && coverage.TryGetValue(CatalogueCoverage.For(g.Row), out var cell)
-            && cell.Topics.Length < 3
+            && cell.Topics.Length < IeltsLearningPolicy.CoverageMinimumContexts
             && Array.TrueForAll(cell.Topics, topic => g.Evidence.Any(e => e.Context == topic))
-            && g.Observed >= 5
-            && g.Days >= 3
-            && g.Row.Index >= 80
+            && g.Observed >= IeltsLearningPolicy.CoverageMinimumGroups
+            && g.Days >= IeltsLearningPolicy.CoverageMinimumDays
+            && g.Row.Index >= IeltsLearningPolicy.ReliableUseIndex
             && g.RetentionQualified)
         {
             return Secure;
@@ -42,18 +42,18 @@ public static class StrengthProfile
     // that are also ranked weaknesses are listed separately as mixed.
     public static StrengthProfileSnapshot Build(
         ReportSnapshot report, GroupDiagnosis[] groups, Func<string, int, string> title,
-        DateTimeOffset now, int take = 8,
+        DateTimeOffset now, int take = IeltsLearningPolicy.StrengthListSize,
         IReadOnlyDictionary<CatalogueCoverage.Key, CoverageCell>? coverage = null,
         IEnumerable<Evidence>? rawEvidence = null, IEnumerable<Attempt>? attempts = null,
         IEnumerable<CatalogueRecord>? definitions = null)
     {
         var confirmed = groups.Where(g => g.Strength).ToArray();
-        var confirmedParents = confirmed.Select(g => g.Row).ToHashSet();
+        var confirmedRows = confirmed.Select(g => g.Row).ToHashSet();
         // Rows are removed as duplicates only when raw evidence, attempts and definitions are all
         // given; if any is null, nothing is removed.
         var duplicateParents = rawEvidence is null || attempts is null || definitions is null
             ? new HashSet<(string Target, int Version)>()
-            : ReportDeduplication.WeaknessParents(report, rawEvidence, attempts, definitions, confirmedParents.Contains);
+            : ReportDeduplication.WeaknessParents(report, rawEvidence, attempts, definitions, confirmedRows.Contains);
         // Matched on target and version only, so a strength is mixed if any ranked group of the
         // same point exists, whatever its facet or channel.
         var weak = groups.Where(g => g.Ranked).Select(g => (g.Row.TargetId, g.Row.ScopeVersion)).ToHashSet();

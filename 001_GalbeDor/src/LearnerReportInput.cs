@@ -16,7 +16,7 @@ public sealed record LearnerReportInput(
     string ContentVersion,
     string TimeZone,
     bool AnswerKeyOnly,
-    double MinimumChange = 5.0,
+    double MinimumChange = IeltsLearningPolicy.DefaultMinimumChange,
     string LongQuestions = "balanced");
 
 public sealed record LearnerTotals(long PracticeDays, long CorrectAnswers, long BestDayStreak, long PointsKnown);

@@ -15,7 +15,7 @@ public static class LearnerDiagnosis
     /// <summary>
     /// Mistake-free events with quality from 0.5 up to 0.8 are neither successes nor problems.
     /// </summary>
-    private static bool Success(Evidence e) => e.Mistakes.Length == 0 && e.Quality >= 0.8;
+    private static bool Success(Evidence e) => e.Mistakes.Length == 0 && e.Quality >= IeltsLearningPolicy.QualifyingQuality;
 
     private static IEnumerable<(QuestionPart Part, RubricUnit Unit)> Units(Attempt attempt, TargetReport row) =>
         attempt.Question.Parts.SelectMany(part => part.Units
@@ -144,9 +144,9 @@ public static class LearnerDiagnosis
     /// the task id. It also needs 2 or more local days and at least one due review.
     /// </summary>
     private static bool QualifyingRun(IReadOnlyCollection<Evidence> run) =>
-        run.Count >= 3 && run.Select(e => e.ItemId.Length > 0 ? e.ItemId : e.TaskId).Distinct(StringComparer.Ordinal).Count() >= 2 &&
-        run.Select(e => e.LocalDay).Distinct(StringComparer.Ordinal).Count() >= 2 &&
-        run.Count(e => e.WasDue) >= 1;
+        run.Count >= IeltsLearningPolicy.ResolvedCleanRun && run.Select(e => e.ItemId.Length > 0 ? e.ItemId : e.TaskId).Distinct(StringComparer.Ordinal).Count() >= IeltsLearningPolicy.ResolvedCleanItems &&
+        run.Select(e => e.LocalDay).Distinct(StringComparer.Ordinal).Count() >= IeltsLearningPolicy.ResolvedCleanDays &&
+        run.Count(e => e.WasDue) >= IeltsLearningPolicy.ResolvedDueReviews;
 
     public static GroupDiagnosis[] Groups(ReportSnapshot report,
         IEnumerable<Evidence>? rawEvidence = null, IEnumerable<Attempt>? attempts = null,
@@ -181,36 +181,36 @@ public static class LearnerDiagnosis
         // dropped when another target in the same attempt carried the mistake.
         var events = source.OrderBy(e => e.At).ThenBy(e => e.Id, StringComparer.Ordinal)
             .Where(e => e.Mistakes.Length > 0 ? !ShownElsewhere(e, row, lookup) :
-                e.Quality >= .5 || !BlamedElsewhere(e, row, lookup)).ToArray();
+                e.Quality >= IeltsLearningPolicy.ShortfallQuality || !BlamedElsewhere(e, row, lookup)).ToArray();
         var recurring = row.RecurringMistakes.Where(code =>
         {
             var u = events.Where(e => e.Mistakes.Contains(code)).ToArray();
             // Counted on filtered events: 3 occurrences over 2 items and 2 sessions.
-            return u.Length >= 3 && u.Select(e => e.ItemId).Distinct().Count() >= 2 &&
-                u.Select(e => e.SessionId).Distinct().Count() >= 2;
+            return u.Length >= IeltsLearningPolicy.RecurrenceMinimumInstances && u.Select(e => e.ItemId).Distinct().Count() >= IeltsLearningPolicy.RecurrenceMinimumItems &&
+                u.Select(e => e.SessionId).Distinct().Count() >= IeltsLearningPolicy.RecurrenceMinimumSessions;
         }).ToArray();
         var mistakes = events.Count(e => e.Mistakes.Length > 0);
-        var relapses = events.Count(e => e.Mistakes.Length == 0 && e.Quality < .5);
+        var shortfalls = events.Count(e => e.Mistakes.Length == 0 && e.Quality < IeltsLearningPolicy.ShortfallQuality);
         var success = events.Count(Success);
         var days = events.Select(e => e.LocalDay).Distinct(StringComparer.Ordinal).Count();
-        var ok = events.Length > 0 && Success(events[^1]);
+        var latestSucceeded = events.Length > 0 && Success(events[^1]);
         var diagnosis = Clean;
-        var lastProblem = Array.FindLastIndex(events, e => e.Mistakes.Length > 0 || e.Quality < .5);
+        var lastProblem = Array.FindLastIndex(events, e => e.Mistakes.Length > 0 || e.Quality < IeltsLearningPolicy.ShortfallQuality);
         if (lastProblem >= 0)
         {
             var post = events.Skip(lastProblem + 1).Where(Success).ToArray();
             var previous = Array.FindLastIndex(events, lastProblem - 1 < 0 ? 0 : lastProblem - 1,
-                e => e.Mistakes.Length > 0 || e.Quality < .5);
-            var old = lastProblem > 0 && previous >= 0 && previous < lastProblem &&
+                e => e.Mistakes.Length > 0 || e.Quality < IeltsLearningPolicy.ShortfallQuality);
+            var earlierRunQualified = lastProblem > 0 && previous >= 0 && previous < lastProblem &&
                 QualifyingRun(events.Skip(previous + 1).Take(lastProblem - previous - 1).Where(Success).ToArray());
             // Slip needs exactly one problem, at least 3 successes, and a success last. Resolved
             // needs a qualifying run after the last problem. Recovering needs any success after
             // it. Relapsed needs a qualifying run between the previous problem and the last one.
-            diagnosis = mistakes + relapses == 1 && success >= 3 && ok ? Slip :
-                QualifyingRun(post) ? Resolved : post.Length > 0 ? Recovering : old ? Relapsed : Active;
+            diagnosis = mistakes + shortfalls == 1 && success >= IeltsLearningPolicy.SlipMinimumClean && latestSucceeded ? Slip :
+                QualifyingRun(post) ? Resolved : post.Length > 0 ? Recovering : earlierRunQualified ? Relapsed : Active;
         }
-        var recent = events.TakeLast(5).ToArray();
-        var active = recurring.Length > 0 && diagnosis is not (Resolved or Slip) &&
+        var recent = events.TakeLast(IeltsLearningPolicy.DiagnosisRecentOpportunities).ToArray();
+        var persistent = recurring.Length > 0 && diagnosis is not (Resolved or Slip) &&
             recent.Any(e => e.Mistakes.Intersect(recurring).Any());
         string? cause = null;
         string? dominant = null;
@@ -219,7 +219,7 @@ public static class LearnerDiagnosis
             var classified = events.Where(e => e.Mistakes.Length > 0)
                 .Select(e => (Evidence: e, Cause: Cause(e, row, lookup)))
                 .Where(c => c.Cause is "mapped" or "graded").ToArray();
-            if (classified.Length >= 2)
+            if (classified.Length >= IeltsLearningPolicy.MisconceptionMinimumAttributed)
             {
                 // Ties go to "mapped". Fewer than two classified mistakes give "default".
                 cause = classified.Count(c => c.Cause == "mapped") >=
@@ -233,13 +233,13 @@ public static class LearnerDiagnosis
         }
         var incorrect = events.Length - success;
         // One minus the upper Wilson bound of the error rate. A null interval yields 0.
-        var risk = events.Length == 0 ? 0 : 1 - (Statistics.Wilson(incorrect, events.Length)?.High ?? 1);
-        var guess = ChanceTail(events.Select(e => Chance(e, row, lookup)).ToArray(), success);
-        var eligible = row.ReliableUse || (events.Length >= 4 && days >= 2 &&
-            risk >= .5 && guess <= .05 && ok && diagnosis is Clean or Resolved or Slip);
-        var behind = lookup is null ? null : events.Where(e => e.Mistakes.Length > 0 || e.Quality < .5)
+        var successLow = events.Length == 0 ? 0 : 1 - (Statistics.Wilson(incorrect, events.Length)?.High ?? 1);
+        var chanceTail = ChanceTail(events.Select(e => Chance(e, row, lookup)).ToArray(), success);
+        var strength = row.ReliableUse || (events.Length >= IeltsLearningPolicy.StrengthMinimumOpportunities && days >= IeltsLearningPolicy.StrengthMinimumDays &&
+            successLow >= IeltsLearningPolicy.StrengthSuccessLow && chanceTail <= IeltsLearningPolicy.ChanceTailAlpha && latestSucceeded && diagnosis is Clean or Resolved or Slip);
+        var failingUnits = lookup is null ? null : events.Where(e => e.Mistakes.Length > 0 || e.Quality < IeltsLearningPolicy.ShortfallQuality)
             .SelectMany(component => Components(component, lookup)).Where(c =>
-                c.Raw.Mistakes.Length > 0 || c.Raw.Quality < .5)
+                c.Raw.Mistakes.Length > 0 || c.Raw.Quality < IeltsLearningPolicy.ShortfallQuality)
             .SelectMany(c => Units(c.Attempt, row).Select(x =>
             {
                 var key = $"{c.Attempt.Id}|{x.Part.Id}|{x.Unit.Id}";
@@ -251,19 +251,19 @@ public static class LearnerDiagnosis
             .OrderBy(x => x.key, StringComparer.Ordinal).ToArray();
         // Keeps other targets that appear in at least 80% of failing units. With 5 units, 4 are
         // needed. Each unit counts a target once.
-        var resources = behind is not { Length: > 0 } ? null : behind.SelectMany(x =>
+        var alsoTested = failingUnits is not { Length: > 0 } ? null : failingUnits.SelectMany(x =>
             x.Unit.Targets.Where(t => t.Id != row.TargetId || t.ScopeVersion != row.ScopeVersion)
                 .Select(t => (t.Id, t.ScopeVersion)).Distinct())
-            .GroupBy(t => t).Where(g => g.Count() >= .8 * behind.Length).Select(g => g.Key)
+            .GroupBy(t => t).Where(g => g.Count() >= IeltsLearningPolicy.WeaknessSharedAnswerShare * failingUnits.Length).Select(g => g.Key)
             .OrderBy(t => t.Id, StringComparer.Ordinal).ThenBy(t => t.ScopeVersion).ToArray();
-        return new(row, events, events.Length, mistakes, relapses, success, diagnosis, active,
-            recent.Count(e => e.Mistakes.Length > 0 || e.Quality < .5), recent.Length,
+        return new(row, events, events.Length, mistakes, shortfalls, success, diagnosis, persistent,
+            recent.Count(e => e.Mistakes.Length > 0 || e.Quality < IeltsLearningPolicy.ShortfallQuality), recent.Length,
             lastProblem < 0 ? null : events[lastProblem].At, cause, dominant, days,
-            Math.Round(risk, 4), guess, eligible,
-            events.Any(e => retention.Contains(e.Id) && e.Quality >= .8),
-            behind?.Select(x => x.key).ToArray(),
-            resources is { Length: > 0 } ? resources : null,
+            Math.Round(successLow, 4), chanceTail, strength,
+            events.Any(e => retention.Contains(e.Id) && e.Quality >= IeltsLearningPolicy.QualifyingQuality),
+            failingUnits?.Select(x => x.key).ToArray(),
+            alsoTested is { Length: > 0 } ? alsoTested : null,
             recurring,
-            behind is null ? null : behind.Where(x => x.Blind).Select(x => x.Path).Distinct(StringComparer.Ordinal).ToArray());
+            failingUnits is null ? null : failingUnits.Where(x => x.Blind).Select(x => x.Path).Distinct(StringComparer.Ordinal).ToArray());
     }
 }

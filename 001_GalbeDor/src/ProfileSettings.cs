@@ -26,7 +26,7 @@ public record ProfileSettings(
     string Theme = "light",
     string? Branch = null,
     bool AllowCloudAssistance = false,
-    double TrendMinimumChange = 5,
+    double TrendMinimumChange = IeltsLearningPolicy.DefaultMinimumChange,
     string TextSize = "standard",
     bool PlainView = false,
     string AiTier = "efficient",

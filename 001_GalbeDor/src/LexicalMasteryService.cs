@@ -16,11 +16,11 @@ public static class LexicalMasteryService
         CollocationRowProjection? row = collocation?.Rows.FirstOrDefault(r => r.CollocationId == browser.TargetId);
         // The scope version comes from the collocation when a row matched, and from the browser
         // otherwise.
-        var result = new LexicalMasteryProjection(row?.CollocationId, browser.ItemId, row == null ? browser.ScopeVersion : collocation!.ScopeVersion, browser.Mode, browser.Interpretation ?? "Mixed performances are being distinguished.", scoped.Nodes, row == null ? null : new CollocationMatrixProjection(row.CollocationId, collocation!.ScopeVersion, resultWord(row), new[] { row }), browser, browser.EncountersUnavailable, true);
+        var result = new LexicalMasteryProjection(row?.CollocationId, browser.ItemId, row == null ? browser.ScopeVersion : collocation!.ScopeVersion, browser.Mode, browser.Interpretation ?? "Mixed performances are being distinguished.", scoped.Nodes, row == null ? null : new CollocationMatrixProjection(row.CollocationId, collocation!.ScopeVersion, HeadWord(row), new[] { row }), browser, browser.EncountersUnavailable, true);
         LexicalProjectionValidator.ValidateLexicalMastery(result); return result;
     }
     /// <summary>
     /// Takes the first space-separated token, or the whole surface when it has no space.
     /// </summary>
-    private static string resultWord(CollocationRowProjection row) => row.Surface.Split(' ', 2)[0];
+    private static string HeadWord(CollocationRowProjection row) => row.Surface.Split(' ', 2)[0];
 }
