@@ -24,7 +24,7 @@ public sealed class HostProcess : IDisposable
 
     public HostProcess(params string[] settings)
     {
-        Process = Run(Program("005_part", "GalbeDor"), ["--data-dir", DataDir, "--no-browser", "true", .. settings]);
+        Process = Run(Program("GalbeDor", "GalbeDor"), ["--data-dir", DataDir, "--no-browser", "true", .. settings]);
         Ready = ReadReady(Path.Combine(DataDir, "ready.json"));
         Http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Address) };
     }

@@ -39,7 +39,7 @@ public class HostTests
     public async Task ASecondLaunchPrintsAFreshSignInLink()
     {
         using var host = new HostProcess();
-        using var second = HostProcess.Run(HostProcess.Program("005_part", "GalbeDor"), ["--data-dir", host.DataDir, "--no-browser", "true", "--print-bootstrap", "true"]);
+        using var second = HostProcess.Run(HostProcess.Program("GalbeDor", "GalbeDor"), ["--data-dir", host.DataDir, "--no-browser", "true", "--print-bootstrap", "true"]);
         var output = await second.StandardOutput.ReadToEndAsync();
         await second.WaitForExitAsync();
         Assert.Equal(0, second.ExitCode);
