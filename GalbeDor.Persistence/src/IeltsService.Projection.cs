@@ -92,10 +92,10 @@ public sealed partial class IeltsService
             if (_ctx.Database.CurrentTransaction is null) Projections[id] = cached with { Profile = profile };
             return cached with { Profile = profile };
         }
-        IeltsEvent[] delta = cached is null ? upstream : [.. cached.Events, .. upstream];
+        IeltsEvent[] events = cached is null ? upstream : [.. cached.Events, .. upstream];
 
         var attempts = (cached?.Attempts ?? []).ToDictionary(a => a.Id);
-        foreach (var e in upstream.Where(e => e.Kind == "submitted")) { var answer = Wire.Decode<Attempt>(e.Payload); attempts[answer.Id] = answer; }
+        foreach (var e in upstream.Where(e => e.Kind == "submitted")) { var attempt = Wire.Decode<Attempt>(e.Payload); attempts[attempt.Id] = attempt; }
         var grades = (cached?.Assessments ?? []).ToDictionary(a => a.AttemptId);
         var changed = new HashSet<string>();
         // An assessment replaces the held one only with a higher revision. Equal or older
@@ -107,7 +107,7 @@ public sealed partial class IeltsService
         // A fresh projection starts at 10 hints. For example, wallet deltas of -1 and -2 give 7.
         var balance = (cached?.HintBalance ?? IeltsLearningPolicy.InitialHintCredits) + upstream.Where(e => e.Kind == "wallet").Sum(e => Wire.Decode<WalletChange>(e.Payload).Delta);
         var milestones = (cached?.Milestones ?? []).Concat(upstream.Where(e => e.Kind == "milestone").Select(e => Wire.Decode<Milestone>(e.Payload).Id)).ToArray();
-        var projection = new ProfileProjection(profile, balance, [.. attempts.Values], [.. grades.Values], evidence, ReviewScheduler.Replay(evidence), milestones, delta);
+        var projection = new ProfileProjection(profile, balance, [.. attempts.Values], [.. grades.Values], evidence, ReviewScheduler.Replay(evidence), milestones, events);
         if (_ctx.Database.CurrentTransaction is null)
         {
             // Re-read the revision so a projection built from an older profile is not cached.
