@@ -30,7 +30,7 @@ public sealed partial class IeltsService
         // exists whenever an extra row came back.
         take = Math.Clamp(take, 1, 100);
 
-        var unfiltered = _ctx.IeltsTasks
+        var query = _ctx.IeltsTasks
             .AsNoTracking()
             .Where(t => t.ProfileId == profileId
                 && (before == null || t.OpenedAt < before));
@@ -42,7 +42,7 @@ public sealed partial class IeltsService
 
         // One taken past the page size, so the page can say whether there is an older page without a
         // second query.
-        var rows = await unfiltered
+        var rows = await query
             .OrderByDescending(t => t.OpenedAt)
             .Take(take + 1)
             .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson })
@@ -52,8 +52,8 @@ public sealed partial class IeltsService
         if (rows.Length > take && rows[take].OpenedAt == rows[take - 1].OpenedAt)
         {
             var boundary = rows[take].OpenedAt;
-            take = await unfiltered.CountAsync(t => t.OpenedAt >= boundary, ct);
-            rows = await unfiltered
+            take = await query.CountAsync(t => t.OpenedAt >= boundary, ct);
+            rows = await query
                 .OrderByDescending(t => t.OpenedAt)
                 .Take(take + 1)
                 .Select(t => new { t.Id, t.OpenedAt, t.Mode, t.ItemId, t.SelectionJson })

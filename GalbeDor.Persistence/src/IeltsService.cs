@@ -176,16 +176,16 @@ public sealed partial class IeltsService
         await using var tx = await _ctx.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var row = await _ctx.IeltsOperations.SingleAsync(o => o.Id == key, ct);
         var settled = Wire.Decode<AiSpendLedger>(row.ResultJson);
-        var cost = settled.Reservations.Single(r => r.Id == id);
+        var reservation = settled.Reservations.Single(r => r.Id == id);
         // Only a reservation still in "reserved" is settled; settling it again returns without any
         // change, and this check runs before the charge is validated.
-        if (cost.State != "reserved") return;
+        if (reservation.State != "reserved") return;
         if (charge < 0) throw new InvalidDataException("Invalid provider usage.");
         // Frozen is sticky: once set, it stays set. It is also set when the charge exceeds the
         // reserved amount or when the state reports usage beyond the reservation.
         settled = settled with
         {
-            Frozen = settled.Frozen || charge > cost.Amount || state == "usage-exceeded-reservation",
+            Frozen = settled.Frozen || charge > reservation.Amount || state == "usage-exceeded-reservation",
             Reservations = [.. settled.Reservations.Select(r => r.Id == id
                 ? r with { Amount = charge, State = state } : r)]
         };
