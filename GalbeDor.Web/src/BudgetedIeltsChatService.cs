@@ -86,19 +86,19 @@ public sealed class BudgetedIeltsChatService(
         var serialized = JsonSerializer.SerializeToUtf8Bytes(request, Wire.Json).Length;
         // checked makes an oversized count throw OverflowException instead of wrapping. Example:
         // 10,000 bytes and 3 messages give 10,000 + 256 + 192 = 10,448.
-        var input = checked(serialized + 256L + 64L * request.Messages.Count);
+        var inputUpperBound = checked(serialized + 256L + 64L * request.Messages.Count);
         // Providers can price the same token family at different context tiers. Reserve the higher
         // deterministic tier only when the conservative input estimate has crossed the lower edge.
-        var largeTier = input > 272000;
+        var largeTier = inputUpperBound > 272000;
         // The 2.5 input factor applies in both tiers. Example at $1 input and $4 output per
         // million: the small tier uses 2.5 and 4, the large tier 5 and 6.
         var inputRate = preset.InputUsdPerMillion * (largeTier ? 2m : 1m) * 2.5m;
         var outputRate = preset.OutputUsdPerMillion * (largeTier ? 1.5m : 1m);
         // Example in the small tier: (10,448 × 2.5 + 1,000 output tokens × 4) / 1,000,000 =
         // $0.03012.
-        var estimated = (input * inputRate + request.MaxOutputTokens * outputRate) / 1_000_000m;
+        var estimated = (inputUpperBound * inputRate + request.MaxOutputTokens * outputRate) / 1_000_000m;
         // The scaled rates, not the preset's raw prices, are passed on to the reservation.
-        return new AiBudgetReservationInput(preset.Model, preset.Tier, estimated, input, request.MaxOutputTokens, inputRate, outputRate, preset.PriceSource, preset.PricingVersion);
+        return new AiBudgetReservationInput(preset.Model, preset.Tier, estimated, inputUpperBound, request.MaxOutputTokens, inputRate, outputRate, preset.PriceSource, preset.PricingVersion);
     }
 
     /// <summary>Pure settlement.</summary>

@@ -847,12 +847,12 @@ public sealed class IeltsController(IeltsService service, IIeltsAccess access, I
         var actor = await access.Current(ct);
         if (request.Action == "open-task") try {
             var open = Wire.DecodeImport<OpenTaskRequest>(request.Payload);
-            var owned = await service.Read(actor, id, ct);
+            var state = await service.Read(actor, id, ct);
             // An open-ended daily selection is limited to objective items when AI grading cannot
             // run: no assistant, or cloud assistance off. A profile this viewer cannot read is
             // judged on assistant availability alone.
             if (open.ItemId is null && open.TargetId is null && open.Mode == LearningMode.Daily &&
-                (!assistant.Available || owned is not null && !Wire.Decode<ProfileSettings>(owned.Profile.SettingsJson).AllowCloudAssistance))
+                (!assistant.Available || state is not null && !Wire.Decode<ProfileSettings>(state.Profile.SettingsJson).AllowCloudAssistance))
                 request = request with { Payload = Wire.Encode(open with { ObjectiveOnly = true }) };
         } catch (JsonException) { return BadRequest(new { error = "Invalid practice selection." }); }
         // Consent is read before the command runs, so UpdateScoreBoard can tell whether this
