@@ -250,18 +250,18 @@ public static class ContentQuality
             if (part.Options is { Length: > 0 } && acceptable.Length > 0)
             {
                 // Wrong options are those that no unit accepts.
-                string[] named = [.. part.Options.Where(o => !part.Units.Any(u => Accepted(u, o)))];
+                string[] wrongOptions = [.. part.Options.Where(o => !part.Units.Any(u => Accepted(u, o)))];
                 // A wrong option counts as mapped when some unit lists it as a known mistake under
                 // that unit's normalisation, or when a wrong help choice with the same loose text
                 // gives a reason.
-                int unmapped = named.Count(o =>
+                int unmapped = wrongOptions.Count(o =>
                     !part.Units.Any(u => u.AnswerMistakes?.Keys.Any(k => Same(k, o, u.Normalization)) == true) &&
                     !part.Help.SelectMany(h => h.Choices ?? []).Any(c =>
                         !c.Correct && Loose(c.Text) == Loose(o) && !string.IsNullOrWhiteSpace(c.Rationale)));
                 if (unmapped > 0)
                 {
                     yield return W(UnmappedOption,
-                        $"{unmapped} of {named.Length} wrong option(s) name no specific mistake; choosing one gives only a general point to review.");
+                        $"{unmapped} of {wrongOptions.Length} wrong option(s) name no specific mistake; choosing one gives only a general point to review.");
                 }
             }
 

@@ -481,10 +481,10 @@ public static class LearnerReport
         if (r.Progress.From is { } start)
         {
             Line(Invariant($"- Since {Day(start)}: {Plural(r.Progress.Answers, "counted submission", "counted submissions")} on {Plural(r.Progress.Days, "day", "days")}; {r.Progress.EarlierAnswers} before it."));
-            if (!r.Progress.Withheld && r.Progress.Previous is { } previous && r.Progress.Current is { } now && r.Progress.Change is { } change
-                    && r.Progress.Interval is { } band)
+            if (!r.Progress.Withheld && r.Progress.Previous is { } previous && r.Progress.Current is { } current && r.Progress.Change is { } change
+                    && r.Progress.Interval is { } interval)
             {
-                Line(Invariant($"- Practice index {Number(previous)} before, {Number(now)} since (change {(change >= 0 ? "+" : "")}{Number(change)}; 95% interval {Number(band.Low)} to {Number(band.High)})."));
+                Line(Invariant($"- Practice index {Number(previous)} before, {Number(current)} since (change {(change >= 0 ? "+" : "")}{Number(change)}; 95% interval {Number(interval.Low)} to {Number(interval.High)})."));
             }
         }
         Line($"- {r.Progress.Finding}");
