@@ -81,10 +81,10 @@ public static class AnswerFeedback
     private static bool Withheld(QuestionPart part, string lemma)
     {
         // Only treat the restriction as targeting this lemma when the prompt names it after "without using".
-        int scope = part.Prompt.IndexOf("without using", StringComparison.OrdinalIgnoreCase);
+        int restrictionStart = part.Prompt.IndexOf("without using", StringComparison.OrdinalIgnoreCase);
         // The lemma is searched as plain text from the first "without using" onward, so a mention
         // before that phrase does not count.
-        return scope >= 0 && part.Prompt.IndexOf(lemma, scope, StringComparison.OrdinalIgnoreCase) >= 0;
+        return restrictionStart >= 0 && part.Prompt.IndexOf(lemma, restrictionStart, StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     // A specific meaning and frame is the useful contrast for ordinary word slots. Frame is optional in

@@ -28,7 +28,6 @@ public static class KnowledgeGraphViewProjectionService
         Func<string, Func<GapConcept, KnowledgeGraphViewNode>> node, KnowledgeGraphViewFilter filter,
         int requestedCount, int? scopeVersion, string? sourceHash)
     {
-        var kept = items.Where(x => scopeVersion is null || x.ScopeVersion == scopeVersion).Take(requestedCount).ToArray();
-        return new(kept);
+        return new(items.Where(x => scopeVersion is null || x.ScopeVersion == scopeVersion).Take(requestedCount).ToArray());
     }
 }

@@ -147,8 +147,7 @@ public static class LexicalProjectionValidator
         // A detail whose encounters are unavailable is rejected outright rather than shown with
         // gaps.
         if (p.Encounters < 0 || p.Opportunities < 0 || p.Errors < 0 || p.Contexts < 0 || p.EncountersUnavailable) throw new LearningControlException(LearningControlStatus.InvalidScope, nameof(LexicalDetail), "All scoped facts are required.");
-        ValueTuple<int, int, int, int> counts = (p.DirectGroups, p.ContextualGroups, p.RetentionOpportunities, p.RetentionSuccesses);
-        if (counts.Item1 < 0 || counts.Item2 < 0 || counts.Item3 < 0 || counts.Item4 < 0 || p.TransferOpportunities < 0 || p.TransferSuccesses < 0) throw new LearningControlException(LearningControlStatus.InvalidScope, nameof(LexicalDetail), "Evidence counts must be non-negative.");
+        if (p.DirectGroups < 0 || p.ContextualGroups < 0 || p.RetentionOpportunities < 0 || p.RetentionSuccesses < 0 || p.TransferOpportunities < 0 || p.TransferSuccesses < 0) throw new LearningControlException(LearningControlStatus.InvalidScope, nameof(LexicalDetail), "Evidence counts must be non-negative.");
         Ratio(p.Direct); Ratio(p.Contextual); Ratio(p.Combined);
         ValidateText(p.TargetId, nameof(LexicalDetail), "Target id"); ValidateText(p.Title, nameof(LexicalDetail), "Title"); ValidateText(p.Lemma, nameof(LexicalDetail), "Lemma"); ValidateText(p.Sense, nameof(LexicalDetail), "Sense"); ValidateText(p.Facet, nameof(LexicalDetail), "Facet");
         if (p.Direct != null && p.Contextual != null && Math.Abs(p.Combined!.Value - ((p.Direct.Value + (2 * p.Contextual.Value)) / 3)) > 0.0001) throw new LearningControlException(LearningControlStatus.InvalidScore, nameof(LexicalDetail), "Combined score must match weighted formula.");
