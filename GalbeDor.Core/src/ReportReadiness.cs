@@ -8,14 +8,14 @@ public static class ReportReadiness
 
     private const int RangeNeed = 50;
 
-    private const int BasicAnswers = 20, BasicDays = 2, BasicPerSkill = 3;
-    private const int StandardPoints = 20, Opportunities = 4, StandardDays = 2, StandardPerSkill = 4,
-        StandardPracticeDays = 5, StandardWriting = 2;
+    private const int BasicAnswers = IeltsLearningPolicy.ReadinessBasicAnswers, BasicDays = IeltsLearningPolicy.ReadinessBasicDays, BasicPerSkill = IeltsLearningPolicy.ReadinessBasicPerSkill;
+    private const int StandardPoints = IeltsLearningPolicy.ReadinessStandardPoints, Opportunities = 4, StandardDays = 2, StandardPerSkill = IeltsLearningPolicy.ReadinessStandardPointsPerSkill,
+        StandardPracticeDays = IeltsLearningPolicy.ReadinessStandardDays, StandardWriting = IeltsLearningPolicy.ReadinessStandardWriting;
     private const int BroadOpportunities = 5, BroadTopics = 3, BroadDays = 3;
-    private const double BroadShare = 0.25;
+    private const double BroadShare = IeltsLearningPolicy.ReadinessDetailedBroadShare;
     private const int RangeAnswersPerWindow = 20, RangeSessionsPerWindow = 5, RangeWindow = 14;
-    private const int DetailedPracticeDays = 10, DetailedWriting = 4;
-    private const int PaceWindow = 14, PaceMinimumDays = 3, ShortItems = 5;
+    private const int DetailedPracticeDays = IeltsLearningPolicy.ReadinessDetailedDays, DetailedWriting = IeltsLearningPolicy.ReadinessDetailedWriting;
+    private const int PaceWindow = 14, PaceMinimumDays = IeltsLearningPolicy.ReadinessPaceMinimumDays, ShortItems = 5;
 
     /// <summary>
     /// The default value, with zero answers and days and not broad, stands in for a point with no

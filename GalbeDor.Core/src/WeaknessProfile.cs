@@ -13,10 +13,10 @@ public static class WeaknessProfile
 
     // Need 0.35 + Error 0.30 + Recurrence 0.20 + Due 0.15 = 1.00; the error rate is the penalised
     // Wilson low bound, so n=1 cannot read as 100% need.
-    private const double NeedWeight = 0.35;
-    private const double ErrorWeight = 0.30;
-    private const double RecurrenceWeight = 0.20;
-    private const double DueWeight = 0.15;
+    private const double NeedWeight = IeltsLearningPolicy.WeaknessNeedWeight;
+    private const double ErrorWeight = IeltsLearningPolicy.WeaknessErrorWeight;
+    private const double RecurrenceWeight = IeltsLearningPolicy.WeaknessRecurrenceWeight;
+    private const double DueWeight = IeltsLearningPolicy.WeaknessDueWeight;
 
     // Confidence damps the score of thinner groups: confirmed keeps its full claim, a building pattern counts
     // less, a sparse one least. Listed below a confirmed problem with any score; within a confidence by severity.
@@ -289,8 +289,7 @@ public static class WeaknessProfile
         double Rate(Evidence[] r) => (double)r.Count(e => e.Mistakes.Length > 0) / r.Length;
         var delta = Rate(recent) - Rate(older);
         // A change smaller than 0.15 either way reads as flat. For example, 3 of 10 answers wrong
-        // recently against 1 of 10 before is +0.20, so "worse". The upper threshold reads
-        // DueWeight, so changing that weight also moves it.
-        return delta <= -IeltsLearningPolicy.WeaknessTrendChange ? "improving" : delta >= DueWeight ? "worse" : "flat";
+        // recently against 1 of 10 before is +0.20, so "worse".
+        return delta <= -IeltsLearningPolicy.WeaknessTrendChange ? "improving" : delta >= IeltsLearningPolicy.WeaknessTrendChange ? "worse" : "flat";
     }
 }
