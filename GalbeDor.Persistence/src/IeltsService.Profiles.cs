@@ -216,6 +216,9 @@ public sealed partial class IeltsService
                 records.Select(x => Wire.Decode<CatalogueRecord>(x.Json)).ToArray(),
                 items.Select(x => Wire.Decode<Question>(x.Json)).ToArray(),
                 forms.Select(x => Wire.Decode<CheckpointForm>(x.Json)).ToArray());
+            // The newest version of each id is current; the older ones stay in the content history.
+            source = source with { Records = [.. source.Records.GroupBy(r => r.Id).Select(g => g.MaxBy(r => r.Version)!)],
+                Items = [.. source.Items.GroupBy(q => q.Id).Select(g => g.MaxBy(q => q.Version)!)], Forms = [.. source.Forms.GroupBy(f => f.Id).Select(g => g.MaxBy(f => f.Version)!)] };
             // With learning set, only the Release-filtered subset is returned.
             return learning
                 ? Release.EligibleForLearning(source)

@@ -95,12 +95,12 @@ public sealed partial class IeltsService
     }
 }
 
-/// <summary>What learners may practise: published records and items, and the forms.</summary>
+/// <summary>What learners may practise: published records, items that are not retired or quarantined, and the forms.</summary>
 static class Release
 {
     public static ContentBundle EligibleForLearning(ContentBundle source) => source with
     {
         Records = source.Records.Where(r => r.Status == ReviewStatus.Published).ToArray(),
-        Items = source.Items.Where(q => q.Status == ReviewStatus.Published).ToArray(),
+        Items = source.Items.Where(q => q.Status is not (ReviewStatus.Retired or ReviewStatus.Quarantined)).ToArray(),
     };
 }

@@ -251,10 +251,8 @@ public sealed partial class IeltsService
         if (tasks.Any(t => t.Mode is "exam" or "checkpoint" &&
             (t.State is "attempt" or "paused" || t.FormId is not null && !ended.Contains(t.SessionId))))
             throw new InvalidDataException("End the assessment session before exporting a backup containing its protected answer keys.");
+        // The catalogue holds the newest version of each id; the older ones travel in the history below.
         var content = await Content(ct);
-        // The newest version of each id is current; the older ones travel in the history below.
-        content = content with { Records = [.. content.Records.GroupBy(r => r.Id).Select(g => g.MaxBy(r => r.Version)!)],
-            Items = [.. content.Items.GroupBy(q => q.Id).Select(g => g.MaxBy(q => q.Version)!)], Forms = [.. content.Forms.GroupBy(f => f.Id).Select(g => g.MaxBy(f => f.Version)!)] };
         // Keep practice items plus any item a task used; forms survive only if all of their items
         // were kept.
         content = content with { Items = [.. content.Items.Where(q => q.Role == "practice" || tasks.Any(t => t.ItemId == q.Id))] };

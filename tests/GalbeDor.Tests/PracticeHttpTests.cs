@@ -154,6 +154,14 @@ public class PracticeHttpTests(SignedInHost fixture) : IClassFixture<SignedInHos
         var valid = new Dictionary<string, object> { ["schemaVersion"] = bundle["schemaVersion"], ["id"] = "author-batch", ["version"] = 1, ["baseHash"] = bundle["baseHash"], ["records"] = bundle["records"], ["items"] = items, ["forms"] = bundle["forms"] };
         Assert.Equal(HttpStatusCode.OK, (await host.Command(id, "import-content", valid)).Status);
         Assert.Single((await host.Get("/ielts/api/content/history/grammar.agreement.2")).Body.EnumerateArray());
+        // A new version replaces the old one in practice; a draft item opens only as study.
+        valid["id"] = "author-batch-2"; valid["baseHash"] = (await host.Get("/ielts/api/content/export")).Body.GetProperty("baseHash");
+        valid["items"] = new object[] { new Dictionary<string, object>(item) { ["version"] = 2 }, new Dictionary<string, object>(item) { ["id"] = "grammar.agreement.4", ["status"] = "Draft" } };
+        Assert.Equal(HttpStatusCode.OK, (await host.Command(id, "import-content", valid)).Status);
+        var upgraded = (await host.Command(id, "open-task", new { mode = "focused", itemId = "grammar.agreement.2" })).Body.GetProperty("taskId").GetString();
+        Assert.Equal(2, (await host.Get($"/ielts/api/profiles/{id}/tasks/{upgraded}")).Body.GetProperty("item").GetProperty("version").GetInt32());
+        Assert.Equal("review-required", (await host.Command(id, "open-task", new { mode = "focused", itemId = "grammar.agreement.4" })).Body.GetProperty("code").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await host.Command(id, "open-task", new { mode = "study", itemId = "grammar.agreement.4" })).Status);
         valid["items"] = new object[] { new Dictionary<string, object>(item) { ["id"] = "grammar.agreement.3", ["parts"] = Array.Empty<object>() } };
         Assert.Equal("invalid-content", (await host.Command(id, "import-content", valid)).Body.GetProperty("code").GetString());
 
